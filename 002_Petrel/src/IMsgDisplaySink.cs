@@ -1,0 +1,9 @@
+namespace Petrel
+{
+    public interface IMsgDisplaySink
+    {
+
+        public void Message(int severity, string textid, string text);
+
+    };
+}

@@ -1,0 +1,275 @@
+using System;
+using System.Collections.Concurrent;
+using System.Collections.Generic;
+using System.IO.Ports;
+using System.Linq;
+using System.Text;
+using System.Threading;
+using System.Threading.Tasks;
+
+namespace RightAngle;
+
+/// <summary>
+/// Serial link to the light-curtain safety unit. Each request carries a one-byte checksum, and the
+/// caller blocks until a frame with the expected type byte is parsed by the background reader.
+/// </summary>
+public sealed class Modbus : IDisposable
+{
+    private bool mStarted;
+    private bool mTakeOne;
+    private byte mCurrType;
+    private DateTime mLastError = DateTime.Now;
+    /// <summary>
+    /// Scratch buffer for one ReadAsync call. Frames can span several reads, so parse state lives
+    /// in mStarted, mCurrType and mCurrData rather than here.
+    /// </summary>
+    private readonly byte[] mReceived = new byte[16];
+    private CancellationTokenSource mTokenSrc;
+
+    private List<byte> mCurrData = new (33);
+    private ConcurrentDictionary<byte, PCCSData> mBag = new ();
+    /// <summary>
+    /// Maps a frame type byte to the number of bytes that follow it. Types 17 and 19 also end early
+    /// on a zero byte. A count of 0 never matches after the first add, so those frames never
+    /// complete by length.
+    /// </summary>
+    private static Dictionary<byte, int> sData = new()
+                                                 {
+                                                     { 3, 10 },
+                                                     { 5, 16 },
+                                                     { 7, 16 },
+                                                     { 9, 3 },
+                                                     { 10, 6 },
+                                                     { 17, 33 },
+                                                     { 19, 33 },
+                                                     { 21, 5 },
+                                                     { 23, 5 },
+                                                     { 25, 5 },
+                                                     { 27, 5 },
+                                                     { 33, 9 },
+                                                     { 35, 9 },
+                                                     { 37, 9 },
+                                                     { 39, 9 },
+                                                     { 41, 9 },
+                                                     { 43, 0 },
+                                                     { 45, 9 },
+                                                     { 47, 9 },
+                                                     { 49, 9 },
+                                                     { 51, 9 },
+                                                     { 53, 9 },
+                                                     { 55, 9 },
+                                                     { 57, 9 },
+                                                     { 59, 0 },
+                                                     { 61, 9 },
+                                                     { 63, 9 }
+                                                 };
+
+    private readonly SerialPort mPort;
+    private static readonly object sCommObj = new object();
+
+    /// <summary>
+    /// Returns null instead of throwing when the port name is not among the ports present, so
+    /// callers must check for null.
+    /// </summary>
+    public static Modbus Make(string port,
+                              int baudRate = 19200,
+                              Parity parity = Parity.Even,
+                              int dataBits = 7,
+                              StopBits stopBits = StopBits.Two)
+    {
+        if (!SerialPort.GetPortNames().Contains(port))
+            return null;
+
+        return new Modbus(port, baudRate, parity, dataBits, stopBits);
+    }
+
+
+    public bool IsActive
+    {
+        get
+        {
+            lock (sCommObj)
+            {
+                return mPort?.IsOpen == true;
+            }
+        }
+    }
+
+    /// <summary>
+    /// Cancels the reader task before closing the port, so the pending ReadAsync ends by
+    /// cancellation rather than failing on a closed stream.
+    /// </summary>
+    public void Dispose()
+    {
+        mTokenSrc?.Cancel();
+        if (mPort == null)
+            return;
+        mPort.ErrorReceived -= OnErrorReceived;
+
+        if (IsActive)
+            mPort.Close();
+    }
+
+    /// <summary>
+    /// Sends one request and polls up to 4 seconds for the reply of the given type. The static lock
+    /// serialises requests across all instances, so only one request waits at a time.
+    /// </summary>
+    public (ECommResult result, PCCSData data) Write(List<byte> bytes, int responseCode)
+    {
+        lock (sCommObj)
+        {
+            try
+            {
+                // Clears any stale reply of this type first, so only a frame that arrives after
+                // this send can satisfy the wait.
+                mBag[(byte)responseCode] = null;
+                // The checksum byte is appended after the payload.
+                var message = bytes.ConcatSingle(GetLRC(bytes)).ToArray();
+                mPort.Write(message, 0, message.Length);
+
+                var start = DateTime.Now;
+
+                while (true)
+                {
+                    var diff = DateTime.Now - start;
+                    if (diff.TotalSeconds > 4)
+                    {
+                        PLog.OutL(ELog.Error, "Time out during PCCS request");
+                        return (ECommResult.TimeOut, null);
+                    }
+
+                    // A reply that arrives with a bad checksum is still returned, tagged as a
+                    // checksum error, so the caller can see the data.
+                    if (mBag.TryGetValue((byte)responseCode, out var data) && data != null)
+                        return (data.IsValid ? ECommResult.Valid : ECommResult.CheckSumError, data);
+
+                    Thread.Sleep(5);
+                }
+            }
+            catch (TimeoutException e)
+            {
+                PLog.OutL(ELog.Info, e.Message);
+                return (ECommResult.TimeOut, null);
+            }
+            catch (Exception e)
+            {
+                PLog.OutL(ELog.Info, e.Message);
+                return (ECommResult.NotSent, null);
+            }
+        }
+    }
+
+    /// <summary>
+    /// The port is opened before the encoding and timeout are set. Bytes already buffered are
+    /// discarded so the parser starts at a frame boundary.
+    /// </summary>
+    private Modbus(string port, int baudRate = 19200,
+                   Parity parity = Parity.Even, int dataBits = 7, StopBits stopBits = StopBits.Two)
+    {
+        mPort = new SerialPort(port, baudRate, parity, dataBits, stopBits);
+        mPort.Open();
+        mPort.NewLine = Environment.NewLine;
+        mPort.Encoding = Encoding.ASCII;
+        mPort.ReadExisting();
+        mPort.ReadTimeout = (int)MLib.Default.Timing.CommTimeOut;
+        mPort.ErrorReceived += OnErrorReceived;
+        mTokenSrc = new CancellationTokenSource();
+        Task.Run(OnDataReceived, mTokenSrc.Token);
+    }
+
+    /// <summary>
+    /// Logs at most one serial error every 2 seconds, so a noisy line does not flood the log.
+    /// </summary>
+    private void OnErrorReceived(object sender, SerialErrorReceivedEventArgs e)
+    {
+        if ((DateTime.Now - mLastError).TotalSeconds < 2)
+            return;
+        var type = e.EventType;
+        PLog.OutL(ELog.Error, "PCCS serial communication: {0}", type);
+        mLastError = DateTime.Now;
+    }
+
+    /// <summary>
+    /// Background byte-stream parser. The first byte of a frame is its type, and the following
+    /// bytes are collected until the table's count is reached or a terminating zero ends a type 17
+    /// or 19 frame.
+    /// </summary>
+    private async void OnDataReceived()
+    {
+        while (true)
+        {
+            try
+            {
+                if (mTokenSrc == null)
+                    break;
+
+                var token = mTokenSrc.Token;
+
+                if (token.IsCancellationRequested)
+                    break;
+
+                var length = await mPort.BaseStream.ReadAsync(mReceived.AsMemory(0, 16), token);
+
+                // A zero-length read does not stop the loop; it simply reads again.
+                if (length == 0)
+                    continue;
+
+                for (var p = 0; p < length; p++)
+                {
+                    if (!mStarted)
+                    {
+                        mCurrType = mReceived[p];
+                        mCurrData.Clear();
+                        mStarted = true;
+                    }
+                    else
+                    {
+                        // An unknown type byte resets the parse. The current byte is still
+                        // appended before the next frame begins.
+                        if (!sData.TryGetValue(mCurrType, out var count))
+                        {
+                            PLog.OutL(ELog.Info, "Safety serial data not in sync");
+                            mStarted = mTakeOne = false;
+                        }
+
+                        mCurrData.Add(mReceived[p]);
+
+                        // mTakeOne was set by the previous byte. A zero in a type 17 or 19 frame
+                        // therefore completes the frame on the byte after it, so that following
+                        // byte is stored as well.
+                        if (mTakeOne || mCurrData.Count == count)
+                        {
+                            // Publishing the finished frame under its type is what releases a
+                            // waiting Write call.
+                            mBag[mCurrType] = new PCCSData(mCurrType, mCurrData.ToArray());
+                            mStarted = mTakeOne = false;
+                        }
+
+                        mTakeOne = mReceived[p] == 0 && IsNullTerminated(mCurrType);
+                    }
+                }
+            }
+            catch (OperationCanceledException)
+            {
+            }
+            catch (Exception e)
+            {
+                // Any error other than cancellation stops the reader for good, and replies then
+                // time out in Write.
+                PLog.OutL(ELog.Error, e.Message);
+                break;
+            }
+        }
+    }
+
+    private static bool IsNullTerminated(byte type)
+    {
+        return type == 17 || type == 19;
+    }
+
+    /// <summary>
+    /// Sums the bytes modulo 256, then inverts the result. Example: bytes 0x10 and 0x20 sum to
+    /// 0x30, and 0x30 ^ 0xFF gives 0xCF.
+    /// </summary>
+    internal static byte GetLRC(IEnumerable<byte> data) => (byte)((data.Aggregate<byte, byte>(0, (current, item) => (byte)((current + item) & 0xff)) ^ 255) / 1);
+}
