@@ -5,7 +5,6 @@ using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
-using WPF.src.UI;
 using static RightAngle.Axis;
 
 namespace RightAngle

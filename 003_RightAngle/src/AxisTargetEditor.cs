@@ -11,7 +11,7 @@ namespace RightAngle
     class AxisTargetEditor : RDialog
     {
         public AxisTargetEditor(RDialog parent, BendStep step, IBendNavigator nav, int left = 350, int top = 54)
-            : base(parent, false, false, true, false, false, double.NaN, EAppState.Notconnected)
+            : base(parent, false, false, true, false, false, double.NaN, EAppState.None)
         {
             Background = RBrushes.DlgBgrd;
             BorderThickness = RBorderThickness;

@@ -1,7 +1,5 @@
 using Flux.API;
 using Petrel;
-using Petrel.R3D;
-using RabLib.Dialogs;
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -1,5 +1,4 @@
 using Flux.API;
-using RABase;
 using System;
 using System.Collections.Generic;
 using System.Drawing.Design;
@@ -42,7 +41,7 @@ namespace RightAngle
 			{
 				// The short date string can contain separators such as '/', which is why the name
 				// goes through SanitizeFilename before use as a file name.
-				var rName = $"{MLib.General.Machine.MachineName}_{((Machine)RALib.BMC).Id}_{DateTime.Now.ToShortDateString()}";
+				var rName = $"{MLib.General.Machine.MachineName}_{RALib.BMC.Id}_{DateTime.Now.ToShortDateString()}";
 				var filepath = Path.Combine(folderName, (RA.SanitizeFilename(rName) + ".dat"));
 
 				// The archive owns the file stream (leaveOpen false), so disposing the archive

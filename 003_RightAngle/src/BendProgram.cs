@@ -1,7 +1,6 @@
 using Flux.API;
-using ParametricParts;
 using Petrel;
-using RALib;
+using static RightAngle.RALib;
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -30,6 +29,7 @@ namespace RightAngle
 		internal const string NextPgmKey = "raNextPgm";
 		internal const string PgmLockKey = "raLockPgm";
 		protected const string RABuildNo = nameof(RABuildNo);
+		public const double NoMutePosition = double.NaN;
 
 		private bool mDirty;
 
@@ -422,14 +422,14 @@ namespace RightAngle
 
 					// Any StepChange not listed below falls back to ElevateStop, the same as Auto
 					// and Delayed.
-					EBGTransition bgt = EBGTransition.ElevateStop;
+					Flux.API.EBGTransition bgt = Flux.API.EBGTransition.ElevateStop;
 					switch (step)
 					{
 						// Convert step change fore/aft to BG transitions
 						case EStepChange.Auto:
-						case EStepChange.Delayed: bgt = EBGTransition.ElevateStop; break;
-						case EStepChange.DownButton: bgt = EBGTransition.WaitAfterBend; break;
-						case EStepChange.TDCExternal: bgt = EBGTransition.AfterCycle; break;
+						case EStepChange.Delayed: bgt = Flux.API.EBGTransition.ElevateStop; break;
+						case EStepChange.DownButton: bgt = Flux.API.EBGTransition.WaitAfterBend; break;
+						case EStepChange.TDCExternal: bgt = Flux.API.EBGTransition.AfterCycle; break;
 					}
 
 					// The transition and delay of step i are stored on the step before it. Step

@@ -69,7 +69,7 @@ namespace RightAngle
 		public abstract int NBGSurface1 { get; set; }
 		public abstract int NBGSurface2 { get; set; }
 		public abstract void AutoPlaceBGInXR(int prevSurf1, int prevSurf2);
-		public abstract (double x, double r, double z) CalculateBGPos(int nBG, int targetSurf, int currentSurf);
+		public abstract (double Z, double X, double R) CalculateBGPos(int nBG, int targetSurf, int currentSurf);
 
 		public abstract double ForceAdjust { get; set; }
 		public abstract double CrownAdjust { get; set; }
@@ -267,7 +267,7 @@ namespace RightAngle
 					return true;
 				// Any safety setting other than the machine's default safety mode, the front
 				// station and no stop at mute counts as a correction.
-				if (LSMode != Parameters.SafetyMode || LSStation != ELSStation.Front || LSStopAtMute)
+				if (LSMode != Parameters.SafetyMode || LSStation != ELSStation.Station1 || LSStopAtMute)
 					return true;
 				// Swing adjustments count only when sheet support exists and the matching arm is
 				// enabled.
@@ -502,7 +502,7 @@ namespace RightAngle
 				switch (BGTransition)
 				{
 					case EBGTransition.TDC:
-						StepChange = DoubleExtensions.IsZero(BGStartDelay) ? EStepChange.Auto : EStepChange.WithTimer;
+						StepChange = DoubleExtensions.IsZero(BGStartDelay) ? EStepChange.Auto : EStepChange.Delayed;
 						break;
 					case EBGTransition.TDCStop:
 						StepChange = EStepChange.Auto;

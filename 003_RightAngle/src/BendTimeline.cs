@@ -2,12 +2,10 @@ using System.Diagnostics.CodeAnalysis;
 using System.Windows;
 using System.Windows.Input;
 using System.Windows.Media;
-using Petrel.Dwg.Geom;
-using static Petrel.Dwg.Geom.Geom;
 
 namespace RightAngle;
 
-using static UILib;
+using static RightAngle.UILib;
 
 internal class BendTimeline : RDialog {
     private const int XINSERT = 100;
@@ -58,7 +56,7 @@ internal class BendTimeline : RDialog {
         { nameof(BendStep.ClosingSpeedPercent), S.X[197] },
     };
 
-    private readonly EBGTransition[] mStepChangeChoices = [EBGTransition.StepSynchro, EBGTransition.Prompt, EBGTransition.StepAutoCycle, EBGTransition.Immediat];
+    private readonly Flux.API.EBGTransition[] mStepChangeChoices = [Flux.API.EBGTransition.StepSynchro, Flux.API.EBGTransition.Prompt, Flux.API.EBGTransition.StepAutoCycle, Flux.API.EBGTransition.Immediate];
     private readonly List<string> mLegendText = [];
     private readonly List<Point> mLegends = [];
     private readonly List<Point> mDotLines = [];
@@ -128,7 +126,7 @@ internal class BendTimeline : RDialog {
         if(prop == ERAProp.Selection && s == mDropList && mDropList.Selection != -1) {
             // Selection -1 is skipped above, so the index is always inside mStepChangeChoices.
             mStep.StepChange2 = mStepChangeChoices[mDropList.Selection];
-            ShowBGDelay(mStep.StepChange2 == EBGTransition.StepSynchro);
+            ShowBGDelay(mStep.StepChange2 == Flux.API.EBGTransition.StepSynchro);
         }
     }
 
@@ -137,7 +135,7 @@ internal class BendTimeline : RDialog {
         // When the transition drop-down has focus, Copy spreads the transition mode to every other
         // bend instead of a numeric value.
         if(Keyboard.FocusedElement is RDropDownList dd && dd == mDropList) {
-            EBGTransition newVal = mStep.StepChange2;
+            Flux.API.EBGTransition newVal = mStep.StepChange2;
             if(PromptBox.AskYesNo(this, S.X[147].Format(S.X[528], S.X[newVal]))) {
                 for(int i = 0; i < program.Count; ++i) {
                     BendStep step = program[i];

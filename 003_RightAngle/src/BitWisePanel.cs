@@ -1,4 +1,3 @@
-using Core;
 using System.Windows;
 using System.Windows.Media;
 

@@ -118,7 +118,7 @@ class CalibrateValves : RDialog
 
 			// Raw words are divided by 1000 to give volts, so 2500 shows as 2.5 V.
 			mInfo.Values = addrs.Select(addr => (DataComm.It.ReadShort(addr) / 1000.0)
-				.ToSWithUnit(a: -1, m: EMeasure.Voltage)).ToArray();
+				.ToSWithUnit(decimals: -1, measure: EMeasure.Voltage)).ToArray();
 
 		});
 		mLastCalibrating = calibrating;

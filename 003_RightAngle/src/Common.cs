@@ -77,7 +77,17 @@ namespace RightAngle
         ReleasePoint,
         ReleasePointWithGaugeTargetMovement,
         MoveAuxilaryAxes,
-        EndCycle
+        EndCycle,
+        MoveParallelRetract,
+        MoveMaterialRetract,
+        RGStationMove,
+        PinchOut,
+        BodyCorrectionHoldPosition,
+        BypassBDCFromPinch,
+        BypassBDCFromRetraction,
+        FrontToRearParking,
+        JogRam,
+        BDCMovement
     }
     public enum ESerialPort { Port1, Port2, Port3, Port4, Port5, Port6, Port7, Port8 }
     // Machine reference method.
@@ -141,7 +151,23 @@ namespace RightAngle
         ResetInventory,
         AddInventory,
         ReleaseLicense,
-        UseTBS
+        UseTBS,
+        /// <summary>
+        /// No tag: the label shows its own text.
+        /// </summary>
+        None = RawText,
+        UseBendDeductions,
+        UseRotaryBendTable,
+        ValidationFoundPunch,
+        ValidationChangedPunch,
+        ValidationPunchWillBeChanged,
+        ValidationFoundDie,
+        ValidationChangedDie,
+        ValidationDieWillBeChanged,
+        ValidationChangedPunchHolder,
+        ValidationPunchHolderWillBeChanged,
+        ValidationChangedDieHolder,
+        ValidationDieHolderWillBeChanged
     }
     // Locator to get resources
     public interface IResLocator
@@ -277,7 +303,7 @@ namespace RightAngle
     /// Handler for ERAProp change notifications raised through INotifyRAPropChanged.
     /// </summary>
     public delegate void RAPropChangedHandler(object sender, ERAProp prop);
-    internal enum EPLCState { NotHomed, Homing, Homed, ProgramStart, ProgramEnd }
+    internal enum EPLCState { Unknown, NotHomed, Homing, Homed, ProgramStart, ProgramEnd }
     /// <summary>
     /// Subscribe with PWatch, unsubscribe with PUnwatch, and raise a change for one property with
     /// PFire.
@@ -434,10 +460,6 @@ namespace RightAngle
     /// ServoLinear is 0 and so is the default for an unset field.
     /// </summary>
     public enum ETorqueCalcMethod { ServoLinear = 0, PressureTable = 1 }
-    /// <summary>
-    /// Invalid is -1, which puts Aim at 0, the default, Adjust at 1 and ActualPos at 2.
-    /// </summary>
-    public enum EMeasure { Invalid = -1, Aim, Adjust, ActualPos }
     public interface IRTMachine
     {
         bool IsInStopMode { get; }
@@ -497,7 +519,7 @@ namespace RightAngle
         /// Trigger takes an address, a status word and a bit position; completed is the callback
         /// invoked when the trigger finishes.
         /// </summary>
-        void Trigger(int address, int status, int bitPos, bool defaultHigh, Action completed);
+        void Trigger(int address, int status, int bitPos = 0, bool defaultHigh = false, Action completed = null);
         void CycleStop();
         void DecompressForce();
         void LubricateWithOil();
@@ -576,7 +598,9 @@ namespace RightAngle
         Auto,
         Diagnostic,
         Calibration,
-        JogBeforeHome
+        JogBeforeHome,
+        JogVelocity,
+        Reset
     }
     public enum ESafetyController
     {
@@ -843,42 +867,6 @@ namespace RightAngle
         double GetAdjust(string axisName);
         EMeasure GetMeasure(string axisName);
     }
-    /// <summary>
-    /// Members carry explicit step values, so casting to int gives 1, 2 or 7 rather than the member
-    /// position.
-    /// </summary>
-    public enum EHWDelta
-    {
-        Normal = 1,
-        LooseIncrement = 2, //data sheet ratio 50:1 for Quadrant 119  
-        TightIncrement = 7 //data sheet ratio 100:1 for Quadrant 68
-    }
-    public enum EAxisStatus
-    {
-        Error,
-        Busy,
-        Inhibited,
-        LDPMonitor,
-        EncoderError,
-        MissingReference,
-        MissingReferenceExpected,
-        Uninitialised,
-        CloseToReference,
-        CamOff,
-        ReferenceJogRequired,
-        OperationRequired,
-        OperationAttempted,
-        RequestInhibitedRight,
-        RequestInhibitedLeft,
-        InSequence,
-        ReferenceFlagRight,
-        ReferenceFlagLeft,
-        MissingSequence,
-        AccessInhibited,
-        Moving,
-        Stopping,
-        FunctionalControl
-    }
     public interface IRTAxis
     {
         string Name { get; }
@@ -967,17 +955,6 @@ namespace RightAngle
         Hand
     }
 
-    public enum EJogFunc
-    {
-        Jn,
-        jn,
-        Mp,
-        Nl,
-        HnP,
-        HnM,
-        Tn
-    }
-
     public enum EToolHint
     {
         None,
@@ -987,13 +964,16 @@ namespace RightAngle
         ForceNone
     }
 
-    public enum ELog { Nil, Info, Warn, Error, Severe, Stop }
-
     public enum EMessage
     {
         /// <summary>
-        /// Only member before the explicit 500000, so it takes the value 0 and is also the default
-        /// value of an unset EMessage.
+        /// Message types: Comm/Hints.txt stores these numbers, so they keep 0, 1 and 2.
+        /// </summary>
+        Information = 0,
+        Warning = 1,
+        Error = 2,
+        /// <summary>
+        /// Only member before the explicit 500000 after the message types, so it takes the value 3.
         /// </summary>
         ParamMismatch,
         /// <summary>

@@ -408,7 +408,7 @@ sealed class RButton : RControl
 
   private void Regenerate()
   {
-    var tf = GetNormalTypeface(FontFamily);
+    var tf = FontFamily.GetNormalTypeface();
     // A non-zero tag takes precedence over Text.
     string text = (int)mTag != 0 ? mTag.X() : Text;
     mTextUI = UI.MakeText(text, FontSize, tf, IsDisabled ? RBrushes.ReadOnlyText : mTextBrush, TextAlignment.Left);

@@ -410,7 +410,7 @@ namespace RightAngle
             }
             else if (name == nameof(CrownStiffnessFactor) || name == nameof(CrownRigitidyFactor))
             {
-                return MLib.Default.BendPgm.DeflectionMethod != EDeflectionMethod.VFLDeflection;
+                return MLib.Default.BendPgm.DeflectionMethod != EDeflectionMethod.Calibration;
             }
             else if (name == nameof(CrownScaling) || name == nameof(CrownPGain) || name == nameof(CrownIGain)
                 || name == nameof(CrownDGain) || name == nameof(CrownCountDir) || name == nameof(CrownOffsetDist)

@@ -210,9 +210,13 @@ namespace RightAngle
                     break;
                 case EState.PinchPointFromSlowPoint:
                 case EState.PinchPointWithoutRetract:
+                case EState.PinchOut:
+                case EState.BodyCorrectionHoldPosition:
                     code = 2;
                     break;
                 case EState.GaugeRetraction:
+                case EState.MoveParallelRetract:
+                case EState.MoveMaterialRetract:
                     code = 3;
                     break;
                 case EState.GaugeRetractionWithoutWait:
@@ -220,6 +224,9 @@ namespace RightAngle
                     break;
                 case EState.TowardsBendPoint:
                 case EState.TowardsHemmingBendPoint:
+                case EState.BypassBDCFromPinch:
+                case EState.BypassBDCFromRetraction:
+                case EState.BDCMovement:
                     code = 5;
                     break;
                 case EState.DecompressionPoint:

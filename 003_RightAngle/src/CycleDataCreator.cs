@@ -3,11 +3,8 @@ using System.Collections.Generic;
 using System.Linq;
 using Point2 = Flux.API.Point2;
 using Pline = Flux.API.Pline;
-using MLib.General.Extensions;
 using Flux.API;
-using MLib.General;
 using ValueTuple = System.ValueTuple;
-using RightAngle.PressBrakes;
 
 namespace RightAngle {
     public abstract class CycleDataCreator {
@@ -31,7 +28,7 @@ namespace RightAngle {
         ///   Note: You must first check errors.
         /// </summary>
         /// <returns>List of cycles</returns>
-        public abstract (List<CycleData>,string) CreateCycleData(out Tuple<ELog, string>[] errors);
+        public abstract (List<CycleData> cycleData, string startAxesString) CreateCycleData(out Tuple<ELog, string>[] errors);
 
         /// <summary>
         /// The transition and delay for the current step are stored on the previous step. mPrevStep
@@ -75,10 +72,10 @@ namespace RightAngle {
             // The start hint depends on how the previous step set up the transition into this
             // step. Any other transition leaves the hint as None.
             switch (StartAxes) {
-                case EBGTransition.Force:
+                case Flux.API.EBGTransition.Force:
                     start = ECycleStartHint.Trigger;
                     break;
-                case EBGTransition.BDC:
+                case Flux.API.EBGTransition.BDC:
                     start = ECycleStartHint.TriggerExternal;
                     break;
             }
@@ -98,7 +95,7 @@ namespace RightAngle {
             // The move has a NaN target, so no axis actually moves. The cycle exists only to carry
             // the previous step's start delay as its dwell.
             var delayDie = new PLCAxisData(mBrake.X1, EAxisCommand.Move, Double.NaN, Double.NaN, 0.0, null, EAxisStart.Start, 0);
-            return ConstructCycleData(mStep, EState.BGDelay, new List<AxisData>{ delayDie }, StartDelay);
+            return ConstructCycleData(mStep, EState.GaugeDelay, new List<AxisData>{ delayDie }, StartDelay);
         }
 
         // For Radius Gauges automations.
@@ -207,12 +204,12 @@ namespace RightAngle {
             if ((err & EForceError.Y_GTZ) > 0 || (err & EForceError.Y_LTZ) > 0) {
                 mErrors.Add(Tuple.Create(ELog.Warning, 368.X()));
             }
-            if ((err & EForceError.Tonnage) > 0) {
+            if ((err & EForceError.MaxTonnage) > 0) {
                 // The percentage is the step's tonnage against the machine's maximum. For example,
                 // 120 t on a 100 t machine reports 120.0%.
                 mErrors.Add(Tuple.Create(ELog.Error, 263.X() + $" ({(mStep.Tonnage / PressBrake.MaxTonnage * 100.0).ToS(1)}%)"));
             }
-            if ((err & EForceError.TonnagePerMeter) > 0) {
+            if ((err & EForceError.MaxTonnagePerMeter) > 0) {
                 // Tonnage per unit of bend length is compared with the machine's rated tonnage
                 // spread over the full table width. For example, 50 t over 500 mm against 100 t
                 // over 2000 mm is 0.1 / 0.05 = 200%. A zero bend length makes the ratio infinite,
@@ -267,7 +264,7 @@ namespace RightAngle {
             // Only the part of the profile below the lowest R gauge height plus the R safety
             // margin can hit the back gauge fingers. Points are sampled every 0.1 along the
             // shapes.
-            var boundOnZMoving = new Bound2(profUpPos.SelectMany(a => a.Discretize(0.1)).Where(a => a.Y < minRadius + Tools.SafetyRAboveBG));
+            var boundOnZMoving = new Bound2(profUpPos.SelectMany(a => a.Discretize(0.1)).Where(a => a.Y < minRadius + MLib.General.Tools.SafetyRAboveBG));
             // The nearest back gauge finger must lie further out than the widest part of that low
             // profile. If it does not, a warning is raised.
             if (offset < Math.Abs(boundOnZMoving.XMin)) {

@@ -3,8 +3,7 @@ using System.Threading;
 using System.Linq;
 using System.Text;
 using System.Timers;
-using EnterpriseRA;
-using Parameters = EnterpriseRA.Parameters;
+using Parameters = RightAngle.Parameters;
 
 
 namespace RightAngle
@@ -170,7 +169,7 @@ class DSPAPMCSComm : ISafetyComm, IDisposable
 		};
 	}
 
-	public (ECommResult Result, double NonMutedPortion) LoadBendData(MoveList.MBendStep step, bool isReferenced, CancellationToken token, out string message)
+	public (ECommResult, double) LoadBendData(MBendStep step, bool isReferenced, CancellationToken token, out string message)
 	{
 		message = "";
 		mMutePosition = step.SlowDownPosition;
@@ -182,7 +181,7 @@ class DSPAPMCSComm : ISafetyComm, IDisposable
 		return (ECommResult.Success, double.NaN);
 	}
 
-	public ECommResult LoadJobData(BendProgram.MBendPgm pgm, CancellationToken token)
+	public ECommResult LoadJobData(MBendPgm pgm, CancellationToken token)
 	{
 		var step = pgm.GetBendStep(0, 0, 1);
 
@@ -218,7 +217,7 @@ class DSPAPMCSComm : ISafetyComm, IDisposable
 		return ECommResult.Success;
 	}
 
-	public string ValidateBendData(MoveList.MBendStep step)
+	public string ValidateBendData(MBendStep step)
 	{
 		if(RobotMode && step.LSMode != ELSMode.Normal)
 			return "Cannot use non-Normal laser mode with robot";
@@ -450,7 +449,7 @@ class DSPAPMCSComm : ISafetyComm, IDisposable
 				if (LastErrorCode != p.ErrorCode && p.ErrorCode != 0)
 				{
 					if (!ErrorMessages.TryGetValue(p.ErrorCode, out var msg))
-						msg = MLib.Default.Text.X("{32592}", p.ErrorCode);
+						msg = 32592.X(p.ErrorCode);
 
 					RaiseMessage(p.ErrorCode, EMessage.Warning, msg);
 				}

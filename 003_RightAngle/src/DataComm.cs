@@ -1,11 +1,5 @@
-using MiddleLayer;
-using MLib.XA;
-using RightAngle.PLC;
-using RABase.Logging;
 using System.Threading;
 using System;
-using static RabBase.Models.Intercom.IIntercom;
-using static RightAngle.Models.Chipset.IScaleUp;
 
 namespace RightAngle;
 

@@ -1,9 +1,6 @@
 using System;
 using System.Collections.Generic;
 using Flux.API;
-using Label;
-using RABase;
-using RightAngle.Base;
 using System.IO;
 using System.IO.Compression;
 using System.Security.Policy;
@@ -12,6 +9,7 @@ using System.Windows.Controls;
 namespace RightAngle
 {
 	using static StringExtensions;
+	using static RightAngle.StringResources;
 
 	public class DIInputConfig
 	{

@@ -1,10 +1,7 @@
 using Flux.API;
-using RABase.Logging;
-using RightAngle.PLC;
 using System;
 using System.Collections.Concurrent;
 using System.Threading;
-using static RightAngle.Models.Chipset.TipModeModel;
 namespace RightAngle;
 
 /// <summary>
@@ -253,10 +250,10 @@ public class DemoComm : DataComm
         }
 
         // Logs an error when a read happens on the UI thread outside testing and the brake is not
-        // in MASTER mode.
+        // in Program mode.
         if (RA.Testing == false 
             && RUtils.Brake != null 
-            && RUtils.Brake.RTBrake.Mode != ENCMode.MASTER 
+            && RUtils.Brake.RTBrake.Mode != EOpMode.Program 
             && Environment.CurrentManagedThreadId == RA.MainWin.Dispatcher.Thread.ManagedThreadId)
         {
             PLog.OutL(ELog.Error, "NCRXComm communication in managed thread");

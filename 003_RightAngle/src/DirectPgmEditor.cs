@@ -774,7 +774,7 @@ namespace RightAngle
             Children.Add(mProfileSim = new ProfileSim(mPgm) { Left = 60, Top = 60 });
             mProfileSim.Width = Width - mProfileSim.Left - mProfileSim.Left;
             mProfileSim.Height = Height - mProfileSim.Top;
-            Children.Add(mPanAndZoom = new RProfileSimViewChanger(mProfileSim) { Left = 3, Top = 200 });
+            Children.Add(mPanAndZoom = new RProfileSimViewChanger(mProfileSim, true) { Left = 3, Top = 200 });
         }
 
         private void ToggleProfileDisplayMode()
@@ -861,7 +861,7 @@ namespace RightAngle
         internal static BendStep MakeBend(MBendPgm pgm, BendStep source, int bendNo, int bumpNo)
         {
             BendStep clone = source.Clone();
-            MBendStep mStep = pgm.GetBendStep(bendNo, bumpNo, StepCnt: 1, minOffset: true);
+            MBendStep mStep = pgm.GetBendStep(bendNo, bumpNo, 1, true);
             // The gauge change from the bump split is added to the flange height. If mStep.X1 is
             // 120 and the source X1 is 100, the flange height grows by 20.
             double liftInflate = mStep.X1 - clone.X1;

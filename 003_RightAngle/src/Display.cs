@@ -1,7 +1,4 @@
 using Petrel;
-using Petrel.Data;
-using Petrel.DataEntities.Data;
-using RABase;
 using System;
 using System.Collections.Generic;
 using System.IO;

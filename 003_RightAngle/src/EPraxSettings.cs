@@ -2,14 +2,9 @@ namespace RightAngle
 {
     //General
     using Flux.API;
-    using RABase;
     using System;
     using System.Drawing.Design;
     using System.Linq;
-    using OPL = Settings.OPL;
-    using sPn = Settings.OPL.Pneumatic;
-    using SPw = Settings.OPL.Power;
-    using sHyd = Settings.Hydraulic;
 
     /// <summary>
     /// EPrax machine related settings.

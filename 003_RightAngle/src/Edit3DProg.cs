@@ -164,7 +164,7 @@ namespace RightAngle
 
             // The backup is read from disk, separate from the edited program, and is used by Done
             // to detect changes.
-            mPgm = pgm; mBackup = BendProgram.GetFromFile(pgm.FileName).Item1;
+            mPgm = pgm; mBackup = BendProgram.GetFromFile(pgm.FileName, -1).Item1;
             Children.Add(mPanel);
 
             LoadModel(pgm);
@@ -571,7 +571,7 @@ namespace RightAngle
                     // K-factors are overwritten only when that value changed, so per-op edits
                     // survive an unchanged material.
                     var kOld = mPgm.MtlSettings.GetKFactor(Math.PI/2);
-                    if (!PgmSettings.Run(this, mPgm.MtlSettings, mPgm.Thickness, PgmSettings.EMode.AutoTooling, needLock: true)) break;
+                    if (!PgmSettings.Run(this, mPgm.MtlSettings, mPgm.Thickness, PgmSettings.EMode.AutoTooling, CanEdit)) break;
 
                     var kNew = mPgm.MtlSettings.GetKFactor(Math.PI/ 2);
                     if (!kOld.EQ(kNew)) mTech.Ops.ForEach(a => { a.KFactor = kNew; });

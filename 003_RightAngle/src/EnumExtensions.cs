@@ -4,7 +4,7 @@ public static class EnumExtensions {
   /// <summary>
   /// 单位标识, 不带缩进行, 不带 '.'
   /// </summary>
-  public static string ToS(this EUnit unit) => unit == EUnit.Milli ? "mm" : "in";
+  public static string ToS(this EUnit unit) => unit == EUnit.MM ? "mm" : "in";
 
   /// <summary>
   /// Unknown values map to -1, which is not a valid step size, so callers can tell an unmapped

@@ -60,7 +60,9 @@ public enum EAxisCommand:int {
 	/// on BG.MuteOnHeight variable.
 	/// </summary>
 	RamOpenMove=32,
-	EmgMove=64
+	EmgMove=64,
+	FinishCycle=128,
+	StopMove=256
 }
 
 public enum EAxisSpeed:int {
@@ -79,6 +81,9 @@ public enum EAxisStart:byte {
 	MoveSlowInSafetyDist=1
 }
 
+/// <summary>
+/// Values are the bit numbers of an axis' 16-bit status word in the PLC.
+/// </summary>
 public enum EAxisStatus:int {
 	Initialized=0,
 	Enabled=1,
@@ -217,24 +222,11 @@ public enum ECheckoutReason:int {
 	RunProgram=1
 }
 
-internal enum EClick:int {
-	None=0,
-	Corner=1,
-	Start=2,
-	End=3,
-	Radius=4,
-	Angle=5,
-	Length=6,
-	DimStart=7,
-	DimEnd=8,
-	Hem=9
-}
-
 /// <summary>
 /// Values are implicit (Dark is 0 through JFY at 3). Reordering changes the stored number of each
 /// theme.
 /// </summary>
-public enum EColorTheme { Dark, Light, User, JFY }
+public enum EColorTheme { Dark, Light, User, JFY, LORMETOR }
 
 /// <summary>
 /// Some commands are not used in any button definition, but they are defining the
@@ -424,7 +416,18 @@ public enum ECmd:int {
 	Explode=180,
 	SelectAll=181,
 	Tandem=182,
-	AdditionalBG=183
+	AdditionalBG=183,
+	TwoAngles=184,
+	SMD=185,
+	CrownAdjustInfo=186,
+	Running=187,
+	SetGeneral=188,
+	Views=189,
+	Setups=190,
+	/// <summary>
+	/// No command clicked.
+	/// </summary>
+	NA=None
 }
 
 public enum ECommResult:int {
@@ -433,7 +436,8 @@ public enum ECommResult:int {
 	InCorrect=2,
 	TimeOut=3,
 	NotSent=4,
-	Retry=5
+	Retry=5,
+	ConnectionError=6
 }
 
 public enum ECommType:int {
@@ -546,7 +550,7 @@ public enum EDirection:int {
 	Down=1
 }
 
-public enum EDrawMode { Part, Raw, UnFinishedPart }
+public enum EDrawMode { Part, Raw, UnFinishedPart, View = Raw, Folding = Part }
 
 public enum EExtAmplifierType:int {
 	PVR6=0,
@@ -575,7 +579,11 @@ public enum EForceError:int {
 	PunchHolder=4,
 	DieHolder=8,
 	MaxTonnage=16,
-	MaxTonnagePerMeter=32
+	MaxTonnagePerMeter=32,
+	X_GTZ=64,
+	X_LTZ=128,
+	Y_GTZ=256,
+	Y_LTZ=512
 }
 
 /// <summary>
@@ -599,7 +607,14 @@ public enum EHWDelta:int {
 	Ten=1,
 	Fifty=3,
 	Hundered=2,
-	Thousand=4
+	Thousand=4,
+	/// <summary>
+	/// Hand-wheel step values: casting to int gives 1, 2 or 7 (Normal and LooseIncrement share
+	/// their numbers with Ten and Hundered).
+	/// </summary>
+	Normal = 1,
+	LooseIncrement = 2, //data sheet ratio 50:1 for Quadrant 119  
+	TightIncrement = 7 //data sheet ratio 100:1 for Quadrant 68
 }
 
 public enum EHemCycle { Normal, Fast }
@@ -650,7 +665,9 @@ public enum EIOStatus:int {
 	/// <summary>
 	/// Misc
 	/// </summary>
-	Misc=8
+	Misc=8,
+	Brake=9,
+	Punch=10
 }
 
 public enum EIPStatus:int {
@@ -691,7 +708,8 @@ public enum EInfo {
 	Y1Pressure, Y2Pressure, StepChange, OEMExpiryDate, SheetSupport,
 	Source, BumpAngle, UpperToolHeight, LowerToolHeight, SafetyX,
 	MachineId, ToolHeight, ToolAngle, ToolRadius, ToolTonnage,
-	ToolValency, ToolTopValency, ToolBottomValency, ToolName, DieVWidth
+	ToolValency, ToolTopValency, ToolBottomValency, ToolName, DieVWidth,
+	MissingMenses, BentToCurvature, AlternativeCompilation
 }
 
 public enum EJogFunc:int {
@@ -703,7 +721,20 @@ public enum EJogFunc:int {
 	/// Space Bar
 	/// </summary>
 	Stop=4,
-	HandWheel=5
+	HandWheel=5,
+	/// <summary>
+	/// Hand-wheel jog of the selected axes: an empty selection stops jogging, otherwise the hand
+	/// wheel is restricted to the selection.
+	/// </summary>
+	StopJogging=Stop,
+	RestrictJogging=HandWheel,
+	Jn=6,
+	jn=7,
+	Mp=8,
+	Nl=9,
+	HnP=10,
+	HnM=11,
+	Tn=12
 }
 
 public enum EKOTable:int {
@@ -787,6 +818,10 @@ public enum ELiveInfo:int {
 }
 
 public enum ELog:int {
+	/// <summary>
+	/// Never logged (PLog.CanLog).
+	/// </summary>
+	none=-1,
 	Comm=0,
 	Error=1,
 	Info=2,
@@ -794,7 +829,11 @@ public enum ELog:int {
 	CycleData=4,
 	Warning=5,
 	Complete=6,
-	Trace=7
+	Trace=7,
+	/// <summary>
+	/// Timing lines go to the info log; Debug + 2 is CycleData.
+	/// </summary>
+	Debug=Info
 }
 
 public enum EMKKey:int {
@@ -979,13 +1018,10 @@ public enum EMeasure:int {
 	TensileStrength=34,
 	ToolTonnage=35,
 	AngleSensitivity=36,
-	LengthMM = 37
-}
-
-public enum EMessage:int {
-	Information=0,
-	Warning=1,
-	Error=2
+	LengthMM = 37,
+	Unitless=None,
+	Rotation=RotationInCnt,
+	Invalid = -1, Aim = 38, Adjust, ActualPos
 }
 
 public enum EModeUse:int {

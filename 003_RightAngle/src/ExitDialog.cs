@@ -35,7 +35,7 @@ internal class ExitDialog : RDialog
     /// <summary>
     /// If the dialog closes without a click, the result stays 0, the first option.
     /// </summary>
-    public static int Ask(RDialog parent, string caption, string[] options)
+    public static int Ask(RDialog parent, string caption, params string[] options)
     {
         ExitDialog dlg = new(parent, caption, options);
         dlg.ShowDialog();

@@ -1,10 +1,10 @@
-using EnterpriseRA;
 
 namespace RightAngle
 {
 	public static class Experimental
 	{
 		public static readonly bool JFYTheme;
+		public static readonly bool LORMETORTheme;
 		public static readonly bool AltBendCalc;
 		public static readonly bool LimitThreeAngleCorrection;
 		public static readonly string PraxisLink;
@@ -19,6 +19,7 @@ namespace RightAngle
 			var sn = MUtil.MiddleWareIni.SetSection("Experimental");
 
 			JFYTheme = sn.GetB("JFYTheme");
+			LORMETORTheme = sn.GetB("LORMETORTheme");
 			AltBendCalc = sn.GetB("AltBendCalc");
 			LimitThreeAngleCorrection = sn.GetB("LimitThreeAngleCorrection");
 			PraxisLink = sn.GetS("PraxisLink");

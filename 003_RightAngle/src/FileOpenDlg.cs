@@ -35,7 +35,7 @@ internal class FileOpenDlg : RDialog
   /// or status line.
   /// </summary>
   public FileOpenDlg(string title, string startDir, string fileSpec, bool onlyDir = false, RDialog parent = null) :
-      base(parent, false, false, true, false, false, double.NaN, EAppState.AnyStateAllowed)
+      base(parent, false, false, true, false, false, double.NaN, EAppState.FileOpen)
   {
     mXSplit = 350;
     Background = RBrushes.DlgBgrd;

@@ -43,7 +43,7 @@ namespace RightAngle
         public IEnumerable<string> Search(string searchString) => Array.Empty<string>();
         public Stream? Open(string pathOrUrl) => File.Exists(pathOrUrl) ? File.OpenRead(pathOrUrl) : null;
 
-        public void SaveFX(Part part, string pathOrUrl, Flux.API.ESaveFX flags) => part.SaveFX(pathOrUrl, flags);
+        public void SaveFX(Flux.API.Part part, string pathOrUrl, Flux.API.ESaveFX flags) => part.SaveFX(pathOrUrl, flags);
 
         /// <summary>
         /// Local files need no checkout, so it always succeeds, and Checkin does nothing.

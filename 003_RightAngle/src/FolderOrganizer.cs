@@ -1,5 +1,4 @@
 using Flux.API;
-using Flux.UI;
 using System;
 using System.Collections.Generic;
 using System.IO;

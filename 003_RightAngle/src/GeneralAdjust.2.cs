@@ -1,13 +1,10 @@
-using Core;
-using EnterpriseRA;
-using EnterpriseRA.Support;
-using RightAngle.BendSheet;
 using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
+using static RightAngle.StringResources;
 
 namespace RightAngle
 {
@@ -44,7 +41,7 @@ namespace RightAngle
         {
             // Any watched event from the other button counts as Parallel; the dialog closes on the
             // first press.
-            Option = o == mCopyAll ? CopyOption.Similar : CopyOption.Parallel;
+            Option = o == mCopyAll ? CopyOption.All : CopyOption.Parallel;
             Close();
         }
     }
@@ -270,7 +267,7 @@ namespace RightAngle
                         {
                             var x = 130 * i + 40;
                             var y = 250;
-                            edit = MakeEdit(x, y, 100, EMeasure.Angle);
+                            edit = MakeEdit(x, y, 100, EMeasure.Angle, "");
                             mAngleCanvas.Children.Add(edit);
                             edit.Value = val;
                             edit.Min = 1;

@@ -1,5 +1,4 @@
 using Flux.API;
-using Flux.UI;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -18,7 +17,7 @@ namespace RightAngle
     /// </summary>
     class GeneralAdjust : RDialog
     {
-        public GeneralAdjust(RDialog parent, BendStep step, IBendNavigator nav, bool runningPgm = false, double angle = double.NaN) : base(parent, false, false, true, appState:EAppState.Any)
+        public GeneralAdjust(RDialog parent, BendStep step, IBendNavigator nav, bool runningPgm = false, double angle = double.NaN) : base(parent, false, false, true, state:EAppState.Correction)
         {
             It = this;
             mStep = step;
@@ -442,7 +441,7 @@ namespace RightAngle
         }
 
         protected static RKVPair MakeKVPair(int x, int y, KeyValuePair<string, string>[] pairs) =>
-            new(pairs: pairs, kfontHt: 13, vfontHt: 15, tbts: RBrushes.ToolbarText, rbts: RBrushes.HighlightValueText, ksvGap: 2)
+            new(kvpairs: pairs, keyFontSize: 13, valFontSize: 15, keyBrush: RBrushes.ToolbarText, valBrush: RBrushes.HighlightValueText, verticalGap: 2)
             {
                 Left = x,
                 Top = y

@@ -1,4 +1,3 @@
-using Syvebex.ErrorCodes;
 using System;
 using System.Threading;
 

@@ -4,6 +4,7 @@ using System.Windows.Controls;
 using System.Windows.Media.Media3D;
 
 using Flux.API;
+using EnterpriseRA;
 
 #pragma warning disable CAC001 // ConfigureAwaitChecker
 class ShowDXF : ImportDXF
@@ -127,7 +128,7 @@ class Import3D : ImportFile
          case ECmd.Next:
          case ECmd.Previous:
             GoTo(mBar.ClickedCmd == ECmd.Next ? 1 : -1);
-            UpdateUI();
+            UpdateUI(false);
             break;
       }
 
@@ -255,7 +256,7 @@ class Import3D : ImportFile
          mFXPanel = UILib.CreateVisibleLuxPanel();
          new PartEditor(mPart, PartEditor.ESkin.DragonFlyEmbossed);
 
-         mZoomPan = new(UILib.CurrentUIScene);
+         mZoomPan = new(UILib.CurrentUIScene, true);
          mPanel.Children.Add(mZoomPan);
 
          mZoomPan.SetDock(Dock.Left);

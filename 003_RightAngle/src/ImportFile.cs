@@ -28,8 +28,8 @@ namespace RightAngle
             // This pairs with the PUnwatch in OnClosed.
             mBar.PWatch(Action);
             mBar.Margin = Geo.Thk(0, 0, RMisc.RightGap, 0);
-            mBar.AvailableHeight = UILib.ScreenSize.height - 60;    // Maximized window is still taller by the size of taskbar
-            Children.Add(mPanel = new DockPanel { Width = UILib.ScreenSize.width, Height = UILib.ScreenSize.height});
+            mBar.AvailableHeight = UILib.ScreenSize.Item2 - 60;    // Maximized window is still taller by the size of taskbar
+            Children.Add(mPanel = new DockPanel { Width = UILib.ScreenSize.Item1, Height = UILib.ScreenSize.Item2});
             Loaded += OnLoaded;
             mSettings = PgmSettings.MatlSettings;
         }
@@ -111,7 +111,7 @@ namespace RightAngle
                             mSettings = new MatlSettings(mPart.Info.MatlName){ Thickness = mPart.Info.Thickness };
 
                         // Only the output path from the result is used.
-                        path = RA.DoTooling(mPart, mSettings, mFile).Item2;
+                        path = RA.DoTooling(mPart, mSettings, mFile, true).Item2;
                     }
                     catch
                     {
@@ -357,7 +357,7 @@ namespace RightAngle
             // A drawing without bend lines opens in view mode only.
             mEditor = new DwgEditor(mPart.Dwg, mCanEdit, mPart.Dwg.Entities.OfType<E2Bendline>().None() ? EDrawMode.View: EDrawMode.Folding);
 
-            mZoomPan = new RDWGViewChanger(mEditor, showScalePan:true);
+            mZoomPan = new RDWGViewChanger(mEditor, true);
             mPanel.Children.Add(mZoomPan);
             mZoomPan.SetDock(Dock.Left);
 

@@ -1,8 +1,8 @@
 using System;
 using System.Windows.Media;
-using Core;
 using Timer = System.Timers.Timer;
 using TextAlignment = System.Windows.TextAlignment;
+using static RightAngle.StringResources;
 
 namespace RightAngle
 {

@@ -3,8 +3,9 @@ using System.Collections;
 using System.Threading;
 using System.Collections.Generic;
 using System.Timers;
-using RUtils;
 using Timer = System.Timers.Timer;
+using static RightAngle.RUtils;
+using T = RightAngle.StringResourceExtensions;
 
 namespace RightAngle
 {
@@ -74,7 +75,7 @@ namespace RightAngle
             {
                 mModbus = Modbus.Make(Parameters.SafetyCommPort, 19200, System.IO.Ports.Parity.None, 7, System.IO.Ports.StopBits.Two);
 
-                var result = IsActive ? ECommResult.Success : ECommResult.Fail;
+                var result = IsActive ? ECommResult.Success : ECommResult.ConnectionError;
                 if (result == ECommResult.Success)
                 {
                     mTimer.Elapsed += OnTimerElapsed;
@@ -189,7 +190,7 @@ namespace RightAngle
                 return T._(
 
                 // StrT: {0} is name of safety system, such as Laser, PLC, Sick etc.
-                "{0}'s Field Muted mode is Only available for Robot Mode.".Uni());
+                "{0}'s Field Muted mode is Only available for Robot Mode.");
             }
             return null;
         }

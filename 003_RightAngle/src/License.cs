@@ -13,7 +13,6 @@ using System.Windows.Controls.Primitives;
 
 using Petrel;
 using EnterpriseRA;
-using RABase;
 using RightAngle;
 
 #endregion
@@ -477,7 +476,7 @@ internal class License : RDialog, IPgmInfo, ILEDStatusInfo
         }
         catch (Exception e)
         {
-          ELog.Error.OutL(e.Message);
+          PLog.OutL(ELog.Error, e.Message);
         }
 
 

@@ -117,7 +117,7 @@ internal class LiveAxisPanel : RControl, INotifyRAPropChanged
             {
                 var rect = new Rect(j * CX, y, BoxWidth, BoxHeight);
                 dc.DrawRectangle(RBrushes.NumericBgrd, RPens.Border, rect);
-                if (j == (int)ELiveInfo.Target)
+                if (j == (int)ELiveInfo.Correction)
                 {
                     dc.DrawRectangle(RBrushes.NumericEditBgrd, RPens.Border, rect);
                     // Click targets are refreshed during rendering, so hits always match the last
@@ -137,7 +137,7 @@ internal class LiveAxisPanel : RControl, INotifyRAPropChanged
         y += 16;
         for (var i = 0; i < mExtras.Length; ++i)
         {
-            if (mExtras[i] == ELiveAxis._Spacer_)
+            if (mExtras[i] == ELiveAxis.None)
             {
                 y += 16; // skip a line
             }
@@ -152,11 +152,11 @@ internal class LiveAxisPanel : RControl, INotifyRAPropChanged
                 {
                     var rect = new Rect(j * CX, y, BoxWidth, BoxHeight);
                     dc.DrawRectangle(RBrushes.NumericBgrd, RPens.Border, rect);
-                    if (j == (int)ELiveInfo.Target)
+                    if (j == (int)ELiveInfo.Correction)
                     {
-                        // Only trim color and trim speed get the edit background, yet every extra
+                        // Only force and crown get the edit background, yet every extra
                         // still registers as a click target.
-                        if (mExtras[i] == ELiveAxis.TrimColor || mExtras[i] == ELiveAxis.TrimSpeed)
+                        if (mExtras[i] == ELiveAxis.Force || mExtras[i] == ELiveAxis.Crown)
                         {
                             dc.DrawRectangle(RBrushes.NumericEditBgrd, RPens.Border, rect);
                         }

@@ -1,7 +1,5 @@
 using System;
 using System.Linq;
-using Flux.Base;
-using RabaseSpace;
 
 namespace RightAngle {
 	/// <summary>
@@ -139,7 +137,7 @@ public class LogDemoComm : DemoComm {
 	private void LogWrite(int addr, double data,ECommResult res) {
 		if (!mWEcho||mSkipWriteEcho.Contains(addr)) return;
 		ConsoleColor color = ConsoleColor.Yellow;
-		if (res!=ECommResult.OK) {
+		if (res!=ECommResult.Success) {
 			color = ConsoleColor.Red;
 			PLog.Out(ELog.Comm,color,"{0} for ", res);
 		}

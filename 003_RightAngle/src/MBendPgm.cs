@@ -1,5 +1,4 @@
 using static System.Net.Mime.MediaTypeNames;
-using Library.SharedPalette;
 using System.Windows;
 
 namespace RightAngle

@@ -1,10 +1,7 @@
 using System;
 using static Flux.API.Global;
-using static RightAngle.HW.BrakeVars;
 using Flux.API;
 using System.Linq;
-using MLib.General;
-using RightAngle.BackGauge.Base;
 
 namespace RightAngle
 {
@@ -257,7 +254,7 @@ namespace RightAngle
 
         public double Y2Tonnage => Tonnage * Y2ForceFactor;
         public double Y2Pressure => PressBrake.ToPressure(Y2Tonnage);
-        public EBGTransition StepChange2 => mStep.StepChange2;
+        public Flux.API.EBGTransition StepChange2 => mStep.StepChange2;
         public double Y2ForceFactor
         {
             get
@@ -1229,7 +1226,7 @@ namespace RightAngle
         {
             var r = Math.Min(R1, R2);
             var bounds = mPgm.Mounts.Where(a => !a.Tool.IsUpper).SelectMany(a => a.GetShapes());
-            var ps = bounds.SelectMany(a => a.Discretize(0.1)).Where(a => a.Y > r - Tools.SafetyRBelowBG);
+            var ps = bounds.SelectMany(a => a.Discretize(0.1)).Where(a => a.Y > r - Parameters.SafetyRBelowBG);
             var rec = ps.Any() ? new Bound2(ps) : bounds.Bound();
             return Math.Abs(rec.XMin);
         }

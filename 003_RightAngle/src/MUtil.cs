@@ -1,5 +1,4 @@
 using EnterpriseRA;
-using EnterpriseRA.Services;
 
 namespace RightAngle
 {

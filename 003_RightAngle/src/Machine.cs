@@ -1,5 +1,6 @@
-using RA = Flux.API.RightAngleEAL;
-using static RXLib.RALib;
+using Flux.API;
+using static RightAngle.RALib;
+using static RightAngle.StringResources;
 namespace RightAngle;
 
 /// <summary>

@@ -6,6 +6,7 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media;
 using Flux.API;
+using static RightAngle.StringResources;
 
 namespace RightAngle;
 class MachineChanger : RDialog
@@ -210,7 +211,7 @@ public class MachineList : UserControl
       mSelBrush.Freeze();
       mTransBrush.Freeze();
 
-      IEnumerable<MCIndex> sel = Machine.Available.Where(a => a.Type == "Bend");
+      IEnumerable<MCIndex> sel = Flux.API.Machine.Available.Where(a => a.Type == "Bend");
       if (!search.IsBlank())
          sel = sel.Where(a => a.Id.ContainsIC(search) || a.NCName.ContainsIC(search));
 

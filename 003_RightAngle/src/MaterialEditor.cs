@@ -3,6 +3,7 @@ using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
 using Flux.API;
+using static RightAngle.StringResources;
 
 namespace RightAngle;
 
@@ -84,6 +85,7 @@ class MaterialEditor : RDialog
             DialogResult = mDirty;
             break;
          case ECmd.Deductions:   // Bend deductions
+            {
             BendMaterial m = BendMaterial.All[mMatNo];
             var bdDlg = new BDTable(this, m.Name, 
                m.BDEntries,
@@ -93,6 +95,7 @@ class MaterialEditor : RDialog
             // editor to ask about saving.
             if (bdDlg.Dirty)
                mDirty = true;
+            }
             break;
          case ECmd.Add:
             mDirty = true;
@@ -216,7 +219,7 @@ class MaterialEditor : RDialog
          m.EModulus = mYoungsModulus.Value;
          mDirty = true;
       }
-      var bkf = new BendMaterial.BKFactor[3];
+      var bkf = new Material.BKFactor[3];
       for (int i = 0; i < 3; i++)
       {
          var bk = m.BendKFactor[i];

@@ -1,4 +1,7 @@
 using System.Linq;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Input;
 
 namespace RightAngle;
 

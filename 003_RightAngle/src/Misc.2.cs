@@ -39,16 +39,16 @@ namespace RightAngle
       BorderThickness = RBorderThickness;
 
       int top = 54; int left = 175; int rightPos = 280; int w1 = 260; int w2 = 250;
-      Children.Add(new RLabel(_(Name), w1) { Right = rightPos, Top = top });
+      Children.Add(new RLabel(_(CoreStrings.Name), w1) { Right = rightPos, Top = top });
       Children.Add(mName = new RTextBox(w2) { Left = left, Top = top, Height = 30, Text = name });
       mName.Owner = this;
 
       top += 45;
-      Children.Add(new RLabel(_(Axis), w1) { Right = rightPos, Top = top });
+      Children.Add(new RLabel(_(CoreStrings.Axis), w1) { Right = rightPos, Top = top });
       Children.Add(mAxis = new RTextChoice(100, 30, RBrushes.CtrlBgrd) { Left = left, Top = top - 5 });
       // The list starts with real, non-gauge axes plus a trailing "Y", then Reverse puts "Y" first
       // in the list.
-      mAxis.Choices = RUtils.Brake.Axes.Where(a => a.Type != EAxisType.Gauge && a.Dummy == false).Select(a => a.DisplayName).ConcatSingle("Y").Reverse();
+      mAxis.Choices = RUtils.Brake.Axes.Where(a => a.Type != Axis.EType.BG && a.Dummy == false).Select(a => a.DisplayName).ConcatSingle("Y").Reverse();
       // The tandem entries TY1 and TY2 appear only when tandem is enabled. They map to the fixed
       // IDs written in Action.
       if (Parameters.IsTandemEnabled) mAxis.Choices = mAxis.Choices.Concat(new string[] { "TY1", "TY2" });
@@ -70,7 +70,7 @@ namespace RightAngle
       mTotalTime.Owner = this;
 
       top += 45;
-      Children.Add(new RLabel(_(Trigger), w1) { Right = rightPos, Top = top });
+      Children.Add(new RLabel(_(CoreStrings.Trigger), w1) { Right = rightPos, Top = top });
       Children.Add(mTrigger = new RTextChoice(w2, 30, RBrushes.CtrlBgrd) { Left = left, Top = top - 5 });
       mTrigger.Choices = new string[] { _(CL_Trigger_None), _(CL_Trigger_Force), _(CL_Trigger_Angle), _(CL_Trigger_Displacement), _(CL_Trigger_Valve) };
 

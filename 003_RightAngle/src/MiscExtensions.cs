@@ -100,6 +100,11 @@ namespace RightAngle
         }
 
         /// <summary>
+        /// True is 1 and false 0.
+        /// </summary>
+        public static int AsInt(this bool b) => b ? 1 : 0;
+
+        /// <summary>
         /// Database null values count as null too.
         /// </summary>
         public static bool IsNull(this object obj)

@@ -1,4 +1,5 @@
 using System;
+using System.Collections;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.IO.Ports;
@@ -27,6 +28,11 @@ public sealed class Modbus : IDisposable
     private CancellationTokenSource mTokenSrc;
 
     private List<byte> mCurrData = new (33);
+    /// <summary>
+    /// Modbus ASCII reply being read (from ':' up to the line feed) and the last complete one.
+    /// </summary>
+    private StringBuilder mAsciiFrame;
+    private string mAsciiReply;
     private ConcurrentDictionary<byte, PCCSData> mBag = new ();
     /// <summary>
     /// Maps a frame type byte to the number of bytes that follow it. Types 17 and 19 also end early
@@ -141,7 +147,7 @@ public sealed class Modbus : IDisposable
                     // A reply that arrives with a bad checksum is still returned, tagged as a
                     // checksum error, so the caller can see the data.
                     if (mBag.TryGetValue((byte)responseCode, out var data) && data != null)
-                        return (data.IsValid ? ECommResult.Valid : ECommResult.CheckSumError, data);
+                        return (data.IsValid ? ECommResult.Success : ECommResult.InCorrect, data);
 
                     Thread.Sleep(5);
                 }
@@ -216,6 +222,22 @@ public sealed class Modbus : IDisposable
 
                 for (var p = 0; p < length; p++)
                 {
+                    // A Modbus ASCII reply starts with ':' and ends with CR LF; its hex text is kept
+                    // apart from the binary frames below.
+                    if (mAsciiFrame != null || (!mStarted && mReceived[p] == ':'))
+                    {
+                        if (mReceived[p] == ':')
+                            mAsciiFrame = new StringBuilder();
+                        else if (mReceived[p] == '\n')
+                        {
+                            mAsciiReply = mAsciiFrame.ToString().Trim();
+                            mAsciiFrame = null;
+                        }
+                        else
+                            mAsciiFrame.Append((char)mReceived[p]);
+                        continue;
+                    }
+
                     if (!mStarted)
                     {
                         mCurrType = mReceived[p];
@@ -258,6 +280,81 @@ public sealed class Modbus : IDisposable
                 // time out in Write.
                 PLog.OutL(ELog.Error, e.Message);
                 break;
+            }
+        }
+    }
+
+    public ECommResult ForceCoil(int address, bool on, CancellationToken ct) =>
+        Request(5, [.. Word(address), (byte)(on ? 0xFF : 0), 0], ct, out _);
+
+    public ECommResult WriteRegister(int address, int count, int[] values, CancellationToken ct) =>
+        Request(16, [.. Word(address), .. Word(count), (byte)(count * 2), .. values.Take(count).SelectMany(Word)], ct, out _);
+
+    /// <summary>
+    /// bits is null when the read fails.
+    /// </summary>
+    public ECommResult ReadCoilStatus(int address, int count, CancellationToken ct, out BitArray bits)
+    {
+        var result = Request(1, [.. Word(address), .. Word(count)], ct, out var reply);
+        bits = result == ECommResult.Success ? new BitArray(reply[1..]) : null;
+        return result;
+    }
+
+    /// <summary>
+    /// registers is null when the read fails; each register is an unsigned 16-bit value.
+    /// </summary>
+    public ECommResult ReadRegister(int address, int count, CancellationToken ct, out int[] registers)
+    {
+        var result = Request(3, [.. Word(address), .. Word(count)], ct, out var reply);
+        registers = result == ECommResult.Success
+            ? Enumerable.Range(0, reply[0] / 2).Select(i => reply[1 + 2 * i] << 8 | reply[2 + 2 * i]).ToArray()
+            : null;
+        return result;
+    }
+
+    private static byte[] Word(int value) => [(byte)(value >> 8), (byte)value];
+
+    /// <summary>
+    /// One Modbus ASCII request to unit 1: ':' and the hex of unit, function, data and LRC (the
+    /// two's complement of the byte sum), then CR LF. The reply's data follows its function byte;
+    /// a reply with another function (an exception) or a bad LRC is InCorrect. Like Write, it waits
+    /// up to 4 seconds.
+    /// </summary>
+    private ECommResult Request(byte function, byte[] data, CancellationToken ct, out byte[] reply)
+    {
+        reply = null;
+        lock (sCommObj)
+        {
+            try
+            {
+                mAsciiReply = null;
+                byte[] frame = [1, function, .. data];
+                var lrc = (byte)-frame.Aggregate(0, (sum, b) => sum + b);
+                mPort.Write(":" + Convert.ToHexString([.. frame, lrc]) + "\r\n");
+
+                var start = DateTime.Now;
+                while (mAsciiReply == null)
+                {
+                    if (ct.IsCancellationRequested)
+                        return ECommResult.Cancelled;
+                    if ((DateTime.Now - start).TotalSeconds > 4)
+                    {
+                        PLog.OutL(ELog.Error, "Time out during Modbus request");
+                        return ECommResult.TimeOut;
+                    }
+                    Thread.Sleep(5);
+                }
+
+                var bytes = Convert.FromHexString(mAsciiReply);
+                if (bytes.Length < 3 || (byte)bytes.Aggregate(0, (sum, b) => sum + b) != 0 || bytes[1] != function)
+                    return ECommResult.InCorrect;
+                reply = bytes[2..^1];
+                return ECommResult.Success;
+            }
+            catch (Exception e)
+            {
+                PLog.OutL(ELog.Info, e.Message);
+                return ECommResult.NotSent;
             }
         }
     }

@@ -1,9 +1,13 @@
+using System.Windows;
+using System.Windows.Media;
+using Flux.API;
+
 namespace RightAngle;
 
 [PStatic]
 class MountInspector: RDialog {
    public MountInspector(BendTech tech, BendOp op, BendMount mount):
-   base(null, false, true, true, false, true, double.NaN, EAppState.Design) {
+   base(null, false, true, true, false, true, double.NaN, Petrel.EAppState.None) {
       WindowStartupLocation = WindowStartupLocation.Manual;
       Background = RBrushes.DlgBgrd;
       BorderThickness = RBorderThickness;
@@ -261,7 +265,7 @@ class ToolDetail: RControl {
    List<Tuple<EInfo, string, string>> mKVPair;
    readonly Typeface mMainTF = UILib.BigFont.GetNormalTypeface();
    readonly Typeface mMonoTF = UILib.MonospacedFont.GetNormalTypeface();
-   readonly RCanvas mCanvas = [];
+   readonly RCanvas mCanvas = new();
    readonly RToolImage mToolImage = new(65, 90, 90, 140);
    #endregion
 }

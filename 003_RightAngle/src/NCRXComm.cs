@@ -13,8 +13,6 @@ using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Timers;
-using NCRX;
-using RaCtrlLib;
 using Timer = System.Timers.Timer;
 
 namespace RightAngle {
@@ -792,7 +790,7 @@ namespace RightAngle {
             if (MUtil.LogLevel > 1 || m.StartsWith("2.11.")) {
                /* In debug mode, print both english and local language text. But the PLC messages
                 * are only in english */
-               var localErr = UILib.Language != ELanguage.English ? errMsg : inf;
+               var localErr = UILib.Language != ELangCode.EN ? errMsg : inf;
                errMsg = UpdateAxisName(m + " " + (localErr.IsBlank() ? errMsg : localErr), inf);
             }
             else {

@@ -1,5 +1,11 @@
 namespace RightAngle;
 
+using System.ComponentModel;
+using System.Timers;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Input;
+using Path = System.Windows.Shapes.Path;
 
 
 [PStatic]
@@ -58,7 +64,7 @@ class OptionsDlg:RDialog
 
   public static void RefreshOptions ()
     {
-    if (IsNull (It))
+    if (It.IsNull ())
       return;
     var lst=new List<ECmd> ();
 
@@ -80,7 +86,7 @@ class OptionsDlg:RDialog
       lst.Add (ECmd.OilLubrication);
     if (PLCOptions.IsRealTimeCompAvailable)
       lst.Add (ECmd.DeflectionComp);
-    if (MLib.YAxisSettings.General.MachineType != EMachineType.PressBrake)
+    if (MLib.YAxisSettings.General.MachineType != EMachineType.Electric)
       lst.Add (ECmd.ForceDecomp);
 
     // Pads a non-empty list to six entries with blanks inserted before the last command, so the

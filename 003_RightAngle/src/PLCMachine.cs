@@ -1,4 +1,3 @@
-using Syvebex.ErrorCodes;
 using System;
 using System.Threading;
 using System.Threading.Tasks;
@@ -298,13 +297,13 @@ internal class PLCMachine : IRTMachine
 
           if (!canShowWarning && elapsedSeconds > 1.5)
           {
-            _ = PLog.OutL(ELog.Warning, $"Trigger for {address} - {elapsedSeconds} s");
+            PLog.OutL(ELog.Warning, $"Trigger for {address} - {elapsedSeconds} s");
             canShowWarning = true;
           }
 
           if (elapsedSeconds > 4)
           {
-            _ = PLog.OutL(ELog.Warning, $"PLC no response for trigger in {address}");
+            PLog.OutL(ELog.Warning, $"PLC no response for trigger in {address}");
             break;
           }
           else if ((mComm!.ReadByte(status) & (1 << bitPos)) > 0 && !defaultHigh ||
@@ -318,7 +317,7 @@ internal class PLCMachine : IRTMachine
       }
 
       // The output is always released, even on timeout, and completed always runs.
-      _ = mComm!.WriteBool(address, false);
+      mComm!.WriteBool(address, false);
       completed?.Invoke();
     }
     );

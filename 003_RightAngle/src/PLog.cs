@@ -26,8 +26,8 @@ internal class PLog
     private static readonly object sCompleteLock = new();
 
     /// <summary>
-    /// Filled by Init through reflection: every ELog name needs a private static Log&lt;name&gt;
-    /// method, or Init throws.
+    /// Filled by Init through reflection: every ELog name but none and Debug needs a private static
+    /// Log&lt;name&gt; method, or Init throws.
     /// </summary>
     private static readonly List<KeyValuePair<ELog, MethodInfo>> sLogMethods = new();
     /// <summary>
@@ -61,6 +61,8 @@ internal class PLog
         var ct = typeof(PLog);
         foreach (string name in et.GetEnumNames())
         {
+            // none is never logged and Debug shares Info's value, so neither has a method of its own.
+            if (name is nameof(ELog.none) or nameof(ELog.Debug)) continue;
             var mi = ct.GetMethod("Log" + name, BindingFlags.Static | BindingFlags.NonPublic);
             if (mi is null)
                 throw new NotImplementedException("Log method is not created for type " + name);

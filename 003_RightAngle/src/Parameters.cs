@@ -248,7 +248,7 @@ namespace RightAngle
 
         public static ECrowningMode CrownMode => Crowning.CrowningMode;
 
-        public static bool IsCrownInstalled => Crowning.CrowningMode != ECrowningMode.NotUsed;
+        public static bool IsCrownInstalled => Crowning.CrowningMode != ECrowningMode.None;
 
         private static Crowning Crowning => MLib.YAxisSettings.Crowning;
 
@@ -280,7 +280,7 @@ namespace RightAngle
         }
 
         public static bool DOConfigured =>
-            MLib.General.Machine.Outputs!= EOutputs.NotUsed;
+            MLib.General.Machine.Outputs!= EOutputs.None;
 
         public static bool UseTBS => RALib.BMC.UsingTBS && MLib.Default.BendPgm.BendCalcMethod == EBendCalcMethod.TBS &&
                                      IsTBSInstalled;
@@ -311,7 +311,7 @@ namespace RightAngle
         public static bool LogWarningMsgEvents => LogEvents && MLib.General.EventLog.LogWarningEvent == EModeVal.Yes;
         public static bool LogErrorMsgEvents => LogEvents && MLib.General.EventLog.LogErrorEvent == EModeVal.Yes;
 
-        public static bool DeflectionDoneByPLC => MLib.YAxisSettings.General.RTDeflectionMethod  != ERTDeflectionMethod.Nothing; 
+        public static bool DeflectionDoneByPLC => MLib.YAxisSettings.General.RTDeflectionMethod  != ERTDeflectionMethod.None; 
        
         
         public static bool NoDeflection => BendPgmDefault.DeflectionMethod == EDeflectionMethod.None;
@@ -329,10 +329,10 @@ namespace RightAngle
         public static EOperatorStation AvailableStations => Safety.NumberOfOperator;
 
         /// <summary>
-        /// MCS and MCSEX count as DSP safety. Stop-at-mute, tray height and beam status are turned
+        /// DSPAPMCS and MCSEX count as DSP safety. Stop-at-mute, tray height and beam status are turned
         /// off for both.
         /// </summary>
-        public static bool IsDSPSafety => Safety.SafetyType is ESafetyType.MCS or ESafetyType.MCSEX;
+        public static bool IsDSPSafety => Safety.SafetyType is ESafetyType.DSPAPMCS or ESafetyType.MCSEX;
 
         public static bool IsDSPExInstalled => Safety.SafetyType == ESafetyType.MCSEX;
 

@@ -5,6 +5,7 @@ using System.Windows.Shapes;
 using System.Xml.Linq;
 using Flux.API;
 using RightAngle;
+using Path = System.Windows.Shapes.Path;
 
 namespace RightAngle;
 

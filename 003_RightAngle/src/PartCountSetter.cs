@@ -1,13 +1,10 @@
 using Flux.API;
-using Petrel.Fx;
-using RMenu;
-using RUtils;
-using RUtils.Brake;
 using System;
 using System.Linq;
 using System.Windows;
-using static RUtils.RBrushes;
-using static RUtils.UIExtensions;
+using static RightAngle.RBrushes;
+using static RightAngle.UIExtensions;
+using static RightAngle.StringResources;
 using System.Windows.Controls;
 
 namespace RightAngle {
@@ -131,7 +128,7 @@ namespace RightAngle {
     }
     void OnLoaded(object sender, RoutedEventArgs e) {
       // The jog runs on Loaded, so it starts only when the dialog is actually shown.
-      RTBrake.JogToFrontToPosZ();
+      RUtils.Brake.RTBrake.JogToFrontToPosZ();
     }
 
     readonly int[] mInstructions = new int[] { 521, 522, 523, 524, 525, 526 };

@@ -1,6 +1,5 @@
 using Flux;
 using Flux.API;
-using RABase;
 using System;
 using System.Collections.Generic;
 using System.Linq;

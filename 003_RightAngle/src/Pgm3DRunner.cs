@@ -1,10 +1,5 @@
 using Flux.API;
 using Petrel;
-using Petrel.Extend;
-using Petrel.Fx;
-using RMenu;
-using RUtils;
-using RUtils.Brake;
 using System;
 using System.Linq;
 using System.Windows;

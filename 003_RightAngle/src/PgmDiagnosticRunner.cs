@@ -1,9 +1,4 @@
 using Flux.API;
-using Petrel.Extend;
-using Petrel.Fx;
-using RMenu;
-using RUtils;
-using RUtils.Brake;
 using System;
 
 namespace RightAngle {

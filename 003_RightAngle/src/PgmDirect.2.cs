@@ -1,17 +1,13 @@
 using Flux.API;
-using Petrel.Extend;
-using Petrel.Fx;
-using RMenu;
-using RUtils;
-using RUtils.Brake;
 using System;
 using System.Windows;
 using System.Windows.Input;
 using System.Windows.Media;
-using static RA;
-using static RUtils.RBrushes;
-using static RUtils.RPens;
-using static RUtils.UIExtensions;
+using static RightAngle.RA;
+using static RightAngle.RBrushes;
+using static RightAngle.RPens;
+using static RightAngle.UIExtensions;
+using static RightAngle.StringResources;
 
 namespace RightAngle {
   class PgmDirectRunner : PgmRunner {
@@ -23,7 +19,7 @@ namespace RightAngle {
     RPanAndZoom mPanAndZoom;
 
     internal PgmDirectRunner(BendProgram pgm) : base(pgm) {
-      PgmSettings.SetLastRunProgram(pgm);
+      PgmSettings.SetLastRunProgram(pgm, null);
     }
     protected override void Action(ECmd cmd) {
       base.Action(cmd);
@@ -148,7 +144,7 @@ namespace RightAngle {
       int last = Math.Min(mBendCnt - mFirst, mTotalCell);
       for(int i = 0; i < mTitles.Length; ++i) {
         double x = i * 125 + 60, y = 0;
-        dc.DrawText(mTitles[i], mTypeFace, 18, HighlightText, x, y, TextAlignment.Center);
+        dc.DrawText(mTitles[i], mTypeFace, 18, RBrushes.HighlightText, x, y, TextAlignment.Center);
         if(i < mTitles.Length - 1) {
           // Column separators are 5 to the right of each column center, at i*125+65.
           x = (x + 5).Round(RoundVal);
@@ -173,7 +169,7 @@ namespace RightAngle {
           dc.DrawText(s, mTypeFace, 18, Text, i * 125 + 60, (j + 1) * 30, TextAlignment.Center);
         }
         // A dot marks bends that have corrections or cycle adjustments.
-        if(step.HasCorrections || step.HasCycleAdjustments) dc.DrawEllipse(HighlightText, null, new Point(21, (j + 1) * 30 + 11), 3, 3);
+        if(step.HasCorrections || step.HasCycleAdjustments) dc.DrawEllipse(RBrushes.HighlightText, null, new Point(21, (j + 1) * 30 + 11), 3, 3);
         dc.DrawLine(GrayDot, new Point(30, ybase), new Point(Width - 65, ybase));
       }
       if(mFirst > 0) dc.DrawArrow(ToolbarText, mScrollUp.X, mScrollUp.Y, false, 4);
@@ -196,7 +192,7 @@ namespace RightAngle {
       if(Visibility == Visibility.Visible) InvalidateVisual();
     }
     int EndBend { get { return mFirst + mTotalCell - 1; } }
-    readonly Typeface mTypeFace = GetNormalTypeface(UILib.BigFont);
+    readonly Typeface mTypeFace = UIExtensions.GetNormalTypeface(UILib.BigFont);
     readonly Point mScrollUp, mScrollDown;
     readonly BendProgram mPgm;
   }

@@ -1,6 +1,5 @@
 using Flux.API;
-using RABase;
-using RALib;
+using static RightAngle.RALib;
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -38,7 +37,7 @@ namespace RightAngle
         public PgmDirect(Flux.API.Part prt) : base(prt, true)
         {
             mSteps = new List<BendStep>();
-            BuildNo = RALib.RA.BuildNo;
+            BuildNo = RA.BuildNo;
 		}
 		private PgmDirect() : base(null, true)
         {

@@ -1,4 +1,3 @@
-using Syvebex.ErrorCodes;
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
@@ -213,7 +212,7 @@ internal class PgmManager
       if (!name.IsBlank() && !name.EqualsIC(sLastLoggedPgm))
       {
         sLastLoggedPgm = name;
-        _ = PLog.OutL(ELog.Info, name);
+        PLog.OutL(ELog.Info, name);
       }
 
       var brake = RUtils.Brake.RTBrake;
@@ -232,7 +231,7 @@ internal class PgmManager
       // Steps flagged as skipped are sent as a skip cycle only in Auto; in other modes they bend
       // normally.
       ESendType type = (step.IsSkippedInAuto && mode == EOpMode.Auto)
-          ? ESendType.SkipAHSBendCycle
+          ? ESendType.Dummy
           : ESendType.BendCycle;
 
       brake.TriggerStepStarted(step.StepNo, nextStepMsg);
@@ -240,7 +239,7 @@ internal class PgmManager
       switch (result)
       {
         case EBufferResult.Cancelled:
-          _ = PLog.OutL(ELog.CycleData, "Sending data cancelled for {0}", type);
+          PLog.OutL(ELog.CycleData, "Sending data cancelled for {0}", type);
           break;
         case EBufferResult.Error:
           RaiseError(error);
@@ -262,14 +261,14 @@ internal class PgmManager
       RaiseError(ex.Message);
       if (null != ex.StackTrace)
       {
-        _ = PLog.OutL(ELog.Error, ex.StackTrace);
+        PLog.OutL(ELog.Error, ex.StackTrace);
       }
     }
   }
 
   private static void RaiseError(string message)
   {
-    _ = PLog.OutL(ELog.Error, message);
+    PLog.OutL(ELog.Error, message);
     HomePage.RaiseError(EMessage.Error, message, "");
   }
 
@@ -300,11 +299,11 @@ internal class PgmManager
       var res = BufferManager.SendData(type, data, null, mode, src.Token, out var err);
       if (res == EBufferResult.Cancelled)
       {
-        _ = PLog.OutL(ELog.CycleData, "Sending data cancelled for {0}", type);
+        PLog.OutL(ELog.CycleData, "Sending data cancelled for {0}", type);
       }
       else if (res == EBufferResult.Error)
       {
-        _ = PLog.OutL(ELog.Error, err);
+        PLog.OutL(ELog.Error, err);
       }
     });
   }

@@ -9,6 +9,7 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media;
 using System.Timers;
+using Timer = System.Timers.Timer;
 using imm = System.Windows.Input;
 
 namespace RightAngle
@@ -464,7 +465,7 @@ namespace RightAngle
             mStatus.NavClicked += OnNavigationClicked;
             Children.Add(mStatus);
 
-            mCycleStatus = new LEDPanel(341.X(), 342.X(), 343.X(), 344.X(), 345.X(), 346.X());
+            mCycleStatus = new LEDPanel([341.X(), 342.X(), 343.X(), 344.X(), 345.X(), 346.X()]);
             Children.Add(mCycleStatus);
             RegisterEvent(mCycleStatus);
             mCycleStatus.Left = 22;
@@ -617,7 +618,7 @@ namespace RightAngle
             get => mPgm.QtyNeeded;
         }
 
-        public void LoadCurrentBend(bool updateBendStatus)
+        public void LoadCurrentBend(bool updateBendStatus = true)
         {
             mRTBrake.LoadBendStep(CurrentBend, CurrentStep, CurrentRepeat);
             if (updateBendStatus)
@@ -893,7 +894,7 @@ namespace RightAngle
                     break;
                 case ECmd.EditCycle:
                     Pause();
-                    new BendTimeline(bend, this, light: true, editable: !mPgm.IsLocked).ShowDialog();
+                    new BendTimeline(bend, this, runningPgm: true, allowEditing: !mPgm.IsLocked).ShowDialog();
                     HighlightButtonBar();
                     RedrawDetailPanel();
                     Resume();
@@ -1092,7 +1093,7 @@ namespace RightAngle
             // events arrive from the brake.
             foreach (ERTEvent evEnum in typeof(ERTEvent).GetEnumValues())
             {
-                if (evEnum == ERTEvent.NONE) continue;
+                if (evEnum == ERTEvent.None) continue;
                 evMgr.RegisterToEvent(evEnum, (RTEventSource, param) =>
                     UILib.UIExec(() => lp.Selection = sEventHandler[evEnum]));
             }
@@ -1172,6 +1173,11 @@ namespace RightAngle
             CurrentRepeat = 1;
             LoadCurrentBend(updateBendStatus: false);
         }
+
+        /// <summary>
+        /// Redraws the live axis values while the numeric view is shown.
+        /// </summary>
+        void OnLiveTimerTick(object sender, ElapsedEventArgs e) => UILib.UIExec(() => mLiveAxis?.InvalidateVisual());
 
         bool mEntry;
 
@@ -1270,7 +1276,7 @@ namespace RightAngle
         {
             CheckTools(parent, pgm, setupNo);
 
-            BUtils.PgmChanged(pgm.Name, EAppState.Run);
+            BUtils.PgmChanged(pgm.Name, EAppState.RunProgram);
             RDialog runner;
             if (singleBend) runner = new SingleBendRunner(pgm);
             else if (Parameters.ShowDiagnosticPage)

@@ -24,7 +24,7 @@ namespace RightAngle
         }
 
 		PgmSettings(RDialog parent, MatlSettings settings, double thickness, EMode mode, bool allowEdit, bool showRetainOption)
-			: base(parent, false, false, true, false, true, 730, EAppState.EditPar)
+			: base(parent, false, false, true, false, true, 730, Petrel.EAppState.None)
 		{
             Background = RBrushes.DlgBgrd;
             BorderThickness = RBorderThickness;
@@ -234,7 +234,7 @@ namespace RightAngle
                 yDisplay += 40;
             }
             yDisplay += 15;
-            Children.Add(mKFactor = new Radiobutton((Parameters.UseTBS ? ES.Z(EStr.TBS) : "K-Factor              "), 
+            Children.Add(mKFactor = new Radiobutton((Parameters.UseTBS ? EStr.TBS.X() : "K-Factor              "), 
                 "BD Table", "Custom (Use Thickness)")
             {
                 Name = ERNames.DeductionCalculation.ToString(),
@@ -434,10 +434,10 @@ namespace RightAngle
                 (mPairs = new RKVPair(details.ToArray(),
                 double.NaN,
                 double.NaN,
-                mis: 13.33,
-                mas: 14.66,
-                foreground: RBrushes.ToolbarText,
-                valForeground: RBrushes.HighlightValueText)
+                keyFontSize: 13.33,
+                valFontSize: 14.66,
+                keyBrush: RBrushes.ToolbarText,
+                valBrush: RBrushes.HighlightValueText)
                 {
                     Top = mYKeyDisplay - 4
                 }

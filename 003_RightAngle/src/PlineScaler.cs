@@ -6,10 +6,7 @@ using System.Windows.Controls;
 using System.Windows.Media;
 using System.Windows.Shapes;
 using Flux.API;
-using Flux.Base;
 using RightAngle;
-using MLib;
-using MUtil;
 using Path = System.IO.Path;
 
 

@@ -1,4 +1,4 @@
-using Flux;
+using Flux.API;
 using static System.IO.FileAccess;
 
 namespace RightAngle

@@ -1,10 +1,6 @@
 using EnterpriseRA;
 using Flux.API;
 using Microsoft.Win32;
-using RightAngle.Base;
-using RightAngle.Misc;
-using RightAngle.Models;
-using RightAngle.Support;
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;

@@ -74,32 +74,32 @@ namespace RightAngle {
                 switch ( idx ) {
                     case 0:
                         if ((name1 == "DeflectionY1Gain"))
-                            return EditSettings.YAxisSettings.General.RTDeflectionMethod != ERTDeflectionMethod.Off;
+                            return EditSettings.YAxisSettings.General.RTDeflectionMethod != ERTDeflectionMethod.None;
                         break;
                     case 1:
                         if ((name1 == "DeflectionY2Gain")) {
-                            return EditSettings.YAxisSettings.General.RTDeflectionMethod != ERTDeflectionMethod.Off;
+                            return EditSettings.YAxisSettings.General.RTDeflectionMethod != ERTDeflectionMethod.None;
                         }
                         break;
 
                     case 2:
                         if ((name1 == "DeflectionKError")) {
-                            return EditSettings.YAxisSettings.General.RTDeflectionMethod != ERTDeflectionMethod.Off;
+                            return EditSettings.YAxisSettings.General.RTDeflectionMethod != ERTDeflectionMethod.None;
                         }
                         break;
                     case 3:
                         if ((name1 == "Y1MinPinchPressure")) {
-                            return EditSettings.YAxisSettings.General.RTDeflectionMethod != ERTDeflectionMethod.Off;
+                            return EditSettings.YAxisSettings.General.RTDeflectionMethod != ERTDeflectionMethod.None;
                         }
                         break;
                     case 4:
                         if ((name1 == "Y2MinPinchPressure")) {
-                            return EditSettings.YAxisSettings.General.RTDeflectionMethod != ERTDeflectionMethod.Off;
+                            return EditSettings.YAxisSettings.General.RTDeflectionMethod != ERTDeflectionMethod.None;
                         }
                         break;
                     case 5:
                         if ((name1 == "CompActiveDelay")) {
-                            return EditSettings.YAxisSettings.General.RTDeflectionMethod != ERTDeflectionMethod.Off;
+                            return EditSettings.YAxisSettings.General.RTDeflectionMethod != ERTDeflectionMethod.None;
                         }
                         break;
                 }

@@ -15,6 +15,7 @@ using Flux.API;
 
 enum EClick {
    None, Angle, Start, End, Corner, Radius, Length, DimStart, DimEnd,
+   Hem,
 }
 
 //..............................................................

@@ -4,6 +4,7 @@ using System;
 using System.IO;
 using System.Windows;
 using Flux.API;
+using static RightAngle.StringResources;
 
 
 
@@ -26,7 +27,7 @@ namespace RightAngle {
          // ToolBarTopMargin is negative, so the button bar starts 20 units above the folder view.
          mButtonBar.Top = mFolderView.Top + ToolBarTopMargin;
          BtnBarRightGap = RMisc.RightGap;
-         mButtonBar.AvailableHeight = UILib.ScreenSize.Height - mButtonBar.Top;
+         mButtonBar.AvailableHeight = UILib.ScreenSize.Item2 - mButtonBar.Top;
          // Splits the bar after the seventh command, so the two scroll buttons and Done sit apart
          // from the file commands.
          mButtonBar.Splits = new[] { 7 };
@@ -246,10 +247,10 @@ namespace RightAngle {
          mButtonBar.Regenerate();
          // Width left for the folder view once the bar, its gaps and the left margin are taken
          // from the screen width.
-         double nx = (UILib.ScreenSize.Width - mButtonBar.Width) - Gap - ToolBarRightGap - FolderViewLeft;
-         mFolderView.UpdateSizeAndLoadCells(nx, UILib.ScreenSize.Height - FolderViewTop - BottomGap);
+         double nx = (UILib.ScreenSize.Item1 - mButtonBar.Width) - Gap - ToolBarRightGap - FolderViewLeft;
+         mFolderView.UpdateSizeAndLoadCells(nx, UILib.ScreenSize.Item2 - FolderViewTop - BottomGap);
          // Keeps the bar ToolBarRightGap from the right screen edge.
-         mButtonBar.Left = UILib.ScreenSize.Width - mButtonBar.Width - ToolBarRightGap;
+         mButtonBar.Left = UILib.ScreenSize.Item1 - mButtonBar.Width - ToolBarRightGap;
       }
 
 

@@ -2,7 +2,7 @@ using Flux.API;
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using static Flux.API.BToolExtensions;
+using static RightAngle.BToolExtensions;
 
 namespace RightAngle;
 /// <summary>

@@ -1,4 +1,3 @@
-using Flux.Core;
 using System;
 using System.Collections.Generic;
 using System.Collections.Immutable;
@@ -97,12 +96,12 @@ namespace RightAngle
         if( !StringExtensions.IsBlank(error) ) { PromptBox.Alert(RA.MainWin, error, false); }  // Something wrong with the File
         bool done = false;
         if (pgm.DirectPgm)
-        { BUtils.PgmChanged(pgm.Name, Petrel.EAppState.ManualEntry);
+        { BUtils.PgmChanged(pgm.Name, Petrel.EAppState.EditDirect);
           done = new DirectPgmEditor(pgm as PgmDirect, false).ShowDialog() ?? false;
         }
         else
         { if (!RA.CanCheckOut(pgm, ECheckoutReason.EditProgram, 664) ) { return; }
-          BUtils.PgmChanged(pgm.Name, Petrel.EAppState.Editor);
+          BUtils.PgmChanged(pgm.Name, Petrel.EAppState.Edit3D);
           if (RA.Lite) { PromptBox.Alert(RA.MainWin, "zz$565", false); }  // Lite version
           else { done = Edit3DProg.Run(pgm as Pgm3D); }
           pgm.Checkin();
@@ -212,7 +211,7 @@ namespace RightAngle
     /// changed.
     /// </summary>
     private void Optimize(bool yes)
-    { try { RALib.PgmSrc.OptimizeSetups(yes); } 
+    { try { RALib.PgmSrc.OptimizeSetups(yes, mFolderView.SelectedFiles); } 
       finally { ReloadFiles(RALib.ProgramSortBy); }
     }
 

@@ -23,7 +23,7 @@ namespace RightAngle {
       private bool mCenterAlign;
 
       private PromptBox(RDialog parent, string message, EType type, bool overDialog) :
-            base(parent, !overDialog, false, true, false, false, double.NaN, Petrel.EAppState.Prompt) {
+            base(parent, !overDialog, false, true, false, false, double.NaN, Petrel.EAppState.PromptBox) {
          mType = type;
          Name = ERNames.PromptBox.ToString();
          WindowStartupLocation = WindowStartupLocation.CenterOwner;
@@ -102,12 +102,12 @@ namespace RightAngle {
       }
 
 
-      public static bool AskYesNo(RDialog parent, string message, bool overDialog) {
+      public static bool AskYesNo(RDialog parent, string message, bool overDialog = false) {
          return Display(parent, message, overDialog);
       }
 
 
-      public static void Alert(RDialog parent, string message, bool overDialog) {
+      public static void Alert(RDialog parent, string message, bool overDialog = false) {
          Display(parent, message, overDialog, EType.Alert);
       }
 

@@ -30,6 +30,10 @@ namespace RightAngle
 	public static class RA
 	{
 		private const string KERNEL32 = "kernel32.dll";
+		/// <summary>
+		/// Degrees per radian.
+		/// </summary>
+		public const double Rad2Deg = 180.0 / Math.PI;
 
 
 		[DllImport(KERNEL32)]
@@ -176,7 +180,7 @@ namespace RightAngle
 				return;
 			}
 
-			DataComm.It.SendAndReceiveMessage(EMsgID.Version, Array.Empty<byte>(), out byte[] rply);
+			DataComm.It.SendAndReceiveMessage(EMsgID.Version, Array.Empty<byte>(), out byte[] rply, CancellationToken.None);
 			// On a missing or wrongly sized reply the cached strings stay blank, so every later
 			// property access queries the controller again.
 			if (rply == null || rply.Length != 512)
@@ -670,8 +674,8 @@ namespace RightAngle
             {
                 // With safety off every op gets BoxFrontier. With safety on, ops without a box
                 // height get Default.
-                EBendSafety safety = Parameters.SafetyMode == ESafetyMode.Off ? EBendSafety.BoxFrontier : EBendSafety.Default;
-                if (Parameters.SafetyMode != ESafetyMode.Off && !op.BoxHeight.IsZero())
+                EBendSafety safety = Parameters.SafetyMode == ELSMode.FieldMuted ? EBendSafety.BoxFrontier : EBendSafety.Default;
+                if (Parameters.SafetyMode != ELSMode.FieldMuted && !op.BoxHeight.IsZero())
                 {
                     EBendSafety was = op.Settings.BendSafetyMethod;
                     // Only a box height switches to tray mode. The stop-versus-mute choice follows
@@ -882,7 +886,7 @@ namespace RightAngle
 			double deduction = settings.GetDeduction(angle);
 			// The K-factor routine takes the complement of the bend angle. For example, a 60° bend
 			// is passed as 120°.
-			double kFactor = Geo.GetKFactor(radius, Math.PI - angle, settings.Thickness, deduction, false);
+			double kFactor = Flux.Geo.GetKFactor(radius, Math.PI - angle, settings.Thickness, deduction, false);
 			return (radius, kFactor);
 		}
 
@@ -1330,7 +1334,7 @@ namespace RightAngle
         #endregion Operation Dispatching
 
         #region Common Code Supporting
-        public static string SanitizeFilename(string filename)
+        public static string SanitizeFilename(this string filename)
         {
             if (IsFilenameValid(filename))
                 return filename;
@@ -1350,7 +1354,7 @@ namespace RightAngle
 		/// <param name="obj"> first instance </param>
 		/// <param name="other"> second instance </param>
 		/// <param name="type"> If type is known it can be provided to reduce time to find the type </param>
-		public static bool SameAs<T>(T obj, T other, Type type = null)
+		public static bool SameAs<T>(this T obj, T other, Type type = null)
 		{
 			Type t = type ?? obj.GetType();
 			AuType at = AuType.Get(t);

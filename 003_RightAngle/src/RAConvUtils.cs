@@ -24,7 +24,7 @@ public static class ReflectionExtension
   /// Properties that have an OrderAttribute come first, sorted by Order, and the rest follow in
   /// reflection order; if none carry the attribute, the raw array is returned unchanged.
   /// </summary>
-  public static IEnumerable<PropertyInfo> GetPropertiesByOrder(this Type t, BindingFlags flags)
+  public static IEnumerable<PropertyInfo> GetPropertiesByOrder(this Type t, BindingFlags flags = BindingFlags.Instance | BindingFlags.Public)
   {
     var rawPropertyInfos = t.GetProperties(flags);
     if (rawPropertyInfos.Length == 0)
@@ -45,6 +45,21 @@ public static class ReflectionExtension
     var unOrdered = rawPropertyInfos
         .Except(a => Attribute.IsDefined(a, orderAttributeType));
     return Ordered.Concat(unOrdered);
+  }
+
+  /// <summary>
+  /// A deep copy, made by the kernel's cloner like BendStep.Clone.
+  /// </summary>
+  public static T Clone<T>(this T obj) => Flux.BA.Clone(obj);
+
+  /// <summary>
+  /// True for an array or a generic list; elemType is then the type of its items.
+  /// </summary>
+  public static bool IsVector(this Type t, out Type elemType)
+  {
+    elemType = t.IsArray ? t.GetElementType()!
+      : t.IsGenericType && typeof(System.Collections.IList).IsAssignableFrom(t) ? t.GetGenericArguments()[0] : null!;
+    return elemType != null;
   }
 }
 
@@ -479,6 +494,11 @@ public static class StringExtensions
   }
 
   public static bool IsBlank([NotNullWhen(false)] this string? s) => string.IsNullOrWhiteSpace(s);
+  /// <summary>
+  /// Shows the text as an error toast.
+  /// </summary>
+  public static void Error(this string msg) => Toast.Error(msg);
+  public static bool IsNotBlank([NotNullWhen(true)] this string? s) => !s.IsBlank();
 
   /// <summary>
   /// Any exception from the file check counts as not a file.
@@ -604,9 +624,22 @@ public static class StringExtensions
   /// Find the translation of a program term
   /// </summary>
   public static string X(this string s) => UILib.XLate(s);
+  public static string X(this string s, params object[] args) => string.Format(s.X(), args);
+
 
   public static string X(this int id) => UILib.XLate(id.ToString());
+  /// <summary>A key of the given string table; the tables share one lookup.</summary>
+  public static string X(this StringIndex table, string key) => UILib.XLate(key);
   public static string X(this int n, params object[] args) => string.Format(n.X(), args);
+  /// <summary>
+  /// English text with its string id: the id's translation, or the text itself when the id has
+  /// none; args fill the placeholders of either.
+  /// </summary>
+  public static string X(this string s, int id, params object[] args)
+  {
+    var x = id.X();
+    return string.Format(x == id.ToString() ? s : x, args);
+  }
 
   /// <summary>
   /// The key is the enum's full name plus member, with the "RightAngle." or "EnterpriseRA."
@@ -626,6 +659,11 @@ public static class StringExtensions
       xl = str.UnCamel();
     return xl;
   }
+
+  /// <summary>
+  /// The translated member text used as a format, filled with args.
+  /// </summary>
+  public static string X(this Enum e, params object[] args) => string.Format(e.X(), args);
 }
 
 public static class WindowExtensions
@@ -648,6 +686,15 @@ public static class UIExtensions
 
   public static Typeface GetNormalTypeface(this FontFamily fontfamily)
     => new(fontfamily, FontStyles.Normal, FontWeights.Normal, FontStretches.Normal);
+
+  /// <summary>
+  /// Adds the element to the dialog and returns it.
+  /// </summary>
+  internal static T AddTo<T>(this T elem, RDialog dlg) where T : UIElement
+  {
+    dlg.Children.Add(elem);
+    return elem;
+  }
 
   public static Size StdMeasure(this UIElement elem)
   {

@@ -3,8 +3,7 @@ using System.Diagnostics.CodeAnalysis;
 using System.IO;
 using System.Runtime.CompilerServices;
 using Flux.API;
-using MUtil;
-using UIXf;
+using static RightAngle.MUtil;
 
 namespace RightAngle
 {
@@ -199,7 +198,7 @@ namespace RightAngle
     /// </summary>
     public static bool IsB41Series(int machineID) { return machineID >= 120375 && machineID <= 120384 || machineID >= 120338 && machineID <= 120339; }
     public static bool IsB42Series(int machineID) { return machineID >= 120385 && machineID <= 120386; }
-    public static bool HasBGFrontPosOption(int machineID) { return Is1100Series(machineID) || Is1066Series(machineID) || Is1170Series(machineID) || IsB41Series(machineID) || IsB40Series(machineID); }
+    public static bool HasBGFrontPosOption(this int machineID) { return Is1100Series(machineID) || Is1066Series(machineID) || Is1170Series(machineID) || IsB41Series(machineID) || IsB40Series(machineID); }
 
 
     public static IProgramSrc PgmSrc

@@ -27,7 +27,6 @@ using System.Windows.Media.TextFormatting;
 using Flux;
 using Flux.API;
 
-using ResourcePackage=Flux.ResourcePackage;
 using System.Security.Cryptography.X509Certificates;
 using System.Collections.Immutable;
 using System.Reflection.Metadata;
@@ -614,6 +613,7 @@ public static class IntExtensions
 #region DoubleExtensions
 public static class DoubleExtensions
 {
+  public const double Nan = double.NaN;
   public static double Along(this double fLie, double a, double b) => a * (1 - fLie) + b * fLie;
   public static bool Between(this double f, double a, double b) => f >= a && f <= b;
   public static double Clamp(this double f, double min, double max)

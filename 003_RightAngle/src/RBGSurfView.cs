@@ -126,8 +126,8 @@ class RBGSurfView : RControl
     // Offsets of the active surface from surface 0 are added to the flange position less half the
     // bend deduction, and to the die height.
     var deltasFromOrigin = mStep.GetDeltaFromSurface(0, mStep.NBGSurface1);
-    double dx = deltasFromOrigin.Y;
-    double dy = deltasFromOrigin.Z;
+    double dx = deltasFromOrigin.y;
+    double dy = deltasFromOrigin.z;
     return new Point3(0, mStep.FlangeHeight - mStep.BendDeduction / 2 + dx, mStep.DieHeight + dy);
   }
   #endregion

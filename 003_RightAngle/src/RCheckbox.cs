@@ -33,9 +33,9 @@ namespace RightAngle
     {
       font ??= UILib.BigFont;
       var  tf  = font.GetNormalTypeface();
-      mTextSize       = IsNaN(fontSize) ? 21 : fontSize;
+      mTextSize       = fontSize.IsNaN() ? 21 : fontSize;
       mTextUI         = UI.MakeText(text, mTextSize, tf);
-      Height          = IsNaN(height) ? font.GetHeight(mTextSize) : height;
+      Height          = height.IsNaN() ? font.GetHeight(mTextSize) : height;
       // The square box is Height wide, and 0.25 × Height is left as a gap before the text.
       Width           = mTextUI.Width + 1.25 * Height;
     }

@@ -1,4 +1,3 @@
-using MLib;
 using Petrel;
 using System;
 using System.Collections.Generic;
@@ -8,12 +7,12 @@ using System.Windows.Controls;
 using System.Windows.Media;
 using System.Windows.Shapes;
 using static RightAngle.RMisc;
-using static MLib.Misc;
 using System.Runtime.CompilerServices;
 using System.Reflection;
 using static RightAngle.ResUtils;
 using System.Windows.Input;
 using System.Timers;
+using Timer = System.Timers.Timer;
 using System.Threading.Tasks;
 
 namespace RightAngle {
@@ -24,7 +23,7 @@ namespace RightAngle {
   /// </summary>
   internal abstract class RDialog : Window {
     #region Constructors
-    protected RDialog(RDialog parent, bool iMaskMain, bool iCloseOnOutsideClick = false, bool iHasOwner = false,
+    protected RDialog(RDialog parent, bool iMaskMain = false, bool iCloseOnOutsideClick = false, bool iHasOwner = false,
       bool iMsgTarget = false, bool iSmallCpt = false, double width = double.NaN, EAppState state = EAppState.None) {
       this.InitRAWindow();
       ShowInTaskbar = false;
@@ -183,7 +182,7 @@ namespace RightAngle {
           return;
         var captionHeight = mSmallCaption ? 23 : 27;
         var brush = mSmallCaption ? RBrushes.DlgTitleText : RBrushes.Text;
-        mPanel.Children.Add(mCaptionLbl = new RLabel(mCaption, captionHeight: captionHeight, align: TextAlignment.Right, brush: brush));
+        mPanel.Children.Add(mCaptionLbl = new RLabel(mCaption, fontSize: captionHeight, align: TextAlignment.Right, brush: brush));
         if(!mSmallCaption)
           mCaptionLbl.Margin = Geo.Thk(10, 10, 0, 0);
         CaptionHeight = mCaptionLbl.Height;
@@ -213,7 +212,7 @@ namespace RightAngle {
     /// <summary>
     /// ダイアログの右端が指定された位置にくるように表示する
     /// </summary>
-    public bool? ShowDialog2(Point loc, bool showdialog, double heightRatio = 0.5, int left = 0) {
+    public bool? ShowDialog2(Point loc, bool showdialog = true, double heightRatio = 0.5, int left = 0) {
       // Right-aligns the dialog on loc.X, offset by left. A heightRatio of 0.5 centres it
       // vertically on loc.Y.
       Left = loc.X - Width + left;
@@ -417,7 +416,7 @@ namespace RightAngle {
 
     public void BatterModeEnabled() {      
       // Repeated calls while already counting are ignored, so the start time is not reset.
-      if(mIsAlreadyInBatteryPower || !General.Maintenance.AllowAutoShutdown)  //already being checked or emergency functionality turned off
+      if(mIsAlreadyInBatteryPower || !MLib.General.Maintenance.AllowAutoShutdown)  //already being checked or emergency functionality turned off
         return;
       mIsAlreadyInBatteryPower = true;
       mBatteryPowerTime = DateTime.Now;
@@ -439,7 +438,7 @@ namespace RightAngle {
       }
       // Returning to mains power restarts (1067). A timeout while still on battery shuts down
       // (1066).
-      if((DateTime.Now - mBatteryPowerTime).TotalSeconds > General.Maintenance.ShutdownTimeout || !isInBatteryPower) {       
+      if((DateTime.Now - mBatteryPowerTime).TotalSeconds > MLib.General.Maintenance.ShutdownTimeout || !isInBatteryPower) {       
         mIsAlreadyInBatteryPower = false;
         DoAction(isInBatteryPower, isInBatteryPower ? 1066.X() : 1067.X());
       }

@@ -153,7 +153,7 @@ namespace RightAngle
       private Transform mXfm = new TranslateTransform(0, 0);
 
       public RDropDownChoice(RDropDownList choiceList, double x, double y)
-        : base(noIcon: false, allowsTransparency: true, isToolWin: true)
+        : base(null)
       {
         WindowStartupLocation = WindowStartupLocation.Manual;
         AllowsTransparency = true;

@@ -16,12 +16,12 @@ namespace RightAngle
     private double mRight;
     private RAPropChangedHandler? mPropChangedHandler;
 
-    public double Left { get => mLeft; set { if (!EQ(mLeft, value)) { mLeft = value; Canvas.SetLeft(this, value); } } }
-    public double Top { get => mTop; set { if (!EQ(mTop, value)) { mTop = value; Canvas.SetTop(this, value); } } }
+    public double Left { get => mLeft; set { if (!mLeft.EQ(value)) { mLeft = value; Canvas.SetLeft(this, value); } } }
+    public double Top { get => mTop; set { if (!mTop.EQ(value)) { mTop = value; Canvas.SetTop(this, value); } } }
     /// <summary>
     /// Right is set alongside Left. If both are set, Canvas uses Left.
     /// </summary>
-    public double Right { get => mRight; set { if (!EQ(mRight, value)) { mRight = value; Canvas.SetRight(this, value); } } }
+    public double Right { get => mRight; set { if (!mRight.EQ(value)) { mRight = value; Canvas.SetRight(this, value); } } }
     
     protected override void OnMouseUp(MouseButtonEventArgs e)
     {

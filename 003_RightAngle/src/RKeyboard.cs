@@ -1,6 +1,10 @@
 namespace RightAngle;
 
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Documents;
 using System.Windows.Input;
+using System.Windows.Media;
 
 abstract class RKeyboard : RDialog
 {
@@ -244,7 +248,7 @@ RNumericKeyboard : RKeyboard
                      mOldValue = double.NaN;
                   }
 
-                  mEdit.RaiseEvent(new(Keyboard.PrimaryDevice, PresentationSource.FromVisual(mEdit), 0, Key.Enter)
+                  mEdit.RaiseEvent(new KeyEventArgs(Keyboard.PrimaryDevice, PresentationSource.FromVisual(mEdit), 0, Key.Enter)
                   { RoutedEvent = Keyboard.PreviewKeyDownEvent });
 
                   if (mEdit.IsWithinRange)
@@ -497,7 +501,7 @@ class RTextKeyboard : RKeyboard
             var pSource = PresentationSource.FromVisual(mEdit);
             if (k != Key.None && pSource != null)
             {
-               mEdit.RaiseEvent(new(Keyboard.PrimaryDevice, pSource, 0, k)
+               mEdit.RaiseEvent(new KeyEventArgs(Keyboard.PrimaryDevice, pSource, 0, k)
                { RoutedEvent = Keyboard.PreviewKeyDownEvent });
                break;
             }

@@ -115,7 +115,7 @@ namespace RightAngle
             mCanvas.Children.Add(new RLabel(170.X(), 240) {  Top = top });
             // With no stations available only one entry is offered, so the stored station should
             // map to index 0.
-            var temp = Parameters.AvailableStations == ELSStation.Unknown
+            var temp = Parameters.AvailableStations == EOperatorStation.Station1
                 ? [171.X()]
                 : new List<string> {171.X(), 172.X(), 173.X()};
             mStationChoice = new RTextChoice(250, 30, RBrushes.CtrlBgrd, 20)
@@ -212,8 +212,8 @@ namespace RightAngle
             var info = brake.RTBrake.BendStepInfo;
             var list = new List<KeyValuePair<string, string>>
             {
-                new (531.X(), info.S1.ToDisplay(EMeasure.Angle)),
-                new (532.X(), info.S2.ToDisplay(EMeasure.Angle))
+                new (531.X(), info.S1.ToDisplay(measure: EMeasure.Angle)),
+                new (532.X(), info.S2.ToDisplay(measure: EMeasure.Angle))
             };
             mSwingInfo = MakeKVPair(378, 110, list.ToArray());
             mCanvas.Children.Add(mSwingInfo);
@@ -283,8 +283,8 @@ namespace RightAngle
             {
                 list.Add(new(axis.DisplayName, info.GetAim(axis.Name).ToDisplay("---", -1, EMeasure.Length)));
             }
-            mInfo = new RKVPair(list.ToArray(), double.NaN, double.NaN, null, null, fontSize: 13, infoFontSize: 15,
-                RBrushes.ToolbarText, RBrushes.HighlightValueText, margin: 2)
+            mInfo = new RKVPair(list.ToArray(), double.NaN, double.NaN, null, null, keyFontSize: 13, valFontSize: 15,
+                keyBrush: RBrushes.ToolbarText, valBrush: RBrushes.HighlightValueText, verticalGap: 2)
             {
                 Left = 380, Top = 110
             };
@@ -304,7 +304,7 @@ namespace RightAngle
             int top = 105, left = 100;
             if (Parameters.DOConfigured)
             {
-                var lbl = new RLabel(573.X(), width: double.NaN) { Left = 60, Top = top };
+                var lbl = new RLabel(573.X(), minWidth: double.NaN) { Left = 60, Top = top };
                 // The edits are shifted right past the output label plus a 10 gap, so they line up
                 // with the checkbox.
                 left = (int)lbl.Width + 60 + 10;

@@ -3,7 +3,7 @@ using System.Windows;
 using System.Windows.Media;
 using static RightAngle.StringExtensions;
 using static RightAngle.DoubleExtensions;
-using static RightAngle.GraphicsExtensions;
+using static RightAngle.StringResources;
 using System.Windows.Controls;
 
 namespace RightAngle
@@ -34,13 +34,13 @@ namespace RightAngle
                   Brush?          brush       = null)
     {
       mText = text;
-      if (!IsNaN(minWidth))
+      if (!minWidth.IsNaN())
         MinWidth = minWidth; 
-      if (!IsNaN(minHeight))
+      if (!minHeight.IsNaN())
         MinHeight = minHeight;
       mAlign = align;
       FontFamily = fontFamily ?? UILib.BigFont;
-      FontSize   = IsNaN(fontSize) ? TextSize : fontSize;
+      FontSize   = fontSize.IsNaN() ? TextSize : fontSize;
       mBrush     = brush ?? RBrushes.Text;
 
       // Build the text here so Width and Height are valid before the first layout pass.
@@ -48,6 +48,8 @@ namespace RightAngle
 
       IsEnabledChanged += OnEnableChanded;
     }
+
+    public RLabel(string text, double minWidth, TextAlignment horizAlignment) : this(text, minWidth, align: horizAlignment) { }
 
     /// <summary>
     /// Changing Text or RTag rebuilds the text right away so the size is correct before the next

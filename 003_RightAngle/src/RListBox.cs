@@ -24,12 +24,12 @@ internal class RListBox : RControl, INotifyRAPropChanged
     private FormattedText[] mFTText = [];
     private readonly Typeface mTF = UILib.MonospacedFont.GetNormalTypeface();
 
-    public RListBox(int left, int top, int cx, int cy, IEnumerable<string> choices)
+    public RListBox(int left, int top, int cx, int cy, IEnumerable<string>? choices = null)
     {
         Left = left;
         Top = top;
         Width = cx;
-        mChoices = choices.ToList();
+        mChoices = choices?.ToList() ?? [];
         // Line pitch follows the font: text height at size 22 plus 6 pixels of padding, replacing
         // the field default of 20.
         mCYLine = (int)UILib.MonospacedFont.GetHeight(22) + 6;

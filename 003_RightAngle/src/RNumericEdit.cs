@@ -4,7 +4,6 @@ using System.Windows.Input;
 using static RightAngle.DoubleExtensions;
 using System.Windows.Media;
 using System.Linq;
-using static RightAngle.GraphicsExtensions;
 using static RightAngle.StringExtensions;
 using static RightAngle.StringResources;
 using System;
@@ -32,7 +31,7 @@ namespace RightAngle
 
     private readonly char[] mOperators = { '+', '-', '÷', '×' };
 
-    public RNumericEdit(double val, double width, EMeasure measure, FontFamily? fontFamily = null, double fontSize = double.NaN, int decimals = -1) : base(width, fontFamily, fontSize)
+    public RNumericEdit(double val = double.NaN, double width = double.NaN, EMeasure measure = EMeasure.None, FontFamily? fontFamily = null, double fontSize = double.NaN, int decimals = -1) : base(width, fontFamily, fontSize)
     {
       Text        = val.ToS();
       mnDecimals  = decimals == -1 ? RALib.DecimalPlace : decimals;
@@ -61,9 +60,9 @@ namespace RightAngle
         // The getter clamps to Min and Max, so the stored value may be out of range while Value is
         // not. Missing (NaN) limits are ignored.
         double val = mfValue;
-        if (!IsNaN(Min))
+        if (!Min.IsNaN())
           val = Math.Max(val, Min);
-        if (!IsNaN(Max))
+        if (!Max.IsNaN())
           val = Math.Min(val, Max);
         return val;
       }
@@ -84,7 +83,7 @@ namespace RightAngle
     {
       // Unparsable text falls back to Default, or to Min when Default is unset. The display unit
       // is then converted back to internal units.
-      double defaultVal = IsNaN(Default) ? Min : Default;
+      double defaultVal = Default.IsNaN() ? Min : Default;
       return text.ToDouble(defaultVal) * mInvScale;
     }
 
@@ -94,7 +93,7 @@ namespace RightAngle
     /// NaN is fine when NanOK is set. Otherwise the text must not be blank and the value must be in
     /// range.
     /// </summary>
-    public bool IsValueOK => (mfValue.IsNaN() && NanOK) || !(!NanOK && IsBlank(Text)) && IsWithinRange;
+    public bool IsValueOK => (mfValue.IsNaN() && NanOK) || !(!NanOK && Text.IsBlank()) && IsWithinRange;
     
     public bool OKToDefocus()
     {
@@ -143,9 +142,9 @@ namespace RightAngle
     {
       base.OnTextChanged(e);
       double oldVal = mfValue;
-      double defaultVal = IsNaN(Default) ? Min : Default;
+      double defaultVal = Default.IsNaN() ? Min : Default;
       // Blank text gives NaN when allowed, otherwise the default.
-      if (IsBlank(Text))
+      if (Text.IsBlank())
         mfValue = NanOK ? double.NaN : defaultVal;
       else
         mfValue = GetValue(Text);

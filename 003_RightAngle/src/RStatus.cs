@@ -27,7 +27,7 @@ internal class RStatus : RControl
         foreach (var info in Enum.GetValues<EIOStatus>())
         {
             // Brake doesn't have anything. Not Used fields are all zero
-            if (info is Brake or Punch or Crowning) continue;
+            if (info is Brake or Punch or EIOStatus.Crowning) continue;
 
             // Looks up a type named after the enum value plus "Status", ignoring case; groups
             // without such a type, a static public It, or an IStatusInfo instance are quietly left

@@ -4,7 +4,6 @@ using System.Windows.Media;
 using System.Windows.Input;
 using static RightAngle.DoubleExtensions;
 using static RightAngle.RMisc;
-using static RightAngle.GraphicsExtensions;
 using static RightAngle.StringExtensions;
 
 namespace RightAngle
@@ -22,7 +21,7 @@ namespace RightAngle
     {
       Width           = width;
       FontFamily      = fontFamily ?? UILib.BigFont;
-      FontSize        = IsNaN(fontSize) ? 21 : fontSize;
+      FontSize        = fontSize.IsNaN() ? 21 : fontSize;
       Padding         = Geo.Thk(2);
       Height          = FontFamily.GetHeight(FontSize) + 4;
 
@@ -38,8 +37,8 @@ namespace RightAngle
       IsTabStop        = false;
     }
 
-    public double          Left  { get => mLeft; set { if (!EQ(mLeft, value)) { mLeft = value; Canvas.SetLeft(this, value); } } }
-    public double          Top   { get => mTop;  set { if (!EQ(mTop,  value)) { mTop  = value; Canvas.SetTop(this,  value); } } }
+    public double          Left  { get => mLeft; set { if (!mLeft.EQ(value)) { mLeft = value; Canvas.SetLeft(this, value); } } }
+    public double          Top   { get => mTop;  set { if (!mTop.EQ(value)) { mTop  = value; Canvas.SetTop(this,  value); } } }
     public FrameworkElement? Owner  { get; set; }
 
     protected override void OnTextInput(TextCompositionEventArgs e)

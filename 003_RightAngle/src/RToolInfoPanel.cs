@@ -6,6 +6,7 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
 using System.Windows.Shapes;
+using Path = System.Windows.Shapes.Path;
 
 namespace RightAngle
 {
@@ -114,7 +115,7 @@ namespace RightAngle
             }
 
             items.Add(new KeyValuePair<string, string>(StringExtensions.X(340), mMount.IsFlipped ? StringExtensions.X(175) : StringExtensions.X(176)));
-            mCanvas.Children.Add(mInfo = new RKVPair(items.ToArray(), mValWidth + mKeyWidth, mKeyWidth, top: 1));
+            mCanvas.Children.Add(mInfo = new RKVPair(items.ToArray(), mValWidth + mKeyWidth, mKeyWidth, verticalGap: 1));
             // Places the key/value block so that its XCenterPos falls at 245 + gap − key width;
             // with the defaults that is 260.
             mInfo.Left = 245 + mGap - (mKeyWidth) - mInfo.XCenterPos;

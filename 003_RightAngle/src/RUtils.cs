@@ -2,7 +2,6 @@ using System.Linq;
 using System.Windows;
 using System.Windows.Media;
 using Flux.API;
-using Flux.Tests;
 
 namespace RightAngle
 {

@@ -6,7 +6,7 @@ using System.Windows.Input;
 using System.Windows.Media;
 using static RightAngle.StringExtensions;
 using static RightAngle.DoubleExtensions;
-using static RightAngle.GraphicsExtensions;
+using static RightAngle.StringResources;
 
 namespace RightAngle
 {

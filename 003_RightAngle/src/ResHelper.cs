@@ -4,17 +4,9 @@ using System.IO;
 using System.IO.Compression;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
-using MUtil;
 
 namespace RightAngle
 {
-    public interface IResLocator
-    {
-        Stream Open(string name);
-        bool Exists(string name);
-    }
-
-
     public class FileResource : IResLocator
     {
         public FileResource(string baseDir)

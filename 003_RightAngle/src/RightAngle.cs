@@ -1,19 +1,8 @@
 using System;
-using EnterpriseRA.Validations;
-using RUtils;
-using RUtils.Brake;
-using RUtils.Diagnostic;
-using RUtils.Edit;
-using RUtils.Model;
-using RUtils.Movement;
 using System.Collections.Generic;
 using System.Linq;
 using System.Windows;
 using EnterpriseRA;
-using RightAngle.EditSettingsClasses;
-using RUtils.Conversions;
-using RUtils.Display.WPF;
-using RUtils.WorkholdingMsg;
 
 namespace RightAngle
 {
@@ -260,7 +249,7 @@ namespace RightAngle
         {
             // The valve calibration dialog opens only while the emergency stop is pressed;
             // otherwise the user gets an error toast and nothing opens.
-            if (!RTBrake.IsEmergencyStopPressed)
+            if (!RUtils.Brake.RTBrake.IsEmergencyStopPressed)
             {
                 Toast.Error("Press emergency stop");
                 return;
@@ -799,7 +788,7 @@ namespace RightAngle
             {
                 // Calibration is read from MLib.YAxisSettings, while the rest of this check reads
                 // this instance; the two can differ while the user edits.
-                return MLib.YAxisSettings.PressureValve.Calibration == ESwitch.On && (PressureCtrlType == EPressureControlType.PressureValve || TorqueCalcMethod == ETorqueCalcMethod.PressureTable);
+                return MLib.YAxisSettings.PressureValve.Calibration == ESwitch.On && (PressureCtrlType == EPressureControlType.VDrive106 || TorqueCalcMethod == ETorqueCalcMethod.PressureTable);
             }
 
             var kOTable = EditSettings.YAxisSettings.General.KOTable;
@@ -811,12 +800,12 @@ namespace RightAngle
 
             if (name == nameof(PressureValveCurrent))
             {
-                return PressureCtrlType == EPressureControlType.PressureValve && PressureCtrlMethod == EPressureControlMethod.VDrive106;
+                return PressureCtrlType == EPressureControlType.VDrive106 && PressureCtrlMethod == EPressureControlMethod.VDrive106;
             }
 
             if (name == nameof(Calibration))
             {
-                return PressureCtrlType == EPressureControlType.PressureValve || TorqueCalcMethod == ETorqueCalcMethod.PressureTable;
+                return PressureCtrlType == EPressureControlType.VDrive106 || TorqueCalcMethod == ETorqueCalcMethod.PressureTable;
             }
 
             if (name is nameof(PPumpDisplacement)

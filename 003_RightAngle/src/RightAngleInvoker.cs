@@ -16,16 +16,16 @@ namespace RightAngle
                 // false without navigating.
                 switch (StateManager.Peek())
                 {
-                    case EAppState.kRun:
+                    case EAppState.RunProgram:
                         UILib.UIExec(() => PgmRunner.It?.Exit());
                         break;
-                    case EAppState.k3DEdit:
+                    case EAppState.Edit3D:
                         UILib.UIExec(Edit3DProg.It.Close);
                         break;
-                    case EAppState.kDPEdit:
+                    case EAppState.EditDirect:
                         UILib.UIExec(DirectPgmEditor.It.Close);
                         break;
-                    case EAppState.kHome:
+                    case EAppState.HomePage:
                         break;
                     default:
                         return false;
@@ -47,7 +47,7 @@ namespace RightAngle
         {
             var file = progName.ToLower().EndsWith(".fx") ? progName : progName + ".fx";
             var x = Path.Combine(RALib.ProgramFolder, file);
-            if (StateManager.Peek() != EAppState.kHome || !File.Exists(x))
+            if (StateManager.Peek() != EAppState.HomePage || !File.Exists(x))
                 return false;
             UILib.UIExec(() => RA.MainWin.CheckAndRun(x, option, HomePage.ESetupSheet.DontShow));
             return true;

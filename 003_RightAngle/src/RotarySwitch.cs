@@ -7,7 +7,6 @@ using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Media.Animation;
 using Flux.API;
-using GStep;
 
 namespace RightAngle
 {

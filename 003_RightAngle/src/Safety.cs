@@ -1,3 +1,4 @@
+using static RightAngle.StringResources;
 namespace RightAngle;
 
 //-----------------------------------------------------------------------------
@@ -51,9 +52,9 @@ public class Safety
     set
     {
       if (value != mSafetyType) {
-        // A restart is requested only when Standard or Premium is entered or left; changes between
+        // A restart is requested only when DSPAPMCS or MCSEX is entered or left; changes between
         // other types, or setting the same value, raise no warning.
-        bool safetyChange = value is ESafetyType.Standard or ESafetyType.Premium || mSafetyType is ESafetyType.Standard or ESafetyType.Premium;
+        bool safetyChange = value is ESafetyType.DSPAPMCS or ESafetyType.MCSEX || mSafetyType is ESafetyType.DSPAPMCS or ESafetyType.MCSEX;
         if (safetyChange) WarnUserToRestart();
         mSafetyType = value;
       }

@@ -1,5 +1,4 @@
 using Flux.API;
-using Flux.Base;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -7,8 +6,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
 using Petrel;
-using RABase;
-using static RABase.ULib;
 using static RABase.RDefs;
 using BitmapSource = System.Windows.Media.Imaging.BitmapSource;
 
@@ -56,7 +53,7 @@ namespace RightAngle
         /// option must not be -1; it is passed to PgmRunner.Run when the program is started on
         /// close.
         /// </summary>
-        public SetupSheet(BendProgram pgm, int option):base(null, false, false, true, false, false, double.NaN, EAppState.InSetup)
+        public SetupSheet(BendProgram pgm, int option):base(null, false, false, true, false, false, double.NaN, EAppState.SetupSheet)
         {
             if (option == -1) throw new NotSupportedException("SetupSheet option should be set first");
             Toast.Show("Please wait...");
@@ -266,7 +263,7 @@ namespace RightAngle
             var brush = RPens.DarkDot;
 
             //line right after the flatimg
-            Children.Add(new RLine(new Point(mLineLeft, mFlatImg.Top.Round(Round)), new Point(mLineLeft, (UILib.ScreenSize.Item2 - 28).Round(Round)), brush));
+            Children.Add(new RLine(new Point(mLineLeft, mFlatImg.Top.Round(Round)), new Point(mLineLeft, (UILib.ScreenSize.Item2 - 28.0).Round(Round)), brush));
             var p = (int)(mFlatImg.Top + mFlatImgHeight + InfoTopAndBottomMargin / 2.0).Round(Round);
 
             //line above 3dImg
@@ -335,7 +332,7 @@ namespace RightAngle
         int mMountNo;
         bool mRunPgmOnExit;
         #region Constructor
-        public MiniSetupSheet(BendProgram pgm):base(null, true, false, true, false, false, double.NaN, EAppState.InSetup)
+        public MiniSetupSheet(BendProgram pgm):base(null, true, false, true, false, false, double.NaN, EAppState.MiniSetupSheet)
         {
             mPgm = pgm;
             Width = 650;

@@ -1,5 +1,4 @@
 using RabBase.Models;
-using RightAngle.Models.App;
 
 
 namespace RightAngle;

@@ -6,8 +6,7 @@ namespace RightAngle
     using System.Windows;
     using Flux.API;
     using static Flux.API.BTool;
-    using static EnterpriseRA.UILib;
-    using static EnterpriseRA.BaseTypes.RStatics;
+    using static RightAngle.UILib;
     using static DictionaryExtensions;
 
 

@@ -3,9 +3,7 @@ using System.Windows;
 using Petrel;
 using Flux.API;
 using System;
-using MLib;
 using static RightAngle.ResUtils;
-using static MLib.Misc;
 using System.Windows.Input;
 using System.Linq;
 using System.Collections.Generic;
@@ -19,7 +17,7 @@ namespace RightAngle {
     /// close it, it has an owner, and it pushes the FileManager state. The point argument is not
     /// used.
     /// </summary>
-    public SmallDlg(string text, Point point) : base(null, false, true, true, state: EAppState.FileManager) {
+    public SmallDlg(string text, Point point) : base(null, false, true, true, state: EAppState.SmallDlg) {
       WindowStartupLocation = WindowStartupLocation.Manual;
       Background = RBrushes.DlgBgrd;
       BorderThickness = RBorderThickness;
@@ -238,7 +236,7 @@ namespace RightAngle {
 
     #region Helper functions
     static RButton MakeButton(string text, int left, int top, int width) {
-      var b = new RButton(ERTag.RawText, width: width, font: UILib.BigFont, fontSize: 22) { Text = text, Left = left, Top = top};
+      var b = new RButton(ERTag.RawText, minWidth: width, fontFamily: UILib.BigFont, fontSize: 22) { Text = text, Left = left, Top = top};
       return b;
     }
     #endregion

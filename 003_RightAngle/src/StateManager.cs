@@ -10,7 +10,7 @@ namespace RightAngle
         /// False when the stack is empty rather than throwing. Pop and Peek throw on an empty
         /// stack.
         /// </summary>
-        public static bool IsInHomePage => sStack.Any() && sStack.Peek() == EAppState.Home;
+        public static bool IsInHomePage => sStack.Any() && sStack.Peek() == EAppState.HomePage;
 
 
         static readonly Stack<EAppState> sStack = new Stack<EAppState>();

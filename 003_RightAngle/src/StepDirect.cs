@@ -35,7 +35,11 @@ namespace RightAngle
         public override double ActualRadius
         {
             get => Radius;
+            set => Radius = value;
         }
+        public override double BendingForce => RA.GetAirBendStaples(mPgm.MtlSettings, Angle, BendLength).Force * 1000;
+        public override double BendingPoint => throw new NotImplementedException();
+        public override Figure GetImage(int cx, int cy, double lie, Color32 bgrd, int xRot, int zRot, EView mask) => throw new NotImplementedException();
 
         public override bool DirectY { get => mDirectY; set => mDirectY = value; }
         private bool mDirectY;

@@ -4,7 +4,7 @@ namespace RightAngle;
 
 using System;
 using static System.Math;
-using static DoubleExtensions;
+using static RightAngle.DoubleExtensions;
 using BendCalc = Flux.API.BendCalc;
 
 public class SyvebexBendOpCalc : IBendOpCalc
@@ -45,7 +45,7 @@ public class SyvebexBendOpCalc : IBendOpCalc
             // The bend angle goes to the tool set in radians, while the other angles are passed in
             // degrees as stored.
             var gTbls = new ToolSet(mInfo.BendLength,
-                                  angle: D2R(mInfo.Angle),
+                                  angle: mInfo.Angle.D2R(),
                                   punchR: mInfo.PunchRadius,
                                   punchLInterlockA: mInfo.PunchAngle,
                                   vWidth: mInfo.DieVWidth,
@@ -94,19 +94,19 @@ public class SyvebexBendOpCalc : IBendOpCalc
     {
         // Effective die opening: the V width plus the part of each die radius that lies beyond the
         // V edge, for the die's interior angle.
-        var v1 = 2 * dieR * Tan((PI / 2 - D2R(dieA / 2)) / 2) + dieVWidth;
+        var v1 = 2 * dieR * Tan((PI / 2 - (dieA / 2).D2R()) / 2) + dieVWidth;
         var th = dieR + punR + thick;
-        var ba2 = D2R((180 - bendAngle) / 2);
+        var ba2 = ((180 - bendAngle) / 2).D2R();
         // Half angle at which punch and die radii meet the sheet. When the square root has a
         // negative argument this becomes NaN, which is why it is checked before use.
         var maxForceAngle = Atan2(v1 - Sqrt(v1 * v1 - 4 * th * th), th);
         var maxForceCorrectionAngle = PI - 2 * maxForceAngle;
 
-        var forceCorrectionFactor = GetForceFactor(bendAngle, R2D(maxForceCorrectionAngle));
+        var forceCorrectionFactor = GetForceFactor(bendAngle, maxForceCorrectionAngle.R2D());
 
         // Capping the half angle at the contact limit keeps the lever arm from shrinking toward
         // zero and the force from growing without bound.
-        if (!IsNaN(maxForceAngle) && maxForce)
+        if (!maxForceAngle.IsNaN() && maxForce)
         {
             ba2 = Min(ba2, maxForceAngle);
         }
@@ -140,9 +140,9 @@ public class SyvebexBendOpCalc : IBendOpCalc
                                       double thick, double bendAngle, double punR, double bendLen,
                                       double kFactor, double tensile)
     {
-        var dieHalfAngleRad = PI / 2 - D2R(dieA / 2);
+        var dieHalfAngleRad = PI / 2 - (dieA / 2).D2R();
         var v1 = 2 * dieR * Tan(dieHalfAngleRad / 2) + dieVWidth;
-        var ba2 = D2R((180 - bendAngle) / 2);
+        var ba2 = ((180 - bendAngle) / 2).D2R();
 
         var material = 1.2; // if the material was not heat tereated
         var friction = 0.4; // assumed that little oil is available
@@ -186,7 +186,7 @@ public class SyvebexBendOpCalc : IBendOpCalc
 
         // When no V width is given, the common 8×thickness die is assumed; for example, 2 mm sheet
         // gives a 16 mm V.
-        if (IsZero(dieVWidth))
+        if (dieVWidth.IsZero())
             dieVWidth = mInfo.Thickness * 8.0;
 
         // The sheet is bent past the target by the springback, so the force is worked out at angle
@@ -330,11 +330,11 @@ public class SyvebexBendOpCalc : IBendOpCalc
     public Tuple<double, double> GetFormDepth(double targetAngle, double springBack)
     {
         // A flat bend (180°) has no penetration.
-        if (EQ(targetAngle, 180))
+        if (targetAngle.EQ(180))
             return Tuple.Create(0.0, 0.0);
 
         var vWidth = mInfo.DieVWidth;
-        var alpha2 = D2R(mInfo.DieAngle);
+        var alpha2 = mInfo.DieAngle.D2R();
         var beta = AlphaToBeta(targetAngle);
         var dieRadius = mInfo.DieRadius;
         var tbl = mInfo.Thickness;
@@ -394,7 +394,7 @@ public class SyvebexBendOpCalc : IBendOpCalc
             var d = nn_k / mInfo.Thickness;
             var dd = d * lambda0;
             lambda1 = 1 - 1 / (2 + n) * 11 * Pow(3, -0.5 * (1 + n)) * Pow(fy / e_mod, 1 - n) * Pow(dd, 1 - n);
-            if (EQ(lambda1, lambda0))
+            if (lambda1.EQ(lambda0))
                 break;
             lambda0 = lambda1;
         }
@@ -425,7 +425,7 @@ public class SyvebexBendOpCalc : IBendOpCalc
     {
         // The interior angle is clamped to the range 30.1–168.9° so it stays inside the table and
         // the interpolation.
-        var angle = Clamp(R2D(interiorAngle), 30.1, 168.9); // constraint to the allowable angle ranges (30.1-168.9 degrees assumes little or no overbend or hemming operations). 
+        var angle = Clamp(interiorAngle.R2D(), 30.1, 168.9); // constraint to the allowable angle ranges (30.1-168.9 degrees assumes little or no overbend or hemming operations). 
         var v2 = vWidth / mInfo.VRRatio; // v_ow / r_v
 
         int i;
@@ -441,8 +441,8 @@ public class SyvebexBendOpCalc : IBendOpCalc
                 x2 = sBRA[i];
                 if ((angle >= x1) && (angle <= x2))
                 {
-                    y1 = LieOn(angle, x1, x2);
-                    return Along(y1, sBRB[i - 1], sBRB[i]);
+                    y1 = angle.LieOn(x1, x2);
+                    return y1.Along(sBRB[i - 1], sBRB[i]);
                 }
             }
             return 1;
@@ -451,9 +451,9 @@ public class SyvebexBendOpCalc : IBendOpCalc
         {
             // Below 90° the radius moves linearly from the punch radius at 30° to V/VRRatio at
             // 90°, and is then expressed as a fraction of V/VRRatio.
-            var y = LieOn(angle, 30, 90);
+            var y = angle.LieOn(30, 90);
 
-            var maxBendRadius = Along(y, punchRadius, v2);
+            var maxBendRadius = y.Along(punchRadius, v2);
             var maxBendConstant = maxBendRadius / v2;
             return maxBendConstant;
         }
@@ -483,7 +483,7 @@ public class SyvebexBendOpCalc : IBendOpCalc
             return 0;
 
         // With zero springback, the TBS radius is used directly instead of the formula.
-        if (EQ(springBack, 0) && Parameters.UseTBS)
+        if (springBack.EQ(0) && Parameters.UseTBS)
             return mStaples.ActualRadius;
 
         var punchRadius = mInfo.PunchRadius;
@@ -491,7 +491,7 @@ public class SyvebexBendOpCalc : IBendOpCalc
 
         var k = 1d / mInfo.VRRatio;
         var chokkn_vE = AlphaToBeta(90.0);
-        var factor = GetBendRadiusFactor(mInfo.DieVWidth, mInfo.PunchRadius, mInfo.Thickness, D2R(angle));
+        var factor = GetBendRadiusFactor(mInfo.DieVWidth, mInfo.PunchRadius, mInfo.Thickness, angle.D2R());
         // Below 90° the real half angle is used and the table factor is dropped.
         if (angle < 90.0)
         {
@@ -499,7 +499,7 @@ public class SyvebexBendOpCalc : IBendOpCalc
             factor = 1.0;
         }
 
-        var v1Eff = V1ToVEff(chokkn_vE, mInfo.DieVWidth, mInfo.DieRadius, D2R(mInfo.DieAngle));
+        var v1Eff = V1ToVEff(chokkn_vE, mInfo.DieVWidth, mInfo.DieRadius, mInfo.DieAngle.D2R());
 
         // The bend radius can never be smaller than the punch radius scaled by the springback
         // ratio.
@@ -609,7 +609,7 @@ public class SyvebexBendOpCalc : IBendOpCalc
         var asf = Parameters.AngleSensitivityFactor;
         // A factor other than 1 scales each measured deviation around the correction angle before
         // it is turned into depth.
-        if (!EQ(asf, 1))
+        if (!asf.EQ(1))
         {
             a1 = (a1 - forceAngle) * asf + forceAngle;
             a2 = (a2 - forceAngle) * asf + forceAngle;

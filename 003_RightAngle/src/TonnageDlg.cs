@@ -7,7 +7,7 @@ namespace RightAngle
 	{
 		readonly RNumericEdit mEdit;
 
-		public TonnageDlg(RDialog parent, double tonnage = double.NaN) : base(parent, false, true, true, false, true, 280, Petrel.EAppState.APP__MESSAGES)
+		public TonnageDlg(RDialog parent, double tonnage = double.NaN) : base(parent, false, true, true, false, true, 280, Petrel.EAppState.None)
 		{
 			Height                = 180;
 			WindowStartupLocation = WindowStartupLocation.Manual;

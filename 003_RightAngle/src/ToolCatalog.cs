@@ -4,7 +4,7 @@ using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
 using Flux.API;
-using Utils = RUtils;
+using Utils = RightAngle.RUtils;
 
 namespace RightAngle;
 

@@ -5,6 +5,7 @@ using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
+using Flux.API;
 
 namespace RightAngle {
 	internal class DieComparer : Comparer<BDie> {
@@ -88,8 +89,8 @@ namespace RightAngle {
 		public void SaveInventory() => mLib.ForEach(a => a.SaveInventory());
 		#endregion Construction
 
-		public List<BDie> GetSuitableDies(double fThickness, bool checkInventory = true) {
-			List<BDie> Dies = (checkInventory ? InventoryTools : Tools).OfType<BDie>().ToList();
+		public List<BDie> GetSuitableDies(double fThickness, bool exactThickness = true) {
+			List<BDie> Dies = (exactThickness ? InventoryTools : Tools).OfType<BDie>().ToList();
 			// Drops dies whose opening is under four times the thickness, and dies of 89 degrees
 			// or more.
 			Dies.RemoveIf(a => a.VWidth < fThickness*4 || a.Angle >= 89);
@@ -189,7 +190,7 @@ namespace RightAngle {
 		public static bool ValencyOK(BTool tool) => RALib.BMC.CanUse(tool);
 		public static Brush GetBrushForValency(EInfo info, BTool tool) => ((info == EInfo.MissingMenses || info == EInfo.BentToCurvature || info == EInfo.AlternativeCompilation) && ValencyOK(tool) == false) ? RBrushes.HighlightText : RBrushes.Text;
 
-		public void Reload(bool saveInventory) {
+		public void Reload(bool saveInventory = false) {
 			if (saveInventory) {
 				// Saves through the singleton before the libraries are replaced. During the first
 				// construction It is still unset, and the caller passes false anyway.

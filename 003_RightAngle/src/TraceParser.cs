@@ -6,6 +6,7 @@ using System.Linq;
 using System.Runtime;
 using System.Text;
 using Flux.API;
+using static RightAngle.StringResources;
 
 namespace RightAngle
 {

@@ -3,6 +3,7 @@ using System.Collections.Concurrent;
 using System.Diagnostics;
 using System.IO;
 using Path = System.IO.Path;
+using static RightAngle.StringResources;
 using System.IO.Ports;
 using System.Runtime.CompilerServices;
 using System.Windows;
@@ -11,11 +12,8 @@ using System.Windows.Controls.Primitives;
 using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Shapes;
-using EnterpriseRA;
 using Flux.API;
-using Flux.API.Translate;
 using Petrel;
-using Petrel.Drawing;
 
 namespace RightAngle
 {
@@ -78,7 +76,7 @@ namespace RightAngle
 						case EMachineType.Hybrid:
 							switch (MLib.YAxisSettings.General.HybridType)
 							{
-								case EHybridType.Boost: return new[] { X(691), X(692), X(697, "S1"), X(697, "S2"), X(697, "S3"), X(697, "S4"), X(697, "S5"), X(697, "S6") };
+								case EHybridType.Rexroth: return new[] { X(691), X(692), X(697, "S1"), X(697, "S2"), X(697, "S3"), X(697, "S4"), X(697, "S5"), X(697, "S6") };
 								case EHybridType.ePrAX: return new[] { X(691), X(692), X(693), X(697, "MB1"), X(697, "MB3"), X(697, "MB4"), X(697, "MB5"), X(697, "MB6") };
 							}
 							break;
@@ -465,7 +463,7 @@ namespace RightAngle
 			if (LoadTrace())
 			{
 				// Chart
-				mEditor = new DwgEditor(mPart.Dwg) { DontAllowZoomOut = true };
+				mEditor = new DwgEditor(mPart.Dwg, false) { DontAllowZoomOut = true };
 				mZoomPan = new RDWGViewChanger(mEditor, true);
 				mPanel.Add(mZoomPan, Dock.Left);
 				mPanel.Add(mEditor, Dock.Top);

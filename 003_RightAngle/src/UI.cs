@@ -1,4 +1,8 @@
+using System.Collections;
 using System.Diagnostics.CodeAnalysis;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Media;
 
 using Point = System.Windows.Point;
 using Size = System.Windows.Size;
@@ -163,16 +167,16 @@ public static class UI
       res.Top = editCenter - res.Height/2 - (unit == EMeasure.Angle ? 5 : 2);
       return res;
    }
-   public static FormattedText MakeText(string text, double size, Typeface? typeface = null, Brush? foreground = null,
-      TextAlignment align = TextAlignment.Left)
+   public static FormattedText MakeText(this string text, double size, Typeface? typeface = null, Brush? brush = null,
+      TextAlignment alignment = TextAlignment.Left)
    {
       Typeface tf = typeface ?? UILib.BigFont.GetNormalTypeface();
-      Brush fg = foreground ?? RBrushes.Text;
+      Brush fg = brush ?? RBrushes.Text;
       var ft = new FormattedText(text, RA.InvariantCulture, System.Windows.FlowDirection.LeftToRight,
-         tf, size, fg, RA.DPIScale) { TextAlignment = align };
+         tf, size, fg, RA.DPIScale) { TextAlignment = alignment };
       return ft;
    }
-   public static ScrollViewer MakeScrollViewer(object? content, PanningMode mode = PanningMode.Both,
+   public static ScrollViewer MakeScrollViewer(object? content, PanningMode panningMode = PanningMode.Both,
        ScrollBarVisibility horizontal = ScrollBarVisibility.Auto,
        ScrollBarVisibility vertical = ScrollBarVisibility.Auto,
        bool focusable=true)
@@ -182,7 +186,7 @@ public static class UI
       // Marking boundary feedback handled stops the window from bouncing when touch panning
       // reaches the end of the content.
       res.ManipulationBoundaryFeedback += (_, e) => e.Handled = true;
-      ScrollViewer.SetPanningMode(res, mode);
+      ScrollViewer.SetPanningMode(res, panningMode);
       return res;
    }
    public static PasswordBox MakePasswordBox(double width, double height)

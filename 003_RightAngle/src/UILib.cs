@@ -155,6 +155,7 @@ public static class UILib
     /// </summary>
     public static bool        IsLightTheme => Theme is EColorTheme.Light or EColorTheme.User;
     public static bool        IsLORMETORTheme   => Theme is EColorTheme.LORMETOR;
+    public static bool        IsJFYTheme   => Theme is EColorTheme.JFY;
 
     public static void CreateRenderWindow()
     {

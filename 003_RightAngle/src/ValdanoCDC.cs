@@ -1,18 +1,11 @@
 using Flux.API;
-using MLib.OX;
-using MLib.Util.Collections;
-using MLib.XA;
-using RABase.Service;
-using RightAngle.Models.App;
-using RightAngle.PLC;
-using RightAngle.PressData;
+using RabBase.Models;
 using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Runtime.InteropServices;
-using static MLib.Util.MLibUtility.MessageFunctions;
-using static RABase.Logging.Log;
 using static RightAngle.ReleasePointExtractor;
+using static RightAngle.StringResources;
 namespace RightAngle;
 /// <summary>
 /// Builds the ordered list of motion targets for one bend step and collects soft-limit and
@@ -37,7 +30,7 @@ public class ValdanoCDC(MBendStep step, EOpMode mode) : CycleDataCreator(step, m
             var cycleData = new List<CycleData>();
             // A backgauge delay entry is only added for a brake-hit transition that has a valid
             // delay; any other transition starts without it.
-            if (StartAxes == EBGTransition.BrakeHit && StartDelay.IsValidNumber())
+            if (StartAxes == Flux.API.EBGTransition.BrakeHit && StartDelay.IsValidNumber())
             {
                 cycleData.Add(GetBGDelay());
             }
@@ -135,10 +128,10 @@ public class ValdanoCDC(MBendStep step, EOpMode mode) : CycleDataCreator(step, m
             errors = [.. mErrors.DistinctBy(a => a.Item2).OrderBy(a => tk(a.Item1))];
             var startAxesString = StartAxes switch
             {
-                EBGTransition.BrakeHit => StartDelay.IsValidNumber() ? X(EStepChange.Delayed) : X(EStepChange.Auto),
-                EBGTransition.DownButton => X(EStepChange.DownButton),
-                EBGTransition.TDCExternal => X(EStepChange.TDCExternal),
-                EBGTransition.Manual => X(EBGTransition.Manual),
+                Flux.API.EBGTransition.BrakeHit => StartDelay.IsValidNumber() ? X(EStepChange.Delayed) : X(EStepChange.Auto),
+                Flux.API.EBGTransition.DownButton => X(EStepChange.DownButton),
+                Flux.API.EBGTransition.TDCExternal => X(EStepChange.TDCExternal),
+                Flux.API.EBGTransition.Manual => X(Flux.API.EBGTransition.Manual),
                 _ => ""
             };
             return (cycleData, startAxesString);
@@ -213,8 +206,8 @@ public class ValdanoCDC(MBendStep step, EOpMode mode) : CycleDataCreator(step, m
         double speed = MBendStep.DecompressionSpeed * (mStep.DecompressionSpeedPercent / 100.0);
         var axisTargets = new List<AxisData>()
         {
-            new PLCAxisData(mBrake.Y1, EAxisCommand.MaxTorque | EAxisCommand.Move, mStep.DecompressionPosition1, speed, TONN: mStep.Y1Tonnage),
-            new PLCAxisData(mBrake.Y2, EAxisCommand.MaxTorque | EAxisCommand.Move, mStep.DecompressionPosition2, speed, TONN: mStep.Y2Tonnage),
+            new PLCAxisData(mBrake.Y1, EAxisCommand.MaxTorque | EAxisCommand.Move, mStep.DecompressionPosition1, speed, tonnage: mStep.Y1Tonnage),
+            new PLCAxisData(mBrake.Y2, EAxisCommand.MaxTorque | EAxisCommand.Move, mStep.DecompressionPosition2, speed, tonnage: mStep.Y2Tonnage),
         };
         return ConstructCycleData(mStep, EState.DecompressionPoint, axisTargets);
     }
@@ -229,8 +222,8 @@ public class ValdanoCDC(MBendStep step, EOpMode mode) : CycleDataCreator(step, m
                     | EAxisCommand.RamOpenMove | EAxisCommand.EmgMove;
         var axisTargets = new List<AxisData>()
         {
-            new PLCAxisData(mBrake.Y1, cmd, mStep.PinchPosition, speed, TONN: mStep.Y1Tonnage),
-            new PLCAxisData(mBrake.Y2, cmd, mStep.PinchPosition, speed, TONN: mStep.Y2Tonnage),
+            new PLCAxisData(mBrake.Y1, cmd, mStep.PinchPosition, speed, tonnage: mStep.Y1Tonnage),
+            new PLCAxisData(mBrake.Y2, cmd, mStep.PinchPosition, speed, tonnage: mStep.Y2Tonnage),
         };
         var state = OutPinch() ? EState.PinchOut : EState.BodyCorrectionHoldPosition;
         // Fast hem takes precedence over the other pinch states.
@@ -248,8 +241,8 @@ public class ValdanoCDC(MBendStep step, EOpMode mode) : CycleDataCreator(step, m
         double speedPre = MBendStep.SlowDownSpeed;
         var axisTargets = new List<AxisData>()
         {
-            new PLCAxisData(mBrake.Y1, cmd, mStep.Y1 - mStep.FastHemDist, speedPre * percent / 100, TONN: tonn),
-            new PLCAxisData(mBrake.Y2, cmd, mStep.Y2 - mStep.FastHemDist, speedPre * percent / 100, TONN: tonn),
+            new PLCAxisData(mBrake.Y1, cmd, mStep.Y1 - mStep.FastHemDist, speedPre * percent / 100, tonnage: tonn),
+            new PLCAxisData(mBrake.Y2, cmd, mStep.Y2 - mStep.FastHemDist, speedPre * percent / 100, tonnage: tonn),
         };
 
         return ConstructCycleData(mStep, EState.FastClosingFromPinch, axisTargets);
@@ -263,8 +256,8 @@ public class ValdanoCDC(MBendStep step, EOpMode mode) : CycleDataCreator(step, m
         double speedPre = MBendStep.SlowDownSpeed;
         var axisTargets = new List<AxisData>()
         {
-            new PLCAxisData(mBrake.Y1, cmd, mStep.SlowDownPosition, speedPre * percent / 100, TONN: spec_tonn),
-            new PLCAxisData(mBrake.Y2, cmd, mStep.SlowDownPosition, speedPre * percent / 100, TONN: spec_tonn),
+            new PLCAxisData(mBrake.Y1, cmd, mStep.SlowDownPosition, speedPre * percent / 100, tonnage: spec_tonn),
+            new PLCAxisData(mBrake.Y2, cmd, mStep.SlowDownPosition, speedPre * percent / 100, tonnage: spec_tonn),
         };
 
         return ConstructCycleData(mStep, EState.TowardsSlowPoint, axisTargets);
@@ -291,7 +284,7 @@ public class ValdanoCDC(MBendStep step, EOpMode mode) : CycleDataCreator(step, m
         Dictionary<string, double>? sd = null;
         // The next step's backgauge targets and safety distances are sent at the release point
         // only when the next transition is Manual.
-        if (NextStartAxes == EBGTransition.Manual)
+        if (NextStartAxes == Flux.API.EBGTransition.Manual)
         {
             AddNextBGTarget(axisTargets);
             sd = GetSafetyDistance(mNextStep);
@@ -315,7 +308,7 @@ public class ValdanoCDC(MBendStep step, EOpMode mode) : CycleDataCreator(step, m
             if (id != -1) { mErrors.Add(Tuple.Create(log, X(id))); }
         }
 
-        return ConstructCycleData(mStep, state, axisTargets, 0, safetyDistance: sd);
+        return ConstructCycleData(mStep, state, axisTargets, 0, more: sd);
     }
 
     void AddNextBGTarget(List<AxisData> axisTargets)

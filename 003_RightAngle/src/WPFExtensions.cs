@@ -23,6 +23,11 @@ namespace RightAngle
 		}
 
 		/// <summary>
+		/// Places the element in the first column of the given row.
+		/// </summary>
+		public static Grid Add(this Grid grid, UIElement elem, int row) => grid.Add(elem, row, 0);
+
+		/// <summary>
 		/// A null element is skipped, so optional children can be chained without checks.
 		/// </summary>
 		public static T Add<T>(this T sp, UIElement elem) where T : Panel

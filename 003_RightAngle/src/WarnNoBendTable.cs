@@ -1,5 +1,7 @@
 namespace RightAngle;
 
+using System.Windows;
+
 /// <summary>
 /// Modal choice: DialogResult true means edit the bend table, false means use the alternative named
 /// on the second button.
@@ -20,7 +22,7 @@ internal class WarnNoBendTable : RDialog
 
 		Width = 420;
 
-		var label = new RLabel("No Bend Table has been configured", Width, alignment: TextAlignment.Center)
+		var label = new RLabel("No Bend Table has been configured", Width, align: TextAlignment.Center)
 		{	Left = 0, Top = 50 };
 		Children.Add(label);
 

@@ -2,7 +2,6 @@ using System.Collections.Immutable;
 using System.Runtime.InteropServices;
 
 using System.Linq;
-using RightAngle.Models.App;
 namespace RightAngle;
 
 /// <summary>

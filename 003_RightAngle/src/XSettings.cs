@@ -12,7 +12,6 @@ using System.Windows.Controls;
 using System.Xml.Serialization;
 using System.Runtime.CompilerServices;
 using Flux.API;
-using RABase;
 using System.ComponentModel;
 
 namespace RightAngle
@@ -197,6 +196,10 @@ namespace RightAngle
 	{
 		public int StrID { get; private set; }
 		public GroupSettingsAttribute(int id) { StrID = id; }
+		/// <summary>
+		/// The name only documents the group; the caption comes from id.
+		/// </summary>
+		public GroupSettingsAttribute(string name, int id) : this(id) { }
 	};
 
 	[AttributeUsage(AttributeTargets.Property)]
@@ -222,6 +225,7 @@ namespace RightAngle
 		public LengthAttribute() : base(EMeasure.Length)
 		{
 		}
+		public LengthAttribute(string name) : this() { }
 	};
 
 	public sealed class AngleAttribute : MeasureAttribute
@@ -392,6 +396,7 @@ namespace RightAngle
 	public sealed class StiffnessForceAttribute : MeasureAttribute
 	{
 		public StiffnessForceAttribute() : base(EMeasure.StiffnessForce) { }
+		public StiffnessForceAttribute(string name, string unitName) : this() { }
 	}
 
 	public sealed class PressureAttribute : MeasureAttribute
@@ -440,6 +445,14 @@ namespace RightAngle
 		}
 	}
 
+	/// <summary>
+	/// Named user levels for LevelAttribute; Expert is the level of the machine settings (3).
+	/// </summary>
+	public static class MLev
+	{
+		public const int Expert = 3;
+	}
+
 	[AttributeUsage(AttributeTargets.Method | AttributeTargets.Property | AttributeTargets.Field, AllowMultiple = false)]
 	public sealed class SkipAttribute : Attribute
 	{
@@ -481,6 +494,11 @@ namespace RightAngle
 			Id = id;
 			Id2 = id2;
 		}
+
+		/// <summary>
+		/// stepId is the parameter id under another name; it fills the gaps of the Id numbering.
+		/// </summary>
+		public IdAttribute(int stepId) : this(stepId, 0) { }
 	}
 
 	[AttributeUsage(AttributeTargets.Property | AttributeTargets.Field, AllowMultiple = false)]

@@ -1,6 +1,5 @@
 using Flux.API;
 
-using RABase;
 
 using System;
 using System.Collections.Generic;
@@ -43,7 +42,7 @@ namespace PelbeRex
 
 		public override string ColName(int n)                          
 		{
-			return "{0}".X(mPgm[n].SeqNo + 1);
+			return (mPgm[n].SeqNo + 1).ToString();
 		}
 
 		public override object GetData(object row, int col) => GetVal((E) row, mPgm[col]);
@@ -450,7 +449,7 @@ namespace PelbeRex
 		/// Gives the selectable back gauge surfaces for the two NBGSurface rows. Every other row
 		/// gets an empty array.
 		/// </summary>
-		internal static (string, object)[] GetChoices(E caption, BendStep step)
+		internal static (string descr, object val)[] GetChoices(E caption, BendStep step)
 		{
 			(string, object)[] GetSurfaces(int nBG)
 			{
@@ -504,7 +503,7 @@ namespace PelbeRex
 		/// <summary>
 		/// Returns (min, max) for a row. Both stay NaN for rows without a numeric range.
 		/// </summary>
-		internal static (double, double) GetLimits(E caption, BendStep step)
+		internal static (double min, double max) GetLimits(E caption, BendStep step)
 		{
 			////////////////////////////////////////
 			// Range checking
@@ -950,7 +949,7 @@ namespace PelbeRex
 				break;
 
 			case E.StepChange:
-				step.StepChange2 = (EBGTransition) obj;
+				step.StepChange2 = (Flux.API.EBGTransition) obj;
 				break;
 
 			case E.RamCorr:

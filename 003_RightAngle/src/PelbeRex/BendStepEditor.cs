@@ -190,7 +190,7 @@ namespace PelbeRex
 			}
 			if (!mEdit3D)
 			{
-				var cb = new RCheckbox(111.X(), width: 25) { Left = 10, Top = 34 * (x + 1) };
+				var cb = new RCheckbox(111.X(), height: 25) { Left = 10, Top = 34 * (x + 1) };
 				mEditPanel.Children.Add(cb);
 				cb.Checked = mStep.DirectY;
 				AddRAEventHandler(cb, OnDirectYChanged);
@@ -356,7 +356,7 @@ namespace PelbeRex
 				x = 270;
 				alignment = TextAlignment.Left;
 			}
-			var label = new RLabel(txt, textAlignment: alignment) { Top = row * 35, Tag = column };
+			var label = new RLabel(txt, align: alignment) { Top = row * 35, Tag = column };
 			if (column > 0)
 				label.Left = x;
 			else
@@ -383,7 +383,7 @@ namespace PelbeRex
 
 		private RCheckbox MakeCheckBox(BendSheet.E caption, string cbtxt, double row = 0, double column = 0)
 		{
-			var cb = new RCheckbox(cbtxt, width: 25) { Left = column * 130 + 20, Top = row * 35 + 2, Tag = caption, WhiteTick = true };
+			var cb = new RCheckbox(cbtxt, height: 25) { Left = column * 130 + 20, Top = row * 35 + 2, Tag = caption, WhiteTick = true };
 			if (IsYesNo(caption))
 				cb.Checked = (BendSheet.EYesNo)BendSheet.GetVal(caption, mStep) == BendSheet.EYesNo.Yes;
 			else

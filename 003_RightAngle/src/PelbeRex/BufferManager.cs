@@ -1,17 +1,9 @@
-using MachineApps.Core;
-using RABase.Controls.UserInput;
-using PelbeRex.Controls.UserInput;
-using PelbeRex.Core;
-using PelbeRex.Hw;
-using PelbeRex.Hw.Drivers;
-using PelbeRex.Models;
-using PelbeRex.Models.Program;
 using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
 using System.Timers;
-using X = RABase.Culture.ResourceString;
+using X = RightAngle.StringResourceExtensions;
 
 namespace PelbeRex {
     internal class BufferManager {
@@ -291,7 +283,7 @@ namespace PelbeRex {
                 if(point.Slave.Name == "S1" || point.Slave.Name == "S2") {
                     // Stops at the first failed send and returns that result, so later way-points
                     // are not sent.
-                    result = sComm.SendBufferData(point.Slave.Name == "S1" ? EBufferID.S1MPTorque : EBufferID.S2MPTorque, bytes.ToArray(), sToken);
+                    result = sComm.SendBufferData(point.Slave.Name == "S1" ? EBufferID.SheetSupportWayPts1 : EBufferID.SheetSupportWayPts2, bytes.ToArray(), sToken);
                     if(result != ECommResult.Success) return result;
                 }
             }

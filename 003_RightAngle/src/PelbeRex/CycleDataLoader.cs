@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Flux.API;
-using MLib = PelbeRex.DMModelLib;
+using MLib = PelbeRex.MLib;
 
 namespace PelbeRex
 {
@@ -208,7 +208,7 @@ namespace PelbeRex
 
         /// <summary>
         /// Calibration runs last, after every step has been validated and marked. For
-        /// AccuratePosition steps the corrected value may go down to the hard minimum instead of
+        /// HardBGMove steps the corrected value may go down to the hard minimum instead of
         /// the soft one.
         /// </summary>
         private CycleData CalibratePosition(CycleData data)
@@ -225,7 +225,7 @@ namespace PelbeRex
                 if (axis.Axis.Type == Axis.EType.BG && axis.Axis.Calibrator != null)
                 {
                     var val = axis.Axis.GetCorrectedPos(axis.Position);
-                    var minZ = (data.CycleStartHint & ECycleStartHint.AccuratePosition) != 0
+                    var minZ = (data.CycleStartHint & ECycleStartHint.HardBGMove) != 0
                         ? a.Axis.HardMinPos
                         : a.Axis.MinPos;
                     val = val.Clamp(minZ, a.Axis.MaxPos);
@@ -393,7 +393,7 @@ namespace PelbeRex
 
                 switch (state)
                 {
-                    case EState.Delay:
+                    case EState.GaugeDelay:
                         if (!cd["X1"].Position.EQ(LastKnownPosition(brake.X1)))
                         {
                             yield return "Position different in delay cycle";
@@ -478,7 +478,7 @@ namespace PelbeRex
                 foreach (var a in cd.Axes.Where(a => !a.Axis.Dummy))
                 {
                     string s;
-                    if ((cd.CycleStartHint & ECycleStartHint.AccuratePosition) == 0)
+                    if ((cd.CycleStartHint & ECycleStartHint.HardBGMove) == 0)
                         s = a.Axis.IsInLimit(a.Position);
                     else
                         s = a.Axis.IsInHardLimit(a.Position);
@@ -737,10 +737,10 @@ namespace PelbeRex
 
                 var cycleData = new PLCCycleData(
                     state: isFirstBGMove ? cd.State : EState.IntermediateGaugeMovement,
-                    axisData: posListData,
+                    axes: posListData,
                     dwellTime: cd.DwellTime,
-                    crownAim: cd.CrownAim,
-                    cycleStartHint: startHint,
+                    crownaim: cd.CrownAim,
+                    hint: startHint,
                     more: cd.More);
                 if (cycleData["Z1"] != null && cycleData["Z2"] == null ||
                     cycleData["Z1"] == null && cycleData["Z2"] != null)

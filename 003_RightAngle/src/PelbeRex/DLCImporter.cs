@@ -2,7 +2,6 @@ using System.Collections.Immutable;
 using System.IO;
 using System.Text;
 using Flux.API;
-using RALib;
 
 namespace PelbeRex;
 
@@ -343,11 +342,11 @@ internal class DLCImporter
 			case EToken.StepChange:
 				step.StepChange2 = i switch
 				{
-					10 => EBGTransition.Immediate,
-					11 => EBGTransition.ForwardImmediate,
-					15 => EBGTransition.Disable,
-					13 => EBGTransition.Stop,
-					_ => EBGTransition.Delayed,
+					10 => Flux.API.EBGTransition.Immediate,
+					11 => Flux.API.EBGTransition.ForwardImmediate,
+					15 => Flux.API.EBGTransition.Disable,
+					13 => Flux.API.EBGTransition.Stop,
+					_ => Flux.API.EBGTransition.Delayed,
 				};
 				break;
 

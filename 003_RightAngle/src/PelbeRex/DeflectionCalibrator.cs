@@ -1,6 +1,4 @@
-using Flux;
-using RALib.Tools;
-using RUtils;
+using static RightAngle.RUtils;
 
 namespace PelbeRex;
 

@@ -3,7 +3,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using static Flux.API.Axis;
+using static RightAngle.Axis;
 
 namespace PelbeRex
 {
@@ -446,7 +446,7 @@ namespace PelbeRex
 
             foreach (var axis in brake.Axes)
             {
-                if (axis.Type == EType.Press)
+                if (axis.Type == EType.Ram)
                 {
                     var pressCyl = mYSettings.Pressing;
                     axis.ForwardSpeed = pressCyl.PMaxOperatingSpeed;
@@ -542,7 +542,7 @@ namespace PelbeRex
         {
             var curl = RALib.BMC.Settings;
             var op = curl.OpDefault;
-            op.BGTransition = EBGTransition.Fixed;
+            op.BGTransition = Flux.API.EBGTransition.Fixed;
             op.BGTransitionDelay = 0;
 
             op.RamAutoDecompress = true;
@@ -847,7 +847,7 @@ namespace PelbeRex
             {
                 if (mDefaultKeys == null)
                 {
-                    var lines = "Core/ncr.default.mk".OpenRead().ReadAllLines();
+                    var lines = ResUtils.OpenRead("Core/ncr.default.mk").ReadAllLines();
                     // Each line is split on spaces, so the first token must parse as an EMKKey and
                     // the second is the raw value including its trailing ";". Values that contain
                     // spaces are cut at the first one.

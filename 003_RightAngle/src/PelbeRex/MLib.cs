@@ -12,6 +12,7 @@ using System.Diagnostics;
 using System.Threading.Tasks;
 using System.Net;
 using System.Text;
+using Machine = RightAngle.Machine;
 
 namespace PelbeRex
 {
@@ -482,7 +483,7 @@ namespace PelbeRex
                 }
                 else if (reloadYParam)
                 {
-                    PressBrake.RTMachine.Trigger((int)EAction.YParamReload, 0, 0);
+                    PressBrake.RTMachine.Trigger(SettingsAdr.YParamLoad, 0, 0);
                 }
             }
 

@@ -108,7 +108,7 @@ internal class PCCSComm : ISafetyComm {
             this.mModbus = Modbus.Make(MLib.General.Safety.SerialPort.ToPortName(), 19200,
                 System.IO.Ports.Parity.None);
 
-            var result = this.IsActive ? ECommResult.Success : ECommResult.NotAvailable;
+            var result = this.IsActive ? ECommResult.Success : ECommResult.ConnectionError;
 
             if (result == ECommResult.Success) {
                 // Start Timer

@@ -1,0 +1,9 @@
+namespace RightAngle;
+
+/// <summary>
+/// Common texts looked up by member name through X(ECommonStr.Member).
+/// </summary>
+public enum ECommonStr
+{
+  Invalid,
+}

@@ -1,0 +1,159 @@
+// Stand-in for the Flux CAD/bend-technology kernel (outside library): a sheet-metal part (flat drawing, folded model, bend technology).
+namespace Flux.API;
+
+/// <summary>
+/// A sheet-metal part: its flat drawing (Dwg), its folded model (Model) and the bend technology made for a machine.
+/// Saved as a .fx file (a curl of the part). The stand-in folds by turning the drawing's bend lines into flexes and
+/// unfolds back to the drawing the model was folded from; it reads no 3D model files.
+/// </summary>
+public class Part
+{
+	[Flags]
+	public enum EFlags { NoRecord = 1 }
+
+	public PartInfo Info { get; set; } = new();
+	public Dictionary<string, object> MiscData { get; set; } = [];
+	public Drawing2 Dwg { get; set; }
+	public SheetModel Model { get; set; }
+	/// <summary>A surface (non sheet-metal) 3D model waiting for SheetMetalize.</summary>
+	public SheetModel SurfaceModel { get; set; }
+	public EFlags Flags { get; set; }
+	public BendTech BendTech { get; set; }
+
+	/// <summary>Loads a part: a .fx program or a DXF drawing.</summary>
+	public static Part Load(string file)
+	{
+		if (Path.GetExtension(file).Equals(".fx", StringComparison.OrdinalIgnoreCase))
+		{
+			using var st = File.OpenRead(file);
+			var fx = LoadFX(st);
+			fx.Info.FileName = file;
+			return fx;
+		}
+		if (!Path.GetExtension(file).Equals(".dxf", StringComparison.OrdinalIgnoreCase))
+			throw new APIException(EResult.Aborted, $"Cannot read {Path.GetFileName(file)}: no reader for this file type");
+		var prt = new Part { Dwg = Drawing2.Load(file) };
+		prt.Info.Name = Path.GetFileNameWithoutExtension(file);
+		prt.Info.SrcFilename = file;
+		return prt;
+	}
+
+	public static Part LoadFX(Stream st)
+	{
+		if (KStore.Load<Part>(st) is not Part prt)
+			throw new APIException(EResult.Aborted, "Not a part file");
+		prt.BendTech?.Attach(prt);
+		// The model's bend lines are those of its flat drawing.
+		if (prt.Model?.Flat != null)
+			prt.Model.BendLines = prt.Model.BendLines
+				.Select(b => prt.Model.Flat.Entities.OfType<E2Bendline>().FirstOrDefault(a => a.UID == b.UID) ?? b).ToList();
+		return prt;
+	}
+
+	public void SaveFX(string path, ESaveFX flags)
+	{
+		Info.FileName = path;
+		KStore.Save(this, path);
+	}
+
+	/// <summary>Folds the flat drawing: every bend line becomes a flex of the model.</summary>
+	public void FoldTo3D(bool overwrite)
+	{
+		if (Model != null && !overwrite)
+			return;
+		if (Dwg == null)
+			throw new APIException(EResult.Aborted, "No flat drawing to fold");
+		var model = new SheetModel { Flat = Dwg, KFactor = Model?.KFactor ?? 0.5 };
+		foreach (var bl in Dwg.Entities.OfType<E2Bendline>())
+		{
+			model.Flexes.Add(new E3Flex(new AirBendSpine(bl.InteriorAngle), bl.Radius, bl.KFactor));
+			model.BendLines.Add(bl);
+		}
+		Model = model;
+	}
+
+	/// <summary>Makes the flat drawing from the model: the drawing it was folded from, with the flexes' radius and K-factor.</summary>
+	public void UnfoldTo2D(bool overwrite = false)
+	{
+		if (Dwg != null && !overwrite)
+			return;
+		if (Model?.Flat == null)
+			throw new APIException(EResult.Aborted, "No model to unfold");
+		for (int i = 0; i < Model.BendLines.Count && i < Model.Flexes.Count; i++)
+			(Model.BendLines[i].Radius, Model.BendLines[i].KFactor) = (Model.Flexes[i].Radius, Model.Flexes[i].KFactor);
+		Dwg = Model.Flat;
+	}
+
+	/// <summary>Turns the surface model into the sheet-metal model.</summary>
+	public void SheetMetalize(bool overwrite)
+	{
+		if (Model != null && !overwrite)
+			return;
+		Model = SurfaceModel ?? throw new APIException(EResult.Aborted, "No surface model");
+		SurfaceModel = null;
+	}
+
+	/// <summary>The separate bodies of the part; a stand-in part is one body.</summary>
+	public Part[] ExplodePart() => [this];
+
+	/// <summary>Makes the bend technology of the part for the machine: one bend operation per flex of the model.</summary>
+	public void MakeBendTech(BendMachine machine, bool canEdit)
+	{
+		if (Model == null && Dwg != null)
+			FoldTo3D(false);
+		var tech = new BendTech { Machine = machine, CanEdit = canEdit };
+		if (Model != null)
+			for (int i = 0; i < Model.Flexes.Count; i++)
+			{
+				var f = Model.Flexes[i];
+				var bl = i < Model.BendLines.Count ? Model.BendLines[i] : null;
+				double len = bl == null ? 0 : Enumerable.Range(0, bl.Pts.Length / 2).Sum(n => Dist(bl.Pts[2 * n], bl.Pts[2 * n + 1]));
+				tech.Ops.Add(new BendOp
+				{
+					SeqNo = i,
+					IntAngle = Math.Abs(f.Spine.Angle) * 180 / Math.PI,
+					IsMountain = f.Spine.Angle < 0,
+					Radius = f.Radius,
+					ActualRadius = f.Radius,
+					KFactor = f.KFactor,
+					BendLength = len,
+					BendLineUIDs = bl == null ? [] : [bl.UID],
+					Kind = EBendKind.Air,
+					Settings = machine?.Settings?.OpDefault?.Clone() ?? new BendOpSettings(),
+				});
+			}
+		tech.Attach(this);
+		BendTech = tech;
+	}
+
+	static double Dist(Point2 a, Point2 b) => Math.Sqrt((a.X - b.X) * (a.X - b.X) + (a.Y - b.Y) * (a.Y - b.Y));
+}
+
+/// <summary>Descriptive data of a part.</summary>
+public class PartInfo
+{
+	public string Name { get; set; } = "";
+	public string FileName { get; set; } = "";
+	/// <summary>The file the part was imported from.</summary>
+	public string SrcFilename { get; set; } = "";
+	public string MatlName { get; set; } = "";
+	public double Thickness { get; set; }
+	public Size3 ModelSize { get; set; }
+	public Size2 FlatSize { get; set; }
+	/// <summary>Free key/value data stored with the part.</summary>
+	public Dictionary<string, string> Dict { get; set; } = [];
+}
+
+/// <summary>The folded sheet-metal model of a part: its flexes (bend zones) and default K-factor.</summary>
+public class SheetModel
+{
+	public double KFactor { get; set; } = 0.5;
+	public List<E3Flex> Flexes { get; set; } = [];
+	/// <summary>The flat drawing the model was folded from, and its bend lines in the order of Flexes.</summary>
+	public Drawing2 Flat { get; set; }
+	public List<E2Bendline> BendLines { get; set; } = [];
+
+	/// <summary>Picture of the model; the stand-in shows the outline it was folded from.</summary>
+	public Figure GetThumbnail(Color32 bgrd, int w, int h, double xRot, double zRot) =>
+		Figure.Render(Flat?.Entities.OfType<E2Pline>().Select(a => a.Pline) ?? [], w, h, bgrd);
+}
