@@ -26,7 +26,7 @@ namespace Flux.API;
 
 public static partial class Sys
 {
-	/// <summary>Loads the object stored in a .curl file; null if the file is missing or cannot be read.</summary>
+	/// <summary>Loads the object stored in a .curl file; null if the file is missing or its text is no .curl value.</summary>
 	public static object LoadCurl(string path)
 	{
 		if (!File.Exists(path))
@@ -34,7 +34,7 @@ public static partial class Sys
 		return LoadCurl(File.OpenRead(path));
 	}
 
-	/// <summary>Loads the object stored in a .curl stream (which is closed); null if it cannot be read.</summary>
+	/// <summary>Loads the object stored in a .curl stream (which is closed); null if its text is no .curl value.</summary>
 	public static object LoadCurl(Stream stream)
 	{
 		try
@@ -42,7 +42,7 @@ public static partial class Sys
 			using var reader = new StreamReader(stream);
 			return AuCurl.Read(reader.ReadToEnd());
 		}
-		catch (Exception e)
+		catch (Exception e) when (e is FormatException or OverflowException or ArgumentException)
 		{
 			System.Diagnostics.Trace.WriteLine($"LoadCurl: {e.Message}");
 			return null;
@@ -656,11 +656,11 @@ public static class AuCurl
 		{
 			const BindingFlags all = BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic;
 			if (type.GetConstructor(all, null, Type.EmptyTypes, null) is { } ctor)
-				return ctor.Invoke(null);
+				return ctor.Invoke(BindingFlags.DoNotWrapExceptions, null, [], null);
 			if (type.IsValueType)
 				return Activator.CreateInstance(type);
 			if (type.GetConstructors(all).FirstOrDefault(c => c.GetParameters().All(p => p.HasDefaultValue)) is { } opt)
-				return opt.Invoke(opt.GetParameters().Select(p => p.DefaultValue).ToArray());
+				return opt.Invoke(BindingFlags.DoNotWrapExceptions, null, opt.GetParameters().Select(p => p.DefaultValue).ToArray(), null);
 			return RuntimeHelpers.GetUninitializedObject(type);
 		}
 	}
