@@ -40,8 +40,8 @@ namespace RightAngle;
       char p = char.ToUpper (a[i]); // ordinal case insensitive compare
       char q = char.ToUpper (b[j]);
 
-      bool hypt1A = char.IsDigit (p);
-      bool hypt1B = char.IsDigit (q);
+      bool hypt1A = char.IsAsciiDigit (p);
+      bool hypt1B = char.IsAsciiDigit (q);
 
       // At a position where one string has a digit and the other does not, the digit sorts first.
       if (hypt1A != hypt1B)
@@ -94,8 +94,7 @@ namespace RightAngle;
 
     while (i < s.Length)
       {
-      // Only ASCII 0–9 are read here, although char.IsDigit also accepts other Unicode digits. A
-      // non-ASCII digit stops the read with i unchanged, and Compare then never advances past it.
+      // Only ASCII 0–9 are read here, as Compare takes only those for digits.
       int c = s[i] - '0';
       if ((c < 0) || (c > 9))
         break;

@@ -91,6 +91,8 @@ namespace RightAngle
         public void Start()
         {
             mRunDemoPLC = true;
+            // DemoComm.Init starts this with a fresh, empty controller memory: the axes home again.
+            mState = EPLCState.Unknown;
 
             Task t = new Task(StartAsync, mCTS.Token, TaskCreationOptions.LongRunning);
             t.Start();
@@ -257,7 +259,7 @@ namespace RightAngle
                 }
 
                 // Auto-homing runs only while mState is Unknown. UpdateHomedPosition sets Homed,
-                // so it runs once.
+                // so it runs once per Start.
                 if (mState == EPLCState.Unknown && mReady)
                 {
                     UpdateHomedPosition();

@@ -61,7 +61,7 @@ namespace RightAngle
         private RProfileSimViewChanger mPanAndZoom;
 
         public DirectPgmEditor(PgmDirect pgm, bool iNewPgm = true)
-            :base(null, false, false, true, true, false)
+            :base(null, false, false, true, true, false, state: Petrel.EAppState.EditDirect)
         {
             // Holds the most recently created editor for static access through It.
             sIt = this;

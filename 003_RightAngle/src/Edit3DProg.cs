@@ -155,7 +155,7 @@ namespace RightAngle
         EMode mCurrentMode = EMode.Simulation;
         Part mPart; BendTech mTech;
         readonly UserControl mFXPanel;
-        private Edit3DProg(Pgm3D pgm, bool setDirty) : base(null, false, false, true, true, false)
+        private Edit3DProg(Pgm3D pgm, bool setDirty) : base(null, false, false, true, true, false, state: Petrel.EAppState.Edit3D)
         {
 
             sIt = this; Name = ERNames.EditProgram.ToString();

@@ -114,6 +114,7 @@ namespace RightAngle
         {
             switch (cmd)
             {
+                case ECmd.Running: case ECmd.Update: case ECmd.SMD:  // the tabs' apply button while running
                 case ECmd.Apply:
                     // Reloads the current bend into the runner after applying, then refreshes the
                     // content from the result.

@@ -47,6 +47,7 @@ internal class HomePage : RDialog, INotifyRAPropChanged
       MLib.InitSettings();
       UILib.Init();
       PLog.Init();
+      PLog.Reset();
       if (!Permit.IsValid) {
          // ActivateRA shuts the application down when the permit is still not valid on close.
          new ActivateRA().ShowDialog();
@@ -185,6 +186,8 @@ internal class HomePage : RDialog, INotifyRAPropChanged
       if (reloadMachine) {
          StopComm();
          InitMachine();
+         // The link was stopped: it is opened again before the machine starts on it.
+         _ = DataComm.It.Init();
          StartComm();
       }
       UILib.Init();
@@ -216,6 +219,11 @@ internal class HomePage : RDialog, INotifyRAPropChanged
       var (pgm, error) = BendProgram.GetFromFile(file, setupNo, true);
       if (!error.IsBlank())
          PromptBox.Alert(this, error, false);
+      // A 3D program runs one setup: the only one, or the one the operator picks (-1: cancelled).
+      if (pgm is Pgm3D && setupNo == -1) {
+         setupNo = pgm.SetupChangeCount > 1 ? SelectSetup.Select(pgm) : 0;
+         pgm = setupNo == -1 ? null : BendProgram.GetFromFile(file, setupNo).program;
+      }
       if (pgm is null || !RA.CanCheckOut(pgm, ECheckoutReason.RunProgram, 215))
          return;
       if (opt == ESetupSheet.ShowIfNecessary)
@@ -268,8 +276,10 @@ internal class HomePage : RDialog, INotifyRAPropChanged
       };
       mConnector.Update(mModeSelector.ConnectionPt, pts, (mModeSelector.Left + mModeSelector.Width + PageLeft) / 2);
       mConnector.InvalidateVisual();
-      if (list)
+      if (list) {
+         mProgList.EditMode = mode == EMasterMode.Edit;
          mProgList.Refresh();
+      }
       PFire(ERAProp.ModeChanged);
    }
 
@@ -323,7 +333,7 @@ internal class HomePage : RDialog, INotifyRAPropChanged
             new ProfileList().ShowDialog();
             break;
          case EButton.DXF:
-            new ImportDXF(true, null, false).ShowDialog();
+            new ImportDXF(true, null, true).ShowDialog();
             break;
          case EButton.Model3D:
             new Import3D(null, false).ShowDialog();

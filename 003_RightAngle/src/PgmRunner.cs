@@ -407,7 +407,7 @@ namespace RightAngle
         protected int mInfoRight = 210, mStatusWidth = 560, mGap;
         [PStatic] protected static bool sNumericMode;
 
-        protected PgmRunner(BendProgram pgm) : base(null, false, false, true, true)
+        protected PgmRunner(BendProgram pgm) : base(null, false, false, true, true, state: EAppState.RunProgram)
         {
             // The single running instance is published before anything else, so code reached from
             // the constructor can already find it through It. UnLoadEvents clears it.
@@ -817,8 +817,15 @@ namespace RightAngle
             return ret;
         }
 
+        /// <summary>
+        /// The finished trace goes to the log (which keeps the last TraceNoOfBends), then the next
+        /// one is armed.
+        /// </summary>
         private void OnTraceCompleted()
-            => Dispatcher.BeginInvoke(() => Action(ECmd.Trigger));
+        {
+            if (File.Exists(Trace.FileName)) PLog.SaveTrace(File.ReadAllBytes(Trace.FileName));
+            Dispatcher.BeginInvoke(() => Action(ECmd.Trigger));
+        }
 
         void OnDataReceived(string deviceName, string value)
         {
@@ -1376,7 +1383,7 @@ namespace RightAngle
                 if (Parameters.AllowManualPositionZ) ec[2] = ECmd.ManualPosZ;
                 if (Parameters.DisplayTrace) ec.AddM(new[] { ECmd.Trace, ECmd.Trigger });
 
-                var right = new[] { ECmd.Numeric, ECmd.Edit, (!sNumericMode && !(mPgm?.DirectPgm ?? false)) ? ECmd.Views : ECmd.None, ECmd.Done };
+                var right = new[] { ECmd.Numeric, ECmd.Edit, (!sNumericMode && !(mPgm?.DirectPgm ?? false)) ? ECmd.Display : ECmd.None, ECmd.Done };
                 ec.AddM(right);
                 // On Lite, a list longer than nine commands has its blank slots removed so that it
                 // fits.

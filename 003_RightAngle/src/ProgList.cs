@@ -63,15 +63,15 @@ namespace RightAngle
       {
         if( miEditMode != value )
         { if (TransferMode || LinkMode) { Action(ECmd.Cancel); }  // Cancel the work
-          // Slot 0 of the main command set toggles between Edit and Done.
-          Cmds[0] = value ? ECmd.Done : ECmd.Edit;
+          // Slot 0 of the main command set is Edit in edit mode and Run in run mode.
+          Cmds[0] = value ? ECmd.Edit : ECmd.Run;
           mToolbar.Cmds = Cmds;
           Refresh();
           miEditMode = value;
         }
       }
     }
-    private bool miEditMode = false;
+    private bool miEditMode = true;  // Cmds start with Edit
 
     public string Status
     {

@@ -633,12 +633,14 @@ public static class StringExtensions
   public static string X(this int n, params object[] args) => string.Format(n.X(), args);
   /// <summary>
   /// English text with its string id: the id's translation, or the text itself when the id has
-  /// none; args fill the placeholders of either.
+  /// none; args fill the placeholders of either. With no args the placeholders stay, for callers
+  /// that format the text afterwards.
   /// </summary>
   public static string X(this string s, int id, params object[] args)
   {
     var x = id.X();
-    return string.Format(x == id.ToString() ? s : x, args);
+    x = x == id.ToString() ? s : x;
+    return args.Length == 0 ? x : string.Format(x, args);
   }
 
   /// <summary>

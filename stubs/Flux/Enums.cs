@@ -1,10 +1,10 @@
 // Stand-in for the Flux CAD/bend-technology kernel (outside library): the kernel's enums, with the members the program names.
 namespace Flux.API;
 
-/// <summary>Kind of a bend operation (names of several kernel versions).</summary>
+/// <summary>Kind of a bend operation (names of several kernel versions; the plain air bend goes by four of them).</summary>
 public enum EBendKind
 {
-	Air, AIR, StdAirBend, Standard, NORMAL, PRE, UNDO, Up, Down, Z, IO, OpenAngle, Flatten, Controlled,
+	Air, AIR, StdAirBend = Air, Standard = Air, NORMAL = Air, PRE, UNDO, Up, Down, Z, IO, OpenAngle, Flatten, Controlled,
 	BottomBend, BottomStroke, BottomHemming, Coining, Coining2, Coining3, LongBottoming, CurvedLocked, Stepsize,
 	BackGaugeToBendSurface, FLANGE, FLANGE_ALL, FlangingManual, FlangingRollerDeform, FlangingRollerSyncro,
 	FlangingSpecial1, Hem, Hemming, HemmingClose, FlatHemDown, FlatHemUp, JointDouble, JointSingle,

@@ -10,7 +10,7 @@ namespace RightAngle.Tests;
 
 /// <summary>
 /// What every RightAngle test starts from: RA.Testing, a data folder of its own under the temp
-/// folder, and the resource pack read through the program's own ZipResource (ResUtils also holds
+/// folder (the kernel's data folder inside it), and the resource pack read through the program's own ZipResource (ResUtils also holds
 /// WPF images, so it can't be loaded here).
 /// </summary>
 static class TestEnv
@@ -24,6 +24,7 @@ static class TestEnv
     {
         Directory.CreateDirectory(DataFolder);
         typeof(RALib).GetField("sDataFolder", BindingFlags.NonPublic | BindingFlags.Static)!.SetValue(null, DataFolder);
+        Flux.API.Sys.DataDir = Path.Combine(DataFolder, "Flux");
         RA.Testing = true;
     }
 

@@ -286,7 +286,7 @@ namespace PelbeRex
                         {
                             if (a.Axis.Name == axis.Name)
                             {
-                                var val = a.Speed * (1 - MLib.Default.Misc.ZBGSpeedDiffPercent / 100);
+                                var val = a.Speed * (1 - MLib.Default.Misc.ZBGSpeedDiffPercent / 100d);
                                 axisData.Add(a.CloneWithSpeed(val));
                             }
                             else

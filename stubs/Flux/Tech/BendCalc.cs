@@ -69,7 +69,7 @@ public class BendCalc
 	public BendStaples GetBendStaples(Workpiece wp, ToolSet ts, EBendKind kind = EBendKind.Air)
 	{
 		double t = wp.Thickness, v = ts.VWidth, L = ts.BendLength;
-		double rm = (wp.Material?.Tensile ?? 0) / 10;     // N/mm², stored ×10
+		double rm = (wp.Material?.Tensile ?? 0) / 10 * 9.80665;     // N/mm², stored ×10 in kg/mm²
 		double force = v > 0 ? 1.33 * rm * L * t * t / v / 1000 : double.PositiveInfinity;
 		double radius = Math.Max(ts.PunchRadius, v / 6.4);
 		double interior = ts.Angle;

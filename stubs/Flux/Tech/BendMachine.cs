@@ -3,7 +3,7 @@ namespace Flux.API;
 
 /// <summary>
 /// A press-brake machine definition, kept by the kernel in Sys.DataDir/Machine/&lt;Id&gt;/machine.curl with its
-/// bend settings in settings.curl beside it. Lengths in mm, tonnage in t.
+/// bend settings in settings.curl beside it. Lengths in mm, tonnage in kN (MLib picks the B41/3100/100 settings for 1000).
 /// </summary>
 public class BendMachine
 {
@@ -58,8 +58,7 @@ public class BendMachine
 	static readonly Dictionary<string, BendMachine> sCache = [];
 
 	/// <summary>
-	/// The machine of the id, loaded once. The stand-in ships no machine definitions: for an id it holds none it gives
-	/// an empty definition (no gauges, no valencies, zero sizes), so that the program can run.
+	/// The machine of the id, loaded once. For an id with no machine.curl the kernel gives its default definition.
 	/// </summary>
 	public static BendMachine Get(string id)
 	{
@@ -67,11 +66,35 @@ public class BendMachine
 		{
 			if (sCache.TryGetValue(id, out var bmc))
 				return bmc;
-			bmc = KStore.Load<BendMachine>(Path.Combine(Folder(id), "machine.curl")) ?? new BendMachine { Name = id };
+			bmc = KStore.Load<BendMachine>(Path.Combine(Folder(id), "machine.curl")) ?? Default(id);
 			bmc.Id = id;
 			bmc.Settings = KStore.Load<MachineSettings>(Path.Combine(Folder(id), "settings.curl")) ?? new MachineSettings();
 			return sCache[id] = bmc;
 		}
+	}
+
+	/// <summary>
+	/// The kernel's default press brake, as the program's shipped settings describe it (Res/Core/Settings.curl: 980 kN,
+	/// Y stroke 250, cylinders 2600 apart; brake.curl: gauges X1/X2, Z1/Z2, R1/R2): a 3100 mm table of 1000 kN
+	/// (100 t), 400 mm open height, centre at mid-table, and two back gauges that each travel the whole table
+	/// (Z, absolute), 0..600 mm deep (X) and 0..200 mm high (R), with a two-step finger: the front stop face
+	/// (at Y 0, Z 0) and a step 25 mm behind and 25 mm above it, both faces 40 wide and 15 high.
+	/// </summary>
+	static BendMachine Default(string id)
+	{
+		static BackGaugeDef Gauge() => new()
+		{
+			Stroke = new Bound3(0, 0, 0, 3100, 600, 200),
+			Surfaces = [
+				new FlatBGSurfDef { Cen = new Point3(0, 0, 0), DX = 40, DZ = 15 },
+				new FlatBGSurfDef { Cen = new Point3(0, 25, 25), DX = 40, DZ = 15 },
+			],
+		};
+		return new BendMachine
+		{
+			Name = id, TableLength = 3100, Tonnage = 1000, OpenHeight = 400, NCXCenter = 1550, MinZSpacing = 100,
+			Gauges = [Gauge(), Gauge()],
+		};
 	}
 
 	internal static void Forget(string id)

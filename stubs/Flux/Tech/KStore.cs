@@ -15,6 +15,9 @@ static class KStore
 {
 	public static void Save(object obj, string path) => Sys.SaveCurl(ToBag(obj, []), path);
 
+	/// <summary>The text Save writes, for a file that holds more than the object (a .fx program).</summary>
+	public static string ToText(object obj) => AuCurl.Write(ToBag(obj, []));
+
 	/// <summary>The object stored in the file; default when the file is missing or holds something else.</summary>
 	public static T Load<T>(string path) where T : class => File.Exists(path) ? FromBag(Sys.LoadCurl(path), typeof(T), []) as T : null;
 

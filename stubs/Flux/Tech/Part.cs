@@ -1,9 +1,12 @@
 // Stand-in for the Flux CAD/bend-technology kernel (outside library): a sheet-metal part (flat drawing, folded model, bend technology).
+using System.Globalization;
+using System.IO.Compression;
+
 namespace Flux.API;
 
 /// <summary>
 /// A sheet-metal part: its flat drawing (Dwg), its folded model (Model) and the bend technology made for a machine.
-/// Saved as a .fx file (a curl of the part). The stand-in folds by turning the drawing's bend lines into flexes and
+/// Saved as a .fx file: a zip of the part (a curl) and the summary the program list reads. The stand-in folds by turning the drawing's bend lines into flexes and
 /// unfolds back to the drawing the model was folded from; it reads no 3D model files.
 /// </summary>
 public class Part
@@ -40,7 +43,18 @@ public class Part
 
 	public static Part LoadFX(Stream st)
 	{
-		if (KStore.Load<Part>(st) is not Part prt)
+		Part prt;
+		try
+		{
+			using var zip = new ZipArchive(st, ZipArchiveMode.Read);
+			var entry = zip.GetEntry(PartEntry);
+			prt = entry == null ? null : KStore.Load<Part>(entry.Open());
+		}
+		catch (InvalidDataException)
+		{
+			prt = null;
+		}
+		if (prt == null)
 			throw new APIException(EResult.Aborted, "Not a part file");
 		prt.BendTech?.Attach(prt);
 		// The model's bend lines are those of its flat drawing.
@@ -53,8 +67,24 @@ public class Part
 	public void SaveFX(string path, ESaveFX flags)
 	{
 		Info.FileName = path;
-		KStore.Save(this, path);
+		using var zip = new ZipArchive(File.Create(path), ZipArchiveMode.Create);
+		using (var w = new StreamWriter(zip.CreateEntry(PartEntry).Open()))
+			w.Write(KStore.ToText(this));
+		using (var w = new StreamWriter(zip.CreateEntry("Summary").Open()))
+		{
+			// [Basic]: the info and its key/value data; [Bending]: the number of bends.
+			w.WriteLine("[Basic]");
+			w.WriteLine($"Name={Info.Name}");
+			w.WriteLine($"MatlName={Info.MatlName}");
+			w.WriteLine($"Thickness={Info.Thickness.ToString(CultureInfo.InvariantCulture)}");
+			foreach (var (key, value) in Info.Dict)
+				w.WriteLine($"{key}={value}");
+			w.WriteLine("[Bending]");
+			w.WriteLine($"Count={BendTech?.Ops.Count ?? 0}");
+		}
 	}
+
+	const string PartEntry = "Part";
 
 	/// <summary>Folds the flat drawing: every bend line becomes a flex of the model.</summary>
 	public void FoldTo3D(bool overwrite)

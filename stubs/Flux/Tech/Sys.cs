@@ -3,8 +3,9 @@ namespace Flux.API;
 
 public static partial class Sys
 {
-	/// <summary>The kernel's data folder (machines, tool catalogues, materials): CommonApplicationData/Flux/Data.</summary>
-	public static string DataDir { get; } = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "Flux", "Data");
+	/// <summary>The kernel's data folder (machines, tool catalogues, materials): CommonApplicationData/Flux/Data
+	/// (the RightAngle tests point it at their own folder).</summary>
+	public static string DataDir { get; internal set; } = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "Flux", "Data");
 
 	/// <summary>Version of the kernel.</summary>
 	public static string FluxVersion => typeof(Sys).Assembly.GetName().Version?.ToString() ?? "";
