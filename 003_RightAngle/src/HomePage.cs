@@ -8,9 +8,10 @@ using Petrel;
 namespace RightAngle;
 
 /// <summary>
-/// The main window. It runs the start-up (saved statics, settings, theme, logging, licence,
-/// plug-ins, communication), then hosts the mode selector with the page of each master mode: the
-/// home and create button stacks and the program list. Shutting it down stops the program.
+/// The main window. It runs the start-up (saved statics, settings, theme, logging, plug-ins,
+/// communication), then hosts the mode selector with the page of each master mode: the home and
+/// create button stacks and the program list. The licence is checked once it is shown. Shutting
+/// it down stops the program.
 /// </summary>
 internal class HomePage : RDialog, INotifyRAPropChanged
 {
@@ -20,25 +21,29 @@ internal class HomePage : RDialog, INotifyRAPropChanged
    public HomePage(App app) : base(StartUp(), false, state: EAppState.HomePage)
    {
       Name = ERNames.RAMainWindow.ToString();
-      Height = UILib.ScreenSize.Item2;
       RA.MainWin = this;
 
       // Plug-ins: the brick index is built once, so the switch is set before the first GetAll.
       Brick.DisableBrickMechanism = !MUtil.BrickEnabled;
       BUtils.Init();
+      // Its wait pumps through the main window's dispatcher.
+      UILib.CreateRenderWindow();
 
       StartComm();
       BuildUI();
       InitOptions();
-      _ = new MessageDisplay { Name = ERNames.MessageDisplay.ToString() };
+      _ = new MessageDisplay();
       GoToMode(EMasterMode.Home);
-      Loaded += (_, _) => HookDevices();
+      Loaded += (_, _) => {
+         if (CheckLicence())
+            HookDevices();
+      };
       AttachOrDetachSaveTrace();
    }
 
    /// <summary>
    /// Runs before the RDialog base constructor, which already reads the theme brushes and saved
-   /// statics. A refused licence ends the program here.
+   /// statics.
    /// </summary>
    static RDialog? StartUp()
    {
@@ -48,18 +53,24 @@ internal class HomePage : RDialog, INotifyRAPropChanged
       UILib.Init();
       PLog.Init();
       PLog.Reset();
-      if (!Permit.IsValid) {
-         // ActivateRA shuts the application down when the permit is still not valid on close.
-         new ActivateRA().ShowDialog();
-         if (!Permit.IsValid)
-            Environment.Exit(0);
-      }
-      if (!ChangeOEMDate.IsValid) {
-         PromptBox.Alert(null, 3002.X(), false);
-         Environment.Exit(0);
-      }
-      UILib.CreateRenderWindow();
       return null;
+   }
+
+   /// <summary>
+   /// Runs once the main window is shown, which the licence dialogs mask. A refused licence or
+   /// an expired OEM date ends the program here.
+   /// </summary>
+   bool CheckLicence()
+   {
+      // ActivateRA also shuts the application down when the permit is still not valid on close.
+      if (!Permit.IsValid)
+         new ActivateRA().ShowDialog();
+      if (Permit.IsValid && !ChangeOEMDate.IsValid)
+         PromptBox.Alert(this, 3002.X(), false);
+      else if (Permit.IsValid)
+         return true;
+      ShutDown();
+      return false;
    }
    #endregion
 
@@ -71,7 +82,6 @@ internal class HomePage : RDialog, INotifyRAPropChanged
       var machine = PressBrake.RTMachine;
       machine.ErrorMessageReceived += OnErrorMessage;
       machine.HintMessagesReceived += OnHints;
-      machine.OnPLCMesssageReceived += OnPLCMessage;
       // Start falls back to the demo controller itself and returns the reason as a message.
       var msg = machine.Start();
       IsCommInitialized = true;
@@ -87,7 +97,6 @@ internal class HomePage : RDialog, INotifyRAPropChanged
       machine.Stop();
       machine.ErrorMessageReceived -= OnErrorMessage;
       machine.HintMessagesReceived -= OnHints;
-      machine.OnPLCMesssageReceived -= OnPLCMessage;
       IsCommInitialized = false;
    }
 
@@ -99,8 +108,6 @@ internal class HomePage : RDialog, INotifyRAPropChanged
       foreach (var (type, text) in hints)
          MessageDisplay.AddMessage(type, true, text);
    }
-
-   static void OnPLCMessage(EPLCMsg msg) => PLog.OutL(ELog.Info, msg.ToString());
 
    /// <summary>
    /// Shows a message in the message window and hands it to the message plug-ins. Safe to call
@@ -122,7 +129,10 @@ internal class HomePage : RDialog, INotifyRAPropChanged
    void HookDevices()
    {
       KeyboardManager.HookRawHandle(this);
-      if (!Parameters.OCBDeviceName.IsBlank())
+      // Serial measuring reads the port, which its setter opens only when it is changed.
+      if (Parameters.OCBMethod == EOCBMeasureMethod.Serial)
+         KeyboardManager.WatchSerialPort();
+      else if (!Parameters.OCBDeviceName.IsBlank())
          KeyboardManager.Watch(Parameters.OCBDeviceName, Parameters.OCBEndChar, 0);
       if (!Parameters.BarCodeDeviceName.IsBlank())
          KeyboardManager.Watch(Parameters.BarCodeDeviceName, Parameters.BarCodeEndChar, Parameters.BarCodeTimeOut);
@@ -259,12 +269,14 @@ internal class HomePage : RDialog, INotifyRAPropChanged
             return;
          case EMasterMode.Settings:
             mModeSelector.SelectedMode = mode;
+            mModeSelector.InvalidateVisual();
             new MiscSettings().ShowDialog();
             mode = EMasterMode.Home;
             break;
       }
       mMode = mode;
       mModeSelector.SelectedMode = mode;
+      mModeSelector.InvalidateVisual();
       mHomeStack.Visibility = mode == EMasterMode.Home ? Visibility.Visible : Visibility.Collapsed;
       mCreateStack.Visibility = mode == EMasterMode.Create ? Visibility.Visible : Visibility.Collapsed;
       var list = mode is EMasterMode.Edit or EMasterMode.Run;
