@@ -152,10 +152,6 @@ namespace RightAngle
         AddInventory,
         ReleaseLicense,
         UseTBS,
-        /// <summary>
-        /// No tag: the label shows its own text.
-        /// </summary>
-        None = RawText,
         UseBendDeductions,
         UseRotaryBendTable,
         ValidationFoundPunch,
@@ -167,7 +163,11 @@ namespace RightAngle
         ValidationChangedPunchHolder,
         ValidationPunchHolderWillBeChanged,
         ValidationChangedDieHolder,
-        ValidationDieHolderWillBeChanged
+        ValidationDieHolderWillBeChanged,
+        /// <summary>
+        /// No tag: the label shows its own text. Last, so that it renumbers no member.
+        /// </summary>
+        None = RawText
     }
     // Locator to get resources
     public interface IResLocator

@@ -123,12 +123,14 @@ namespace RightAngle
                     mContent.Update();
                     break;
 
+                case ECmd.CrownAdjustInfo: case ECmd.SetGeneral:  // the angle and gauge tabs' copy button
                 case ECmd.Copy:
                     // Applies first so that pending edits are included in the copy.
                     mContent.Apply();
                     mContent.CopyCorrections();
                     break;
 
+                case ECmd.TwoAngles:  // the angle tab's reset button
                 case ECmd.Reset:
                     mContent.Action(ECmd.Reset);
                     break;

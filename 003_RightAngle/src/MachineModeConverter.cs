@@ -14,7 +14,7 @@ internal static class MachineModeConverter
     EOpMode.Auto => Petrel.EOperatingMode.Auto,
     EOpMode.Diagnostic => Petrel.EOperatingMode.Diagnostic,
     EOpMode.Calibration => Petrel.EOperatingMode.Calibration,
-    EOpMode.JogBeforeHome => Petrel.EOperatingMode.JogBeforeHome,
+    EOpMode.JogBeforeHome or EOpMode.JogVelocity or EOpMode.Reset => Petrel.EOperatingMode.JogBeforeHome,
     _ => throw new ArgumentOutOfRangeException(nameof(mode), mode, null),
   };
 }
