@@ -42,10 +42,12 @@ public class CaptionAndModeTests
             (EOpMode.Reset, EOperatingMode.JogBeforeHome)];
         foreach (var (mode, expected) in modes)
         {
-            // From another mode first, so that a mode left unchanged can't pass.
-            var (before, told) = expected == EOperatingMode.Manual ? (EOpMode.Program, EOperatingMode.Program) : (EOpMode.Manual, EOperatingMode.Manual);
-            BUtils.ModeChanged(before);
-            Assert.True(SpinWait.SpinUntil(() => MachineStatus.It.Mode == told, 5000));
+            // From another mode first, so that a mode left unchanged can't pass. Each change runs
+            // on a task of its own: one is awaited before the next is made.
+            var before = expected == EOperatingMode.Manual ? EOpMode.Program : EOpMode.Manual;
+            if (MachineStatus.It.Mode == expected)
+                BUtils.ModeChanged(before);
+            Assert.True(SpinWait.SpinUntil(() => MachineStatus.It.Mode != expected, 5000));
             BUtils.ModeChanged(mode);
             Assert.True(SpinWait.SpinUntil(() => MachineStatus.It.Mode == expected, 5000), mode.ToString());
         }
