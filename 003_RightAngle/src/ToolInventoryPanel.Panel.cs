@@ -252,10 +252,6 @@ namespace RightAngle {
 				else {
 					mButtonBar.Enable(cmds);
 				}
-				// The tool editor edits parametric tools only.
-				if (tool?.Parametric == null) {
-					mButtonBar.Disable(ECmd.Edit);
-				}
 			}
 		}
 
