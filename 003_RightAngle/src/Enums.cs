@@ -422,7 +422,6 @@ public enum ECmd:int {
 	CrownAdjustInfo=186,
 	Running=187,
 	SetGeneral=188,
-	Views=189,
 	Setups=190,
 	/// <summary>
 	/// No command clicked.

@@ -101,6 +101,17 @@ namespace RightAngle
             pint = new Point2((b1 * c2 - b2 * c1) / det, (c1 * a2 - c2 * a1) / det);
             return true;
         }
+        /// <summary>Bend deduction: BD = 2(R+T)·tan(a/2) - a(R+kT). Angles in radians; bendAngle is the supplement of the included angle.</summary>
+        public static double GetBendDeduction(double radius, double bendAngle, double thickness, double kFactor)
+        {
+            return 2 * (radius + thickness) * Math.Tan(bendAngle / 2) - bendAngle * (radius + kFactor * thickness);
+        }
+        /// <summary>The K-factor that gives the deduction: k = ((2(R+T)·tan(a/2) - BD)/a - R)/T, kept within 0..1 when clamp.</summary>
+        public static double GetKFactor(double radius, double bendAngle, double thickness, double deduction, bool clamp = true)
+        {
+            double k = ((2 * (radius + thickness) * Math.Tan(bendAngle / 2) - deduction) / bendAngle - radius) / thickness;
+            return clamp ? Math.Clamp(k, 0, 1) : k;
+        }
         #endregion
     }
 }

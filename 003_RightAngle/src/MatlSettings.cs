@@ -436,7 +436,7 @@ public class MatlSettings
       case EDeduction.Custom:
         // In Custom mode, the K-factor is back-solved from the user's deduction so the result
         // reproduces it.
-        k = Flux.Geo.GetKFactor(radius, supplement, mThickness, CustomDeduct);
+        k = Geo.GetKFactor(radius, supplement, mThickness, CustomDeduct);
         break;
       case EDeduction.BDTable:
         double d = BDEntry.GetDeduction(this);
@@ -446,7 +446,7 @@ public class MatlSettings
         break;
       }
 
-    return Flux.Geo.GetBendDeduction(radius, supplement, mThickness, k);
+    return Geo.GetBendDeduction(radius, supplement, mThickness, k);
     }
   /// <summary>
   /// [DO NOT REMOVE USED BY OTHER APPS]

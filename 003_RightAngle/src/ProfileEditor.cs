@@ -15,7 +15,6 @@ using Flux.API;
 
 enum EClick {
    None, Angle, Start, End, Corner, Radius, Length, DimStart, DimEnd,
-   Hem,
 }
 
 //..............................................................

@@ -886,7 +886,7 @@ namespace RightAngle
 			double deduction = settings.GetDeduction(angle);
 			// The K-factor routine takes the complement of the bend angle. For example, a 60° bend
 			// is passed as 120°.
-			double kFactor = Flux.Geo.GetKFactor(radius, Math.PI - angle, settings.Thickness, deduction, false);
+			double kFactor = Geo.GetKFactor(radius, Math.PI - angle, settings.Thickness, deduction, false);
 			return (radius, kFactor);
 		}
 

@@ -2,14 +2,13 @@ namespace RightAngle;
 
 /// <summary>
 /// The free forms of the text lookup, for files that import this class with `using static`:
-/// X(123), X(123, args), X("term") and X(SomeEnum.Member) give the same text as the StringExtensions
-/// forms 123.X(), "term".X() and SomeEnum.Member.X(), all through UILib.XLate.
+/// X(123), X(123, args) and X(SomeEnum.Member) give the same text as the StringExtensions
+/// forms 123.X() and SomeEnum.Member.X(), all through UILib.XLate.
 /// </summary>
 public static class StringResources
 {
   public static string X(int id) => id.X();
   public static string X(int id, params object[] args) => id.X(args);
-  public static string X(string term) => term.X();
   public static string X(Enum e) => e.X();
   /// <summary>
   /// msg(id) and msg(id, args) are the same lookup as X (MachineChangerDlg, MaterialEditor).

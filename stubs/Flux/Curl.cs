@@ -221,7 +221,6 @@ public sealed class AuField
 	internal AuField(FieldInfo fi)
 	{
 		mFI = fi;
-		mTypeName = AuCurl.TypeName(fi.FieldType);
 		// Auto-property fields are stored under the property's name.
 		mName = fi.Name.StartsWith('<') && fi.Name.EndsWith(">k__BackingField") ? fi.Name[1..fi.Name.IndexOf('>')] : fi.Name;
 		// The alternate name is the property that wraps the field: Angle for mAngle.
@@ -234,7 +233,6 @@ public sealed class AuField
 	public string Name => mName;
 	public string AltName => mAltName;
 	public EFieldTag Tag => mTag;
-	public string TypeName => mTypeName;
 	public FieldInfo FI => mFI;
 	public AuType FieldAuType => AuType.Get(mFI.FieldType);
 
@@ -260,7 +258,6 @@ public sealed class AuField
 	readonly string mName;
 	readonly string mAltName;
 	readonly EFieldTag mTag;
-	readonly string mTypeName;
 	[NonSerialized] readonly FieldInfo mFI;
 }
 

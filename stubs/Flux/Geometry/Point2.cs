@@ -22,7 +22,6 @@ public readonly struct Point2
 	}
 
 	public string ToS(int decimals) => $"{PMath.ToS(X, decimals)},{PMath.ToS(Y, decimals)}";
-	public override string ToString() => ToS(6);
 
 	public static Point2 operator *(Point2 p, double f) => new(p.X * f, p.Y * f);
 	public static Point2 operator *(Point2 p, Matrix2 m) =>

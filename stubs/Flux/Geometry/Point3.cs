@@ -12,7 +12,6 @@ public readonly struct Point3
 	public bool EQ(Point3 p) => Math.Abs(X - p.X) < PMath.Epsilon && Math.Abs(Y - p.Y) < PMath.Epsilon && Math.Abs(Z - p.Z) < PMath.Epsilon;
 
 	public string ToS(int decimals) => $"{PMath.ToS(X, decimals)},{PMath.ToS(Y, decimals)},{PMath.ToS(Z, decimals)}";
-	public override string ToString() => ToS(6);
 
 	public static Point3 operator *(Point3 p, double f) => new(p.X * f, p.Y * f, p.Z * f);
 }

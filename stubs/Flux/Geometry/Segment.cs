@@ -7,8 +7,6 @@ namespace Flux.API;
 /// </summary>
 public readonly struct Segment
 {
-	internal Segment(Point2 a, Point2 b) : this(a, b, Point2.Nil, 0) { }
-
 	internal Segment(Point2 a, Point2 b, Point2 center, double sweep)
 	{
 		A = a; B = b; Center = center; Sweep = sweep;

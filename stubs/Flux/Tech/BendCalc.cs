@@ -84,7 +84,7 @@ public class BendCalc
 			Force = (float)force,
 			BendStroke = Math.Max(stroke, 0),
 			ActualRadius = radius,
-			Deduction = Flux.Geo.GetBendDeduction(radius, bend, t, k),
+			Deduction = 2 * (radius + t) * Math.Tan(bend / 2) - bend * (radius + k * t),
 			SpringbackD = bend * 180 / Math.PI * (1 / ks - 1),
 			DINFormula = v > 0,
 		};

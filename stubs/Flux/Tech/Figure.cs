@@ -8,9 +8,6 @@ namespace Flux.API;
 /// <summary>A raster image made by the kernel (thumbnail of a drawing or model, image of a bend on the machine).</summary>
 public class Figure
 {
-	/// <summary>A blank image of the background colour.</summary>
-	public Figure(int width, int height, Color32 background) : this(Draw([], width, height, background)) { }
-
 	Figure(BitmapSource bitmap) => Bitmap = bitmap;
 
 	public BitmapSource Bitmap { get; }

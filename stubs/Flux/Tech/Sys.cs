@@ -76,14 +76,8 @@ public static class Settings
 /// </summary>
 public abstract class Repository
 {
-	protected Repository(string application) => Application = application;
-
-	public string Application { get; }
-
 	/// <summary>Raised when the repository's content changes: bit 1 programs, bit 2 configuration; the text says what.</summary>
 	public event Action<int, string> DbChanged;
-
-	protected void OnDbChanged(int what, string args) => DbChanged?.Invoke(what, args);
 
 	/// <summary>Stores the part under the URL (a null part releases the URL).</summary>
 	public abstract void Checkin(string url, Part part, int flags);
