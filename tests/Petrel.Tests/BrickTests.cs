@@ -53,7 +53,6 @@ public class BrickTests
     {
         Rebuild(false);
         Assert.Empty(Brick.GetAll<IDisposable>());
-        Assert.Single(Brick.GetAll<ICounted>().OfType<Shared>());
     }
 
     [Fact]

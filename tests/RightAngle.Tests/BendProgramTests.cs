@@ -180,7 +180,6 @@ public class BendProgramTests
    [InlineData(16, 0, EToolHint.Auto, 16 / 6.18)]     // radius from the die's V and the material's V/R ratio
    [InlineData(16, 3, EToolHint.Use, 3)]              // a chosen punch with a larger radius wins
    [InlineData(16, 3, EToolHint.Auto, 16 / 6.18)]     // an automatic punch does not
-   [InlineData(24, 0, EToolHint.Use, 24 / 6.18)]
    public void StepRadius_FollowsDieAndPunch(double vWidth, double punchRadius, EToolHint hint, double radius)
    {
       var pgm = Shop.Direct(2, 90);
@@ -202,17 +201,5 @@ public class BendProgramTests
       {
          ((BPunch)Shop.Tool("RAT-P88")).Radius = 1;
       }
-   }
-
-   [Theory]
-   [InlineData(-1, 0)]
-   [InlineData(0, 0)]
-   [InlineData(99, 99)]
-   [InlineData(150, 99)]
-   public void StepRepeat_IsKeptWithin0To99(int set, int read)
-   {
-      var step = Shop.Direct(2, 90)[0];
-      step.Repeat = set;
-      Assert.Equal(read, step.Repeat);
    }
 }

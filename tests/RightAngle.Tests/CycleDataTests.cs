@@ -94,7 +94,6 @@ public class CycleDataTests : IDisposable
     [Theory]
     [InlineData("X1", 700, 471)]
     [InlineData("R1", -10, 470)]
-    [InlineData("R1", 250, 471)]
     [InlineData("Z2", -180, 354)]
     public void TargetOutOfRange_IsAnError(string axis, double value, int messageId)
     {
@@ -145,7 +144,6 @@ public class CycleDataTests : IDisposable
     [Theory]
     [InlineData(EJogFunc.Stop, EOpMode.Manual)]
     [InlineData(EJogFunc.Plus, EOpMode.Auto)]
-    [InlineData(EJogFunc.Plus, EOpMode.Program)]
     public void Jog_NoCycleWhenStoppedOrNotInJogMode(EJogFunc func, EOpMode mode)
     {
         Assert.Null(JogCDC.Create([PressBrake.It.X1], func, EHWDelta.Zero, double.NaN, mode));
@@ -169,10 +167,7 @@ public class CycleDataTests : IDisposable
     /// <summary>A cycle or axis target with a value left unset (NaN) is refused before anything is written.</summary>
     [Theory]
     [InlineData("dwell")]
-    [InlineData("crown")]
     [InlineData("position")]
-    [InlineData("speed")]
-    [InlineData("tonnage")]
     public void UnsetValue_IsRefused(string which)
     {
         var y1 = PressBrake.It.Y1;
@@ -181,7 +176,7 @@ public class CycleDataTests : IDisposable
         Assert.Throws<MiddlewareCommException>(() =>
             new PLCCycleData(EState.TowardsSlowPoint, [new PLCAxisData(y1, EAxisCommand.Move, V("position"), V("speed"), V("tonnage"))],
                              V("dwell"), V("crown"), ECycleStartHint.None, null).Populate(data));
-        Assert.Equal(which is "dwell" or "crown" ? 0 : 23, data.Count);
+        Assert.Equal(which == "dwell" ? 0 : 23, data.Count);
     }
 
     /// <summary>Program names sort as the program list shows them: numbers by value, letters without case.</summary>

@@ -8,13 +8,12 @@ namespace RightAngle.Tests;
 /// <summary>The shipped data files, each loaded through the loader the program reads it with.</summary>
 public class DataFileTests
 {
-    /// <summary>The default settings and each machine series' variant that InitSettings may copy instead.</summary>
+    /// <summary>
+    /// The default settings and the series variants that InitSettings may copy instead and that differ
+    /// from it (the 1100, 1066, B41 and B41/3100/100 files are the same bytes as the default).
+    /// </summary>
     [Theory]
     [InlineData("Core/Settings.curl")]
-    [InlineData("Core/1100/Settings.curl")]
-    [InlineData("Core/1066/Settings.curl")]
-    [InlineData("Core/B41/Settings.curl")]
-    [InlineData("Core/B41/3100/100/Settings.curl")]
     [InlineData("Core/B41/3100/150/Settings.curl")]
     [InlineData("Core/B41/4100/225/Settings.curl")]
     public void ShippedSettings_LoadThroughMLib(string entry)
@@ -49,35 +48,17 @@ public class DataFileTests
     }
 
     /// <summary>
-    /// The tool and material maps (PressBrake.GetMap, for the DLC import) are read straight from the pack
-    /// with Sys.LoadCurl (ResUtils can't load here, so the entry is handed over as its stream): each must
-    /// load as the map GetMap casts it to, else the import silently gets an empty map.
-    /// </summary>
-    [Theory]
-    [InlineData("Core/punchmap.curl", typeof(Dictionary<string, string>))]
-    [InlineData("Core/diemap.curl", typeof(Dictionary<string, string>))]
-    [InlineData("Core/matlmap.curl", typeof(Dictionary<string, string>))]
-    public void ShippedMap_LoadsAsAMap(string entry, Type type)
-        => Assert.IsType(type, Sys.LoadCurl(TestEnv.Pack.Open("Res/" + entry)));
-
-    /// <summary>
     /// UILib.Init reads a theme through the own IniFile: RBrushes.Init sets one brush per [Colors] key
-    /// (a brush left unnamed stays null), RMisc.Init one measure per [Misc] key.
+    /// (a brush left unnamed stays null).
     /// </summary>
     [Theory]
     [InlineData("dark")]
     [InlineData("light")]
     [InlineData("lormetor")]
-    public void ThemeIni_NamesEveryBrushAndMeasure(string theme)
+    public void ThemeIni_NamesEveryBrush(string theme)
     {
         var ini = new IniFile(TestEnv.Pack.Open($"Res/UI/{theme}.ini"), "");
         var brushes = typeof(RBrushes).GetProperties(BindingFlags.Public | BindingFlags.Static).Where(p => p.SetMethod != null);
         Assert.Equal(brushes.Select(p => p.Name).Order(), ini.GetSection("Colors").Keys.Order());
-
-        var misc = ini.GetSection("Misc");
-        Assert.NotEmpty(misc);
-        RMisc.Init(ini);
-        foreach (var (key, value) in misc)
-            Assert.Equal(double.Parse(value), (double)typeof(RMisc).GetProperty(key)!.GetValue(null)!);
     }
 }

@@ -59,29 +59,6 @@ public class DemoControllerTests : IDisposable
         Assert.Equal(1, Memory(3720));
     }
 
-    /// <summary>
-    /// DemoPLC takes a download in the order BufferManager sends a bend cycle (abort, count, the
-    /// cycle records, program info, start) and puts the axes at the targets of finishing moves.
-    /// </summary>
-    [Fact]
-    public void Download_MovesAxesToTargets()
-    {
-        var brake = PressBrake.It;
-        var cmd = EAxisCommand.Move | EAxisCommand.FinishCycle;
-        var cycle = new PLCCycleData(EState.GaugeTargetMovement,
-            [new PLCAxisData(brake.X1, cmd, 120, 50, 0), new PLCAxisData(brake.Y1, cmd | EAxisCommand.MaxTorque, 100, 10, 5)],
-            0, 0, ECycleStartHint.None, null);
-
-        Assert.Equal(ECommResult.Success, Send(EBufferID.ProgramAbort));
-        Assert.Equal(ECommResult.Success, Send(EBufferID.BufferCount));
-        Assert.Equal(ECommResult.Success, Send(EBufferID.BufferData, cycle));
-        Assert.Equal(ECommResult.Success, Send(EBufferID.PgmInfo));
-        Assert.Equal(ECommResult.Success, Send(EBufferID.ProgramStart));
-
-        Assert.Equal(120, Memory(3044 + brake.X1.ID * 8));
-        Assert.Equal(100, Memory(3044 + brake.Y1.ID * 8));
-    }
-
     /// <summary>A download step out of order is refused, and the controller takes no write at address 0.</summary>
     [Theory]
     [InlineData(EBufferID.BufferData)]

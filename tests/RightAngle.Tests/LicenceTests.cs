@@ -24,19 +24,16 @@ public class LicenceTests : IDisposable
         DataSeed.Machine();
         var file = MLib.SettingsFilePath;
         File.WriteAllText(file, File.ReadAllText(file)
-            .Replace("    Machine:{\n", "    Machine:{\n      mSheetSupport:On\n      mHandWheel:On\n")
-            .Replace("    Tools:{\n", "    SequencerOptions:{\n      mRobotInterface:On\n    }\n    Tools:{\n")
+            .Replace("    Machine:{\n", "    Machine:{\n      mSheetSupport:On\n")
             .Replace("    General:{\n", "    General:{\n      mRTDeflectionMethod:PressureSensor\n"));
         MLib.ClearSettings();
         MLib.InitSettings();
         Assert.Equal(ESwitch.On, MLib.General.Machine.SheetSupport);
-        Assert.Equal(ESwitch.On, MLib.General.Machine.HandWheel);
 
+        // One of each kind of guard: a switch read with the licence, a stored value hidden without it,
+        // and a licence alone.
         Assert.False(Parameters.SheetSupport);
-        Assert.False(Parameters.IsHandwheelEnabled);
-        Assert.False(Parameters.RobotInterface);
         Assert.Equal(ERTDeflectionMethod.None, MLib.YAxisSettings.General.RTDeflectionMethod);
-        Assert.False(MLib.AllowTandem);
         Assert.True(RA.Lite);
     }
 

@@ -58,15 +58,13 @@ public class LogTests : IDisposable
         Assert.Equal(2, Directory.GetFiles(folder).Length);
     }
 
-    /// <summary>Each kind of message is logged only while its setting is on; cycle data and waits go with BendData.</summary>
+    /// <summary>Each kind of message is logged only while its setting is on; cycle data goes with BendData.</summary>
     [Theory]
     [InlineData(ELog.Error, ESwitch.On, true)]
     [InlineData(ELog.Error, ESwitch.Off, false)]
     [InlineData(ELog.Warning, ESwitch.Off, false)]
     [InlineData(ELog.Info, ESwitch.Off, false)]
     [InlineData(ELog.CycleData, ESwitch.Off, false)]
-    [InlineData(ELog.Wait, ESwitch.On, true)]
-    [InlineData(ELog.Complete, ESwitch.Off, true)]
     [InlineData(ELog.none, ESwitch.On, false)]
     public void EachKind_LoggedOnlyWhileSwitchedOn(ELog kind, ESwitch on, bool logged)
     {

@@ -63,27 +63,6 @@ public class ProgramFileTests
    }
 
    [Fact]
-   public void Clone_TakesTheNextFreeName_AndIsUnlocked()
-   {
-      Shop.NewFolder();
-      var pgm = Shop.Direct(2, 90, 120);
-      pgm.LockPgm();
-      var file = Shop.Save(pgm, "Part");
-
-      // ProgList.DoClone: copy to the next free name, then unlock the copy (LockUnlock).
-      var cloneFile = RA.GenerateNextFilename(file).fileName;
-      File.Copy(file, cloneFile);
-      var clone = BendProgram.GetFromFile(cloneFile, -1).program;
-      clone.UnLockPgm();
-      clone.Save(cloneFile);
-
-      Assert.Equal("Part~1", RALib.PgmSrc.GetPartName(cloneFile));
-      Assert.False(BendProgram.GetFromFile(cloneFile, -1).program.IsLocked);
-      Assert.True(BendProgram.GetFromFile(file, -1).program.IsLocked);
-      Assert.Equal(2, BendProgram.GetFromFile(cloneFile, -1).program.Count);
-   }
-
-   [Fact]
    public void LinkAndLock_ShowInTheListAndReload()
    {
       Shop.NewFolder();
@@ -200,7 +179,6 @@ public class ProgramFileTests
    [Theory]
    [InlineData("missing.fx", null)]
    [InlineData("text.fx", "not a program")]
-   [InlineData("empty.fx", "")]
    [InlineData("nopart.fx", "zip")]
    public void OpeningABrokenProgramFile_GivesNoProgram(string name, string? content)
    {

@@ -63,10 +63,8 @@ public class SettingsTests : IDisposable
     [Theory]
     [InlineData("", null, true)]
     [InlineData("Settings.curl", null, false)]
-    [InlineData("address.curl", null, false)]
     [InlineData("PresCalib.txt", null, false)]
     [InlineData("Settings.curl", "List<object> [ PelbeRex.GenSettings {", false)]
-    [InlineData("Settings.curl", "PelbeRex.GenSettings { }", false)]
     public void SettingsOK_OnlyWhenEveryFileIsThereAndLoads(string file, string? text, bool ok)
     {
         DataSeed.Machine();

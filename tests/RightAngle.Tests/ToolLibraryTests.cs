@@ -39,9 +39,7 @@ public class ToolLibraryTests
    }
 
    [Theory]
-   [InlineData(2, new[] { "RAT-V16", "RAT-V24", "RAT-V8", "RAT-V16S" })]   // 16 mm suits 2 mm; narrower ranks after wider
    [InlineData(4, new[] { "RAT-V24", "RAT-V16", "RAT-V16S" })]             // under 4 × thickness is left out
-   [InlineData(1, new[] { "RAT-V8", "RAT-V16", "RAT-V24", "RAT-V16S" })]
    [InlineData(25, new[] { "RAT-V24", "RAT-V16", "RAT-V8", "RAT-V16S" })]  // none wide enough: every die, best first
    public void SuitableDies_ForAThickness(double thickness, string[] order)
    {

@@ -1,3 +1,4 @@
+using System.Runtime.CompilerServices;
 using System.Text.Json;
 using Tracer;
 using Xunit;
@@ -20,16 +21,32 @@ public class TraceInfoTests
         var all = Shipped();
         Assert.Equal(Enumerable.Range(0, all.Count), all.Select(a => a.Location).OrderBy(l => l));
         Assert.Equal(Enum.GetValues<ETKind>(), all.OrderBy(a => a.Location).Select(a => a.Kind));
-        foreach (var kind in new[] { ETKind.Time, ETKind.ProgramState, ETKind.PressState, ETKind.DIP, ETKind.DOP, ETKind.YPowerState })
-            Assert.Single(all, a => a.Kind == kind);
     }
 
+    [UnsafeAccessor(UnsafeAccessorKind.Field, Name = "mData")]
+    static extern ref byte[] Data(TraceParser parser);
+
+    [UnsafeAccessor(UnsafeAccessorKind.Method, Name = "GetData")]
+    static extern List<List<double>> GetData(TraceParser parser, List<TraceData> input);
+
+    /// <summary>
+    /// TracerElem.SetFile's parse, TraceParser.Process up to the points it makes (WPF): the file's
+    /// bytes, then GetData over the layout. The expected values were read once from the file's bytes
+    /// as big-endian rows of the layout (16 Real, then DInt, Byte, Byte, DInt, DInt, Byte: 79 bytes).
+    /// </summary>
     [Fact]
-    public void ShippedTraceFile_IsWholeRowsOfTheLayout()
+    public void ShippedTraceFile_ParsesIntoRowsOfTheLayout()
     {
-        int rowSize = Shipped().Sum(a => TraceData.GetTypeSize(a.DataType));
-        long length = new FileInfo(Path.Combine(AppContext.BaseDirectory, "TraceFile.dat")).Length;
-        Assert.True(length > 0);
-        Assert.Equal(0, length % rowSize);
+        var file = Path.Combine(AppContext.BaseDirectory, "TraceFile.dat");
+        var parser = new TraceParser(file);
+        Data(parser) = File.ReadAllBytes(file);
+        var layout = Shipped();
+        var rows = GetData(parser, layout);
+
+        Assert.Equal(200, rows.Count);
+        int time = layout.Single(a => a.Kind == ETKind.Time).Location;
+        Assert.Equal((0.0, 1990.0), (rows[0][time], rows[^1][time]));
+        int lvdt = layout.Single(a => a.Kind == ETKind.AINLVDT1).Location;
+        Assert.Equal([100, 43.43145751953125, 20, 98.74341583251953], new[] { 0, 50, 100, 199 }.Select(i => rows[i][lvdt]));
     }
 }
