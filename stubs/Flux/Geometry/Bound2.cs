@@ -41,8 +41,6 @@ public readonly struct Bound2
 		return new(XMin - dx, YMin - dy, XMax + dx, YMax + dy);
 	}
 
-	public override string ToString() => string.Join(",", new[] { XMin, YMin, XMax, YMax }.Select(a => PMath.ToS(a, 6)));
-
 	internal static (float, float) Order(double a, double b) =>
 		a > b && double.IsFinite(a) && double.IsFinite(b) ? ((float)b, (float)a) : ((float)a, (float)b);
 }

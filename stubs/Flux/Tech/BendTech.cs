@@ -191,7 +191,7 @@ public class BendOp : BSimStage
 	/// <summary>Middle of the bend along the table.</summary>
 	public double XPosition { get; set; }
 	public double FlatWidth { get; set; }
-	public Bound2 FlatBound { get; set; }
+	public Bound3 FlatBound { get; set; }
 	public double BendingForce { get; set; }
 	public double Springback { get; set; }
 	public double BendPoint { get; set; }
