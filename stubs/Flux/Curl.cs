@@ -14,7 +14,8 @@
 // property's name). A field absent from a file keeps the value the constructor gives it, so written
 // files may be partial. Guid, DateTime and TimeSpan are written as quoted text; lines starting with //
 // are comments. An object met twice is written once with an anchor &N and referred to as *N. Runtime
-// services, kernel objects and computed objects are not stored (AuField.Tag Transient).
+// services, kernel objects and computed objects are not stored (AuField.Tag Transient). A text key that is a
+// name is written bare, as a field's name is, and digits alone in an untyped slot are text (Id:12000001).
 using System.Collections;
 using System.Collections.Concurrent;
 using System.Globalization;
@@ -351,6 +352,12 @@ public static class AuCurl
 				mAnchors[v] = n = mAnchors.Count + 1;
 				Sb.Append('&').Append(n).Append(' ');
 			}
+			// Digits alone in an untyped slot go bare, as a kernel object's id: Id:12000001.
+			if (v is string digits && declared == typeof(object) && digits.Length > 0 && digits.All(char.IsAsciiDigit))
+			{
+				Sb.Append(digits);
+				return;
+			}
 			if (t != declared)
 				Sb.Append(TypeName(t)).Append(' ');
 			if (at.Kind == ETypeKind.Scaler)
@@ -369,7 +376,11 @@ public static class AuCurl
 					Sb.Append(' ', 2 * indent + 2);
 					if (at.Kind == ETypeKind.Dictionary)
 					{
-						Value(key, at.KeyType, indent + 1);
+						// A text key that is a name goes bare, as a field's name does.
+						if (key is string k && at.KeyType == typeof(string) && k.Length > 0 && k.All(c => char.IsAsciiLetterOrDigit(c) || c is '_' or '$'))
+							Sb.Append(k);
+						else
+							Value(key, at.KeyType, indent + 1);
 						Sb.Append(':');
 					}
 					else if (!list)
@@ -521,6 +532,8 @@ public static class AuCurl
 				anchor = int.Parse(tok.Text[1..]);
 				tok = Next();
 			}
+			if (declared == typeof(object) && tok.Kind == 'w' && char.IsAsciiDigit(tok.Text[0]))
+				return tok.Text;    // digits alone in an untyped slot are text
 			var type = declared;
 			// A word is a type name before a body, or before the scalar of a slot that is no scalar.
 			if (tok.Kind == 'w' && (Peek().Kind is '{' or '[' || (AuType.Get(declared).Kind != ETypeKind.Scaler && Peek().Kind is 'w' or 's')))
@@ -607,7 +620,7 @@ public static class AuCurl
 			dict.Clear();
 			while (Peek().Kind != '}')
 			{
-				var key = Value(at.KeyType, null);
+				var key = at.KeyType == typeof(string) && Peek().Kind == 'w' && Peek(1).Kind == ':' ? Next().Text : Value(at.KeyType, null);
 				Expect(':');
 				dict[key] = Value(at.ElementType, null);
 			}

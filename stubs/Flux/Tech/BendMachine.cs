@@ -58,7 +58,8 @@ public class BendMachine
 	static readonly Dictionary<string, BendMachine> sCache = [];
 
 	/// <summary>
-	/// The machine of the id, loaded once. For an id with no machine.curl the kernel gives its default definition.
+	/// The machine of the id, loaded once; null for an id not installed. A kernel with no machine installed starts
+	/// with its default definition, installed under the first id asked for.
 	/// </summary>
 	public static BendMachine Get(string id)
 	{
@@ -66,7 +67,16 @@ public class BendMachine
 		{
 			if (sCache.TryGetValue(id, out var bmc))
 				return bmc;
-			bmc = KStore.Load<BendMachine>(Path.Combine(Folder(id), "machine.curl")) ?? Default(id);
+			var file = Path.Combine(Folder(id), "machine.curl");
+			var root = Path.Combine(Sys.DataDir, "Machine");
+			if (!Directory.Exists(root) || !Directory.GetDirectories(root).Any(a => File.Exists(Path.Combine(a, "machine.curl"))))
+			{
+				Directory.CreateDirectory(Folder(id));
+				KStore.Save(Default(id), file);
+			}
+			bmc = KStore.Load<BendMachine>(file);
+			if (bmc == null)
+				return null;
 			bmc.Id = id;
 			bmc.Settings = KStore.Load<MachineSettings>(Path.Combine(Folder(id), "settings.curl")) ?? new MachineSettings();
 			return sCache[id] = bmc;
@@ -92,7 +102,7 @@ public class BendMachine
 		};
 		return new BendMachine
 		{
-			Name = id, TableLength = 3100, Tonnage = 1000, OpenHeight = 400, NCXCenter = 1550, MinZSpacing = 100,
+			Id = id, Name = id, TableLength = 3100, Tonnage = 1000, OpenHeight = 400, NCXCenter = 1550, MinZSpacing = 100,
 			Gauges = [Gauge(), Gauge()],
 		};
 	}
