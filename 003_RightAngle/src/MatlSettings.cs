@@ -16,7 +16,7 @@ namespace RightAngle;
 /// </summary>
 public class MatlSettings
   {
-  private BendMaterial mMaterial;
+  [NonSerialized] private BendMaterial mMaterial;
   public const string DefaultMatlName = "Steel";
   private string mMatlName;
   private double mExtrudeLength = 400;

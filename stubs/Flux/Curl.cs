@@ -554,9 +554,9 @@ public static class AuCurl
 				if (name.Kind != 'w') throw Error("Field name expected");
 				Expect(':');
 				var field = at.Find(name.Text);
-				if (field == null)
+				if (field == null || field.Tag == EFieldTag.Transient)
 				{
-					Skip();     // a field the type no longer has
+					Skip();     // a field the type no longer has, or one the store does not keep
 					continue;
 				}
 				field.FI.SetValue(obj, Value(field.FI.FieldType, field.FI.GetValue(obj)));

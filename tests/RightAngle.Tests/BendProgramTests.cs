@@ -57,6 +57,7 @@ static class Shop
    }
 
    static BackGaugeDef Gauge() => new() {
+      Stroke = new Bound3(0, 0, 0, 3000, 600, 200),
       Surfaces = [new FlatBGSurfDef { Cen = new Point3(0, 0, 0), DX = 40, DZ = 10 }, new FlatBGSurfDef { Cen = new Point3(0, 5, 20), DX = 40, DZ = 10 }],
    };
 
@@ -123,6 +124,24 @@ public class BendProgramTests
       Assert.Equal(0.5, direct.Y1AdjustAngle);
       Assert.Equal(("RAT-V16", 2.0), (direct.MtlSettings.Die.Name, direct.Thickness));
       Assert.Equal("Direct", direct.Name);
+
+      // Run: PgmManager.LoadPgm computes the step's cycles and BufferManager downloads them (abort,
+      // count, the cycles, program info, start). The gauge move's speeds are added by CycleDataLoader,
+      // which reads the controller through the main window's thread: the ram's cycles go here.
+      var run = new MBendPgm(direct).GetBendStep(1, 0, 1);
+      var (cycles, _) = PgmManager.GetCycleData(run, EOpMode.SemiAuto, out var messages);
+      Assert.DoesNotContain(messages, a => a.Item1 == ELog.Error);
+      Assert.Equal(42, cycles[0]["X1"].Position);
+      Assert.InRange(run.Tonnage, 1, PressBrake.MaxTonnage);
+      try
+      {
+         Assert.Equal(ECommResult.Success, DemoControllerTests.Send(EBufferID.ProgramAbort));
+         Assert.Equal(ECommResult.Success, DemoControllerTests.Send(EBufferID.BufferCount));
+         Assert.All(cycles.Skip(1), a => Assert.Equal(ECommResult.Success, DemoControllerTests.Send(EBufferID.BufferData, a)));
+         Assert.Equal(ECommResult.Success, DemoControllerTests.Send(EBufferID.PgmInfo));
+         Assert.Equal(ECommResult.Success, DemoControllerTests.Send(EBufferID.ProgramStart));
+      }
+      finally { DataComm.It.Stop(); }
    }
 
    [Fact]

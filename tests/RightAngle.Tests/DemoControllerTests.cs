@@ -16,11 +16,11 @@ public class DemoControllerTests : IDisposable
 
     public void Dispose() => DataComm.It.Stop();
 
-    static double Memory(int addr) =>
+    internal static double Memory(int addr) =>
         ((ConcurrentDictionary<int, double>)typeof(DemoComm).GetField("mDemoDPR", BindingFlags.NonPublic | BindingFlags.Instance)!
             .GetValue(DataComm.It)!).GetValueOrDefault(addr, double.NaN);
 
-    static ECommResult Send(EBufferID id, params CycleData[] cycles)
+    internal static ECommResult Send(EBufferID id, params CycleData[] cycles)
     {
         List<byte> data = [1];
         foreach (var cd in cycles)
