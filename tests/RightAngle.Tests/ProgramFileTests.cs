@@ -179,6 +179,48 @@ public class ProgramFileTests
       brake.MatlMap = new() { ["1"] = "Steel" };
    }
 
+   /// <summary>
+   /// A DXF with an outline and two bend lines (up 90°, down 45°) through ImportDXF's steps: Part.Load,
+   /// SetupUI's unfold, the status line's flat size; Import3D's DXF check folds it (its model size) and
+   /// DoTooling bends and saves it; the program's flat pattern (ProgList.SaveAsFlat, then ShowDXF)
+   /// reads back with its bends.
+   /// </summary>
+   [Fact]
+   public void DxfImport_UnfoldsWithItsBendsAndSizes()
+   {
+      var dir = Shop.NewFolder();
+      var dxf = Path.Combine(dir, "Tray.dxf");
+      File.WriteAllLines(dxf, ["0", "SECTION", "2", "ENTITIES",
+         "0", "LWPOLYLINE", "8", "0", "70", "1", "10", "0", "20", "0", "10", "200", "20", "0", "10", "200", "20", "100", "10", "0", "20", "100",
+         "0", "LINE", "8", "BEND", "10", "50", "20", "0", "11", "50", "21", "100", "50", "90",
+         "0", "LINE", "8", "BEND", "10", "150", "20", "0", "11", "150", "21", "100", "50", "-45",
+         "0", "ENDSEC", "0", "EOF"]);
+      double[] Bends(Flux.API.Part p) => p.Dwg.Entities.OfType<Flux.API.E2Bendline>().Select(a => Math.Round(a.Angle * 180 / Math.PI, 6)).ToArray();
+
+      var part = Flux.API.Part.Load(dxf);
+      part.UnfoldTo2D(true);
+      Assert.Equal([90.0, -45.0], Bends(part));
+      Assert.Equal((200.0, 100.0), (part.Info.FlatSize.X, part.Info.FlatSize.Y));
+
+      part.Info.Thickness = 2;
+      Assert.Equal(Flux.API.EResult.OK, RA.FoldTo3D(part, true));
+      var size = part.Info.ModelSize;
+      Assert.Equal((135.355, 100, 85.355), (Math.Round(size.X, 3), Math.Round(size.Y, 3), Math.Round(size.Z, 3)));   // 100 + 35.4 across, 50 up, 35.4 down
+      // RA.DoTooling's steps around the tooling (RA.AutoTool and Pgm3D's setups reach screen types).
+      part.MakeBendTech(RALib.BMC, false);
+      Assert.Equal([90.0, 135.0], part.BendTech.Ops.Select(a => Math.Round(a.IntAngle, 6)));
+      part.UnfoldTo2D();
+      var file = Path.Combine(dir, "Tray.fx");
+      part.SaveFX(file, default);
+
+      // ProgList.SaveAsFlat: Pgm3D.SaveFlat of the program loaded from its file.
+      var saved = Flux.API.Part.Load(file);
+      saved.UnfoldTo2D(false);
+      var flat = Path.Combine(dir, "Tray-flat.dxf");
+      saved.Dwg.SaveDXF(flat);
+      Assert.Equal([90.0, -45.0], Bends(Flux.API.Part.Load(flat)));
+   }
+
    [Theory]
    [InlineData("N1 K300 A90 T7 W7", true, new[] { 15, 16 })]             // tool numbers the maps don't know
    [InlineData("N1 A90 T1 W1\nN2 A90 T1 W3", true, new[] { 580 })]       // a second die in one program

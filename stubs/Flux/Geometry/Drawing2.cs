@@ -33,7 +33,7 @@ public class Drawing2
 
 	/// <summary>
 	/// Writes the drawing as an ASCII DXF file (ENTITIES section only); bendlines go as lines on
-	/// layer BEND.
+	/// layer BEND with their signed bend angle in degrees (group 50).
 	/// </summary>
 	public void SaveDXF(string file)
 	{
@@ -61,7 +61,7 @@ public class Drawing2
 				case E2Point p: G(0, "POINT"); G(8, "0"); XY(10, p.Pt); break;
 				case E2Text t: G(0, "TEXT"); G(8, "0"); XY(10, t.Pt); G(40, t.Height); G(1, t.Text); break;
 				case E2Bendline bl:
-					for (int i = 0; i + 1 < bl.Pts.Length; i += 2) { G(0, "LINE"); G(8, "BEND"); XY(10, bl.Pts[i]); XY(11, bl.Pts[i + 1]); }
+					for (int i = 0; i + 1 < bl.Pts.Length; i += 2) { G(0, "LINE"); G(8, "BEND"); XY(10, bl.Pts[i]); XY(11, bl.Pts[i + 1]); G(50, bl.Angle * 180 / Math.PI); }
 					break;
 			}
 		G(0, "ENDSEC"); G(0, "EOF");
@@ -71,7 +71,7 @@ public class Drawing2
 	/// <summary>
 	/// Reads the ENTITIES section of an ASCII DXF file: LINE, ARC, CIRCLE, POLYLINE/VERTEX,
 	/// LWPOLYLINE, POINT and TEXT (what SaveDXF writes; its lines on layer BEND come back as
-	/// bendlines). Other entities are skipped.
+	/// bendlines with their angle). Other entities are skipped.
 	/// </summary>
 	public static Drawing2 Load(string file)
 	{
@@ -102,7 +102,7 @@ public class Drawing2
 			void AddPl(Pline pl) => dwg.Entities.Add(new E2Pline(pl, layer));
 			switch (type)
 			{
-				case "LINE" when name == "BEND": dwg.Entities.Add(new E2Bendline([P(10), P(11)])); break;
+				case "LINE" when name == "BEND": dwg.Entities.Add(new E2Bendline([P(10), P(11)]) { Angle = D(50) * Math.PI / 180 }); break;
 				case "LINE": AddPl(Pline.MakeLine(P(10), P(11))); break;
 				case "CIRCLE":
 				case "ARC":

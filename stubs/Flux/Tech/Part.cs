@@ -38,6 +38,7 @@ public class Part
 		var prt = new Part { Dwg = Drawing2.Load(file) };
 		prt.Info.Name = Path.GetFileNameWithoutExtension(file);
 		prt.Info.SrcFilename = file;
+		prt.Measure();
 		return prt;
 	}
 
@@ -100,18 +101,32 @@ public class Part
 			model.BendLines.Add(bl);
 		}
 		Model = model;
+		Measure();
 	}
 
-	/// <summary>Makes the flat drawing from the model: the drawing it was folded from, with the flexes' radius and K-factor.</summary>
+	/// <summary>
+	/// Makes the flat drawing from the model: the drawing it was folded from, with the flexes' radius and K-factor.
+	/// A part with a drawing and no model to unfold (one read from a DXF) keeps its drawing.
+	/// </summary>
 	public void UnfoldTo2D(bool overwrite = false)
 	{
-		if (Dwg != null && !overwrite)
+		if (Dwg != null && (!overwrite || Model?.Flat == null))
 			return;
 		if (Model?.Flat == null)
 			throw new APIException(EResult.Aborted, "No model to unfold");
 		for (int i = 0; i < Model.BendLines.Count && i < Model.Flexes.Count; i++)
 			(Model.BendLines[i].Radius, Model.BendLines[i].KFactor) = (Model.Flexes[i].Radius, Model.Flexes[i].KFactor);
 		Dwg = Model.Flat;
+		Measure();
+	}
+
+	/// <summary>Works out the part's sizes: the flat size from its drawing's outline, the model size from the model.</summary>
+	void Measure()
+	{
+		if (Dwg != null && new Bound2(Dwg.Entities.OfType<E2Pline>().Select(a => a.Pline.Bound)) is { IsEmpty: false } b)
+			Info.FlatSize = new Size2(b.Width, b.Height);
+		if (Model?.Flat != null)
+			Info.ModelSize = Model.FoldedSize();
 	}
 
 	/// <summary>Turns the surface model into the sheet-metal model.</summary>
@@ -182,6 +197,50 @@ public class SheetModel
 	/// <summary>The flat drawing the model was folded from, and its bend lines in the order of Flexes.</summary>
 	public Drawing2 Flat { get; set; }
 	public List<E2Bendline> BendLines { get; set; } = [];
+
+	/// <summary>
+	/// Extents of the folded part: each point of the flat outline is turned about the bend lines that lie
+	/// between it and the middle of the drawing, the farthest first, by its flex's bend angle (sharp
+	/// bends, no thickness).
+	/// </summary>
+	public Size3 FoldedSize()
+	{
+		var outline = Flat.Entities.OfType<E2Pline>().SelectMany(a => a.Pline.Discretize(0.1)).ToList();
+		if (outline.Count == 0)
+			return default;
+		var bound = new Bound2(outline);
+		var mid = new Point2((bound.XMin + bound.XMax) / 2.0, (bound.YMin + bound.YMax) / 2.0);
+		var pts = new List<(double X, double Y, double Z)>();
+		foreach (var p in outline)
+		{
+			var crossed = new List<(double T, int I)>();
+			for (int i = 0; i < BendLines.Count && i < Flexes.Count; i++)
+			{
+				Point2 a = BendLines[i].Pts[0], e = BendLines[i].Pts[^1];
+				double cm = Cross(a, e, mid), cp = Cross(a, e, p);
+				if (cp == 0 || (cp < 0) == (cm < 0))
+					continue;   // on the middle's side (a middle on the line counts as its left)
+				double t = cm / (cm - cp);
+				double s = new Point2(mid.X + t * (p.X - mid.X), mid.Y + t * (p.Y - mid.Y)).LieOn(a, e);
+				if (s > -1e-9 && s < 1 + 1e-9)
+					crossed.Add((t, i));
+			}
+			(double X, double Y, double Z) q = (p.X, p.Y, 0);
+			foreach (var (_, i) in crossed.OrderByDescending(c => c.T))
+			{
+				Point2 a = BendLines[i].Pts[0], e = BendLines[i].Pts[^1];
+				double len = Math.Sqrt((e.X - a.X) * (e.X - a.X) + (e.Y - a.Y) * (e.Y - a.Y)), ux = (e.X - a.X) / len, uy = (e.Y - a.Y) / len;
+				double inner = Flexes[i].Spine.Angle, fold = (inner < 0 ? -1 : 1) * (Math.PI - Math.Abs(inner)) * Math.Sign(Cross(a, e, p));
+				// Rodrigues' turn of v = q - a about the unit axis u (in the flat's plane) by fold.
+				double vx = q.X - a.X, vy = q.Y - a.Y, vz = q.Z, c = Math.Cos(fold), sn = Math.Sin(fold), dot = (ux * vx + uy * vy) * (1 - c);
+				q = (a.X + vx * c + uy * vz * sn + ux * dot, a.Y + vy * c - ux * vz * sn + uy * dot, vz * c + (ux * vy - uy * vx) * sn);
+			}
+			pts.Add(q);
+		}
+		return new Size3(pts.Max(a => a.X) - pts.Min(a => a.X), pts.Max(a => a.Y) - pts.Min(a => a.Y), pts.Max(a => a.Z) - pts.Min(a => a.Z));
+	}
+
+	static double Cross(Point2 a, Point2 e, Point2 p) => (e.X - a.X) * (p.Y - a.Y) - (e.Y - a.Y) * (p.X - a.X);
 
 	/// <summary>Picture of the model; the stand-in shows the outline it was folded from.</summary>
 	public Figure GetThumbnail(Color32 bgrd, int w, int h, double xRot, double zRot) =>
