@@ -10,5 +10,5 @@ public interface IRightAngleInvoker
   bool GoHome();
 
   /// <summary>Runs a program of the program folder from the home page; false when not possible.</summary>
-  bool RunProgram(string progName, int option = 1);
+  bool RunProgram(string progName, int option = 0);
 }

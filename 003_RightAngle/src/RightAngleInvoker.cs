@@ -43,7 +43,7 @@ namespace RightAngle
         /// Runs only from the home state and only for an existing file; ".fx" is appended when
         /// missing.
         /// </summary>
-        public bool RunProgram(string progName, int option = 1)
+        public bool RunProgram(string progName, int option = 0)
         {
             var file = progName.ToLower().EndsWith(".fx") ? progName : progName + ".fx";
             var x = Path.Combine(RALib.ProgramFolder, file);
