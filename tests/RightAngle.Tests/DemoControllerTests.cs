@@ -16,7 +16,7 @@ public class DemoControllerTests : IDisposable
 
     public void Dispose() => DataComm.It.Stop();
 
-    internal static double Memory(int addr) =>
+    static double Memory(int addr) =>
         ((ConcurrentDictionary<int, double>)typeof(DemoComm).GetField("mDemoDPR", BindingFlags.NonPublic | BindingFlags.Instance)!
             .GetValue(DataComm.It)!).GetValueOrDefault(addr, double.NaN);
 
