@@ -15,6 +15,8 @@ public readonly struct Size2
 
 public readonly struct Size3
 {
+	public Size3(double x, double y, double z) { X = x; Y = y; Z = z; }
+
 	public double X { get; }
 	public double Y { get; }
 	public double Z { get; }
