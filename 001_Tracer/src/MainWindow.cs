@@ -135,8 +135,9 @@ namespace Tracer
       if (save.ShowDialog() != true)
         return;
       SetFile(save.FileName);
-      // The status columns are not rebuilt, so a file with more channels than the previous one
-      // runs past the text block arrays.
+      // The status columns are rebuilt so the text block arrays match the channels of the new file.
+      mStatus.Items.Clear();
+      CreateUI();
       UpdateStatus();
     }
 
