@@ -82,7 +82,7 @@ namespace Tracer
           }
           // Spans all points of all channels, for example points (0,2) and (10,-3) give origin
           // (0,-3), width 10, height 5.
-          mRect = new Rect(x0, y0, x1 - x0, y1 - y0);
+          if (x1 >= x0) mRect = new Rect(x0, y0, x1 - x0, y1 - y0);
         }
         return mRect;
       }
