@@ -17,7 +17,7 @@ namespace Tracer
       _children = new VisualCollection(this);
       Loaded += OnLoaded;
 
-      // One frozen brush and pen per palette colour; signal i uses pen i modulo the palette size.
+      // One frozen brush and pen per palette colour; each signal uses the pen of its stored colour.
       foreach (Color c in TraceParser.sColors)
       {
         SolidColorBrush scb = new(c);
@@ -141,7 +141,8 @@ namespace Tracer
           }
 
           myStreamGeometry.Freeze();
-          drawingContext.DrawGeometry(null, mPens[i % colorCount], myStreamGeometry);
+          int penIdx = mPens.FindIndex(p => ((SolidColorBrush)p.Brush).Color == mTrace.Colors[i]);
+          drawingContext.DrawGeometry(null, mPens[penIdx >= 0 ? penIdx : i % colorCount], myStreamGeometry);
         }
       }
 
