@@ -436,7 +436,7 @@ internal sealed class AllSettings : Grid
         var scale = UI.GetScale(ma?.Value ?? EMeasure.None);
         min *= scale;
         max *= scale;
-        var textBox = current is string
+        var textBox = pi.PropertyType == typeof(string)
             ? new RTextBox(140) { Owner = EditSettings.It}
             : new RNumericEdit(0, 140){ Min = min, Max = max, Owner = EditSettings.It};
         textBox.IsReadOnly = IsReadOnly(pi);
@@ -482,7 +482,7 @@ internal sealed class AllSettings : Grid
                 }
                 if (pi.PropertyType == typeof(double))
                 {
-                    myBinding.ValidationRules.Add(thisRule = new DoubleValidation(min, max, o, mi));
+                    myBinding.ValidationRules.Add(thisRule = new DoubleValidation(min, max, o, mi) { Scale = scale });
                 }
             }
             textBox.SetBinding(TextBox.TextProperty, myBinding);
@@ -532,7 +532,8 @@ internal sealed class AllSettings : Grid
             if ( mi != null)
             {
                 var range = (mi.Invoke(o, null) as Tuple<double, double>)!;
-                (double min, double max) = (range.Item1, range.Item2);
+                var scale = UI.GetScale(GetMeasure(o, pi)?.Value ?? EMeasure.None);
+                (double min, double max) = (range.Item1 * scale, range.Item2 * scale);
                 edit.Min = min;
                 edit.Max = max;
                 if ( thisRule is DoubleValidation dblValidation)

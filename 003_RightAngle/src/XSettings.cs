@@ -100,6 +100,9 @@ namespace RightAngle
 			set { mfMax = value; OnModified("Max"); }
 		}
 
+		/// <summary>Display units per base unit, applied to the limits a range method returns.</summary>
+		public double Scale { get; set; } = 1;
+
 		public event PropertyChangedEventHandler PropertyChanged;
 
 		/// <summary>
@@ -130,8 +133,8 @@ namespace RightAngle
 				// The method must take no arguments and return Tuple<double, double>. Any other
 				// return type makes minMax null, and the next line then throws.
 				var minMax = mMethod.Invoke(mSource, null) as Tuple<double, double>;
-				min = minMax.Item1;
-				max = minMax.Item2;
+				min = minMax.Item1 * Scale;
+				max = minMax.Item2 * Scale;
 			}
 
 			if (fVal < min || fVal > max)
