@@ -61,6 +61,7 @@ namespace RightAngle
                     if (BendStepEditor.Validate(mStep))
                     {
                         mEditor.FocusError();
+                        break;
                     }
                     Close();
                     break;
