@@ -232,7 +232,7 @@ namespace RightAngle
         }
         public static void Exit() 
         { 
-            CallAll(sIntializable.Select(a => (Action)(() => a.Uninitialize())));
+            sIntializable.Select(a => (Action)(() => a.Uninitialize())).ForEach(Call);
         }
         private static IInitializable[] sIntializable;
         /// <summary>
