@@ -226,7 +226,7 @@ namespace RightAngle
 							macId = dirName.ToInt();
 
 						}
-						else if (!zipArchive.Entries.Any(a => a.FullName.Contains(RALib.MachineID.ToString())))
+						else if (!zipArchive.Entries.Any(a => a.FullName.StartsWith(RALib.MachineID.ToString() + "/")))
 						{
 							return ("The selected archive doesn't contain the current machine id.".X(547), addInfo);
 						}
