@@ -53,9 +53,9 @@ namespace RightAngle
 		{
 			// Selection 0 means a positive angle, selection 1 a negative one.
 			var sign = mDirection.Selection == 0 ? 1 : -1;
-			// A bendline with zero interior angle keeps its angle magnitude and only takes the new
-			// sign.
-			if (mBendline.InteriorAngle.IsZero())
+			// A type 1 bendline that already has zero interior angle keeps its angle magnitude and
+			// only takes the new sign.
+			if (mType.Selection == 1 && mBendline.InteriorAngle.IsZero())
 			{
 				mBendline.Angle = System.Math.Abs(mBendline.Angle) * sign;
 			}
@@ -89,12 +89,12 @@ namespace RightAngle
 			{
 				mType = new RTextChoice(220, 36, RBrushes.CtrlBgrd, TextSize, UILib.MonospacedFont){ Left = 180, Top = yPos, LMargin = 2, TMargin = 2, Choices = [92.X(), 93.X(), 94.X()]};
 				// The initial type comes from the bendline: zero interior angle selects type 1,
-				// more than 3 bumps selects type 2, otherwise type 0.
+				// 3 or more bumps selects type 2, otherwise type 0.
 				if(mBendline.InteriorAngle.IsZero())
 				{
 					mType.Selection=1;
 				}
-				else if(mBendline.BumpCount > 3)
+				else if(mBendline.BumpCount >= 3)
 				{
 					mType.Selection=2;
 				}
