@@ -74,6 +74,7 @@ class BendStatus : RControl
       if (newCur < mBendCnt && mCurrentBend != newCur)
       {
         mBendInfo.CurrentBend = newCur;
+        mCurrentBend = newCur;
         BendChanged?.Invoke(newCur);
         InvalidateVisual();
       }
