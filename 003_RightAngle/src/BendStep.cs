@@ -190,17 +190,17 @@ namespace RightAngle
 
 		/// <summary>
 		/// The hemming type comes only from the special flavor of the first die. A step with no die
-		/// would fail here, because Die is null.
+		/// reports no hemming.
 		/// </summary>
 		public EHemType HemmingType
 		{
 			get
 			{
-				if (Die.SplFlavor == BTool.ESplFlavor.HemFixedElement)
+				if (Die?.SplFlavor == BTool.ESplFlavor.HemFixedElement)
 				{
 					return EHemType.PunchHemming;
 				}
-				if (Die.SplFlavor == BTool.ESplFlavor.HemSpringElement)
+				if (Die?.SplFlavor == BTool.ESplFlavor.HemSpringElement)
 				{
 					return EHemType.DieSpringLoaded;
 				}
