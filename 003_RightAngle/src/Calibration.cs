@@ -219,7 +219,7 @@ class Calibration : RDialog, ITableInfo
 		ini.Set("Count", mValues.Count);
 		ini.Section = "Data";
 		foreach (var item in mValues)
-			ini.Set(item.Key.ToS(2), item.Value);
+			ini.Set(item.Key.ToS(), item.Value);
 		ini.Dispose();
 		// The trailing "EOF" marker is what the constructor stops reading at.
 		File.AppendAllText(Path, "EOF");
