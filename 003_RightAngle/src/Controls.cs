@@ -379,7 +379,7 @@ sealed class RButton : RControl
     {
       pos = new Point(LMargin, Height - mTextUI.Height - TMargin);
     }
-    mTextUI.SetForegroundBrush(IsEnabled ? mTextBrush : RBrushes.ReadOnlyText);
+    mTextUI.SetForegroundBrush(IsEnabled && !IsDisabled ? mTextBrush : RBrushes.ReadOnlyText);
     dc.DrawText(mTextUI, pos);
     mTextUI.TextAlignment = mAlign;
   }
