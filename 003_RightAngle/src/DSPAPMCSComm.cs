@@ -272,10 +272,17 @@ class DSPAPMCSComm : ISafetyComm, IDisposable
 					if(c == 0xcb)
 					{
 						// After the two header bytes, 18 more bytes are read, so a received frame
-						// is 20 bytes long and must end in 0x0D. A short read or a wrong
-						// terminator drops the bytes and keeps scanning.
+						// is 20 bytes long and must end in 0x0D. Reads repeat until all 18 bytes
+						// arrive; a wrong terminator drops the bytes and keeps scanning.
 						var noHeader = new byte[18];
-						var numRead = mPort.Read(noHeader, 0, 18);
+						var numRead = 0;
+						while(numRead < 18)
+						{
+							var n = mPort.Read(noHeader, numRead, 18 - numRead);
+							if(n <= 0)
+								break;
+							numRead += n;
+						}
 						if(numRead == 18 && noHeader[^1] == 0x0d)
 							return new Packet
 							{
