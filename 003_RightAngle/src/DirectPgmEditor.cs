@@ -18,6 +18,7 @@ namespace RightAngle
 
         private int mCurrentBend;
         private bool mInSeq;
+        private bool mDoneKeptOpen;
 
         private const int BottomLineTop = 380;
         private const int StatusWidth = 560;
@@ -240,10 +241,12 @@ namespace RightAngle
 
                 case ECmd.Run:
                     if (mPgm.Count == 0) break;
+                    mDoneKeptOpen = false;
                     Action(ECmd.Done);
                     // For a new program, Run goes on only if Done saved it. An existing program
-                    // already has a file under mFileName, so it runs even without a save.
-                    if (DialogResult != true && miNewPgm) break;
+                    // already has a file under mFileName, so it runs even without a save, unless
+                    // Done kept the editor open.
+                    if (mDoneKeptOpen || (DialogResult != true && miNewPgm)) break;
                     RA.MainWin.CheckAndRun(mFileName);
                     break;
 
@@ -263,6 +266,7 @@ namespace RightAngle
                             {
                                 CurrentBend = errNo;
                                 mBendEditor.FocusError();
+                                mDoneKeptOpen = true;
                                 break;
                             }
                             Save();
