@@ -41,7 +41,7 @@ namespace RightAngle {
         [Regen]
         [Skip]
         public void EditColors() {
-            Update(EColorTheme.User);
+            new UserColorSettings().ShowDialog();
         }
 
         /// <summary>
@@ -126,11 +126,13 @@ namespace RightAngle {
             AddUI();
 
             // Each line sets the button whose brush name matches the text left of '='.
-            foreach (var line in File.ReadAllLines(mFileName)) {
-                var arr = line.Split('=');
-                int idx = Array.IndexOf(mRBrushNames, arr[0].Trim());
-                mColorButtons[idx].Background = arr[1].ToBrush();
-            }
+            if (File.Exists(mFileName))
+                foreach (var line in File.ReadAllLines(mFileName)) {
+                    var arr = line.Split('=');
+                    int idx = Array.IndexOf(mRBrushNames, arr[0].Trim());
+                    if (idx < 0 || arr.Length < 2) continue;
+                    mColorButtons[idx].Background = arr[1].ToBrush();
+                }
 
 
             // Fill all those not known in the file
