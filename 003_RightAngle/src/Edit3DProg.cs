@@ -167,7 +167,13 @@ namespace RightAngle
             mPgm = pgm; mBackup = BendProgram.GetFromFile(pgm.FileName, -1).Item1;
             Children.Add(mPanel);
 
-            LoadModel(pgm);
+            if (!LoadModel(pgm))
+            {
+                // OnClosed never runs for a dialog that fails to open, so what RDialog registered is undone here.
+                AutoShutdownMgr.It.PUnwatch(OnEmergencyShutdown);
+                StateManager.Pop();
+                throw new InvalidOperationException(StringExtensions.X(316));
+            }
 
             mTab = new RTab(new[] { StringExtensions.X(240), StringExtensions.X(241), StringExtensions.X(242), StringExtensions.X(243), StringExtensions.X(244) }, UILib.ScreenSize.Item1);
             var t = GetTitle();
@@ -851,7 +857,10 @@ namespace RightAngle
                 PromptBox.Alert(RA.MainWin, string.Format(StringExtensions.X(245), mid), false);
                 setDirty = true;
             }
-            return new Edit3DProg(pgm, setDirty).ShowDialog() == true;
+            Edit3DProg dlg;
+            try { dlg = new Edit3DProg(pgm, setDirty); }
+            catch (InvalidOperationException) { sIt = null; return false; }
+            return dlg.ShowDialog() == true;
         }
         public void SelectionChanged(object obj)
         {
