@@ -190,9 +190,11 @@ internal class FileOpenDlg : RDialog
   private void UpdateFileList(object o, ERAProp prop)
   {
     // Search progress can be reported off the UI thread, so the list and labels are updated
-    // through UIExec.
+    // through UIExec. One from a search thread that arrives after the search was stopped is stale.
+    bool onUI = Environment.CurrentManagedThreadId == RA.UIThreadID;
     UILib.UIExec(() =>
     {
+      if (!onUI && !mStartStop) return;
       mFileList.Files = mSearch.Files;
       string msg = string.Format(485.X(), mSearch.SearchedDirCount, mSearch.Files.Count);
       string status = 486.X();
