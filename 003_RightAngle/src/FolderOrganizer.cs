@@ -158,10 +158,13 @@ namespace RightAngle
                     {
                         if (!mEdit.Text.IsBlank())
                         {
+                            if (mEdit.Text.IndexOfAny(Path.GetInvalidFileNameChars()) >= 0)
+                                break;
                             dir = Path.Combine(mTree.Dir, mEdit.Text);
                             if (Directory.Exists(dir))
                                 break;
-                            Directory.CreateDirectory(dir);
+                            try { Directory.CreateDirectory(dir); }
+                            catch (Exception) { break; }
                             mTree.Dir = dir;
                         }
                     }
