@@ -152,7 +152,8 @@ internal class FolderView<T> : RControl, INotifyRAPropChanged where T : CellDeta
             var idx = Files.IndexOf(SelectedFile);
             // Replaces the entry in place so the renamed file keeps its position in the sort
             // order.
-            Files[idx] = fileName;
+            if (idx != -1)
+                Files[idx] = fileName;
             SelectedFile = fileName;
         }
     }
@@ -250,7 +251,7 @@ internal class FolderView<T> : RControl, INotifyRAPropChanged where T : CellDeta
         var xIdx = (int)(p.X / (mTileLength + mCellMargin));
         // Clicks in the margin past the last column or row map to an index beyond the cells and
         // are rejected by the next check.
-        if (yIdx < 0 || yIdx > mRow || xIdx < 0 || xIdx > mColumn)
+        if (yIdx < 0 || yIdx >= mRow || xIdx < 0 || xIdx >= mColumn)
             return;
 
         var idx = (yIdx * mColumn) + xIdx;
@@ -360,6 +361,8 @@ internal class FolderView<T> : RControl, INotifyRAPropChanged where T : CellDeta
         if (idx == -1)
             return false;
         if (idx >= tFirst && idx < (tFirst + tFinal))
+            return true;
+        if (tFinal == 0)
             return true;
 
         // Moves the top row the fewest steps needed to put the file's row on screen, either first
