@@ -103,7 +103,7 @@ namespace RightAngle
                 return;
             }
 
-            var choice = new[] { ECmd.CopyToSimilar, ECmd.CopyCancel };
+            var choice = new[] { ECmd.CopyToSimilar, ECmd.CopyToGeneral, ECmd.CopyCancel };
             // The chooser result is 1-based; 0 means nothing was chosen.
             var idx = ChoiceChooser.Choose(mOwner, choice) - 1;
             if (idx == -1)
