@@ -150,10 +150,10 @@ namespace RightAngle
             // This is a one-shot handler, so a later Loaded event does not rebuild the UI.
             Loaded -= OnLoaded;
 
-            // With no file and no part, the user must pick one. Cancelling or failing to load
-            // closes the dialog.
-            if (!File.Exists(mFile) && mPart is null)
-                if (!SelectFile())
+            // With no part, an existing file is loaded; otherwise the user must pick one. Cancelling
+            // or failing to load closes the dialog.
+            if (mPart is null)
+                if (File.Exists(mFile) ? !LoadFile() : !SelectFile())
                 {
                     Close();
                     return;
