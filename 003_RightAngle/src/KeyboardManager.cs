@@ -228,10 +228,10 @@ namespace RightAngle
 								if (NativeMethods.GetKeyboardState(sBuffer))
 								{
 									// The current key state is used so Shift and similar keys give
-									// the right character; a negative result, a dead key, would
-									// make Append throw.
+									// the right character; a negative result, a dead key, appends
+									// nothing.
 									result = NativeMethods.ToUnicode(rawInput.Data.Keyboard.VirtualKey, rawInput.Data.Keyboard.MakeCode, sBuffer, sCharBuffer, 4, 0);
-									sSB.Append(sCharBuffer, 0, result);
+									sSB.Append(sCharBuffer, 0, Math.Max(result, 0));
 
 									var c = new string(ReceiveAll ? EndChar : device.Item2, 1);
 									bool isComplete = false;
