@@ -163,12 +163,13 @@ namespace RightAngle
                 if (result != ECommResult.Success) return (result, safetyPos);
                 result = WriteInt(PressSpeed, FromMMPerSToMicroPerS(step.BendingSpeedWithPercent));
                 if (result != ECommResult.Success) return (result, safetyPos);
-                // The material write result is returned even though the optional tray write after
-                // it is not checked.
+                // The material write result is returned unless the optional tray write after it
+                // fails.
                 result = WriteInt(Material, 1);
                 if (step.LSMode == ELSMode.Tray)
                 {
-                    WriteInt(TrayHeight, FromMMToMicro(step.TrayHeight));
+                    var trayResult = WriteInt(TrayHeight, FromMMToMicro(step.TrayHeight));
+                    if (trayResult != ECommResult.Success) return (trayResult, safetyPos);
                 }
 
                 CheckParameterValid(ParameterValid, token);
