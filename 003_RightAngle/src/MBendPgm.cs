@@ -61,7 +61,7 @@ namespace RightAngle
                 {
                     var step = GetBendStep(start % Count, 0, 1, true);
                     
-                    if (step.IsSkippedInAuto == false || Count == 1)
+                    if (step.IsSkippedInAuto == false || Count == 1 || start >= bendNo + Count)
                     {
                         return step; 
                     }
@@ -89,7 +89,7 @@ namespace RightAngle
                     var cc = mSteps[idx];
                     var step = (cc.IsBump) ? GetBendStep(idx, cc.BumpCnt - 1, cc.Repeat, true) : GetBendStep(idx, 0, cc.Repeat, true);
 
-                    if (step.IsSkippedInAuto == false || Count == 1)
+                    if (step.IsSkippedInAuto == false || Count == 1 || i <= bendNo - Count)
                     {
                         return step;
                     }
