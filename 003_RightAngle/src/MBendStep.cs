@@ -990,7 +990,7 @@ namespace RightAngle
                 var value = CrownAdjust.ToValidNumber() - sc.Item3;
                 // If the new crown would leave the window, an error is shown and only the two
                 // outer angles are applied as a Y correction.
-                if (!(CrownAim + value).IsWithinRange(min, max))
+                if (!(CrownAim - sc.Item3).IsWithinRange(min, max))
                 {
                     Toast.Error(StringExtensions.X(1095));
                     this.AngleCorrect(data[0], data[2]);
