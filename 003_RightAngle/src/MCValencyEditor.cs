@@ -80,6 +80,7 @@ namespace RightAngle
         private void AddPunchValency(object o, ERAProp prop)
         {
             string key = mPVAvailable.SelectedText;
+            if (string.IsNullOrEmpty(key)) return;
 
             var Used = mPVUsed.Choices;
             var Available = mPVAvailable.Choices;
@@ -92,6 +93,7 @@ namespace RightAngle
         private void RemovePunchValency(object o, ERAProp prop)
         {
             string key = mPVUsed.SelectedText;
+            if (string.IsNullOrEmpty(key)) return;
 
             var Used = mPVUsed.Choices;
             var Available = mPVAvailable.Choices;
@@ -104,6 +106,7 @@ namespace RightAngle
         private void AddDieValency(object o, ERAProp prop)
         {
             string key = mDVAvailable.SelectedText;
+            if (string.IsNullOrEmpty(key)) return;
 
             var Used = mDVUsed.Choices;
             var Available = mDVAvailable.Choices;
@@ -116,6 +119,7 @@ namespace RightAngle
         private void RemoveDieValency(object o, ERAProp prop)
         {
             string key = mDVUsed.SelectedText;
+            if (string.IsNullOrEmpty(key)) return;
 
             var Used = mDVUsed.Choices;
             var Available = mDVAvailable.Choices;
