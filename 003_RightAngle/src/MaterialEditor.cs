@@ -222,7 +222,9 @@ class MaterialEditor : RDialog
       var bkf = new Material.BKFactor[3];
       for (int i = 0; i < 3; i++)
       {
-         var bk = m.BendKFactor[i];
+         // A row the material lacks is added only when a value was entered for it.
+         if (i >= m.BendKFactor.Length && mK[i].Value.IsNaN() && mRT[i].Value.IsNaN()) continue;
+         var bk = i < m.BendKFactor.Length ? m.BendKFactor[i] : new Material.BKFactor();
          if (!mK[i].Value.EQ(bk.KFactor))
          {
             // K-factors and ratios are stored as float, so edited values lose precision beyond
@@ -239,7 +241,7 @@ class MaterialEditor : RDialog
       }
       // Pairs are kept sorted by RT ratio, so after an edit the rows may reappear in a different
       // order.
-      m.BendKFactor = bkf.OrderBy(a => a.RTRatio).ToArray();
+      m.BendKFactor = bkf.Where(a => a != null).OrderBy(a => a.RTRatio).ToArray();
    }
    #endregion
 }
