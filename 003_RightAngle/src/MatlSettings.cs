@@ -90,7 +90,7 @@ public class MatlSettings
   /// <summary>
   /// [DO NOT REMOVE USED BY OTHER APPS]
   /// </summary>
-  public double LowerToolHeight => SelectedDie.Height + (DieHolder == null || DieHolderHint == EToolHint.None || DieHolderHint == EToolHint.ForceNone ? 0 : DieHolder.Height);
+  public double LowerToolHeight => (SelectedDie ?? Die).Height + (DieHolder == null || DieHolderHint == EToolHint.None || DieHolderHint == EToolHint.ForceNone ? 0 : DieHolder.Height);
 
   /// <summary>
   /// [DO NOT REMOVE USED BY OTHER APPS]
