@@ -275,7 +275,7 @@ class MessageDisplay:Window {
             }
             mTimer.IsEnabled = true;
          }
-      } catch (Exception ex) { PLog.OutL(ELog.Error, ex.Message); }
+      } catch (Exception ex) { PLog.OutL(ELog.Error, ex.Message); mTimer.IsEnabled = true; }
    }
    bool mMouseDownDragging, mIsDragging;
    System.Windows.Point mAnchor, mDownPt;
