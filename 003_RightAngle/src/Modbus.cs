@@ -267,7 +267,7 @@ public sealed class Modbus : IDisposable
                             mStarted = mTakeOne = false;
                         }
 
-                        mTakeOne = mReceived[p] == 0 && IsNullTerminated(mCurrType);
+                        mTakeOne = mStarted && mReceived[p] == 0 && IsNullTerminated(mCurrType);
                     }
                 }
             }
