@@ -27,7 +27,7 @@ class MountInspector: RDialog {
       mChangeTool.PUnwatch(Action);
       mHornType?.PUnwatch(Action);
       mFlip?.PUnwatch(Action);
-      mTech.CodeDirty = mDirty;
+      if (mDirty) mTech.CodeDirty = true;
    }
    protected override void OnMouseDown(System.Windows.Input.MouseButtonEventArgs e) {
       var pt = e.GetPosition(this);
