@@ -125,14 +125,25 @@ internal class PLog
         }
 
         Array.Sort(vals);
+        // Non-date folders (-1) sort first and are not counted among the kept day folders.
+        var first = Array.LastIndexOf(vals, -1d) + 1;
+        if (first + keepDays >= vals.Length)
+            return;
         // Folders at least as old as the keepDays-th youngest are removed. With ages 0,1,2,3 and
         // keepDays 2, target is 2 and the 2 and 3 day folders go.
-        var target = vals[keepDays];
+        var target = vals[first + keepDays];
         for (int i = 0; i < dirs.Length; i++)
         {
             if (keys[i] < target) continue;
             if (keys[i] == -1) continue;
-            Directory.Delete(dirs[i], true);
+            try
+            {
+                Directory.Delete(dirs[i], true);
+            }
+            catch (Exception ex)
+            {
+                Console.WriteLine(ex.Message);
+            }
         }
     }
 
