@@ -419,7 +419,9 @@ namespace PelbeRex
                         // down, unless the step is a dummy.
                         if (y1 != null && y1.Position < LastKnownPosition(y1.Axis) - eps)
                         {
-                            yield return StringExtensions.X(sErrMessages[cd.State]);
+                            yield return sErrMessages.TryGetValue(cd.State, out var msgId)
+                                ? StringExtensions.X(msgId)
+                                : $"Position moves up in {cd.State} cycle";
                         }
 
                         yield break;
