@@ -186,7 +186,7 @@ internal class DLCImporter
 		// over from the bend before it. Only the first bend starts from defaults.
 		StepDirect step = mLastStepLoaded?.Clone() as StepDirect ?? new StepDirect(mPgm);
 		EBendKind bendKind = EBendKind.BottomStroke;
-		double openHeightFromMute = 0;
+		double openHeightFromMute = mLastStepLoaded != null ? mLastStepLoaded.ZTDC - mLastStepLoaded.ZCommutation : 0;
 		int seqNo = 0;
 		int punchNo = 0;
 		int dieNo = 0;
