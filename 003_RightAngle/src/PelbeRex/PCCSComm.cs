@@ -190,8 +190,8 @@ internal class PCCSComm : ISafetyComm {
 
             data.AddRange(FromMMtoMicroinBytes(step.SlowDownPosition));
             data.AddRange(FromMMtoMicroinBytes(step.TrayHeight));
-            // Crown aim is cast to int and truncated to 3 bytes, so fractions are lost and values
-            // outside the 24-bit range wrap.
+            // Crown aim is cast to int and sent as its low 2 bytes, so fractions are lost and values
+            // outside the 16-bit range wrap.
             data.AddRange(ToBytes((int)step.CrownAim).Skip(1));
             // For example, Y1 of 120.5 mm with decompression 0.3 mm gives 120.2 mm, which is sent
             // as 120200 µm.
@@ -207,10 +207,9 @@ internal class PCCSComm : ISafetyComm {
 
             if (result != ECommResult.Success) return (result, Double.NaN);
 
-            // Reply bytes 11 to 14 are reversed, but ToInt16 reads only the first two, 14 and 13,
-            // so the 0x8000 and 0x4000 tests see byte 13 and the TDC bit test sees nothing above
-            // 16 bits.
-            var errorCode = BitConverter.ToInt16(new byte[] { receivedData.Data[14], receivedData.Data[13], receivedData.Data[12], receivedData.Data[11] }, 0);
+            // Reply bytes 11 to 14 are reversed and read as one 32-bit word, so the 0x8000, 0x4000
+            // and TDC bit tests all see the full reply value.
+            var errorCode = BitConverter.ToInt32(new byte[] { receivedData.Data[14], receivedData.Data[13], receivedData.Data[12], receivedData.Data[11] }, 0);
 
             if ((errorCode & 0x8000) == 0) {
                 PLog.OutL(ELog.Error, "Power up parameter not programmed");
@@ -222,7 +221,8 @@ internal class PCCSComm : ISafetyComm {
                 return (ECommResult.InCorrect, Double.NaN);
             }
 
-            if ((errorCode & TDCMask) == 0) {
+            // Only a load that needs TDC, as checked before sending, fails on a reply without it.
+            if (shouldbeintdc & isReferenced && (errorCode & TDCMask) == 0) {
                 PLog.OutL(ELog.Error, "TDC not set but loading program");
                 return (ECommResult.InCorrect, Double.NaN);
             }
