@@ -40,8 +40,10 @@ namespace RightAngle
             if (prt.BendTech == null && !IsLocked)
                 prt.MakeBendTech(RALib.BMC, true);
             mTech = prt.BendTech;
-            mTech.Settings.InfiniteBInventory = false;
-            PopulateSteps(ncIndex);
+            if (mTech != null) {
+                mTech.Settings.InfiniteBInventory = false;
+                PopulateSteps(ncIndex);
+            }
             var pi = prt.Info;
 			FileName = fileName;
 			pi.FileName = FileName;
@@ -74,7 +76,7 @@ namespace RightAngle
 		public override int BuildNo { get { return Get(RABuildNo, 1); } protected set { Set(RABuildNo, value); } }
 		public override int TotalBendCount { get { return mTech.BendCount; } }
 		public override double Thickness { get { return mPart.Info.Thickness; } }
-        public override int MachineID { get { return mTech.Machine.Id.ToInt(); } }
+        public override int MachineID { get { return mTech?.Machine.Id.ToInt() ?? -1; } }
 		public override string MatlName { get { return mPart.Info.MatlName; } }
 
 		public override void Save(string fileName)
