@@ -106,8 +106,8 @@ namespace RightAngle
                         var pos = new Point(left + text.Width / 2, bubbletop + text.Height / 2 + 0.5);
                         dc.DrawEllipse(Brushes.Transparent, GrayPen, pos, dia, dia);
                         dc.DrawText(text, new Point(left, bubbletop));
-                        // Bubbles advance by only 2 pixels, so several setups overlap.
-                        left += 2;
+                        // Each bubble advances past the wider of its circle and its text.
+                        left += Math.Max(2 * dia, text.Width) + 2;
                     }
 
                     y += TextGap;
@@ -162,6 +162,7 @@ namespace RightAngle
                         var zstm = new ZipReadStream(entry.Open(), entry.Length);
                         zstm.CopyTo(ms);
                         zstm.Dispose();
+                        ms.Position = 0;
                         // It is critical that this step happen outside
                         // the zstm.Dispose() step.
                         PopulateImage(ms);
