@@ -181,9 +181,9 @@ namespace RightAngle
                         case "Decomp":
                             return "";
                         case "Force":
-                            return phb.RTBrake.TonnageCached.ToDisplayWithoutUnit(measure: EMeasure.Length);
+                            return phb.RTBrake.TonnageCached.ToDisplayWithoutUnit(measure: EMeasure.Tonnage);
                         case "Crown":
-                            return phb.RTBrake.CrownAimCached.ToDisplayWithoutUnit(measure: EMeasure.Length);
+                            return phb.RTBrake.CrownAimCached.ToDisplayWithoutUnit(measure: EMeasure.LengthMicron);
                         default:
                             return phb[axisName].GetDisPos();
                     }
