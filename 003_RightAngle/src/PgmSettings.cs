@@ -104,7 +104,7 @@ namespace RightAngle
 
             yDisplay += 20;
             // The setup option only appears when a last run program with tooling exists.
-            if (LastRun.Item1 != null)
+            if (LastRun.Item2 != null)
             {
                 Children.Add(mUseSetup = new RCheckbox("Use tools from setup ?   ", null, double.NaN, 33)
                 {
@@ -786,7 +786,7 @@ namespace RightAngle
                     {
                         mDeduction.Value = sMatlSettings.CustomDeduct;
                     }
-                    mDeduction.IsEnabled = true;
+                    mDeduction.IsEnabled = !mReadOnly;
                     if(focusDeduction)
                     {
                         UILib.DoAfter(0, () => mDeduction.Focus());
