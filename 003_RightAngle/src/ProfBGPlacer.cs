@@ -188,16 +188,17 @@ namespace RightAngle
                 if (frontOrBack || isUpBentDown)
                     zPos = seg.A.Y < seg.B.Y ? seg.A.Y : seg.B.Y;
 
-                if (isUpBentDown)
+                if (mFrontSur != null && isUpBentDown)
                     AddSite(new BGSite { Surface = mFrontSur, X = xPos, R = zPos, Retraction = keyOptionRetraction, SurfaceId = 0 });
                 // A back contact or an up-bent-down shape touches at the top end, so the stopper
                 // is placed a full surface depth below it.
-                if (!frontOrBack || isUpBentDown)
+                if (mFrontSur != null && (!frontOrBack || isUpBentDown))
                 {
                     zPos = seg.A.Y < seg.B.Y ? seg.B.Y : seg.A.Y;
                     zPos -= mFrontSur.DZ;
                 }
-                AddSite(new BGSite { Surface = mFrontSur, X = xPos, R = zPos, Retraction = keyOptionRetraction, SurfaceId = 0 });
+                if (mFrontSur != null)
+                    AddSite(new BGSite { Surface = mFrontSur, X = xPos, R = zPos, Retraction = keyOptionRetraction, SurfaceId = 0 });
 
                 // Extra sites from the intersection point are made only for a front contact that
                 // also has a bent horizontal leg.
@@ -231,7 +232,7 @@ namespace RightAngle
                 var lie = seg.GetLie(item.Item1);
                 // Crossings within 1% of a segment end are skipped so a stopper does not rest on a
                 // corner.
-                if (DoubleExtensions.EQ(lie, 0, 0.01) || DoubleExtensions.EQ(lie, 1, 0.01))
+                if (mFrontSur == null || DoubleExtensions.EQ(lie, 0, 0.01) || DoubleExtensions.EQ(lie, 1, 0.01))
                     continue;
 
                 AddSite(new BGSite { Surface = mFrontSur, X = item.Item1.X, R = item.Item1.Y - mFrontSur.DZ / 2, Retraction = 0, SurfaceId = 0 });
