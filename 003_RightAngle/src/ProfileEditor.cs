@@ -199,8 +199,8 @@ class ProfileEditor : RControl, INotifyRAPropChanged {
                var rr = 1.5 / Scale;
                // Force the sweep to run the same way as the bend: negative bends sweep positive
                // and positive bends sweep negative, taking the long way round if needed.
-               if (tSeg.Angle < 0 && bumpAngle < 0) bumpAngle += 360;
-               if (tSeg.Angle > 0 && bumpAngle > 0) bumpAngle += -360;
+               if (tSeg.Angle < 0 && bumpAngle > 0) bumpAngle += -360;
+               if (tSeg.Angle > 0 && bumpAngle < 0) bumpAngle += 360;
                for (int j = 1; j < tSeg.BumpSteps - 1; ++j) {
                   // Only interior points are drawn, because the arc already shows the two ends.
                   // With BumpSteps = 4, dots sit at 1/3 and 2/3 of the sweep.
@@ -322,10 +322,10 @@ class ProfileEditor : RControl, INotifyRAPropChanged {
       case EClick.DimEnd:
          // The displayed length includes the dimension style correction, so it is taken off before
          // storing.
-         double len = value - Prof[c.Seg].DimStyleCorrection;
+         double len = value * scale - Prof[c.Seg].DimStyleCorrection;
          // A length of zero or less deletes the segment.
          if (len < 1e-6) Prof.RemoveSegAt(c.Seg);
-         else Prof[c.Seg].Length = len * scale;
+         else Prof[c.Seg].Length = len;
          EditingSeg = -1;
          break;
       case EClick.Angle:
