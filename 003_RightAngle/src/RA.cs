@@ -1377,8 +1377,13 @@ namespace RightAngle
 			{
 				switch(field.FieldAuType.Kind)
 				{
-					case ETypeKind.Reference:
-						return SameAs(field.FI.GetValue(obj), field.FI.GetValue(other));
+					case ETypeKind.Reference: {
+							object oRef = field.FI.GetValue(obj);
+							object oRefOther = field.FI.GetValue(other);
+							if (oRef == null || oRefOther == null)
+								return oRef == null && oRefOther == null;
+							return SameAs(oRef, oRefOther);
+						}
 					case ETypeKind.List: {
 							IList oList = field.FI.GetValue(obj) as IList;
 							IList oOther = field.FI.GetValue(other) as IList;
