@@ -362,16 +362,16 @@ public class RARotTable : UserControl
 		// Skips collapsed rows by growing the step; the i != mRows.Count guard stops the loop once
 		// every row has been tried when all are collapsed.
 		for (int i = 0; ; i++)
-		{	int j = (row+dr+mRows.Count)%mRows.Count;
+		{	int j = (row+dr+mRows.Count*2)%mRows.Count;
 			if (mCore.RowDefinitions[mRowMap[mRows[j]]].Height.Value.IsZero() && i != mRows.Count)
-				dr++;
+				dr += dr < 0 ? -1 : 1;
 			else
 				break;
 		}
 
 		for (int i = 0; i < tr; i++)
 		{
-			row = (row+dr+mRows.Count)%mRows.Count;
+			row = (row+dr+mRows.Count*2)%mRows.Count;
 			// dc is always 0 here, so only the row changes.
 			col = (col+dc+mCB.Cols)%mCB.Cols;
 
