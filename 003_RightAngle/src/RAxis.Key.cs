@@ -188,13 +188,19 @@ internal static class IOStatus
         // Disabling the timer during a tick keeps slow controller reads from overlapping the next
         // tick.
         Timer.Enabled = false;
-        PopulateBits(sStateInfo, StateInfoStart, StateInfoCnt);
-        // Reading AxisData first fixes sAxisCount before the byte count is computed; two bytes per
-        // axis give its 16 bits.
-        PopulateBits(AxisData, AxisStart, sAxisCount * 2);
-        Updated?.Invoke();
-        // Re-enabled only while active, so a Stop during the tick ends polling.
-        Timer.Enabled = sActive;
+        try
+        {
+            PopulateBits(sStateInfo, StateInfoStart, StateInfoCnt);
+            // Reading AxisData first fixes sAxisCount before the byte count is computed; two bytes per
+            // axis give its 16 bits.
+            PopulateBits(AxisData, AxisStart, sAxisCount * 2);
+            Updated?.Invoke();
+        }
+        finally
+        {
+            // Re-enabled only while active, so a Stop during the tick ends polling.
+            Timer.Enabled = sActive;
+        }
     }
 
     #endregion
