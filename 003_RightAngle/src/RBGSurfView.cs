@@ -114,7 +114,7 @@ class RBGSurfView : RControl
 
     double maxX = surfs.Max(a => a.Cen.Y) + BGLastSurfLen;
     double maxY = surfs.Max(a => a.Cen.Z + a.DZ);
-    pline.Add(Geo.P2(maxX, maxY)).Add(Geo.P2(maxX, surfs[0].Cen.Y));
+    pline.Add(Geo.P2(maxX, maxY)).Add(Geo.P2(maxX, surfs[0].Cen.Z));
     return pline.ToGeometry();
   }
 
