@@ -10,12 +10,15 @@ namespace RightAngle
   /// </summary>
   internal sealed class RCanvas : Canvas
   {
+    bool mTabMoved;   // this Tab press already moved focus in OnPreviewKeyDown
+
     protected override void OnPreviewKeyDown(KeyEventArgs e)
     {
       /*
        * Controls tabbing w/ "Enter". This is not a normal feature in WPF. We have to implement it here if need.
        */
       base.OnPreviewKeyDown(e);
+      mTabMoved = false;
       if (e.Key == Key.Enter || e.Key == Key.Tab)
       {
         bool CanConsider(UIElement elem) => elem.Focusable && elem.IsEnabled && elem.Visibility == Visibility.Visible;
@@ -54,9 +57,20 @@ namespace RightAngle
           if (elem != null && !elem.IsFocused)
           {
             elem.Focus();
+            mTabMoved = e.Key == Key.Tab;
           }
         }
       }
+    }
+
+    // Runs after the children's own key handlers, and keeps WPF's tab navigation from moving focus
+    // a second time.
+    protected override void OnKeyDown(KeyEventArgs e)
+    {
+      base.OnKeyDown(e);
+      if (mTabMoved && e.Key == Key.Tab)
+        e.Handled = true;
+      mTabMoved = false;
     }
   }
 }
