@@ -430,9 +430,9 @@ namespace RightAngle {
 
     void OnTimerElapsed(object o, ElapsedEventArgs e) {
       var isInBatteryPower = IsInBatteryPower;
-      // On low battery the timer keeps running, so each tick schedules another delayed shutdown
-      // until DoAction stops the timer.
+      // On low battery the timer is stopped, so only one delayed shutdown is scheduled.
       if(IsBatteryLow) {
+        mTimer.Enabled = false;
         Task.Delay(3000).ContinueWith(t => { DoAction(true, 1065.X()); });
         return;
       }
