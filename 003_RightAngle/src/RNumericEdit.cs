@@ -162,10 +162,14 @@ namespace RightAngle
     private bool IsValid(string input)
     {
       string res = Text;
+      int insertAt = CaretIndex;
       if (!SelectedText.IsBlank())
-        res = Text.Replace(SelectedText, "");
+      {
+        res = Text.Remove(SelectionStart, SelectionLength);
+        insertAt = SelectionStart;
+      }
       // Builds the text as it would look after this keystroke, to test it.
-      res = res.Insert(CaretIndex, input);
+      res = res.Insert(insertAt, input);
 
       bool hasOperator = Operators.Any(a => res.Contains(a));
 
