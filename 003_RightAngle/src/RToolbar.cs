@@ -75,15 +75,15 @@ namespace RightAngle
       mMousePressed = true;
       Mouse.Capture(this);
       var pt = e.GetPosition(this);
-      // Hit areas use mGap and mXLast from the last render, so clicks line up only after one
+      // Hit areas use mXLast from the last render, so clicks line up only after one
       // render has run.
-      double dx = mCenterAlign ? mBtnWidth : mPitch + mGap;  //Invisible-button interval
+      double dx = mCenterAlign ? mBtnWidth : mPitch;  //Invisible-button interval
       double w = mCenterAlign ? mBtnWidth : mPitch;          //Invisible-button width
       for (int i = 0; i < mCmdsLen; i++)
       {
-        // A None entry ends hit testing, so later commands in the array can't be clicked.
+        // A None entry has no button, so it is skipped like in rendering.
         if (mCmds[i] == ECmd.None)
-          break;
+          continue;
         double x = i * dx;
         // When spread, the last button sits at the right edge, not at its pitch position.
         if (Spread && i == mCmdsLen - 1)
