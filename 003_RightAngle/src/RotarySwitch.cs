@@ -28,9 +28,10 @@ namespace RightAngle
                 if (mError == value)
                     return;
                 mError = value;
-                // Setting Error in either direction forces the selection to the error position
-                // without firing the Selection change event.
-                mSelection = mErrorState;
+                // Setting Error in either direction forces the selection to the error position,
+                // when one exists, without firing the Selection change event.
+                if (mErrorState != -1)
+                    mSelection = mErrorState;
                 UpdateTextBrush();
                 InvalidateVisual();
             }
