@@ -665,7 +665,7 @@ public sealed class Step3D : BendStep
 
     /// <summary>
     /// Turns the mute suffix on or off while keeping the base mode. A value that is already muted
-    /// is cleared whatever the flag says, so passing true for a muted mode unmutes it.
+    /// is cleared only when the flag is false, and stays muted when it is true.
     /// </summary>
     private void SetStopAtMutePoint(Flux.API.EBendSafety sf, bool value)
     {
@@ -683,15 +683,15 @@ public sealed class Step3D : BendStep
             case Flux.API.EBendSafety.NormalTray when value:
                 safety = Flux.API.EBendSafety.NormalTrayMute;
                 break;
-            case Flux.API.EBendSafety.RearMutedMute:
+            case Flux.API.EBendSafety.RearMutedMute when !value:
                 safety = Flux.API.EBendSafety.RearMuted;
                 break;
 
-            case Flux.API.EBendSafety.NormalMute:
+            case Flux.API.EBendSafety.NormalMute when !value:
                 safety = Flux.API.EBendSafety.Normal;
                 break;
 
-            case Flux.API.EBendSafety.NormalTrayMute:
+            case Flux.API.EBendSafety.NormalTrayMute when !value:
                 safety = Flux.API.EBendSafety.NormalTray;
                 break;
         }
@@ -930,8 +930,8 @@ public sealed class Step3D : BendStep
             // Sets the mode with its mute flag, then applies the flag a second time through
             // SetStopAtMutePoint.
             SetLSMode(el_mode, stopAtMute);
-            // With stopAtMute already applied, a mode that is already muted is cleared again here.
-            // The order of these two calls decides the final muted state.
+            // With stopAtMute already applied, this call keeps the muted state that was set above.
+            // The final muted state matches stopAtMute.
             SetStopAtMutePoint(mSettings.BendSafetyMethod, stopAtMute);
             SetFootSwitch(Get(LSStationKey, ELSStation.Station1));
         }
