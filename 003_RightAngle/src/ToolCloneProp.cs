@@ -91,7 +91,7 @@ class ToolCloneProp : RDialog
     private RTextBox MakeEdit(int x, int y, int dx, string caption)
     {
         RTextBox ed = new(dx) {  Height = 29, Left = x, Top = y, Owner = this };
-        Children.Add(new RLabel(caption, MinWidth, align:TextAlignment.Right){ Right = Width - x + 10, Top = y});
+        Children.Add(new RLabel(caption, CMinWidth, align:TextAlignment.Right){ Right = Width - x + 10, Top = y});
         Children.Add(ed);
         return ed;
     }
