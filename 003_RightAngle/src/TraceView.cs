@@ -200,6 +200,7 @@ namespace RightAngle
 		/// </summary>
 		protected override void OnPreviewKeyDown(KeyEventArgs e)
 		{
+			if (mTrace != null)
 			switch (e.Key)
 			{
 				case Key.Left: Position--; break;
