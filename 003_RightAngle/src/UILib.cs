@@ -74,12 +74,12 @@ public static class UILib
                 // see the new value.
                 sLangCode = value;
                 Settings.Language = value.ToFXLang();
-                FireLanguageChanged();
                 sXlat            = GetTranslationDict(sLangCode);
                 sSafetyXlat      = GetLaserSafeTranslationDict(sLangCode);
                 // The DSP/MCS table is only cleared here; SafetyDSPMCSMsg rebuilds it for the new
                 // language on next read.
                 sSafetyDSPMCSXlat = null;
+                FireLanguageChanged();
                 PFire(ERAProp.Language);
             }
         }
@@ -218,7 +218,7 @@ public static class UILib
                 PLog.OutL(ELog.Warning, "Cannot create new LuxPanel as previous LuxPanel is still loaded");
                 return;
             }
-            sWin.Content = Flux.API.Lux.CreatePanel();
+            sWin.Content = panel;
         }
     }
 
