@@ -622,7 +622,8 @@ namespace RightAngle
       // Search updates come from the search engine's notifications, so the list work is run
       // through UIExec.
       UILib.UIExec( () =>
-      { var cnt = mSearch.Files.Count;
+      { if (!mSearchMode) return;
+        var cnt = mSearch.Files.Count;
         mFolderView.LoadFiles(mSearch.Files, RALib.ProgramSortBy);
         mFolderView.SelectFirstValid();
         mSearchStatus = string.Format(StringExtensions.X(StringIndex.Hlv, cnt == 1 ? "zz$234" : "zz$235"), cnt);// {0} file found : {0} files found
