@@ -206,8 +206,8 @@ namespace Tracer
       stack.Add(new TextBlock { Text = "Name", HorizontalAlignment = HorizontalAlignment.Center, Style = style });
       for (int i = 0; i < trace.Names.Count; ++i)
       {
-        // Colors repeat once the channels outnumber the palette.
-        var brush = new SolidColorBrush(TraceParser.sColors[i % TraceParser.sColors.Length]);
+        // Each name takes its channel's stored colour; a table-only channel, stored transparent, is white.
+        var brush = new SolidColorBrush(trace.Colors[i].A == 0 ? Colors.White : trace.Colors[i]);
         brush.Freeze(); // Freeze it to safe system resource
         stack.Add(mTitle[i] = new TextBlock { Style = style, Text = trace.Names[i], Foreground = brush });
       }
