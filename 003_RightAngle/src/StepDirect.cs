@@ -73,7 +73,7 @@ namespace RightAngle
 
                 // If it is a wide tool then we need to use special kind
                 // See "The spider problem" for more details about this topic.
-                if (Die.SplFlavor == Flux.API.BTool.ESplFlavor.LongBottoming)
+                if (Die?.SplFlavor == Flux.API.BTool.ESplFlavor.LongBottoming)
                     return EBendKind.LongBottoming;
 
                 return EBendKind.NORMAL;
