@@ -48,9 +48,8 @@ internal class BinaryParamWriter : IOutParam,IDisposable
   readonly BinaryWriter mWriter;
   public BinaryParamWriter(string fileName)
   {
-    // OpenWrite does not truncate, so writing a shorter stream over an existing longer file leaves
-    // its old trailing bytes in place.
-    mWriter = new BinaryWriter(File.OpenWrite(fileName));
+    // Create truncates, so a shorter rewrite leaves none of the old file's records behind.
+    mWriter = new BinaryWriter(File.Create(fileName));
     // The one-byte format version comes first in the file, ahead of every id/value record.
     mWriter.Write((byte)Version);
   }
