@@ -215,33 +215,38 @@ internal class Diagnostic : RDialog
         // end. This keeps a slow read from stacking up overlapping callbacks.
         mUpdateTimer.Enabled = false;
 
-        var b = RUtils.Brake;
-        var comm = DataComm.It;
-
-        var values = new List<string>()
+        try
         {
-            b.Y1.RTAxis.GetRawPosition(false).ToDisplay("", -1, EMeasure.Length),
-            b.Y2.RTAxis.GetRawPosition(false).ToDisplay("", -1, EMeasure.Length),
-            S._(comm.ReadStatus(3315, 3) ? comm.ReadStatus(3315, 4) ? "YCTRL is Right" : "YCTRL is Left" : "No YCTRL"),
-            comm.ReadFloat(SysPressureFeedback).ToSWithUnit(-1, EMeasure.Pressure),
-            comm.ReadFloat(3524).ToSWithUnit(-1, EMeasure.Pressure)
-        };
+            var b = RUtils.Brake;
+            var comm = DataComm.It;
 
-        if (EditSettings.YAxisSettings.IsFeedbackValveConfigured)
-        {
-            // The raw readings are divided by 1000 before display, so 2500 shows as 2.5. Both
-            // readings are taken from the Y1 addresses.
-            values.AddM((comm.ReadShort(Y1MinLVDTVoltageFeedback) / 1000.0).ToSWithUnit(-1, EMeasure.Voltage));
-            values.AddM((comm.ReadShort(Y1MaxLVDTVoltageFeedback) / 1000.0).ToSWithUnit(-1, EMeasure.Voltage));
+            var values = new List<string>()
+            {
+                b.Y1.RTAxis.GetRawPosition(false).ToDisplay("", -1, EMeasure.Length),
+                b.Y2.RTAxis.GetRawPosition(false).ToDisplay("", -1, EMeasure.Length),
+                S._(comm.ReadStatus(3315, 3) ? comm.ReadStatus(3315, 4) ? "YCTRL is Right" : "YCTRL is Left" : "No YCTRL"),
+                comm.ReadFloat(SysPressureFeedback).ToSWithUnit(-1, EMeasure.Pressure),
+                comm.ReadFloat(3524).ToSWithUnit(-1, EMeasure.Pressure)
+            };
+
+            if (EditSettings.YAxisSettings.IsFeedbackValveConfigured)
+            {
+                // The raw readings are divided by 1000 before display, so 2500 shows as 2.5. Both
+                // readings are taken from the Y1 addresses.
+                values.AddM((comm.ReadShort(Y1MinLVDTVoltageFeedback) / 1000.0).ToSWithUnit(-1, EMeasure.Voltage));
+                values.AddM((comm.ReadShort(Y1MaxLVDTVoltageFeedback) / 1000.0).ToSWithUnit(-1, EMeasure.Voltage));
+            }
+
+            // Timers.Timer fires on a pool thread, so the display is updated through the dispatcher.
+            Dispatcher.Invoke(() =>
+            {
+                mInfo.Values = [.. values];
+            });
         }
-
-        // Timers.Timer fires on a pool thread, so the display is updated through the dispatcher.
-        Dispatcher.Invoke(() =>
+        finally
         {
-            mInfo.Values = [.. values];
-        });
-
-        mUpdateTimer.Enabled = true;
+            mUpdateTimer.Enabled = true;
+        }
     }
 
     private void OnActivateFDValveClicked(object o, ERAProp prop)
