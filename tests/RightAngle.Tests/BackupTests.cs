@@ -73,6 +73,19 @@ public class BackupTests : IDisposable
         Assert.NotEqual("restored", File.ReadAllText(Material));
     }
 
+    /// <summary>An archive of a machine whose id holds this one's digits is refused before the calibration is written.</summary>
+    [Fact]
+    public void Archive_OfAMachineWhoseIdHoldsThisId_Refused_CalibrationKept()
+    {
+        Start();
+        var calib = RA.DataFile("PresCalib.txt");
+        var before = File.ReadAllText(calib);
+        var (msg, _) = Backup.Load(Archive("version.dat=0", $"9{RALib.MachineID}/Settings.curl=x", "PresCalib.txt=foreign"),
+                                   EBackUpData.MachineSettings, out _);
+        Assert.StartsWith("The selected archive doesn't contain the current", msg);
+        Assert.Equal(before, File.ReadAllText(calib));
+    }
+
     /// <summary>A program entry whose path leads out of the program folder is not restored.</summary>
     [Fact]
     public void Archive_ProgramOutsideTheProgramFolder_Skipped()

@@ -176,6 +176,42 @@ public class BendProgramTests
    }
 
    [Fact]
+   public void RunSequence_EveryStepSkipped_StaysOnTheStep()
+   {
+      var pgm = Shop.Direct(2, 90, 135);
+      pgm[0].Repeat = 0;
+      pgm[1].Repeat = 0;
+      var s = new MBendPgm(pgm).GetBendStep(0, 0, 1);
+
+      var next = Task.Run(() => s.NextStep);
+      Assert.True(next.Wait(TimeSpan.FromSeconds(5)), "NextStep never returns");
+      Assert.Equal(0, next.Result.StepNo);
+      Assert.Equal(0, s.PrevStep.StepNo);
+   }
+
+   [Fact]
+   public void StepWithoutDie_IsAPlainBendWithNoHemming()
+   {
+      var pgm = Shop.Direct(2, 90);
+      pgm[0].Mounts = [];
+      Assert.Equal(EHemType.NoHemming, pgm[0].HemmingType);
+      Assert.Equal(EBendKind.NORMAL, pgm[0].BendType);
+   }
+
+   [Fact]
+   public void StopAtMute_SetAgainOnAMutedStep_StaysMuted()
+   {
+      Shop.Init();
+      var op = new BendOp { Owner = new BendTech() };
+      op.Settings.BendSafetyMethod = EBendSafety.NormalMute;
+      var step = new Step3D(null!, op);
+      step.LSStopAtMute = true;
+      Assert.Equal(EBendSafety.NormalMute, op.Settings.BendSafetyMethod);
+      step.LSStopAtMute = false;
+      Assert.Equal(EBendSafety.Normal, op.Settings.BendSafetyMethod);
+   }
+
+   [Fact]
    public void BendCalculation_SharperAngleGoesDeeperWithMoreForce()
    {
       var pgm = Shop.Direct(2, 90, 135);

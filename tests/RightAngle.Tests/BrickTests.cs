@@ -69,4 +69,23 @@ public class BrickTests : IDisposable
         brick.Uninitialize();
         Assert.Equal(["old2", "start", "stop"], Events());
     }
+
+    sealed class SlowStop : IInitializable
+    {
+        public bool Done;
+        public void Initialize() { }
+        public void Uninitialize() { Thread.Sleep(200); Done = true; }
+    }
+
+    [Fact]
+    public void Exit_ReturnsOnlyAfterEveryUninitialize()
+    {
+        var stop = new SlowStop();
+        typeof(BUtils).GetField("sIntializable", BindingFlags.NonPublic | BindingFlags.Static)!.SetValue(null, new IInitializable[] { stop });
+        bool was = Brick.DisableBrickMechanism;
+        Brick.DisableBrickMechanism = false;
+        try { BUtils.Exit(); }
+        finally { Brick.DisableBrickMechanism = was; }
+        Assert.True(stop.Done);
+    }
 }

@@ -37,6 +37,7 @@ public class MachineTests : IDisposable
             typeof(MKWriter).GetField("mDefaultKeys", BindingFlags.NonPublic | BindingFlags.Instance)!.SetValue(writer,
                 st.ReadAllLines().Select(a => a.Split(' ', StringSplitOptions.RemoveEmptyEntries)).ToDictionary(a => Enum.Parse<EMKKey>(a[0]), b => b[1]));
         writer.Save(MLib.GetDataFile(MLib.MKFile));
+        File.WriteAllBytes(MLib.GetDataFile(MLib.YParamFile), Enumerable.Repeat((byte)0xFF, 1 << 16).ToArray());   // a longer earlier file
         using (var param = new BinaryParamWriter(MLib.GetDataFile(MLib.YParamFile)))
             new ParamWriter().Save(MLib.Settings, param);
 
@@ -50,6 +51,7 @@ public class MachineTests : IDisposable
         while (yparam.BaseStream.Position < yparam.BaseStream.Length)
             records.Add((yparam.ReadUInt16(), yparam.ReadSingle()));
         Assert.Contains((181, 37f), records);
+        Assert.DoesNotContain(records, r => r.Item1 == ushort.MaxValue);
     }
 
     /// <summary>

@@ -92,6 +92,7 @@ public class MaterialTests
 
       var ms = MatlSettings.Get(data);
       Assert.Null(ms.SelectedDie);
+      Assert.True(ms.LowerToolHeight >= ms.Die.Height);  // from the fallback die while the saved one is missing
       var report = ms.ValidateAndChangeToolData(true);
 
       Assert.NotEmpty(report);
