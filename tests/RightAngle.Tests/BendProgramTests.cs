@@ -157,6 +157,16 @@ public class BendProgramTests
       Assert.Equal(120, copy[1].Angle);
    }
 
+   class Link { public Link? Next; public int N; }
+
+   [Fact]
+   public void SameAs_NullReferenceFieldsCompareWithoutThrowing()
+   {
+      Assert.True(RA.SameAs(new Link(), new Link(), null));
+      Assert.False(RA.SameAs(new Link { Next = new Link() }, new Link(), null));
+      Assert.False(RA.SameAs(new Link(), new Link { Next = new Link() }, null));
+   }
+
    [Fact]
    public void RunSequence_RepeatsSkipsAndWraps()
    {

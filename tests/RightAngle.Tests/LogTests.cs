@@ -40,6 +40,25 @@ public class LogTests : IDisposable
         Assert.False(Directory.Exists(Path.Combine(LogDir, "2000-01-02")));
     }
 
+    [Fact]
+    public void Prune_NonDateFolderIsNotCountedAsAKeptDay()
+    {
+        DataSeed.Machine();
+        var dir = Path.Combine(TestEnv.DataFolder, "LogsPrune");
+        var log = MLib.General.Log;
+        log.LogDirectory = dir;
+        log.MaximumDays = 2;
+        var now = DateTime.UtcNow;
+        string yesterday = now.AddDays(-1).ToString("yyyy-MM-dd"), today = now.ToString("yyyy-MM-dd");
+        foreach (var d in new[] { "2000-01-01", "2000-01-02", yesterday, today, "Export" })
+            Directory.CreateDirectory(Path.Combine(dir, d));
+
+        typeof(PLog).GetMethod("DeleteOtherData", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static)!
+            .Invoke(null, [null]);
+
+        Assert.Equal(new[] { "Export", today, yesterday }.Order(), Directory.GetDirectories(dir).Select(Path.GetFileName).Order());
+    }
+
     /// <summary>A finished trace goes to the day's Trace folder, which keeps the newest TraceNoOfBends.</summary>
     [Fact]
     public void Traces_NewestTraceNoOfBendsKept()

@@ -150,6 +150,31 @@ public class ProgramFileTests
       Assert.Equal(2, BendProgram.GetFromFile(Path.Combine(dir, "BRACKET.fx"), -1).program.Count);
    }
 
+   [Fact]
+   public void DlcImport_BendWithoutOpeningKeepsThePreviousOpening()
+   {
+      Shop.NewFolder();
+      SetMaps();
+      var dlc = Path.Combine(TestEnv.DataFolder, "opening.dlc");
+      File.WriteAllText(dlc, "%12\n:OPEN I2 J1\nN1 K300 A90 X50 T1 W1 G234 H20 V60\nN2 A135 X40\nM30\n");
+
+      var (pgm, errors, _) = DLCImporter.Load(dlc);
+
+      Assert.Empty(errors);
+      Assert.Equal([80.0, 80.0], pgm!.Steps.Select(a => a.ZTDC));
+   }
+
+   [Fact]
+   public void LockedPartWithoutBendTech_StillMakesAProgram()
+   {
+      Shop.Init();
+      var part = new Flux.API.Part();
+      part.Info.Dict[BendProgram.PgmLockKey] = "1";
+      var pgm = new Pgm3D(part, Path.Combine(TestEnv.DataFolder, "locked.fx"), -1);
+      Assert.True(pgm.IsLocked);
+      Assert.NotEqual(RALib.MachineID, pgm.MachineID);   // so the editor refuses it as locked
+   }
+
    static void SetMaps()
    {
       var brake = PressBrake.It;
