@@ -190,24 +190,24 @@ namespace RightAngle
             get
             {
                 var brake = PressBrake.It;
-                var eer = EForceError.None;
+                var errors = EForceError.None;
                 var t = this.Tonnage;
 
                 //punch max load
-                double degreeCoefution = 1 / 9800d;
-                if (t > mPunch.MaxLoad * mStep.BendLength * degreeCoefution)
+                double tonnesPerNewton = 1 / 9800d;
+                if (t > mPunch.MaxLoad * mStep.BendLength * tonnesPerNewton)
                 {
-                    eer |= EForceError.Punch;
+                    errors |= EForceError.Punch;
                 }
                 //die max load
-                if (t > mDie.MaxLoad * mStep.BendLength * degreeCoefution)
+                if (t > mDie.MaxLoad * mStep.BendLength * tonnesPerNewton)
                 {
-                    eer |= EForceError.Die;
+                    errors |= EForceError.Die;
                 }
                 //tonnage
                 if (t > PressBrake.MaxTonnage + 1e-6)
                 {
-                    eer |= EForceError.MaxTonnage;
+                    errors |= EForceError.MaxTonnage;
                 }
                 //tonnage per meter
                 var tonnagePerMeter = t / mStep.BendLength;
@@ -216,9 +216,9 @@ namespace RightAngle
                 var maxtonPerMeter = PressBrake.MaxTonnage / brake.TableWidth;
                 if (tonnagePerMeter > maxtonPerMeter + 1e-6)
                 {
-                    eer |= EForceError.MaxTonnagePerMeter;
+                    errors |= EForceError.MaxTonnagePerMeter;
                 }
-                return eer;
+                return errors;
             }
         }
 
@@ -279,27 +279,27 @@ namespace RightAngle
         {
             get
             {
-                var zlowDown = Parameters.SlowDownFromPinchPoint;
+                var slowDownDistance = Parameters.SlowDownFromPinchPoint;
                 if (!double.IsNaN(mStep.ZCommutation))
                 {
-                    zlowDown = mStep.ZCommutation;
+                    slowDownDistance = mStep.ZCommutation;
                 }
-                zlowDown = Math.Max(Parameters.MinimumMute, zlowDown);
+                slowDownDistance = Math.Max(Parameters.MinimumMute, slowDownDistance);
                 // Only a negative pinch adjustment lowers the change point. A positive or NaN
                 // adjustment is ignored here.
                 double decompressionFromPinch = double.IsNaN(this.PinchAdjust) || (this.PinchAdjust > 0) ? 0 : this.PinchAdjust;
-                double zi = this.PinchPositionWithoutAdjust - zlowDown + decompressionFromPinch;
+                double slowDownPos = this.PinchPositionWithoutAdjust - slowDownDistance + decompressionFromPinch;
                 // With direct Y targets the change must also lie the mute distance above the lower
                 // target. It may move up, but not above Y1 MinPos.
                 if (mStep.DirectY)
                 {
-                    double zY1 = this.MinYTarget - zlowDown;
-                    if (zY1 < zi)
+                    double zY1 = this.MinYTarget - slowDownDistance;
+                    if (zY1 < slowDownPos)
                     {
-                        zi = Math.Max(RUtils.Brake["Y1"].MinPos, zY1);//never roll back
+                        slowDownPos = Math.Max(RUtils.Brake["Y1"].MinPos, zY1);//never roll back
                     }
                 }
-                return zi;
+                return slowDownPos;
             }
         }
 
@@ -308,16 +308,16 @@ namespace RightAngle
             get
             {
                 // With direct Y the pinch point is never below the lower of the two targets.
-                double np = this.PinchPositionWithoutAdjust + mStep.PinchAdjust.ToValidNumber();
+                double pinchPos = this.PinchPositionWithoutAdjust + mStep.PinchAdjust.ToValidNumber();
                 if (mStep.DirectY)
                 {
                     double zY1 = this.MinYTarget;
-                    if (zY1 < np)
+                    if (zY1 < pinchPos)
                     {
-                        np = zY1;
+                        pinchPos = zY1;
                     }
                 }
-                return np;
+                return pinchPos;
             }
         }
 
@@ -969,8 +969,8 @@ namespace RightAngle
                 ApplySimpleThreeAngleCorrection(data[0], data[1], data[2]);
                 return;
             }
-            var vv = sz(data);
-            var sc = mBendOpCalc.GetThreeAngleCorrection(vv.z1, vv.x1, vv.z2, vv.x2, vv.z3, vv.x3, this.mBendOpCalc.GetSpringback(this.AngleForCorrection));
+            var pairs = ToAnglePositionPairs(data);
+            var sc = mBendOpCalc.GetThreeAngleCorrection(pairs.z1, pairs.x1, pairs.z2, pairs.x2, pairs.z3, pairs.x3, this.mBendOpCalc.GetSpringback(this.AngleForCorrection));
             if (data.Length == 3)
             {
                 double min = Parameters.CrownMinStroke;
@@ -1428,20 +1428,20 @@ namespace RightAngle
                         case EBendKind.Hemming:
                         case EBendKind.HemmingClose:
                             {
-                                double ansd;
+                                double formDepth;
                                 switch (mStep.HemmingType)
                                 {
                                     case EHemType.PunchHemming:
-                                        ansd = CalculatePunchHemming(mPunch, mDie, mThickness, 2 * this.mStep.Radius);
+                                        formDepth = CalculatePunchHemming(mPunch, mDie, mThickness, 2 * this.mStep.Radius);
                                         break;
                                     case EHemType.DieSpringLoaded:
-                                        ansd = mDie.SplParams[2] + this.DieVDepth - 2 * this.mStep.Radius - 2 * Thickness;
+                                        formDepth = mDie.SplParams[2] + this.DieVDepth - 2 * this.mStep.Radius - 2 * Thickness;
                                         break;
                                     default:
-                                        ansd = -Thickness;
+                                        formDepth = -Thickness;
                                         break;
                                 }
-                                mFormDepth = ansd;
+                                mFormDepth = formDepth;
                             }
                             break;
                         default:
@@ -1495,7 +1495,7 @@ namespace RightAngle
         /// at the bend centre and at machine width. Two readings sit 100 inside each end, with
         /// their midpoint as the centre. On a bump each angle is converted to a middle-bump angle.
         /// </summary>
-        private (double z1, double x1, double z2, double x2, double z3, double x3) sz(double[] values)
+        private (double z1, double x1, double z2, double x2, double z3, double x3) ToAnglePositionPairs(double[] values)
         {
             double angle1 = 0;
             double angle2 = 0;

@@ -849,7 +849,7 @@ namespace RightAngle
 					return;
 				foreach (E2Bendline bl in part.Dwg.Entities.OfType<E2Bendline>())
 				{
-					(bl.Radius, bl.KFactor) = rq(settings, Math.Abs(bl.InteriorAngle));
+					(bl.Radius, bl.KFactor) = GetRadiusAndKFactor(settings, Math.Abs(bl.InteriorAngle));
 				}
 			}
 			else
@@ -868,7 +868,7 @@ namespace RightAngle
                     // to one keeps the flex unchanged.
                     if (f.Spine is AirBendSpine && fAngle <= Math.PI - .000001)
                     {
-						(double R, double K) = rq(settings, fAngle);
+						(double R, double K) = GetRadiusAndKFactor(settings, fAngle);
 
                         if (K.Between(0, 1))
                             (f.Radius, f.KFactor) = (R, K);
@@ -880,7 +880,7 @@ namespace RightAngle
 		}
 
 		/// <summary> Returns the bend radius and the K-factor for the given bend angle </summary>
-		internal static (double Radius, double KFactor) rq(MatlSettings settings, double angle)
+		internal static (double Radius, double KFactor) GetRadiusAndKFactor(MatlSettings settings, double angle)
 		{
 			double radius = settings.GetBendRadius(angle);
 			double deduction = settings.GetDeduction(angle);
@@ -1018,15 +1018,14 @@ namespace RightAngle
 				return punchRadius / sbCof;
 			}
 
-			double PenetrationDetphRiRO(double k, double v2, double bdRiRshTh)
+			double PenetrationDetphRiRO(double phi, double v2, double bdRiRshTh)
 			{
-				return (bdRiRshTh * ((1 / Math.Cos(k)) - 1)) - (0.5 * v2 * Math.Tan(k));
+				return (bdRiRshTh * ((1 / Math.Cos(phi)) - 1)) - (0.5 * v2 * Math.Tan(phi));
 			}
 
-			double DeltayPPtoBDC(double bRp, double v2, double bdRi, double th, double dieR, double sbCof)
+			double DeltayPPtoBDC(double betaAngle, double v2, double punchRadius, double th, double dieR, double sbCof)
 			{
-				var deltayPptoBdc = PenetrationDetphRiRO(bRp / sbCof, v2, RIBDCtoRiRP(bdRi, sbCof) + th + dieR);
-				return deltayPptoBdc;
+				return PenetrationDetphRiRO(betaAngle / sbCof, v2, RIBDCtoRiRP(punchRadius, sbCof) + th + dieR);
 			}
 
 			//	Dies Def

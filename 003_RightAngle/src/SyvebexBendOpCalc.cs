@@ -206,17 +206,15 @@ public class SyvebexBendOpCalc : IBendOpCalc
         var stiffnessFactor = Parameters.CrownStiffnessFactor;
         var rigitidyFactor = Parameters.CrownRigitidyFactor;
 
-        var procsz = bendLength;
-        var partposition = bendPos;
-        var pos1 = partposition - 1 / 2.0 * procsz;
+        var pos1 = bendPos - 1 / 2.0 * bendLength;
         // Deflection is sampled at the left end, centre and right end of the part; for example,
         // length 1000 at position 1500 gives 1000, 1500 and 2000.
-        var deltay1Ch = GetTotalDeflection(procsz, partposition, pos1, c_Force, ym, pr, stiffnessFactor, rigitidyFactor);
+        var deltay1Ch = GetTotalDeflection(bendLength, bendPos, pos1, c_Force, ym, pr, stiffnessFactor, rigitidyFactor);
 
-        var pos2 = partposition;
-        var deltay2Ch = GetTotalDeflection(procsz, partposition, pos2, c_Force, ym, pr, stiffnessFactor, rigitidyFactor);
-        var pos3 = partposition + 1 / 2.0 * procsz;
-        var deltay3Ch = GetTotalDeflection(procsz, partposition, pos3, c_Force, ym, pr, stiffnessFactor, rigitidyFactor);
+        var pos2 = bendPos;
+        var deltay2Ch = GetTotalDeflection(bendLength, bendPos, pos2, c_Force, ym, pr, stiffnessFactor, rigitidyFactor);
+        var pos3 = bendPos + 1 / 2.0 * bendLength;
+        var deltay3Ch = GetTotalDeflection(bendLength, bendPos, pos3, c_Force, ym, pr, stiffnessFactor, rigitidyFactor);
 
         var ret = GetRawAngleCorrection(deltay1Ch, deltay2Ch, deltay3Ch, pos1, pos2, pos3); // min_diff_ch:  Encoder Method
         // The crown aim always comes from the configured crowning factors, whichever branch
@@ -237,7 +235,7 @@ public class SyvebexBendOpCalc : IBendOpCalc
                 {
                     // Dividing by 9800 turns the force into tonnes for the calibration table and
                     // the linear model.
-                    var ensC = calib.GetCorrection(c_Force / 9800, bendPos, procsz);
+                    var ensC = calib.GetCorrection(c_Force / 9800, bendPos, bendLength);
                     var y1Value = ensC.Item1;
                     var y2Value = ensC.Item2;
                     return Tuple.Create(y1Value, y2Value, min_diff_ch);
@@ -260,17 +258,17 @@ public class SyvebexBendOpCalc : IBendOpCalc
             PLog.OutL(ELog.Warning, $"Using default deflection formula");
         }
 
-        pos1 = partposition - 1 / 2.0 * procsz;
+        pos1 = bendPos - 1 / 2.0 * bendLength;
         // The default path uses the program's stiffness and rigidity factors in place of the crown
         // factors used above.
         stiffnessFactor = MLib.Default.BendPgm.StiffnessFactor;
         rigitidyFactor = MLib.Default.BendPgm.RigitidyFactor;
-        var deltay1 = GetTotalDeflection(procsz, partposition, pos1, c_Force, ym, pr, stiffnessFactor, rigitidyFactor);
+        var deltay1 = GetTotalDeflection(bendLength, bendPos, pos1, c_Force, ym, pr, stiffnessFactor, rigitidyFactor);
 
-        pos2 = partposition;
-        var deltay2 = GetTotalDeflection(procsz, partposition, pos2, c_Force, ym, pr, stiffnessFactor, rigitidyFactor);
-        pos3 = partposition + 1 / 2.0 * procsz;
-        var deltay3 = GetTotalDeflection(procsz, partposition, pos3, c_Force, ym, pr, stiffnessFactor, rigitidyFactor);
+        pos2 = bendPos;
+        var deltay2 = GetTotalDeflection(bendLength, bendPos, pos2, c_Force, ym, pr, stiffnessFactor, rigitidyFactor);
+        pos3 = bendPos + 1 / 2.0 * bendLength;
+        var deltay3 = GetTotalDeflection(bendLength, bendPos, pos3, c_Force, ym, pr, stiffnessFactor, rigitidyFactor);
 
         ret = GetRawAngleCorrection(deltay1, deltay2, deltay3, pos1, pos2, pos3); 
         var y1y2crwn = GetY1Y2CrownAimFromRaw(ret.Item1, ret.Item2, ret.Item3);
@@ -385,13 +383,13 @@ public class SyvebexBendOpCalc : IBendOpCalc
         var bendRadius = GetBendRadius(0, angle);  // neutral fiber radius
         // Radius of the neutral fibre for a sheet of thickness t bent to inner radius r: t /
         // ln((r+t)/r). A bend radius of 0 makes this undefined.
-        var nn_k = mInfo.Thickness / Log((bendRadius + mInfo.Thickness) / bendRadius); // neutral fiber up
+        var neutralFibreRadius = mInfo.Thickness / Log((bendRadius + mInfo.Thickness) / bendRadius); // neutral fiber up
         double lambda0 = 0.99, lambda1 = 0.99;
         // Fixed-point iteration for the springback ratio lambda, capped at 20 passes and stopping
         // early once it stops changing.
         for (var i = 0; i < 20; ++i)
         {
-            var d = nn_k / mInfo.Thickness;
+            var d = neutralFibreRadius / mInfo.Thickness;
             var dd = d * lambda0;
             lambda1 = 1 - 1 / (2 + n) * 11 * Pow(3, -0.5 * (1 + n)) * Pow(fy / e_mod, 1 - n) * Pow(dd, 1 - n);
             if (lambda1.EQ(lambda0))
@@ -399,12 +397,12 @@ public class SyvebexBendOpCalc : IBendOpCalc
             lambda0 = lambda1;
         }
 
-        var velien_t = nn_k * lambda1;
+        var releasedRadius = neutralFibreRadius * lambda1;
 
         // When the computed radius is below the punch radius, lambda is worked out again from the
         // punch radius so the punch governs the result.
-        if (velien_t < mInfo.PunchRadius)
-        { // TBS Version 3.5.3 リバータ曲げの不具合対応
+        if (releasedRadius < mInfo.PunchRadius)
+        {
             var dd = 0.4867 + mInfo.PunchRadius / mInfo.Thickness;
             lambda0 = 1 - 1 / (2 + n) * 11 * Pow(3, -0.5 * (1 + n)) * Pow(fy / e_mod, 1 - n) * Pow(dd, 1 - n);
         }
@@ -415,9 +413,7 @@ public class SyvebexBendOpCalc : IBendOpCalc
 
         // Springback is the part of the bend angle that lambda gives back. For example, lambda =
         // 0.98 at 90° gives 180 − 2·0.98·45 − 90 = 1.8°.
-        var akt_r = 180 - 2 * (lambda0 * ((180 - angle) / 2)) - angle;
-
-        return akt_r;
+        return 180 - 2 * (lambda0 * ((180 - angle) / 2)) - angle;
     }
 
     //Calculation of bend radius factor
@@ -487,25 +483,23 @@ public class SyvebexBendOpCalc : IBendOpCalc
             return mStaples.ActualRadius;
 
         var punchRadius = mInfo.PunchRadius;
-        var m1z1_a1 = AlphaToBeta(angle) / AlphaToBeta(angle - springBack);
+        var springbackRatio = AlphaToBeta(angle) / AlphaToBeta(angle - springBack);
 
         var k = 1d / mInfo.VRRatio;
-        var chokkn_vE = AlphaToBeta(90.0);
+        var betaForVEff = AlphaToBeta(90.0);
         var factor = GetBendRadiusFactor(mInfo.DieVWidth, mInfo.PunchRadius, mInfo.Thickness, angle.D2R());
         // Below 90° the real half angle is used and the table factor is dropped.
         if (angle < 90.0)
         {
-            chokkn_vE = AlphaToBeta(angle);
+            betaForVEff = AlphaToBeta(angle);
             factor = 1.0;
         }
 
-        var v1Eff = V1ToVEff(chokkn_vE, mInfo.DieVWidth, mInfo.DieRadius, mInfo.DieAngle.D2R());
+        var v1Eff = V1ToVEff(betaForVEff, mInfo.DieVWidth, mInfo.DieRadius, mInfo.DieAngle.D2R());
 
         // The bend radius can never be smaller than the punch radius scaled by the springback
         // ratio.
-        var rOw = Max(v1Eff * k * factor, punchRadius / m1z1_a1);
-
-        return rOw;
+        return Max(v1Eff * k * factor, punchRadius / springbackRatio);
     }
 
     //Convert the angle from (180-)(degree) to half angle in radian
@@ -663,25 +657,25 @@ public class SyvebexBendOpCalc : IBendOpCalc
     private Tuple<double, double, double> GetY1Y2CrownAimFromRaw(double ckdeltayMidl, double ycSlope, double ycOffset)
     {
         //---------------------------------X6F----------------------------------------------------            
-        double min_diff1, min_diff2, min_diff;
+        double crownAim, encoderLeft, encoderRight;
 
         var g_ch = mCwn.CKGain;
         var off_ch = mCwn.CKOffset / 1000.0;
-        var procszE = mMachine.Width / 1000.0;
-        var m1u1_a7_dia = mMachine.EncoderLeft / 1000.0;
+        var machineWidth = mMachine.Width / 1000.0;
+        var encoderLeftPos = mMachine.EncoderLeft / 1000.0;
 
         ckdeltayMidl *= g_ch;
         // Scaled by 1000² for the crown unit, while the end values are scaled only by 1000.
-        min_diff1 = (off_ch + ckdeltayMidl) * 1000.0 * 1000.0;
+        crownAim = (off_ch + ckdeltayMidl) * 1000.0 * 1000.0;
         // The slope and offset are turned into encoder positions at the left encoder and at width
         // plus that distance.
-        min_diff = ycOffset + ycSlope * procszE + ycSlope * m1u1_a7_dia;
-        min_diff2 = ycOffset + ycSlope * m1u1_a7_dia;
-        min_diff *= 1000.0;
-        min_diff2 *= 1000.0;
+        encoderRight = ycOffset + ycSlope * machineWidth + ycSlope * encoderLeftPos;
+        encoderLeft = ycOffset + ycSlope * encoderLeftPos;
+        encoderRight *= 1000.0;
+        encoderLeft *= 1000.0;
 
         // Returned in the order left, right, crown.
-        return Tuple.Create(min_diff2, min_diff, min_diff1);
+        return Tuple.Create(encoderLeft, encoderRight, crownAim);
     }
 
     private bool IsFlatBend => StepInfo?.Angle.EQ(180) == true;    

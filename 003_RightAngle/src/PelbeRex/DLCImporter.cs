@@ -558,10 +558,10 @@ internal class DLCImporter
 					throw new InvalidDataException("Expected Hxxx");
 				if (words[i + 1][0] != 'H')
 					throw new InvalidDataException("H missing after Gxxx");
-				yield return xn(w, words[++i][1..]);
+				yield return MakeToken(w, words[++i][1..]);
 			}
 			else
-				yield return xn(c.ToString(), w[1..]);
+				yield return MakeToken(c.ToString(), w[1..]);
 		}
 	}
 
@@ -622,7 +622,7 @@ internal class DLCImporter
 		["Y"] = EToken.YTarget
 	};
 
-	private static DLCImporter.Token xn(string key, string value) => new(sMap.SafeGet(key, EToken.Unknown), key, value);
+	private static DLCImporter.Token MakeToken(string key, string value) => new(sMap.SafeGet(key, EToken.Unknown), key, value);
 
 	private class Token(EToken kind, string code, string value)
 	{

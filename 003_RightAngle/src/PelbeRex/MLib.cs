@@ -197,7 +197,7 @@ namespace PelbeRex
         static byte[] sBufferData;
 
         /// <summary>
-        /// One shared 256-byte receive buffer, allocated on first use; concurrent YS calls would
+        /// One shared 256-byte receive buffer, allocated on first use; concurrent ReceiveUntil calls would
         /// overwrite each other's data.
         /// </summary>
         private static byte[] BufferData => sBufferData ?? (sBufferData = new byte[256]);
@@ -207,7 +207,7 @@ namespace PelbeRex
         /// returns 0); the match may span several reads. A socket ReceiveTimeout makes Receive
         /// throw instead of returning.
         /// </summary>
-        internal static string YS(Socket socket, string expectedResponse)
+        internal static string ReceiveUntil(Socket socket, string expectedResponse)
         {
             string response = "";
             int i = 0;
@@ -392,7 +392,7 @@ namespace PelbeRex
                 // prompt is only read, since requests has one entry fewer than responses.
                 foreach(var res in responses)
                 {
-                    PLog.OutL(ELog.Info, YS(client.Client, res));
+                    PLog.OutL(ELog.Info, ReceiveUntil(client.Client, res));
                     if (i != responses.Length -1)
                     {
                         client.Client.Send(System.Text.Encoding.UTF8.GetBytes(requests[i]));
