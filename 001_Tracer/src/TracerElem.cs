@@ -25,8 +25,8 @@ namespace Tracer
         mPens.Add(new Pen(scb, PenThick));
       }
 
-      mPen = new Pen(TimeLineBrush, PenThick);
-      mPen2 = new Pen(TimeLineBrush, PenThick);
+      mLeftCursorPen = new Pen(TimeLineBrush, PenThick);
+      mRightCursorPen = new Pen(TimeLineBrush, PenThick);
     }
 
     private void OnLoaded(object sender, RoutedEventArgs e)
@@ -94,8 +94,8 @@ namespace Tracer
 
         double scale = xV.Length;
         mPens.ForEach(a => a.Thickness = Math.Max(0.01, 1.0 / scale));
-        mPen.Thickness = Math.Max(0.01, 1.0 / scale);
-        mPen2.Thickness = Math.Max(0.01, 1.0 / scale);
+        mLeftCursorPen.Thickness = Math.Max(0.01, 1.0 / scale);
+        mRightCursorPen.Thickness = Math.Max(0.01, 1.0 / scale);
       }
     }
 
@@ -158,11 +158,11 @@ namespace Tracer
       lineGeometry.Freeze();
 
       drawingContext.PushTransform(mLeftXfm);
-      drawingContext.DrawGeometry(null, mPen, lineGeometry);
+      drawingContext.DrawGeometry(null, mLeftCursorPen, lineGeometry);
       drawingContext.Pop();
 
       drawingContext.PushTransform(mRightXfm);
-      drawingContext.DrawGeometry(null, mPen2, lineGeometry);
+      drawingContext.DrawGeometry(null, mRightCursorPen, lineGeometry);
       drawingContext.Pop();
 
       // Pops the view transform pushed before the signals; pushes and pops must stay balanced.
@@ -247,8 +247,8 @@ namespace Tracer
 
     private readonly VisualCollection   _children;
     private readonly List<Pen>          mPens = new();
-    private readonly Pen                mPen;
-    private readonly Pen                mPen2;
+    private readonly Pen                mLeftCursorPen;
+    private readonly Pen                mRightCursorPen;
 
     private readonly TranslateTransform mLeftXfm = new();
     private readonly TranslateTransform mRightXfm = new();

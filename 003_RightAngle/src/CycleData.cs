@@ -274,7 +274,7 @@ namespace RightAngle
         }
 
         public abstract AxisData CloneWithPosition(double pos);
-        public abstract AxisData CloneWithSpeed(double msxSpeed);
+        public abstract AxisData CloneWithSpeed(double maxSpeed);
         public abstract AxisData CloneWithPositionAndSpeed(double pos, double maxSpeed);
         public abstract AxisData CloneWithAxisStart(EAxisStart start);
         public abstract AxisData CloneWithSeqNo(int sequence);

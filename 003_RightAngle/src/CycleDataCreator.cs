@@ -243,13 +243,13 @@ namespace RightAngle {
             // Deflection is subtracted only when the PLC does not apply it itself, so the check
             // sees the deflection once.
             var maxBDC = Math.Max(bdc1 - yRef - defY1, bdc2 - yRef - defY2);
-            var uozAbs = bend.UpperToolHeight + bend.LowerToolHeight;
+            var toolStackHeight = bend.UpperToolHeight + bend.LowerToolHeight;
             
             var (punch1, punch2) = bend.PunchDie;
             var dieProf = punch1.Tool.GetShapes();
             // The punch profile is raised by the tool stack height minus the stroke depth and the
             // sheet thickness. This places the punch where it sits at bottom dead centre.
-            var xfm = Matrix2.Translation(0, uozAbs - maxBDC - bend.Thickness);
+            var xfm = Matrix2.Translation(0, toolStackHeight - maxBDC - bend.Thickness);
             var profUpPos = dieProf.Select(a => a.Xform(xfm));
 
             // The punch would go deeper than the die V allows once the sheet thickness is taken

@@ -171,7 +171,7 @@ public class MachineList : UserControl
    };
 
    const string Sep = " • ";
-   const int FontSze = 21;
+   const int CellFontSize = 21;
 
    #endregion
 
@@ -321,7 +321,7 @@ public class MachineList : UserControl
          Width = Width - 40,
       };
       t.FontFamily = UILib.BigFont;
-      t.FontSize = FontSze;
+      t.FontSize = CellFontSize;
       if (selected)
       {
          t.Background = mSelBrush;

@@ -152,15 +152,15 @@ internal class NCRX2 {
 				return;
 			case VK_MMI_NCMSG_RECEIVED:
 				try {
-					var nsg = Marshal.PtrToStructure<MSG_TR>(ip);
-					var response = new byte[nsg.len_us];
-					Array.Copy(nsg.Message, 0, response, 0, nsg.len_us);
+					var ncMsg = Marshal.PtrToStructure<MSG_TR>(ip);
+					var response = new byte[ncMsg.len_us];
+					Array.Copy(ncMsg.Message, 0, response, 0, ncMsg.len_us);
 					// Type 0x0e goes to OnPLCMsg without sb0. All other types go to OnMsg with
 					// sb0.
-					if (nsg.sb0_uc == 0x0e ) {
-						Task.Run(() => this.OnPLCMsg?.Invoke((byte ) nsg.sb1_uc, (byte ) nsg.sb2_uc, (byte ) nsg.index_uc, response));
+					if ((ESB0)ncMsg.sb0_uc == ESB0.RawDataTransfer) {
+						Task.Run(() => this.OnPLCMsg?.Invoke(ncMsg.sb1_uc, ncMsg.sb2_uc, ncMsg.index_uc, response));
 					} else {
-						Task.Run(() => this.OnMsg?.Invoke(nsg.sb0_uc, nsg.sb1_uc, nsg.sb2_uc, nsg.index_uc, response));
+						Task.Run(() => this.OnMsg?.Invoke(ncMsg.sb0_uc, ncMsg.sb1_uc, ncMsg.sb2_uc, ncMsg.index_uc, response));
 					}
 				} catch (Exception ex) {
 					PLog.OutL(ELog.Error, "Error while reading NC message - {0}", ex.Message);

@@ -309,8 +309,8 @@ class OptionsDlg:RDialog
       // Only one of the clamp or unclamp commands is in the bar at a time, so when the wanted one
       // is missing, the other's index is the slot to replace.
       int cp=cmds.IndexOf (ECmd.ClampPunch);
-      int ucp=cmds.IndexOf (ECmd.UnClampPunch);
-      if (mMachine.IsPunchClamped&&ucp==-1)
+      int unclampPunchIdx=cmds.IndexOf (ECmd.UnClampPunch);
+      if (mMachine.IsPunchClamped&&unclampPunchIdx==-1)
         {
         // If neither clamp command were in the list, the index here would be -1 and this would
         // throw, so the bar must already hold one of the pair.
@@ -319,22 +319,22 @@ class OptionsDlg:RDialog
         }
       if (!mMachine.IsPunchClamped&&cp==-1)
         {
-        nc[ucp]=ECmd.ClampPunch;
+        nc[unclampPunchIdx]=ECmd.ClampPunch;
         needsLayout=true;
         }
       }
     if (PLCOptions.IsDieClampAvailable)
       {
       int cd=cmds.IndexOf (ECmd.ClampDie);
-      int ucd=cmds.IndexOf (ECmd.UnClampDie);
-      if (mMachine.IsDieClamped&&ucd==-1)
+      int unclampDieIdx=cmds.IndexOf (ECmd.UnClampDie);
+      if (mMachine.IsDieClamped&&unclampDieIdx==-1)
         {
         nc[cd]=ECmd.UnClampDie;
         needsLayout=true;
         }
       if (!mMachine.IsDieClamped&&cd==-1)
         {
-        nc[ucd]=ECmd.ClampDie;
+        nc[unclampDieIdx]=ECmd.ClampDie;
         needsLayout=true;
         }
       }

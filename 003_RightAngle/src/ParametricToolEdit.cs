@@ -511,10 +511,10 @@ internal class ParametricToolEdit : RDialog
 
         // When editing, the L arguments of the existing tool are kept across the rebuild, so
         // GetTool's defaults cannot overwrite them.
-        Dictionary<string, float>? Keptargs = mEdit ? mTool.Parametric.Args : null;
+        Dictionary<string, float>? keptArgs = mEdit ? mTool.Parametric.Args : null;
 		mTool = BTool.GetTool(GetShapeType(), prm, mPieces );
-        if (mEdit && Keptargs != null)
-			mTool!.Parametric.Args = Keptargs;
+        if (mEdit && keptArgs != null)
+			mTool!.Parametric.Args = keptArgs;
 
         // A new tool copies up to 13 L edits, the most any shape offers (shape 3); edits that do
         // not exist are skipped by SetFromEdit.

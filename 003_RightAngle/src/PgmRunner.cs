@@ -162,7 +162,7 @@ namespace RightAngle
         public string GetValue(string name, ELiveInfo info)
         {
             var axisName = name;
-            var phb = RUtils.Brake;
+            var brake = RUtils.Brake;
 
             // The live panel can show single X and R axes. These are mapped to the first axis of
             // each pair so that the brake lookups find them.
@@ -172,7 +172,7 @@ namespace RightAngle
             {
                 case ELiveInfo.Position:
                     // Axes positioned by hand have no readback, so they show blank.
-                    if (phb.IsManual(axisName)) return "";
+                    if (brake.IsManual(axisName)) return "";
                     switch (axisName)
                     {
                         case "Mute":
@@ -181,14 +181,14 @@ namespace RightAngle
                         case "Decomp":
                             return "";
                         case "Force":
-                            return phb.RTBrake.TonnageCached.ToDisplayWithoutUnit(measure: EMeasure.Tonnage);
+                            return brake.RTBrake.TonnageCached.ToDisplayWithoutUnit(measure: EMeasure.Tonnage);
                         case "Crown":
-                            return phb.RTBrake.CrownAimCached.ToDisplayWithoutUnit(measure: EMeasure.LengthMicron);
+                            return brake.RTBrake.CrownAimCached.ToDisplayWithoutUnit(measure: EMeasure.LengthMicron);
                         default:
-                            return phb[axisName].GetDisPos();
+                            return brake[axisName].GetDisPos();
                     }
                 case ELiveInfo.Aim:
-                    var bsi = phb.RTBrake.BendStepInfo;
+                    var bsi = brake.RTBrake.BendStepInfo;
                     switch (axisName)
                     {
                         case "Y1": return bsi.Y1.ToDisplayWithoutUnit(measure: EMeasure.Length);
@@ -211,7 +211,7 @@ namespace RightAngle
                     }
                 case ELiveInfo.Correction:
                     {
-                        bsi = phb.RTBrake.BendStepInfo;
+                        bsi = brake.RTBrake.BendStepInfo;
                         var isRamCorrAng = bsi.IsRamCorrAng;
                         switch (axisName)
                         {

@@ -96,16 +96,16 @@ public class ProfilePose
             {
                 BPunch punch = mPgm.MtlSettings.Punch;
                 BDie die = mPgm.MtlSettings.Die;
-                BAdapter pha = mPgm.MtlSettings.PunchHolder;
+                BAdapter punchHolder = mPgm.MtlSettings.PunchHolder;
                 double h = 0;
                 if (mPgm.MtlSettings.IsDieHolderUsed)
                     h = mPgm.MtlSettings.DieHolder.Height;
                 Matrix2 xfm = Matrix2.Translation(0,
-                    die.Height + mPgm.Thickness + punch.Height + pha.Height + h);
+                    die.Height + mPgm.Thickness + punch.Height + punchHolder.Height + h);
                 if (mPgm.MtlSettings.FlipPunchHolder)
                     xfm *= Matrix2.HMirror;
 
-                mPunchHolderShape = pha.Shape.Select(a => a.Clone().Xform(xfm)).ToList();
+                mPunchHolderShape = punchHolder.Shape.Select(a => a.Clone().Xform(xfm)).ToList();
             }
 
             return mPunchHolderShape;
@@ -289,11 +289,11 @@ public class ProfilePose
         // The fold pose mirrors the same way as the flat pose, so both views of a step agree.
         bool flipped = GetFlatProfileXfm(bendNo).Item2;
         if (flipped) mirror *= Matrix2.HMirror;
-        var sFxm = xfm * rot * mirror;
-        var lp = s.Next.Ain * sFxm;
-        var lpp = s.Next.Bin * sFxm;
-        var rp = s.Bin * sFxm;
-        var rpp = s.Ain * sFxm;
+        var foldXfm = xfm * rot * mirror;
+        var lp = s.Next.Ain * foldXfm;
+        var lpp = s.Next.Bin * foldXfm;
+        var rp = s.Bin * foldXfm;
+        var rpp = s.Ain * foldXfm;
 
         double a = (180 + step.Angle) / 2;
         double b = (180 - step.Angle) / 2;
@@ -310,24 +310,24 @@ public class ProfilePose
                 rot = Matrix2.Rotation(Point2.Zero, d.D2R());
             }
         }
-        sFxm = xfm * rot * mirror;
-        lp = s.Cen * sFxm;
-        rp = s.Bin * sFxm;
-        rpp = s.Next.Ain * sFxm;
+        foldXfm = xfm * rot * mirror;
+        lp = s.Cen * foldXfm;
+        rp = s.Bin * foldXfm;
+        rpp = s.Next.Ain * foldXfm;
         // Moves from the bend centre down by radius plus half thickness to the outer surface at
         // the bend bottom.
         lp = lp.RadialMove(s.Radius + mPgm.Thickness / 2, -90.0.D2R());
         double h = -lp.Y + Point2Extensions.Midpoint(rp, rpp).Y;
         var die = mPgm.MtlSettings.Die;
         double f = RA.GetFormDepth(die.VWidth, s.Radius, die.Angle, step.Angle, die.Radius, mPgm.Thickness);
-        var btnStand = die.Height;
+        var dieStackHeight = die.Height;
         if (mPgm.MtlSettings.IsDieHolderUsed)
-            btnStand += mPgm.MtlSettings.DieHolder.Height;
+            dieStackHeight += mPgm.MtlSettings.DieHolder.Height;
         // The lowest point is set a form depth below the die top, so the sheet sits inside the V
         // as far as the punch pushes it.
         h -= mPgm.Thickness + f;
-        mFoldXfms[bendNo] = (sFxm * Matrix2.Translation(0,
-            btnStand + mPgm.Thickness / 2 + h), f);
+        mFoldXfms[bendNo] = (foldXfm * Matrix2.Translation(0,
+            dieStackHeight + mPgm.Thickness / 2 + h), f);
         return mFoldXfms[bendNo];
     }
 }

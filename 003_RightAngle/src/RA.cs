@@ -393,20 +393,20 @@ namespace RightAngle
 						removeUp = true;
 					if (mount.Tool is BDie die && set.DieHint == EToolHint.ForceUse && !set.Die.IsSame(die))
 						removeDwn = true;
-					if (mount.Tool is BAdapter axx)
+					if (mount.Tool is BAdapter holder)
 					{
 						// Only the base adapter is checked against the forced holder. Intermediate
 						// adapters higher in the stack are allowed.
 						if (mount.MountPt.Z.EQ(0))
 						{
-							if(axx.IsUpper)
+							if(holder.IsUpper)
 							{
-                                removeUp |= set.PunchHolderHint == EToolHint.ForceUse && !set.PunchHolder.IsSame(axx);
+                                removeUp |= set.PunchHolderHint == EToolHint.ForceUse && !set.PunchHolder.IsSame(holder);
                                 removeUp |= set.PunchHolderHint == EToolHint.ForceNone;
                             }
                             else
                             {
-                                removeDwn |= set.DieHolderHint == EToolHint.ForceUse && !set.DieHolder.IsSame(axx);
+                                removeDwn |= set.DieHolderHint == EToolHint.ForceUse && !set.DieHolder.IsSame(holder);
                                 removeDwn |= set.DieHolderHint == EToolHint.ForceNone;
                             }
                         }
@@ -924,24 +924,23 @@ namespace RightAngle
 			// fourth take all of these steps together (pi - R) / 4
 			double DieAngleMargin = (Math.PI / 2 - dieAngleR / 2) / 2;
 			// Next determine the offset of the die curve
-			double DieAngleX = XDieCenterStart - dieShoulderRadius * Math.Tan(DieAngleMargin);
-			double DieAngleY = YDieCenterStart - dieShoulderRadius;
+			double dieShoulderCenterX = XDieCenterStart - dieShoulderRadius * Math.Tan(DieAngleMargin);
+			double dieShoulderCenterY = YDieCenterStart - dieShoulderRadius;
 
 			//Determination of the coordinates of the bent part of the punch
-			double Diff = (bendAngleR / 2);
+			double halfBendAngle = (bendAngleR / 2);
 
 			//	Final coordinates have been discovered. We no longer need a return array because all these points are to be used in calculating
 			//	the final depth.
-			double DieRadiusMoveX = DieAngleX + dieShoulderRadius * Math.Cos(Diff);
-			double DieRadiusMoveY = DieAngleY + dieShoulderRadius * Math.Sin(Diff);
-			double DieRadiusMove = DieRadiusMoveY + DieRadiusMoveX / Math.Tan(Diff);
+			double DieRadiusMoveX = dieShoulderCenterX + dieShoulderRadius * Math.Cos(halfBendAngle);
+			double DieRadiusMoveY = dieShoulderCenterY + dieShoulderRadius * Math.Sin(halfBendAngle);
+			double DieRadiusMove = DieRadiusMoveY + DieRadiusMoveX / Math.Tan(halfBendAngle);
 
-			double FadderX = Math.PI / 2 - bendAngleR / 2;
-			double FadderY = (bendRadius + sheetThick) / Math.Cos(FadderX) - (bendRadius + sheetThick);
+			double halfBendComplement = Math.PI / 2 - bendAngleR / 2;
+			double outerOffset = (bendRadius + sheetThick) / Math.Cos(halfBendComplement) - (bendRadius + sheetThick);
 
-			double DepthOfForm1 = DieRadiusMove + FadderY + sheetThick;
-			double DepthOfForm2 = -DepthOfForm1;
-			return DepthOfForm2;
+			double DepthOfForm1 = DieRadiusMove + outerOffset + sheetThick;
+			return -DepthOfForm1;
 		}
 
 		public static double GetAngleFromFromDepth(double formDetph, double radius, double dieRadius, double vWidth, double dieAngle)
@@ -959,17 +958,17 @@ namespace RightAngle
 			// fourth take all of these steps together (pi - R) / 4
 			double DieAngleMargin = (Math.PI / 2 - dieAngleR / 2) / 2;
 			// Next determine the offset of the die curve
-			double dieAngleX = originalXDieCenter - dieShoulderRadius * Math.Tan(DieAngleMargin);
-			double dieAngleY = originalYDieCenter - dieShoulderRadius;
+			double dieShoulderCenterX = originalXDieCenter - dieShoulderRadius * Math.Tan(DieAngleMargin);
+			double dieShoulderCenterY = originalYDieCenter - dieShoulderRadius;
 
 			double ra = dieShoulderRadius;
 			double rb = radius;
 
 			// The center of the die shoulder radius
-            Point2 O1 = new(dieAngleX, dieAngleY);
+            Point2 dieShoulderCenter = new(dieShoulderCenterX, dieShoulderCenterY);
 
 			// The center of the punch radius
-            Point2 DirectionEndpoint = new(0, radius - formDetph);
+            Point2 punchCenter = new(0, radius - formDetph);
 			// Find the distance between the two centers of the circles
 			double Hypotenuse = ra + rb;
 			/* According to geometry the noted area is a 90 degree triangle,
@@ -977,7 +976,7 @@ namespace RightAngle
 			 * we can use the angle cosine which is (Adjacent / Hypotenuse)
 			 * to find the angle of the value in question.
 			 */
-			double DistanceBetweenCenters = O1.DistTo(DirectionEndpoint);
+			double DistanceBetweenCenters = dieShoulderCenter.DistTo(punchCenter);
 
 			// Determine the angle created by the triangle between the centers [noted above]
 			double dcosTheta = Hypotenuse / DistanceBetweenCenters;
@@ -986,13 +985,13 @@ namespace RightAngle
 			double FirstAngleDetermined = Math.Acos(dcosTheta);
 
 			// Direction from the punch center towards the die shoulder center
-			double Theta = DirectionEndpoint.AngleTo(O1);
+			double Theta = punchCenter.AngleTo(dieShoulderCenter);
 			double T2 = Theta + FirstAngleDetermined;
 			double S2 = -(Math.PI - Theta) + FirstAngleDetermined;
 
             // The points where the material touches the punch and the die shoulder
-			Point2 punchTouch = DirectionEndpoint.RadialMove(rb, T2);
-			Point2 dieTouch = O1.RadialMove(ra, S2);
+			Point2 punchTouch = punchCenter.RadialMove(rb, T2);
+			Point2 dieTouch = dieShoulderCenter.RadialMove(ra, S2);
 
 			// The contact line's angle minus 90°, doubled, gives the bend angle in degrees.
 			return ((punchTouch.AngleTo(dieTouch) - Math.PI / 2) * 2.0).R2D();
@@ -1072,24 +1071,24 @@ namespace RightAngle
 
 			string dir = Path.GetDirectoryName(fileName);
 			string ext = Path.GetExtension(fileName);
-			string bse = Path.GetFileNameWithoutExtension(fileName);
+			string baseName = Path.GetFileNameWithoutExtension(fileName);
 			bool advanceDigit = false;
 
-			int tildeIndex = bse.LastIndexOf(FileNameExtChar, StringComparison.InvariantCultureIgnoreCase);
+			int tildeIndex = baseName.LastIndexOf(FileNameExtChar, StringComparison.InvariantCultureIgnoreCase);
 			int n = 0;
 			// A trailing "~" segment counts as a suffix only if it parses as an integer. "a~b"
 			// gets a new "~" appended, while "a~7" keeps its base "a~" and starts trying at 8.
-			if (tildeIndex != -1 && !int.TryParse(bse.AsSpan()[(tildeIndex + 1)..], out n))
+			if (tildeIndex != -1 && !int.TryParse(baseName.AsSpan()[(tildeIndex + 1)..], out n))
 				tildeIndex = -1;
 
 			//	Establish the basename for our filenames
 			if (tildeIndex == -1)
 			{
-				bse += FileNameExtChar;
+				baseName += FileNameExtChar;
 			}
 			else
 			{
-				bse = bse.Substring(0, tildeIndex + 1);
+				baseName = baseName.Substring(0, tildeIndex + 1);
 			}
 
 			//	find the lowest suffix we haven't yet tried
@@ -1102,7 +1101,7 @@ namespace RightAngle
 					// the base, and counting restarts. For example, "part~5.fx" tries "part~6"
 					// through "part~99", then "part~5~1" onward. Here advanceDigit reports that
 					// this happened.
-					bse += $"{n}{FileNameExtChar}";
+					baseName += $"{n}{FileNameExtChar}";
 					advanceDigit = true;
 					i = 0;
 				}
@@ -1110,7 +1109,7 @@ namespace RightAngle
 				{
 					// Each candidate is checked against the disk, so only names missing at that
 					// moment are returned. Two callers racing can still get the same name.
-					string nextName = Path.Combine(dir, bse + i.ToString(format) + ext);
+					string nextName = Path.Combine(dir, baseName + i.ToString(format) + ext);
 					if (!File.Exists(nextName))
 						return (nextName, advanceDigit);
 				}

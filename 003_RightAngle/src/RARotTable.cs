@@ -22,7 +22,7 @@ public class RARotTable : UserControl
 	readonly Brush mGrpBrush = new SolidColorBrush(Color.FromArgb(64, 0x33, 0x33, 0x33));
 	readonly Brush mSelBrush = RBrushes.FocusBgrd;
 
-	const int FontSze = 21;
+	const int CellFontSize = 21;
 	readonly Dictionary<object, Image> mExpandMap = new();
 	readonly Dictionary<object, int> mRowMap = new();
 	readonly List<object> mRows = new();
@@ -311,7 +311,7 @@ public class RARotTable : UserControl
 		{	Text = s, Margin = Geo.Thk(3, 0, 3, 0), HorizontalAlignment = HorizontalAlignment.Right, Foreground = readOnly ? RBrushes.ReadOnlyText : RBrushes.Text };
 
 		tbox.FontFamily = num ? UILib.MonospacedFont : UILib.BigFont;
-		tbox.FontSize = FontSze;
+		tbox.FontSize = CellFontSize;
 		return tbox;
 	}
 	

@@ -36,11 +36,11 @@ namespace RightAngle {
 		}
 
 		/// <summary>
-		/// Each thickness in sDWA pairs with the die width in sDWB at the same index. Both arrays
+		/// Each thickness in sDieTableThicknesses pairs with the die width in sDieTableWidths at the same index. Both arrays
 		/// must keep the same length and ascending order.
 		/// </summary>
-		static readonly double[] sDWA = [0.75, 1, 1.25, 1.5, 1.75, 2, 2.5, 3, 3.5, 4, 4.5, 5, 6, 7, 8, 10, 12];
-		static readonly double[] sDWB = [6, 8, 10, 12, 12, 16, 20, 24, 30, 30, 40, 40, 50, 60, 70, 80, 90];
+		static readonly double[] sDieTableThicknesses = [0.75, 1, 1.25, 1.5, 1.75, 2, 2.5, 3, 3.5, 4, 4.5, 5, 6, 7, 8, 10, 12];
+		static readonly double[] sDieTableWidths = [6, 8, 10, 12, 12, 16, 20, 24, 30, 30, 40, 40, 50, 60, 70, 80, 90];
 		/// <summary>
 		/// Interpolates linearly between neighbouring table entries, so 2.25 falls halfway between
 		/// 2 and 2.5 and gives 18. Below 0.75 it clamps to 6, above 12 to 90.
@@ -48,13 +48,13 @@ namespace RightAngle {
 		static double SuggestOptimalDieWidth(double thickness) {
 			// Walks down from the top, so a thickness that equals a table entry takes the upper
 			// interval. Both intervals give the same value at that point.
-			for (int n = sDWA.Length - 1; n >= 1; n--) {
-				double t0 = sDWA[n - 1];
-				double t1 = sDWA[n];
+			for (int n = sDieTableThicknesses.Length - 1; n >= 1; n--) {
+				double t0 = sDieTableThicknesses[n - 1];
+				double t1 = sDieTableThicknesses[n];
 
 				if (thickness >= t0 && thickness <= t1) {
 					double fThickness = thickness.LieOn(t0, t1);
-					return fThickness.Along(sDWB[n - 1], sDWB[n]);
+					return fThickness.Along(sDieTableWidths[n - 1], sDieTableWidths[n]);
 				}
 			}
 

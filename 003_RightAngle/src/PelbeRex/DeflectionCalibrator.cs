@@ -244,22 +244,20 @@ public class DeflectionCalibrator
       l = (xPos - dAt5000.XPos) / (dAt10000.XPos - dAt5000.XPos);
       var r = GetData(ton, xPos, dAt5000, dAt10000, l);
 
-      var ho = (-r.Y1Correction, -r.Y2Correction, -r.YMidCorrection, true);
-      return ho;
+      return (-r.Y1Correction, -r.Y2Correction, -r.YMidCorrection, true);
     }
     else
     {
       //Double linear interpolate (convert to d.l. (w.r.t. tonnage and position
       var tLie = (ton - ton1) / (ton2 - ton1);
-      var idxla = GetData(ton, d1.XPos, d1, d4, tLie); //L: idx=0
-      var j = GetData(ton, d2.XPos, d2, d3, tLie); //R:idx = 1
+      var left = GetData(ton, d1.XPos, d1, d4, tLie); //L: idx=0
+      var right = GetData(ton, d2.XPos, d2, d3, tLie); //R:idx = 1
 
       var pLie = (xPos - d1.XPos) / (d3.XPos - d1.XPos);
-      var ij = GetData(ton, xPos, idxla, j, pLie);
+      var atPosition = GetData(ton, xPos, left, right, pLie);
 
       //Old routine used to invert the tables so we'll keep the same
-      var ho = (-ij.Y1Correction, -ij.Y2Correction, -ij.YMidCorrection, true);
-      return ho;
+      return (-atPosition.Y1Correction, -atPosition.Y2Correction, -atPosition.YMidCorrection, true);
     }
 
   }
