@@ -4,7 +4,6 @@ using System.Linq;
 using Point2 = Flux.API.Point2;
 using Pline = Flux.API.Pline;
 using Flux.API;
-using ValueTuple = System.ValueTuple;
 
 namespace RightAngle {
     public abstract class CycleDataCreator {

@@ -3,7 +3,6 @@ using System;
 using System.Windows;
 using Flux.API;
 
-using Vec2 = System.Windows.Vector;
 #endregion
 
 namespace RightAngle

@@ -10,7 +10,6 @@ using System.Windows.Input;
 using System.Windows.Media;
 using System.Timers;
 using Timer = System.Timers.Timer;
-using imm = System.Windows.Input;
 
 namespace RightAngle
 {
@@ -685,7 +684,7 @@ namespace RightAngle
 
         void OnLiveEditKeyDown(object o, KeyEventArgs e)
         {
-            if (e.Key == imm.Key.Enter)
+            if (e.Key == Key.Enter)
             {
                 CommitEdit();
                 KillEdit();
