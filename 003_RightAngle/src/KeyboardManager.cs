@@ -206,7 +206,7 @@ namespace RightAngle
 			var result = NativeMethods.GetRawInputData(rawInputHeader, NativeMethods.RawInputCommand.Input, IntPtr.Zero, ref dataSize, Marshal.SizeOf(typeof(NativeMethods.RawInputHeader)));
 			if (result == 0)
 			{
-				var pData = Marshal.AllocHGlobal(unchecked((int)dataSize));
+				var pData = Marshal.AllocHGlobal(dataSize);
 				try
 				{
 					result = NativeMethods.GetRawInputData(rawInputHeader, NativeMethods.RawInputCommand.Input, pData, ref dataSize, Marshal.SizeOf(typeof(NativeMethods.RawInputHeader)));

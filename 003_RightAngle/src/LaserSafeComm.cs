@@ -200,8 +200,7 @@ namespace RightAngle
         {
             // A 32-bit value goes out as two 16-bit registers, high word first. For example, 70000
             // becomes { 1, 4464 }, and a negative value keeps its sign bits in the high word.
-            var result = mModbus.WriteRegister(startRegisterAddr, 2, new[] { (value >> 16) & (int)0xffff, value & (int)0xffff }, CancellationToken.None);
-            return result;
+            return mModbus.WriteRegister(startRegisterAddr, 2, new[] { (value >> 16) & 0xffff, value & 0xffff }, CancellationToken.None);
         }
 
         static int FromMMToMicro(double d)

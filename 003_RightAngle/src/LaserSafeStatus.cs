@@ -26,7 +26,6 @@ internal class LaserSafeStatus : IStatusInfo {
 	public bool HaveSeparater(int row) => false;
 	public bool Skip(int row, int col) => false;
 	public bool IsActive(int row, int col) {
-		var res = this.mLSComm.LaserBeamState(row, (EBeam) (1 << col));
-		return res;
+		return this.mLSComm.LaserBeamState(row, (EBeam) (1 << col));
 	}
 }

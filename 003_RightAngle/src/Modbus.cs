@@ -177,7 +177,7 @@ public sealed class Modbus : IDisposable
         mPort.NewLine = Environment.NewLine;
         mPort.Encoding = Encoding.ASCII;
         mPort.ReadExisting();
-        mPort.ReadTimeout = (int)MLib.Default.Timing.CommTimeOut;
+        mPort.ReadTimeout = MLib.Default.Timing.CommTimeOut;
         mPort.ErrorReceived += OnErrorReceived;
         mTokenSrc = new CancellationTokenSource();
         Task.Run(OnDataReceived, mTokenSrc.Token);

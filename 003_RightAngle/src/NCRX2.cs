@@ -37,8 +37,7 @@ internal class NCRX2 {
 	public int DownloadMK(string mkFileName) {
 		// Reuses the handle opened by DownLoadFirmware, so calling this first passes a zero
 		// handle.
-		var res = SendFileBlocked(this.mCtrlHnd, mkFileName, "", 7);
-		return res;
+		return SendFileBlocked(this.mCtrlHnd, mkFileName, "", 7);
 	}
 
 	public void DisConnect() => CloseControl(this.mCtrlHnd);

@@ -304,8 +304,7 @@ namespace RightAngle {
       ENCRXState InitNCRX() {
          mInitalized = false;
          PreCheck();
-         var ret = DownloadFirmwareAndMK();
-         return ret;
+         return DownloadFirmwareAndMK();
       }
 
       ENCRXState DownloadFirmwareAndMK() {

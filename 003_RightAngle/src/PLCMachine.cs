@@ -312,7 +312,7 @@ internal class PLCMachine : IRTMachine
             break;
           }
 
-          Thread.Sleep((int)MLib.Default.Timing.CommUpdateTime);
+          Thread.Sleep(MLib.Default.Timing.CommUpdateTime);
         }
       }
 

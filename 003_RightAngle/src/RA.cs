@@ -902,8 +902,7 @@ namespace RightAngle
             // This method call is based on the code from the SB6 GridDialog. E.g. our materials, punches, dies and bendcalc are used
             Workpiece wp = new(mat.FluxMaterial, mat.Name, Guid.Empty, settings.Thickness);
             ToolSet ts = new(bendLength, bendAngle, punch.Radius, punch.Angle, die.VWidthSharp, die.Radius, die.Angle);
-			BendStaples staples = RALib.BMC.BendCalc.GetBendStaples(wp, ts);
-			return staples;
+			return RALib.BMC.BendCalc.GetBendStaples(wp, ts);
 		}
 
 		public static double GetFormDepth(double fVWidth, double fBendRadius, double fDieAngle, double fBendAngle, double fDieShoulderRadius, double fSheetThick)

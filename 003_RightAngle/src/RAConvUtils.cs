@@ -454,7 +454,7 @@ public static class StreamExtensions
       stm.Write(-1);
       return;
     }
-    var ns = System.Text.Encoding.UTF8.GetBytes((string)s);
+    var ns = System.Text.Encoding.UTF8.GetBytes(s);
     stm.Write(ns.Length);
     stm.Write(ns, 0, ns.Length);
   }

@@ -450,8 +450,7 @@ public class SyvebexBendOpCalc : IBendOpCalc
             var y = angle.LieOn(30, 90);
 
             var maxBendRadius = y.Along(punchRadius, v2);
-            var maxBendConstant = maxBendRadius / v2;
-            return maxBendConstant;
+            return maxBendRadius / v2;
         }
     }
 

@@ -82,8 +82,7 @@ public static class UI
 
    public static BitmapSource GetUIIcon(string name)
    {
-      var res = ResUtils.GetImage($"Icons/{name}.png");
-      return res;
+      return ResUtils.GetImage($"Icons/{name}.png");
    }
 
    /// <summary>

@@ -325,8 +325,7 @@ public class VerticalToolbar : RControl, INotifyRAPropChanged
         // index -1, so the point lies 35 px above the toolbar.
         var which = CurrentCmds.IndexOf(cmd);
         var pt = new Point(0, 35 + which * sButtonGap);
-        var retPt = TranslatePoint(pt, RA.MainWin);
-        return retPt;
+        return TranslatePoint(pt, RA.MainWin);
     }
 
     public void Disable(params ECmd[] cmd)

@@ -267,8 +267,7 @@ namespace PelbeRex {
             List<byte> array = [(byte)bufferNumber];
             cd.Populate(array);
 
-            var result = sComm.SendBufferData(EBufferID.BufferData, [.. array], sToken);
-            return result;
+            return sComm.SendBufferData(EBufferID.BufferData, [.. array], sToken);
         }
         private enum EWaitResult { BothAddrFalse = 0, AddrTrue = 1, Addr1True = 2, Addr2True = 3, Cancel = 4, TimeOut = 5 };
         private static ECommResult LoadExtraData(WayPoints<double>[] points) {
