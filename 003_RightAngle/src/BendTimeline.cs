@@ -235,7 +235,7 @@ internal class BendTimeline : RDialog {
         mDotLines.Clear();
         mStep = step;
         int stepNo = mStep.StepNo;
-        Caption = S.X[195].Format(mStep.GetDisplayString(), mStep.Pgm.TotalBendCount);
+        Caption = S.X[MTxt.BendXofY].Format(mStep.GetDisplayString(), mStep.Pgm.TotalBendCount);
 
         if(IsFastHemCycle) {
             MakeEdit(XINSERT + 12, XINSERT + 36, nameof(BendStep.ClosingSpeedPercent), EMeasure.Percent, 1, 100);

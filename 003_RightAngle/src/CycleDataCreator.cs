@@ -254,7 +254,7 @@ namespace RightAngle {
             // The punch would go deeper than the die V allows once the sheet thickness is taken
             // off. If DepthCollisionOK is set, this is logged as level 5 instead of level 1.
             if (maxBDC > bend.MaxDieVDepth - bend.Thickness) {
-                mErrors.Add(Tuple.Create((ELog)(bend.DepthCollisionOK ? 5 : 1), 366.X()));
+                mErrors.Add(Tuple.Create(bend.DepthCollisionOK ? ELog.Warning : ELog.Error, 366.X()));
             }
             
             var minSX = Math.Min(bend.X1, bend.X2);
@@ -270,7 +270,7 @@ namespace RightAngle {
                 mErrors.Add(Tuple.Create(ELog.Warning, 355.X())); 
             }
             if (bend.Dies.Any(a => a.VWidthTangent / 2.0 > minSX)) {
-                mErrors.Add(Tuple.Create((ELog)(Experimental.WarnFlangeTooNarrow ? 5 : 1), 356.X()));
+                mErrors.Add(Tuple.Create(Experimental.WarnFlangeTooNarrow ? ELog.Warning : ELog.Error, 356.X()));
             }
             if (minSX < bend.DieSideWidth && minRadius < bend.LowerToolHeight) {
                 mErrors.Add(Tuple.Create(ELog.Warning, 357.X()));

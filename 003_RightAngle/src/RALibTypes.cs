@@ -622,7 +622,7 @@ public static class DoubleExtensions
     if (f < min) return min;
     return f;
   }
-  public static double D2R(this double degrees) => degrees / (180.0 / Math.PI);
+  public static double D2R(this double degrees) => degrees / RA.Rad2Deg;
   public static bool EQ(this float a, float b) => Math.Abs(a - b) < 1e-6;
   public static bool EQ(this double a, double b) => Math.Abs(a - b) < 1e-6;
   public static bool EQ(this double a, double b, double fThreshold) => Math.Abs(a - b) < fThreshold;
@@ -639,13 +639,12 @@ public static class DoubleExtensions
   public static double LieOn(this double f, double a, double b) => (f - a) / (b - a);
   public static double NormalizeAngle(this double fAng)
   {
-    const double TWOPI = Math.PI * 2;
-    for (; fAng > Math.PI; fAng -= TWOPI) ;
-    for (; fAng < -Math.PI + 1e-6; fAng += TWOPI) ;
+    for (; fAng > Math.PI; fAng -= Geo.TwoPI) ;
+    for (; fAng < -Math.PI + 1e-6; fAng += Geo.TwoPI) ;
     return fAng;
   }
 
-  public static double R2D(this double radians) => radians * (180.0 / Math.PI);
+  public static double R2D(this double radians) => radians * RA.Rad2Deg;
 
   public static double Round(this double a, double leastcount) => leastcount * Math.Round(a / leastcount);
 

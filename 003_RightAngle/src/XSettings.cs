@@ -58,7 +58,7 @@ namespace RightAngle
 			// Both bounds are inclusive. The defaults are int.MinValue and int.MaxValue, so the
 			// parameterless rule accepts any int.
 			if (nVal < mnMin || nVal > mnMax)
-				return new ValidationResult(false, StringExtensions.X(110, mnMin.ToString(), mnMax.ToString()));
+				return new ValidationResult(false, StringExtensions.X(StringStrs.RangeErrorFmt, mnMin.ToString(), mnMax.ToString()));
 
 			return ValidationResult.ValidResult;
 		}
@@ -138,7 +138,7 @@ namespace RightAngle
 			}
 
 			if (fVal < min || fVal > max)
-				return new ValidationResult(false, StringExtensions.X(110, min.ToS(RALib.DecimalPlace), max.ToS(RALib.DecimalPlace)));
+				return new ValidationResult(false, StringExtensions.X(StringStrs.RangeErrorFmt, min.ToS(RALib.DecimalPlace), max.ToS(RALib.DecimalPlace)));
 
 			return ValidationResult.ValidResult;
 		}

@@ -388,7 +388,7 @@ namespace PelbeRex
             {
                 var brake = RUtils.Brake;
                 var eps = MLib.Default.Misc.DistanceEpsilonFactor;
-                var prefix = bgDuringOpening && mMode == EOpMode.Auto ? StringExtensions.X(618) : "";
+                var prefix = bgDuringOpening && mMode == EOpMode.Auto ? StringExtensions.X(ReleasePointExtractor.MID.TableMoved) : "";
                 var postfix = "";
 
                 switch (state)
