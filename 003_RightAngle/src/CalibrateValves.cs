@@ -102,7 +102,7 @@ class CalibrateValves : RDialog
 			return;
 		mInTimer = true;
 		var calibrating = IsCalibrating;
-		int[] addrs = [3536, 3538, 3540, 3542];
+		int[] addrs = [Diagnostic.Y1MinLVDTVoltageFeedback, Diagnostic.Y1MaxLVDTVoltageFeedback, Diagnostic.Y2MinLVDTVoltageFeedback, Diagnostic.Y2MaxLVDTVoltageFeedback];
 		Dispatcher.Invoke(() =>
 		{
 			mCalibrateY1.IsDisabled = mCalibrateY2.IsDisabled = calibrating;

@@ -433,7 +433,7 @@ class Calibration : RDialog, ITableInfo
 	private bool ShowFeedback => PressureCalib || EditSettings.YAxisSettings.Crowning.CrowningMode == ECrowningMode.Motorized;
 	private bool ShowServoSpeed => EditSettings.YAxisSettings.PressureValve.PressureCtrlType == EPressureControlType.ServoMotor && 
 		(PressureCalib || EditSettings.YAxisSettings.Crowning.CrowningMode == ECrowningMode.Hydraulic);
-	private int FeedbackAddr => PressureCalib ? PressureFeedback : 3524;
+	private int FeedbackAddr => PressureCalib ? PressureFeedback : InfoAdr.Crown;
 	private int VoltageAddr => PressureCalib ? PressureWrite : CrownWrite;
 	private static int ServoSpeedAddr => ServoSpeedWrite; 
 	private bool PressureCalib => mIsPressureCalib;

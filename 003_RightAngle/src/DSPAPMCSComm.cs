@@ -507,6 +507,6 @@ class DSPAPMCSComm : ISafetyComm, IDisposable
 	private static readonly int[] sWarningMsgs = { 61, 70, 139, 140, 150, 151, 158 };
 	private static readonly int[] sInfoMsgs = { 159, 160, 161, 162, 165, 170, 180 };
 
-	private static bool RobotMode => DataComm.It.ReadBoolFromByte(3313, 5);
+	private static bool RobotMode => DataComm.It.ReadBoolFromByte(StatusAdr.RobotModeFeedback, StatusAdr.RobotModeFeedbackPos);
 }
 }

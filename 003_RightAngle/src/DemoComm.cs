@@ -13,7 +13,7 @@ public class DemoComm : DataComm
     /// <summary>
     /// Address where the heartbeat counter is written.
     /// </summary>
-    private readonly int mMiddleWriteTick = 3838;
+    private readonly int mMiddleWriteTick = CommAdr.HeartBeatTick;
     private Thread? mHeartBeatThread;
     private CancellationTokenSource? mHeartBeatToken;
     private ConcurrentDictionary<int, double>? mDemoDPR;

@@ -271,7 +271,7 @@ namespace RightAngle
 
         private void GetVariousStates()
         {
-            mMode = (EOpMode)mComm.ReadByte(3680);
+            mMode = (EOpMode)mComm.ReadByte(SettingsAdr.OperatingMode);
         }
 
         /// <summary>
@@ -294,9 +294,9 @@ namespace RightAngle
                     AxisInfo axisInfo = kvpairs.Value;
                     if (!axisInfo.Position.IsNaN())
                     {
-                        mComm.WriteFloat(axis.ID * 8 + 3044, (float)axisInfo.Position);
+                        mComm.WriteFloat(axis.ID * 8 + AxisAdr.PositionStart, (float)axisInfo.Position);
                     }
-                    mComm.WriteUInt(3344 + axis.ID * 2, (uint)(int)axisInfo.Status);
+                    mComm.WriteUInt(AxisAdr.Status + axis.ID * 2, (uint)(int)axisInfo.Status);
                 }
             }
         }

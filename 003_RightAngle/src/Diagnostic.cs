@@ -226,7 +226,7 @@ internal class Diagnostic : RDialog
                 b.Y2.RTAxis.GetRawPosition(false).ToDisplay("", -1, EMeasure.Length),
                 S._(comm.ReadStatus(3315, 3) ? comm.ReadStatus(3315, 4) ? "YCTRL is Right" : "YCTRL is Left" : "No YCTRL"),
                 comm.ReadFloat(SysPressureFeedback).ToSWithUnit(-1, EMeasure.Pressure),
-                comm.ReadFloat(3524).ToSWithUnit(-1, EMeasure.Pressure)
+                comm.ReadFloat(InfoAdr.Crown).ToSWithUnit(-1, EMeasure.Pressure)
             };
 
             if (EditSettings.YAxisSettings.IsFeedbackValveConfigured)

@@ -323,22 +323,22 @@ namespace RightAngle
 
             // The robot flag is refreshed here on every mode write, so ValidateBendData judges
             // against the most recent mode that was sent.
-            mRobotMode = io.ReadBoolFromByte(3313, 5);
+            mRobotMode = io.ReadBoolFromByte(StatusAdr.RobotModeFeedback, StatusAdr.RobotModeFeedbackPos);
             if (mRobotMode)
             {
                 data[1] |= 0x1000;
             }
 
-            if (io.ReadStatus(3319, 4))
+            if (io.ReadStatus(StatusAdr.HydraulicStartFB, StatusAdr.HydraulicStartFBPos))
               data[0] |= 0x80;
-            if (io.ReadStatus(3319, 5))
+            if (io.ReadStatus(StatusAdr.HydraulicStopFB, StatusAdr.HydraulicStopFBPos))
               data[0] |= 0x100;
-            if (io.ReadStatus(3313, 3))
+            if (io.ReadStatus(StatusAdr.PumpONFB, StatusAdr.PumpONFBPos))
               data[1] |= 0x2000;
-            if (io.ReadStatus(3315, 7))
+            if (io.ReadStatus(StatusAdr.RamHomed, StatusAdr.RamHomedPos))
               data[1] |= 0x800;
 
-            if (!io.ReadStatus(3312, 4))
+            if (!io.ReadStatus(StatusAdr.ControllerNotReady, StatusAdr.ControllerNotReadyPos))
             {
               data[0] |= 0x20;
             }

@@ -151,17 +151,16 @@ namespace RightAngle
       bool done = mToolBar.ClickedCmd == ECmd.Done;
       if (done)
       {
-        // Only Done writes to the machine; Cancel skips every write. The axis byte is written
-        // before trigger, sampling and total time, as the existing note says the trace source
-        // comes first.
-        DataComm.It.WriteByte(3718, // go to trace source first
+        // Only Done writes to the machine; Cancel skips every write. The trace source (the axis
+        // byte) is written first, before trigger, sampling and total time.
+        DataComm.It.WriteByte(TraceAdr.AxisID,
             mAxis.SelectedChoice == "TY1" ? (byte)126 : mAxis.SelectedChoice == "TY2" ? (byte)127 : mAxis.SelectedChoice == "Y" ? RUtils.Brake["Y1"].ID
             : RUtils.Brake.Axes.First(a => a.DisplayName == mAxis.SelectedChoice).ID);
-        DataComm.It.WriteByte(3719, (byte)mTrigger.Selection);
+        DataComm.It.WriteByte(TraceAdr.TriggerID, (byte)mTrigger.Selection);
         // The sampling time is rounded to a multiple of 5 before the cast to short. For example,
         // 23 becomes 25, and 22 becomes 20.
-        DataComm.It.WriteShort(3722, (short)mSamplingTime.Value.Round(5));
-        DataComm.It.WriteShort(3724, (short)mTotalTime.Value);
+        DataComm.It.WriteShort(TraceAdr.SampleTime, (short)mSamplingTime.Value.Round(5));
+        DataComm.It.WriteShort(TraceAdr.TotalTime, (short)mTotalTime.Value);
       }
       // Cancel closes with a false result, Done closes with a true result, and non-click
       // properties were already ignored above.

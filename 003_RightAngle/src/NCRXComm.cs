@@ -96,11 +96,11 @@ namespace RightAngle {
             // The tick wraps at 255, so it cycles 0..254 and never reaches 255; the PLC echoes it
             // back at 3566 as proof it is still running.
             mTick = (mTick + 1) % 255;
-            WriteByte(3838, (byte)mTick);
+            WriteByte(CommAdr.HeartBeatTick, (byte)mTick);
             // The echo wait runs only after the PLC has reported BootUp. Before that, the tick is
             // written and nothing is waited for.
             while (mPLCBootedUp) {
-               var plcTick = ReadByte(3566);
+               var plcTick = ReadByte(CommAdr.PLCHeartBeatTick);
                if (plcTick == mTick)
                   break;
                var waitTime = DateTime.Now;
@@ -478,7 +478,7 @@ namespace RightAngle {
          // The index wraps at 255 like the other sequence counters, so the PLC can tell a new
          // position from a repeated one.
          mLastSentMutePosIdx = (mLastSentMutePosIdx + 1) % 255;
-         var ret = mComm.SendMsg(ECKMAN.ESB0.RawDataTransfer, 236, 1, (byte)mLastSentMutePosIdx, BitConverter.GetBytes(position));
+         var ret = mComm.SendMsg(ECKMAN.ESB0.RawDataTransfer, (byte)ECKMAN.ESB1PLC.SlowDownPos, (byte)ECKMAN.ESB2PLC.SlowDownPos, (byte)mLastSentMutePosIdx, BitConverter.GetBytes(position));
          // The driver returns 1 when the message was queued. Any other value counts as not sent.
          return ret != 1 ? ECommResult.NotSent : ECommResult.Success;
 
@@ -498,7 +498,7 @@ namespace RightAngle {
             var start = DateTime.Now;
             mLastSentData = data;
             mLastSentBufferIdx = (mLastSentBufferIdx + 1) % 255;
-            byte sb1 = 239;
+            byte sb1 = (byte)ECKMAN.ESB1PLC.FromRAPgm;
             while (true) {
                Info($"Send PLC message SB1 {sb1} SB2 {bufferId} Index {mLastSentBufferIdx}");
                var retValue = mComm.SendPLCMsg(sb1, (byte)bufferId, (byte)mLastSentBufferIdx, data);
@@ -577,7 +577,7 @@ namespace RightAngle {
          Info($"Acknowledging {errorCount} errors");
          if (errorCount == 0)
             return;
-         mComm.SendMsg(ECKMAN.ESB0.Exception, 3, 0, 0, Array.Empty<byte>());
+         mComm.SendMsg(ECKMAN.ESB0.Exception, (byte)ECKMAN.ESB1Exception.AcknowledgeAllErrors, 0, 0, Array.Empty<byte>());
       }
 
       public override void Reboot() {
@@ -587,10 +587,10 @@ namespace RightAngle {
       (bool, (EMessage, string)[]) GetHintMessages() {
          // These are four consecutive 8-byte blocks (3472..3503) read as doubles only to move 256
          // raw bits. The values are never used as numbers.
-         mInfoBits1 = ReadDouble(3472);
-         mInfoBits2 = ReadDouble(3480);
-         mInfoBits3 = ReadDouble(3488);
-         mInfoBits4 = ReadDouble(3496);
+         mInfoBits1 = ReadDouble(CommAdr.HintAddr);
+         mInfoBits2 = ReadDouble(CommAdr.HintAddr + 8);
+         mInfoBits3 = ReadDouble(CommAdr.HintAddr + 16);
+         mInfoBits4 = ReadDouble(CommAdr.HintAddr + 24);
          var data = BitConverter.GetBytes(mInfoBits1)
             .Concat(BitConverter.GetBytes(mInfoBits2)).Concat(BitConverter.GetBytes(mInfoBits3)).Concat(BitConverter.GetBytes(mInfoBits4)).ToArray();
          var b = new BitArray(data.ToArray());
@@ -603,7 +603,7 @@ namespace RightAngle {
          var bits = new List<(EMessage, string)>();
          for (var i = 0; i < b.Length; ++i) {
             if (b[i])
-               bits.Add(PLCMsg.GetHintMessage($"{3472 + i / 8}.{i % 8}"));
+               bits.Add(PLCMsg.GetHintMessage($"{CommAdr.HintAddr + i / 8}.{i % 8}"));
          }
          return (true, bits.ToArray());
       }
@@ -696,13 +696,13 @@ namespace RightAngle {
                   if (b.Length > 10)
                      throw new MiddlewareCommException("PLC version greter than 10 bytes");
                   list.AddRange(b.ToList(10));
-                  SendPLCMsgUsingTask(0xff, 0x80, list.ToArray());
+                  SendPLCMsgUsingTask((byte)ECKMAN.ESB1PLC.System, (byte)ECKMAN.ESB2PLC.RAVersion, list.ToArray());
                   var slowdownDistances = new List<byte>();
                   // This builds 16 pairs of ushort (index, 62000+index), 4 bytes each, for 64
                   // bytes in all. For example, i = 2 gives 02 00 and F2 F1 in little-endian.
                   for (ushort i = 0; i < 16; ++i) {
                      slowdownDistances.AddRange(BitConverter.GetBytes(i));
-                     slowdownDistances.AddRange(BitConverter.GetBytes((ushort)(62000 + i)));
+                     slowdownDistances.AddRange(BitConverter.GetBytes((ushort)(AxisAdr.PositionPFieldAddr + i)));
                   }
                   SendMsgUsingTask(ECKMAN.ESB0.Assignment, 0x0a, 0, slowdownDistances.ToArray());
                   

@@ -50,7 +50,7 @@ internal class PLCAxis : IRTAxis
   {
     // Each axis has two bytes of status from 3344; e.g. ID 3 reads 3350 and Homed is the bit at
     // that enum's value.
-    var s = mComm.ReadUInt(3344 + (mID * 2));
+    var s = mComm.ReadUInt(AxisAdr.Status + (mID * 2));
     return ((ulong)s & (1ul << (int)status)) > 0;
   }
 
@@ -74,7 +74,7 @@ internal class PLCAxis : IRTAxis
     // ID 127 shares the position slot of axis 0.
     var id = mID == 127 ? 0 : mID;
     // Positions are 8-byte doubles from 3044; e.g. ID 2 reads 3060.
-    var pos = mComm.ReadDouble(3044 + (id * 8));
+    var pos = mComm.ReadDouble(AxisAdr.PositionStart + (id * 8));
     if (withoutCorrection)
     {
       return pos;

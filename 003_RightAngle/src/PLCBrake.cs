@@ -20,12 +20,12 @@ public class PLCBrake : IRTBrake
       return (status & 8) > 0 || (status & 4) > 0;
     }
   }
-  public bool IsPumpON => DataComm.It.ReadStatus(3313, 3);
+  public bool IsPumpON => DataComm.It.ReadStatus(StatusAdr.PumpONFB, StatusAdr.PumpONFBPos);
   /// <summary>
   /// The input is inverted: the bit is high while the stop is not pressed.
   /// </summary>
-  public bool IsEmergencyStopPressed => !DataComm.It.ReadStatus(3312, 6);
-  public bool IsRamTilted => DataComm.It.ReadStatus(3319, 7);
+  public bool IsEmergencyStopPressed => !DataComm.It.ReadStatus(StatusAdr.EmergencyStopAddr, StatusAdr.EmergencyStopPos);
+  public bool IsRamTilted => DataComm.It.ReadStatus(StatusAdr.RamTiltedAddr, StatusAdr.RamTiltedPos);
   /// <summary>
   /// Dummy axes count as referenced, so only real axes have to be homed.
   /// </summary>
@@ -37,7 +37,7 @@ public class PLCBrake : IRTBrake
     {
       // The PLC is written before the local mode changes, so listeners in ModeChanged still see
       // the old Mode.
-      _ = mComm.WriteByte(3680, (byte)value);
+      _ = mComm.WriteByte(SettingsAdr.OperatingMode, (byte)value);
       BUtils.ModeChanged(value);
       mMode = value;
     }
@@ -71,14 +71,14 @@ public class PLCBrake : IRTBrake
   /// <summary>
   /// Enable mode selection
   /// </summary>
-  public bool CanOpModeChange => mComm.ReadBoolFromByte(3319, 0);
+  public bool CanOpModeChange => mComm.ReadBoolFromByte(StatusAdr.ChangeOpMode, StatusAdr.ChangeOpModePos);
 
   public IRTEventManager RTEventManager => EventManager.It;
 
   /// <summary>
   /// Hardware resolution for jogging
   /// </summary>
-  public EHWDelta HWResolution { set => _ = mComm.WriteByte(3717, (byte)value); }
+  public EHWDelta HWResolution { set => _ = mComm.WriteByte(SettingsAdr.HWResolution, (byte)value); }
 
   /// <summary>
   /// Bend operation calculator
@@ -160,14 +160,14 @@ public class PLCBrake : IRTBrake
   public void Cache(bool all)
   {
     var comm = DataComm.It;
-    mCrownAimCached = comm.ReadFloat(3524);
+    mCrownAimCached = comm.ReadFloat(InfoAdr.Crown);
     // The pressure reading is converted and doubled to give the cached tonnage.
-    mTonnageCached = PressBrake.FromPressure(comm.ReadFloat(3512)) * 2;
+    mTonnageCached = PressBrake.FromPressure(comm.ReadFloat(InfoAdr.Tonnage)) * 2;
 
     if (all)
     {
-      mFootPedalDown = comm.ReadStatus(3312, 7);
-      mFootPedalUp = comm.ReadStatus(3313, 0);
+      mFootPedalDown = comm.ReadStatus(StatusAdr.FootPedalClose, StatusAdr.FootPedalClosePos);
+      mFootPedalUp = comm.ReadStatus(StatusAdr.FootPedalOpen, StatusAdr.FootPedalOpenPos);
 
       // The status text is re-read only every fifth full cache to limit PLC reads; the first call
       // reads it as sCacheNo starts at 0.
@@ -175,11 +175,11 @@ public class PLCBrake : IRTBrake
       {
         // The byte at 3528 holds the text length and the characters follow it; e.g. length 3 reads
         // 3529 to 3531.
-        var len = comm.ReadByte(3528);
+        var len = comm.ReadByte(InfoAdr.StatusStart);
         List<byte> data = new(7);
         for (int i = 1; i <= len; i++)
         {
-          data.Add(comm.ReadByte(3528 + i));
+          data.Add(comm.ReadByte(InfoAdr.StatusStart + i));
         }
 
         mStatusMsg = Encoding.ASCII.GetString(data.ToArray());

@@ -55,8 +55,8 @@ internal class PLCMachine : IRTMachine
   public event Action<EMessage, string, string>? ErrorMessageReceived;
   public event Action<(EMessage, string)[]>? HintMessagesReceived;
   public event Action<EPLCMsg>? OnPLCMesssageReceived;
-  public bool IsInStopMode => DataComm.It.ReadStatus(3313, 4);
-  public bool IsInStartMode => DataComm.It.ReadStatus(3321, 0);
+  public bool IsInStopMode => DataComm.It.ReadStatus(StatusAdr.StopButton, StatusAdr.StopButtonPos);
+  public bool IsInStartMode => DataComm.It.ReadStatus(StatusAdr.StartButton, StatusAdr.StartButtonPos);
   public bool IsStopPressed => IsInStopMode;
 
   private DataComm? mComm;
@@ -81,7 +81,7 @@ internal class PLCMachine : IRTMachine
     }
   }
   public bool BulbON { set => DataComm.It.WriteBool(Light, value); }
-  public bool TandemON { get => DataComm.It.ReadBoolFromByte(3325, 4); set => DataComm.It.WriteBool(3755, value); }
+  public bool TandemON { get => DataComm.It.ReadBoolFromByte(StatusAdr.TandemON, StatusAdr.TandemONPos); set => DataComm.It.WriteBool(SettingsAdr.SwitchONTandem, value); }
   public ELSStation FootPedal
   {
     set
@@ -93,7 +93,7 @@ internal class PLCMachine : IRTMachine
         ELSStation.Station1and2 => (byte)3,
         _ => (byte)1,
       };
-      _ = DataComm.It.WriteByte(3720, data);
+      _ = DataComm.It.WriteByte(SettingsAdr.FootPedalSelect, data);
     }
   }
   public bool IsBulbON => DataComm.It.ReadStatus(LightFeedback, LightFeedbackPos);
@@ -237,8 +237,8 @@ internal class PLCMachine : IRTMachine
     BulbON = true;
     FootPedal = ELSStation.Station1;
     EPBON = true;
-    _ = comm.WriteShort(3724, 10);
-    _ = comm.WriteShort(3722, 5);
+    _ = comm.WriteShort(TraceAdr.TotalTime, 10);
+    _ = comm.WriteShort(TraceAdr.SampleTime, 5);
   }
 
   /// <summary>
@@ -247,7 +247,7 @@ internal class PLCMachine : IRTMachine
   public void Pause()
   {
     // 3721 is shared: 1 pauses, 0 resumes, 2 locks, and CycleStop pulses it too.
-    _ = mComm!.WriteByte(3721, 1);
+    _ = mComm!.WriteByte(SettingsAdr.StopMode, 1);
   }
 
   /// <summary>
@@ -255,7 +255,7 @@ internal class PLCMachine : IRTMachine
   /// </summary>
   public void Resume()
   {
-    _ = mComm!.WriteByte(3721, 0);
+    _ = mComm!.WriteByte(SettingsAdr.StopMode, 0);
   }
 
   /// <summary>
@@ -263,7 +263,7 @@ internal class PLCMachine : IRTMachine
   /// </summary>
   public void LockScreen()
   {
-    _ = mComm!.WriteByte(3721, 2);
+    _ = mComm!.WriteByte(SettingsAdr.StopMode, 2);
   }
 
   public void TriggerWithoutFeedback(int address)
@@ -353,7 +353,7 @@ internal class PLCMachine : IRTMachine
       }
 
       mInCycleStop = true;
-      Trigger(3721, 3313, 4, false, () => mInCycleStop = false);
+      Trigger(SettingsAdr.StopMode, StatusAdr.StopButton, StatusAdr.StopButtonPos, false, () => mInCycleStop = false);
     }
   }
 
@@ -479,16 +479,16 @@ internal class PLCMachine : IRTMachine
   /// <summary>
   /// Indicates if the brake is in cold mode.
   /// </summary>
-  private static bool IsInColdMode => DataComm.It.ReadStatus(3312, 3);
+  private static bool IsInColdMode => DataComm.It.ReadStatus(ColdModeFeedback, ColdModeFeedbackPos);
 
   /// <summary>
   /// Indicates if the trace is active.
   /// </summary>
-  private static bool IsTraceActive => DataComm.It.ReadStatus(3312, 0);
+  private static bool IsTraceActive => DataComm.It.ReadStatus(TraceAdr.Status, TraceAdr.StatusPos);
 
   /// <summary>
   /// Indicates if the brake is in robot mode.
   /// </summary>
-  private static bool IsInRobotMode => DataComm.It.ReadBoolFromByte(3313, 5);
+  private static bool IsInRobotMode => DataComm.It.ReadBoolFromByte(StatusAdr.RobotModeFeedback, StatusAdr.RobotModeFeedbackPos);
   #endregion
 }

@@ -944,7 +944,7 @@ namespace RightAngle
                     break;
                 case ECmd.Trigger:
                     sTrace = !sTrace;
-                    PressBrake.RTMachine.Trigger(3744, 3312);
+                    PressBrake.RTMachine.Trigger(TraceAdr.StartTrace, TraceAdr.Status);
                     break;
             }
         }

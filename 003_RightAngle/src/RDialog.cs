@@ -477,9 +477,9 @@ namespace RightAngle {
     /// <summary>
     /// Both flags are read from status 3313, using different second arguments.
     /// </summary>
-    static bool IsInBatteryPower => DataComm.It.ReadStatus(3313, 1);
+    static bool IsInBatteryPower => DataComm.It.ReadStatus(StatusAdr.BatteryPower, StatusAdr.BatterPowerPos);
 
-    static bool IsBatteryLow => DataComm.It.ReadStatus(3313, 2);
+    static bool IsBatteryLow => DataComm.It.ReadStatus(StatusAdr.BatteryLow, StatusAdr.BatterLowPos);
 
     static AutoShutdownMgr sIt;
     RAPropChangedHandler mPropChangedHandler;
