@@ -186,7 +186,7 @@ public class BendProgramTests
    }
 
    [Fact]
-   public void RunSequence_EveryStepSkipped_StaysOnTheStep()
+   public async Task RunSequence_EveryStepSkipped_StaysOnTheStep()
    {
       var pgm = Shop.Direct(2, 90, 135);
       pgm[0].Repeat = 0;
@@ -194,8 +194,8 @@ public class BendProgramTests
       var s = new MBendPgm(pgm).GetBendStep(0, 0, 1);
 
       var next = Task.Run(() => s.NextStep);
-      Assert.True(next.Wait(TimeSpan.FromSeconds(5)), "NextStep never returns");
-      Assert.Equal(0, next.Result.StepNo);
+      Assert.Same(next, await Task.WhenAny(next, Task.Delay(5000)));   // NextStep returns
+      Assert.Equal(0, (await next).StepNo);
       Assert.Equal(0, s.PrevStep.StepNo);
    }
 
