@@ -36,8 +36,8 @@ namespace RightAngle {
 		}
 
 		/// <summary>
-		/// Each thickness in sDieTableThicknesses pairs with the die width in sDieTableWidths at the same index. Both arrays
-		/// must keep the same length and ascending order.
+		/// Each thickness in sDieTableThicknesses pairs with the die width in sDieTableWidths at the
+		/// same index. Both arrays must keep the same length and ascending order.
 		/// </summary>
 		static readonly double[] sDieTableThicknesses = [0.75, 1, 1.25, 1.5, 1.75, 2, 2.5, 3, 3.5, 4, 4.5, 5, 6, 7, 8, 10, 12];
 		static readonly double[] sDieTableWidths = [6, 8, 10, 12, 12, 16, 20, 24, 30, 30, 40, 40, 50, 60, 70, 80, 90];

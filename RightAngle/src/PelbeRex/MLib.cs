@@ -197,8 +197,8 @@ namespace PelbeRex
         static byte[] sBufferData;
 
         /// <summary>
-        /// One shared 256-byte receive buffer, allocated on first use; concurrent ReceiveUntil calls would
-        /// overwrite each other's data.
+        /// One shared 256-byte receive buffer, allocated on first use; concurrent ReceiveUntil calls
+        /// would overwrite each other's data.
         /// </summary>
         private static byte[] BufferData => sBufferData ?? (sBufferData = new byte[256]);
 
