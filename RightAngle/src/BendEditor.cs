@@ -108,7 +108,7 @@ namespace RightAngle
 				// NanOK lets the field hold NaN while it is disabled for non-bump types.
 				mRadius.NanOK = true;
 				yPos += 45;
-				tuple = MakeEdit(mBendline.BumpCount,yPos, "Bump Count", 3, 50, 95, EMeasure.Length);
+				tuple = MakeEdit(mBendline.BumpCount,yPos, "Bump Count", 3, 50, 95, EMeasure.None);
 				mSteps = tuple.Item1;
 				mLSteps = tuple.Item2;
 				mSteps.NanOK = true;

@@ -20,7 +20,8 @@ namespace RightAngle
 			mSearchTimer.Elapsed += OnSearchTimerElapsed;
 		}
 
-		public List<string> Files => mFiles;
+		/// <summary>A copy of the files found so far: the search thread goes on adding to its own list.</summary>
+		public List<string> Files { get { lock (mFiles) return [.. mFiles]; } }
 
 		public int SearchedDirCount => mSearchedDirCount;
 
@@ -79,7 +80,7 @@ namespace RightAngle
 				if (RALib.PraxisLink)
 				{
 					var lFiles = RALib.PgmSrc.Search(searchText);
-					lFiles?.ForEach(x => mFiles.Add(x));
+					lock (mFiles) lFiles?.ForEach(x => mFiles.Add(x));
 					return;
 				}
 				foreach (string spec in mSpecs)
@@ -90,7 +91,7 @@ namespace RightAngle
 					foreach (var f in Directory.EnumerateFiles(dir, lspec, SearchOption.TopDirectoryOnly))
 					{
 						if (!f.Contains("_tmp_"))
-							mFiles.Add(f);
+							lock (mFiles) mFiles.Add(f);
 						if (mCancelSearch)
 							return;
 					}

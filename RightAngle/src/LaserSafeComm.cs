@@ -242,15 +242,16 @@ namespace RightAngle
         }
 
         /// <summary>
-        /// Sets the handshake coil, then polls until the device clears it. Only cancellation ends
-        /// the wait, so with CancellationToken.None this blocks until the device answers. A failed
-        /// read returns null bits and just keeps polling.
+        /// Sets the handshake coil, then polls until the device clears it. Cancellation or the
+        /// CommWaitTime setting ends the wait, so a device that is gone or never clears the coil
+        /// does not hold the lock for ever. A failed read returns null bits and just keeps polling.
         /// </summary>
         private void CheckParameterValid(int addr, CancellationToken ct)
         {
             mModbus.ForceCoil(addr, true, ct);
 
-            while (!ct.IsCancellationRequested)
+            var until = DateTime.Now.AddMilliseconds(MLib.Default.Timing.CommWaitTime);
+            while (!ct.IsCancellationRequested && DateTime.Now < until)
             {
                 // The read ignores the caller's token on purpose, so that a started read is not
                 // aborted halfway; cancellation is checked only between polls.
@@ -393,7 +394,7 @@ namespace RightAngle
                         }
                         Error?.Invoke(null, new SafetyEventArgs(EMessage.Error, errMessage));
                         // The message handshake runs inside the lock and can block the timer
-                        // thread until the device acknowledges it.
+                        // thread until the device acknowledges it or CommWaitTime passes.
                         CheckParameterValid(MessagePop, CancellationToken.None);
 
                         mFirst = false;

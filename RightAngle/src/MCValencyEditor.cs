@@ -65,11 +65,15 @@ namespace RightAngle
         }
 
         /// <summary>
-        /// Any toolbar command just closes; the edited lists are not written back to the machine
-        /// here.
+        /// Any toolbar command closes; Done first writes the edited used lists back to the machine.
         /// </summary>
         private void Action(object o, ERAProp prop)
         {
+            if (mDirty && mToolBar.ClickedCmd == ECmd.Done)
+            {
+                mMachine.PunchValency = mPVUsed.Choices.Select(System.Enum.Parse<EBValency>).ToArray();
+                mMachine.DieValency = mDVUsed.Choices.Select(System.Enum.Parse<EBValency>).ToArray();
+            }
             Close();
         }
 

@@ -386,16 +386,14 @@ public class Machine
         // Only the first "Id:" number in machine.curl is used; if none is found the group is empty
         // and int.Parse below throws, which the catch turns into an error toast.
         string pid = sPattern.Match(machCurl).Groups[1].Value;
-        // The package is unpacked into the machine folder before the id range is checked, so an
-        // out-of-range id still leaves its folder on disk.
-        System.IO.Compression.ZipFile.ExtractToDirectory(ofd.SelectedFile, System.IO.Path.Combine(machinesPath, pid), true);
         int id = int.Parse(pid);
         // Accepted ids run from 12000000 to 12999999 inclusive; anything outside is rejected
-        // without changing MachineID.
+        // without changing MachineID, before the package is unpacked into the machine folder.
         if (id < 12000000 || id > 12999999) {
           Toast.Error(X(698, 12000000, 12999999));
           return;
         }
+        System.IO.Compression.ZipFile.ExtractToDirectory(ofd.SelectedFile, System.IO.Path.Combine(machinesPath, pid), true);
         // MachineID is set before the restart so that the restarted application loads the imported
         // machine; the edited settings are dropped instead of saved.
         MachineID = id;

@@ -526,8 +526,7 @@ internal class ParametricToolEdit : RDialog
 				SetFromEdit("H2");
 			SetFromEdit($"L{i}");
 		});
-		// The stored flag is inverted: 0 means flipped, 1 means not flipped.
-		mTool!.Parametric.Args["Flipped"] = mFlipped ? 0 : 1;
+		mTool!.Parametric.Args["Flipped"] = mFlipped ? 1 : 0;
 
 		mSideView = mTool!.Parametric.Build();
 

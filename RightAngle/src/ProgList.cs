@@ -102,9 +102,11 @@ namespace RightAngle
         else
         { if (!RA.CanCheckOut(pgm, ECheckoutReason.EditProgram, 664) ) { return; }
           BUtils.PgmChanged(pgm.Name, Petrel.EAppState.Edit3D);
-          if (RA.Lite) { PromptBox.Alert(RA.MainWin, "zz$565", false); }  // Lite version
-          else { done = Edit3DProg.Run(pgm as Pgm3D); }
-          pgm.Checkin();
+          try
+          { if (RA.Lite) { PromptBox.Alert(RA.MainWin, "zz$565", false); }  // Lite version
+            else { done = Edit3DProg.Run(pgm as Pgm3D); }
+          }
+          finally { pgm.Checkin(); }
         }
         // A completed edit can change sort keys such as name or date, so the files are arranged
         // again.

@@ -164,6 +164,12 @@ namespace RightAngle {
                 if (!mChangingPassword)
                     Level = selection + 1;
                 else {
+                    // The entries are stored comma-separated, so a new password can't hold a comma.
+                    if (mNewPassword.Password.Contains(',')) {
+                        HomePage.RaiseError(EMessage.Warning, "A password can't contain a comma.", "");
+                        mNewPassword.Clear();
+                        return;
+                    }
                     // Rewrites the file with only the selected entry replaced.
                     var arr = Decryptor.Decrypt(DataFile, "ENTROPY_PLACEHOLDER").Split(',');
                     arr[selection] = mNewPassword.Password;

@@ -116,6 +116,24 @@ public class ProgramFileTests
       Assert.Equal(["Bracket-A.fx", "Bracket-B.fx"], search.Files.Select(a => Path.GetFileName(a)).Order());
    }
 
+   [Fact]
+   public void Search_ResultsReadWhileItRuns_AreWholeLists()
+   {
+      var dir = Shop.NewFolder();
+      for (int d = 0; d < 20; d++)
+         for (int i = 0; i < 200; i++)
+            File.WriteAllText(Path.Combine(Directory.CreateDirectory(Path.Combine(dir, $"D{d}")).FullName, $"Part{i}.fx"), "");
+      var search = new FileSearch(["*.fx"]);
+      using var done = new ManualResetEventSlim();
+      search.PWatch((_, p) => { if (p == ERAProp.SearchCompleted) done.Set(); });
+
+      Assert.True(search.StartSearch(dir, "Part"));
+      // The list and the dialog read the results as the search thread adds to them.
+      while (!done.IsSet)
+         Assert.All(search.Files, Assert.NotNull);
+      Assert.Equal(4000, search.Files.Count);
+   }
+
    const string Dlc = """
       %12
       :BRACKET I2 J1

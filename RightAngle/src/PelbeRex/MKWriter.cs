@@ -172,8 +172,9 @@ namespace PelbeRex
                     case EMKKey.MK_AXIS_DIGITAL_INPUT_ASSIGNMENT:
                         value = string.Join(",", mSettings.Select(a =>
                         {
-                            // Each result is a four-digit input order. The ram swaps a different
-                            // pair of digits than the other axes when its count direction is Down.
+                            // Each result is a four-digit input order. The ram's third digit differs
+                            // from the other axes'; a count direction of Down swaps the first two
+                            // digits on every axis.
                             int result =
                                 a.AxisType() == EAxis.Ram && a.AxisCountDirection == EDirection.Up ? 1244 :
                                 a.AxisType() == EAxis.Ram && a.AxisCountDirection == EDirection.Down ? 2144 :

@@ -202,7 +202,7 @@ public class BParametric
 				break;
 			}
 		}
-		if (Args.TryGetValue("Flipped", out float flipped) && flipped == 0)
+		if (Args.TryGetValue("Flipped", out float flipped) && flipped != 0)
 			pl.Xform(new Matrix2(-1, 0, 0, 1, 0, 0));
 		return [pl];
 	}
