@@ -195,12 +195,13 @@ internal class FileOpenDlg : RDialog
     UILib.UIExec(() =>
     {
       if (!onUI && !mStartStop) return;
-      mFileList.Files = mSearch.Files;
-      string msg = string.Format(485.X(), mSearch.SearchedDirCount, mSearch.Files.Count);
+      var files = mSearch.Files;
+      mFileList.Files = files;
+      string msg = string.Format(485.X(), mSearch.SearchedDirCount, files.Count);
       string status = 486.X();
       if (prop == ERAProp.SearchCompleted)
       {
-        int nFiles = mSearch.Files.Count;
+        int nFiles = files.Count;
         if (nFiles == 0)
           msg = 487.X();
         else

@@ -625,8 +625,9 @@ namespace RightAngle
       // through UIExec.
       UILib.UIExec( () =>
       { if (!mSearchMode) return;
-        var cnt = mSearch.Files.Count;
-        mFolderView.LoadFiles(mSearch.Files, RALib.ProgramSortBy);
+        var files = mSearch.Files;
+        var cnt = files.Count;
+        mFolderView.LoadFiles(files, RALib.ProgramSortBy);
         mFolderView.SelectFirstValid();
         mSearchStatus = string.Format(StringExtensions.X(StringIndex.Hlv, cnt == 1 ? "zz$234" : "zz$235"), cnt);// {0} file found : {0} files found
         Status = mSearchStatus;

@@ -121,8 +121,11 @@ public class ProgramFileTests
    {
       var dir = Shop.NewFolder();
       for (int d = 0; d < 20; d++)
+      {
+         var sub = Directory.CreateDirectory(Path.Combine(dir, $"D{d}")).FullName;
          for (int i = 0; i < 200; i++)
-            File.WriteAllText(Path.Combine(Directory.CreateDirectory(Path.Combine(dir, $"D{d}")).FullName, $"Part{i}.fx"), "");
+            File.WriteAllText(Path.Combine(sub, $"Part{i}.fx"), "");
+      }
       var search = new FileSearch(["*.fx"]);
       using var done = new ManualResetEventSlim();
       search.PWatch((_, p) => { if (p == ERAProp.SearchCompleted) done.Set(); });
